@@ -1,0 +1,118 @@
+// Stand-in for Valheim's creatures (Character, Humanoid, Player, CharacterDrop, LevelEffects): levels, health
+// and drops computed as the game computes them.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Character : MonoBehaviour {
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
+    private static readonly List<Character> s_characters = new List<Character>();
+    public string m_name = "";
+    public Faction m_faction = Faction.ForestMonsters;
+    public bool m_boss;
+    public float m_health = 10f;
+    protected int m_level = 1;
+    private float m_maxHealth;
+    private float m_currentHealth = -1f;
+    protected ZNetView m_nview;
+
+    protected virtual void Awake() {
+        m_nview = GetComponent<ZNetView>();
+        m_maxHealth = m_health;
+        if (m_currentHealth < 0f) m_currentHealth = m_health;
+        s_characters.Add(this);
+    }
+    protected virtual void OnDestroy() => s_characters.Remove(this);
+
+    public static List<Character> GetAllCharacters() => s_characters;
+    public int GetLevel() => m_level;
+    /// <summary>As the game: health grows by the level and the level effects show the stars.</summary>
+    public void SetLevel(int level) {
+        if (level < 1) return;
+        m_level = level;
+        SetMaxHealth(m_health * level);
+        SetHealth(GetMaxHealth());
+        GetComponentInChildren<LevelEffects>()?.SetupLevelVisualization(level);
+    }
+    public float GetHealth() => m_currentHealth;
+    public void SetHealth(float health) => m_currentHealth = Mathf.Clamp(health, 0f, m_maxHealth);
+    public float GetMaxHealth() => m_maxHealth;
+    public void SetMaxHealth(float health) => m_maxHealth = health;
+    public bool IsBoss() => m_boss;
+    public virtual bool IsPlayer() => false;
+    public bool IsDead() => m_currentHealth <= 0f;
+    public string GetHoverName() => m_name;
+}
+
+public class Humanoid : Character { }
+
+public class Player : Humanoid {
+    public static Player m_localPlayer;
+    private static readonly List<Player> s_players = new List<Player>();
+    private string m_playerName = "Stranger";
+    private long m_playerID = 12345L;
+
+    protected override void Awake() { base.Awake(); m_faction = Faction.Players; s_players.Add(this); }
+    protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
+    public override bool IsPlayer() => true;
+    public static List<Player> GetAllPlayers() => s_players;
+    public string GetPlayerName() => m_playerName;
+    public void SetPlayerName(string name) => m_playerName = name;
+    public long GetPlayerID() => m_playerID;
+
+    /// <summary>Called by the game once the player has spawned in the world.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSpawned() { }
+}
+
+public class CharacterDrop : MonoBehaviour {
+    [Serializable]
+    public class Drop {
+        public GameObject m_prefab;
+        public int m_amountMin = 1, m_amountMax = 1;
+        public float m_chance = 1f;
+        public bool m_onePerPlayer;
+        public bool m_levelMultiplier = true;
+    }
+    public List<Drop> m_drops = new List<Drop>();
+    private Character m_character;
+
+    private void Start() => m_character = GetComponent<Character>();
+
+    /// <summary>As the game: a level-scaled drop is multiplied by 2 per star.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public List<KeyValuePair<GameObject, int>> GenerateDropList() {
+        var list = new List<KeyValuePair<GameObject, int>>();
+        if (m_character == null) m_character = GetComponent<Character>();
+        int level = m_character != null ? m_character.GetLevel() : 1;
+        int multiplier = Mathf.Max(1, (int)Mathf.Pow(2f, level - 1));
+        foreach (Drop drop in m_drops) {
+            if (drop.m_prefab == null || UnityEngine.Random.value > drop.m_chance) continue;
+            int amount = UnityEngine.Random.Range(drop.m_amountMin, drop.m_amountMax + 1);
+            if (drop.m_levelMultiplier) amount *= multiplier;
+            if (amount > 0) list.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
+        }
+        return list;
+    }
+}
+
+public class LevelEffects : MonoBehaviour {
+    [Serializable]
+    public class LevelSetup {
+        public float m_scale = 1f;
+        public float m_hue, m_saturation, m_value;
+        public GameObject m_enableObject;
+    }
+    public List<LevelSetup> m_levelSetups = new List<LevelSetup>();
+    public Transform m_mainRender;
+
+    /// <summary>As the game: level 2 uses the first setup, level 3 the second, and so on.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetupLevelVisualization(int level) {
+        if (level <= 1) return;
+        LevelSetup setup = m_levelSetups[level - 2];
+        transform.localScale = new Vector3(setup.m_scale, setup.m_scale, setup.m_scale);
+        if (setup.m_enableObject != null) setup.m_enableObject.SetActive(true);
+    }
+}

@@ -1,0 +1,118 @@
+// Stand-in for Valheim's spawners (SpawnSystem, SpawnArea, CreatureSpawner, TriggerSpawner): each spawn
+// instantiates the creature and rolls its level from its minimum, one level per won roll, up to the cap.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Game : MonoBehaviour {
+    public static Game instance;
+    /// <summary>The world's "enemyleveluprate" as a factor (1 = 100 %).</summary>
+    public static float m_enemyLevelUpRate = 1f;
+    public static int m_worldLevel;
+    public float m_worldLevelMineHPMultiplier = 2f;
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+}
+
+internal static class LevelRoll {
+    /// <summary>From the minimum level, one more level per roll won against the chance in percent, up to the cap.</summary>
+    internal static void Apply(GameObject spawned, int minLevel, int maxLevel, Func<float> chance) {
+        Character c = spawned.GetComponent<Character>();
+        if (c == null) return;
+        int level = Mathf.Max(1, minLevel);
+        while (level < maxLevel && UnityEngine.Random.Range(0f, 100f) <= chance()) level++;
+        if (level > 1) c.SetLevel(level);
+    }
+}
+
+public class SpawnSystem : MonoBehaviour {
+    [Serializable]
+    public class SpawnData {
+        public string m_name = "";
+        public bool m_enabled = true;
+        public GameObject m_prefab;
+        public Heightmap.Biome m_biome;
+        public int m_maxSpawned = 1;
+        public int m_minLevel = 1, m_maxLevel = 1;
+        public float m_levelUpMinCenterDistance;
+    }
+    public static List<SpawnSystem> m_instances = new List<SpawnSystem>();
+    public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
+
+    private void Awake() => m_instances.Add(this);
+    private void OnDestroy() => m_instances.Remove(this);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public GameObject Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner) {
+        GameObject go = Instantiate(critter.m_prefab, spawnPoint, Quaternion.identity);
+        LevelRoll.Apply(go, critter.m_minLevel, critter.m_maxLevel, () => GetLevelUpChance(spawnPoint, critter.m_levelUpMinCenterDistance));
+        return go;
+    }
+
+    /// <summary>10 % per roll times the world's level-up rate, past the minimum distance from the world's centre.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static float GetLevelUpChance(Vector3 centerPoint, float minDistance) =>
+        new Vector2(centerPoint.x, centerPoint.z).magnitude < minDistance ? 0f : 10f * Game.m_enemyLevelUpRate;
+}
+
+public class SpawnSystemList : MonoBehaviour { public List<SpawnSystem.SpawnData> m_spawners = new List<SpawnSystem.SpawnData>(); }
+
+public class SpawnArea : MonoBehaviour {
+    [Serializable]
+    public class SpawnData {
+        public GameObject m_prefab;
+        public float m_weight = 1f;
+        public int m_minLevel = 1, m_maxLevel = 1;
+    }
+    public List<SpawnData> m_prefabs = new List<SpawnData>();
+    public float m_levelupChance = 15f;
+    public float m_spawnRadius = 2f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool SpawnOne() {
+        SpawnData data = SelectWeightedPrefab();
+        if (data == null) return false;
+        Vector2 off = UnityEngine.Random.insideUnitCircle * m_spawnRadius;
+        Vector3 at = transform.position + new Vector3(off.x, 0f, off.y);
+        GameObject go = Instantiate(data.m_prefab, at, Quaternion.identity);
+        LevelRoll.Apply(go, data.m_minLevel, data.m_maxLevel, GetLevelUpChance);
+        return true;
+    }
+    private SpawnData SelectWeightedPrefab() {
+        float total = 0f;
+        foreach (SpawnData d in m_prefabs) total += d.m_weight;
+        float pick = UnityEngine.Random.Range(0f, total);
+        foreach (SpawnData d in m_prefabs) { pick -= d.m_weight; if (pick <= 0f) return d; }
+        return m_prefabs.Count > 0 ? m_prefabs[m_prefabs.Count - 1] : null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetLevelUpChance() => m_levelupChance * Game.m_enemyLevelUpRate;
+}
+
+public class CreatureSpawner : MonoBehaviour {
+    public GameObject m_creaturePrefab;
+    public int m_minLevel = 1, m_maxLevel = 1;
+    public float m_levelupChance = 10f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public ZNetView Spawn() {
+        GameObject go = Instantiate(m_creaturePrefab, transform.position, transform.rotation);
+        LevelRoll.Apply(go, m_minLevel, m_maxLevel, () => m_levelupChance * Game.m_enemyLevelUpRate);
+        return go.GetComponent<ZNetView>();
+    }
+}
+
+public class TriggerSpawner : MonoBehaviour {
+    public GameObject[] m_creaturePrefabs = new GameObject[0];
+    public int m_minLevel = 1, m_maxLevel = 1;
+    public float m_levelupChance = 10f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Spawn() {
+        GameObject prefab = m_creaturePrefabs[UnityEngine.Random.Range(0, m_creaturePrefabs.Length)];
+        GameObject go = Instantiate(prefab, transform.position, transform.rotation);
+        LevelRoll.Apply(go, m_minLevel, m_maxLevel, () => m_levelupChance * Game.m_enemyLevelUpRate);
+    }
+}
