@@ -22,7 +22,7 @@ public static class Time {
 }
 
 public static class Application {
-    public static bool isBatchMode => true;
+    public static bool isBatchMode => false; // the host's part runs a game client, with graphics
     public static bool isPlaying => true;
     public static string version => "0.221.4";
     public static bool isEditor => false;
@@ -40,6 +40,7 @@ public static class Debug {
 public static class Engine {
     private static readonly List<MonoBehaviour> s_scripts = new List<MonoBehaviour>();
     private static readonly List<Object> s_endOfFrame = new List<Object>();
+    private static readonly List<ScriptableObject> s_assets = new List<ScriptableObject>();
     private static readonly List<(Object obj, float at)> s_later = new List<(Object, float)>();
     private static readonly List<(MonoBehaviour mb, string method, float at, float repeat)> s_invokes = new List<(MonoBehaviour, string, float, float)>();
     private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
@@ -48,6 +49,7 @@ public static class Engine {
     public static readonly List<Exception> Exceptions = new List<Exception>();
 
     internal static void Register(MonoBehaviour mb) => s_scripts.Add(mb);
+    internal static void Register(ScriptableObject so) => s_assets.Add(so);
 
     internal static MethodInfo Message(Type type, string name) {
         if (s_messages.TryGetValue((type, name), out MethodInfo m)) return m;
@@ -119,6 +121,8 @@ public static class Engine {
     /// <summary>Destroys every object and puts the clock back, so a new run starts from nothing.</summary>
     public static void Reset() {
         foreach (GameObject go in GameObject.s_all.ToArray()) if (go.transform.m_parent == null) Object.DestroyImmediate(go);
+        foreach (ScriptableObject so in s_assets) Object.DestroyImmediate(so);
+        s_assets.Clear();
         s_scripts.Clear(); s_endOfFrame.Clear(); s_later.Clear(); s_invokes.Clear(); Exceptions.Clear();
         Time.time = 0f; Time.fixedTime = 0f; Time.frameCount = 0; s_fixedAccumulator = 0f;
     }

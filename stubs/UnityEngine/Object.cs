@@ -181,6 +181,7 @@ public class ScriptableObject : Object {
     public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
     public static ScriptableObject CreateInstance(Type type) {
         var so = (ScriptableObject)CreateInstanceOf(type);
+        Engine.Register(so);
         Engine.Send(so, "Awake"); Engine.Send(so, "OnEnable");
         return so;
     }

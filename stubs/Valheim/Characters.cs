@@ -1,5 +1,5 @@
-// Stand-in for Valheim's creatures (Character, Humanoid, Player, CharacterDrop, LevelEffects): levels, health
-// and drops computed as the game computes them.
+// Stand-in for Valheim's creatures (Character, Humanoid, Player, CharacterDrop, LevelEffects) and attacks (Attack):
+// levels, health and drops computed as the game computes them; status effects, walking, stamina and eitr.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -12,18 +12,37 @@ public class Character : MonoBehaviour {
     public Faction m_faction = Faction.ForestMonsters;
     public bool m_boss;
     public float m_health = 10f;
+    public float m_runSpeed = 7f;
     protected int m_level = 1;
+    protected SEMan m_seman;
+    protected Vector3 m_moveDir;
     private float m_maxHealth;
     private float m_currentHealth = -1f;
     protected ZNetView m_nview;
 
     protected virtual void Awake() {
         m_nview = GetComponent<ZNetView>();
+        m_seman = new SEMan(this, m_nview);
         m_maxHealth = m_health;
         if (m_currentHealth < 0f) m_currentHealth = m_health;
         s_characters.Add(this);
     }
     protected virtual void OnDestroy() => s_characters.Remove(this);
+    protected virtual void FixedUpdate() { float dt = Time.fixedDeltaTime; m_seman.Update(dt); UpdateWalking(dt); }
+    /// <summary>As the game: runs along the move direction at the run speed, changed by the status effects.</summary>
+    private void UpdateWalking(float dt) {
+        if (m_moveDir == Vector3.zero || IsDead()) return;
+        float speed = m_runSpeed;
+        m_seman.ApplyStatusEffectSpeedMods(ref speed, m_moveDir);
+        transform.position += m_moveDir.normalized * speed * dt;
+    }
+    public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
+    public SEMan GetSEMan() => m_seman;
+    public bool InInterior() => transform.position.y > 3000f;
+    public bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
+    public void SetTamed(bool tamed) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed); }
+    public virtual bool HaveEitr(float amount = 0f) => true;
+    public virtual void UseEitr(float eitr) { }
 
     public static List<Character> GetAllCharacters() => s_characters;
     public int GetLevel() => m_level;
@@ -45,13 +64,46 @@ public class Character : MonoBehaviour {
     public string GetHoverName() => m_name;
 }
 
-public class Humanoid : Character { }
+public class Humanoid : Character {
+    protected ItemDrop.ItemData m_rightItem;
+    protected Attack m_currentAttack;
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true) { m_rightItem = item; return true; }
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
+    /// <summary>As the game: attacks with a copy of the held item's attack.</summary>
+    public bool StartAttack(Character target, bool secondaryAttack) {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon == null || weapon.m_shared.m_attack == null) return false;
+        Attack attack = weapon.m_shared.m_attack.Clone();
+        if (!attack.Start(this, weapon)) return false;
+        m_currentAttack = attack;
+        return true;
+    }
+}
+
+[Serializable]
+public class Attack {
+    public GameObject m_attackProjectile;
+    public float m_attackEitr;
+    public Attack Clone() => (Attack)MemberwiseClone();
+    /// <summary>Pays the eitr and spawns the projectile at the attacker, set up with its owner and weapon.</summary>
+    public bool Start(Humanoid character, ItemDrop.ItemData weapon) {
+        if (m_attackEitr > 0f && !character.HaveEitr(m_attackEitr)) return false;
+        character.UseEitr(m_attackEitr);
+        if (m_attackProjectile != null) {
+            GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, character.transform.position, character.transform.rotation);
+            go.GetComponent<IProjectile>()?.Setup(character, Vector3.zero, -1f, null, weapon, null);
+        }
+        return true;
+    }
+}
 
 public class Player : Humanoid {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
     private string m_playerName = "Stranger";
     private long m_playerID = 12345L;
+    public float m_maxStamina = 100f, m_staminaRegen = 6f, m_staminaRegenDelay = 1f, m_eitrRegen = 2f;
+    private float m_stamina = 100f, m_staminaRegenTimer, m_eitr, m_maxEitr;
 
     protected override void Awake() { base.Awake(); m_faction = Faction.Players; s_players.Add(this); }
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
@@ -60,6 +112,26 @@ public class Player : Humanoid {
     public string GetPlayerName() => m_playerName;
     public void SetPlayerName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
+    protected override void FixedUpdate() { base.FixedUpdate(); UpdateStats(Time.fixedDeltaTime); }
+    /// <summary>As the game: stamina comes back after the regen delay, at the rate the status effects allow; eitr comes back.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateStats(float dt) {
+        m_staminaRegenTimer -= dt;
+        if (m_stamina < m_maxStamina && m_staminaRegenTimer <= 0f) {
+            float multiplier = 1f;
+            m_seman.ModifyStaminaRegen(ref multiplier);
+            m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * dt * multiplier);
+        }
+        if (m_eitr < m_maxEitr) m_eitr = Mathf.Min(m_maxEitr, m_eitr + m_eitrRegen * dt);
+    }
+    public float GetStamina() => m_stamina;
+    public float GetMaxStamina() => m_maxStamina;
+    public void UseStamina(float v) { m_stamina = Mathf.Max(0f, m_stamina - v); m_staminaRegenTimer = m_staminaRegenDelay; }
+    public float GetEitr() => m_eitr;
+    public void SetMaxEitr(float eitr, bool flashBar) => m_maxEitr = eitr;
+    public void AddEitr(float v) => m_eitr = Mathf.Min(m_maxEitr, m_eitr + v);
+    public override bool HaveEitr(float amount = 0f) => m_eitr >= amount;
+    public override void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
 
     /// <summary>Called by the game once the player has spawned in the world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

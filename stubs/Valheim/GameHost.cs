@@ -47,6 +47,7 @@ public static class GameHost {
     /// <summary>Starts the game as loading a world does. A client (server false) talks to a remote server peer.</summary>
     public static void StartGame(bool server = true) {
         ZNet.m_isServer = server;
+        Localization.instance.SetupLanguage("English");
         new GameObject("Game").AddComponent<Game>();
         new GameObject("_NetScene").AddComponent<ZNet>();
         // The scene and the item database hold the vanilla prefabs before they wake, as in the game's scene.
@@ -63,7 +64,9 @@ public static class GameHost {
 
     public static Player SpawnLocalPlayer(Vector3 at) {
         var go = new GameObject("Player");
+        go.layer = 9; // the game's "character" layer
         go.AddComponent<ZNetView>();
+        go.AddComponent<CapsuleCollider>();
         Player p = go.AddComponent<Player>();
         go.transform.position = at;
         Player.m_localPlayer = p;

@@ -1,5 +1,5 @@
-// Stand-in for Valheim's item database (ObjectDB, ItemDrop, Recipe, StatusEffect): item prefabs, recipes and
-// status effects looked up by name hash.
+// Stand-in for Valheim's item database (ObjectDB, ItemDrop, Recipe): item prefabs, recipes and status effects
+// looked up by name hash.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -17,6 +17,9 @@ public class ItemDrop : MonoBehaviour {
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public bool m_useDurability;
+            public Sprite[] m_icons = new Sprite[0];
+            public Attack m_attack = new Attack();
+            public StatusEffect m_attackStatusEffect;
         }
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
@@ -49,7 +52,7 @@ public class ObjectDB : MonoBehaviour {
         m_StatusEffects = new List<StatusEffect>(other.m_StatusEffects);
         UpdateRegisters();
     }
-    private void UpdateRegisters() {
+    public void UpdateRegisters() {
         m_itemByHash.Clear();
         foreach (GameObject item in m_items) if (item != null) m_itemByHash[item.name.GetStableHashCode()] = item;
     }
@@ -62,10 +65,7 @@ public class Recipe : ScriptableObject {
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-}
-
-public class StatusEffect : ScriptableObject {
-    public string m_name = "";
-    public float m_ttl;
-    public int NameHash() => name.GetStableHashCode();
+    public CraftingStation m_craftingStation;
+    public int m_minStationLevel = 1;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }

@@ -19,6 +19,8 @@ public static class VanillaPrefabs {
     internal static void Fill(ZNetScene scene, ObjectDB db) {
         GameObject resin = Item("Resin", "$item_resin", 50);
         db.m_items.Add(resin); scene.m_prefabs.Add(resin);
+        foreach (GameObject item in new[] { Item("Wood", "$item_wood", 50), Item("Feathers", "$item_feathers", 50), Item("Honey", "$item_honey", 50) }) { db.m_items.Add(item); scene.m_prefabs.Add(item); }
+        scene.m_prefabs.Add(Prefab("fx_GP_Stone", typeof(ZNetView)));
         scene.m_prefabs.Add(Creature("Greydwarf", "$enemy_greydwarf", 40f, resin));
     }
 
@@ -30,7 +32,8 @@ public static class VanillaPrefabs {
     }
 
     private static GameObject Creature(string name, string hoverName, float health, GameObject drop) {
-        GameObject go = Prefab(name, typeof(ZNetView), typeof(Character), typeof(CharacterDrop));
+        GameObject go = Prefab(name, typeof(ZNetView), typeof(Character), typeof(CharacterDrop), typeof(CapsuleCollider));
+        go.layer = 9; // the game's "character" layer
         Character c = go.GetComponent<Character>();
         c.m_name = hoverName; c.m_health = health;
         go.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = drop, m_amountMin = 1, m_amountMax = 1 });
