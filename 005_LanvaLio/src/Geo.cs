@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using GalleBex;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -85,7 +86,7 @@ namespace LanvaLio
             Blueprint bp = Layout(side, roof);
             MeshData all = new MeshData();
             // E.g. long axis with roof gives "FortressRock_LR_007".
-            string stem = (side == FortressPlugin.ArchSide.LongAxis ? "L" : "S") + (roof ? "R" : "");
+            string stem = (side == FortressPlugin.ArchSide.Long ? "L" : "S") + (roof ? "R" : "");
             for (int i = 0; i < bp.Blocks.Count; i++)
             {
                 BlockDef b = bp.Blocks[i];
@@ -107,14 +108,14 @@ namespace LanvaLio
             bp.Side = side;
             bp.Roof = roof;
             // The long-axis variant has a 12 × 8 m inner court; the short one swaps the axes.
-            bp.HalfX = side == FortressPlugin.ArchSide.LongAxis ? 6f : 4f;
-            bp.HalfZ = side == FortressPlugin.ArchSide.LongAxis ? 4f : 6f;
+            bp.HalfX = side == FortressPlugin.ArchSide.Long ? 6f : 4f;
+            bp.HalfZ = side == FortressPlugin.ArchSide.Long ? 4f : 6f;
             bp.Top = roof ? Height + RoofThickness : Height;
 
             List<Poly> pieces = Pieces(bp);
             // Each of the four variants has its own fixed random seed, so its layout and checksum
             // repeat on every build.
-            List<Vector3> seeds = Seeds(bp, (side == FortressPlugin.ArchSide.LongAxis ? 1301 : 1733) + (roof ? 57 : 0));
+            List<Vector3> seeds = Seeds(bp, (side == FortressPlugin.ArchSide.Long ? 1301 : 1733) + (roof ? 57 : 0));
             float reach = Reach(bp, seeds);
 
             List<List<PolyFace>> solids = new List<List<PolyFace>>();

@@ -45,8 +45,11 @@ public class MeshCollider : Collider {
     protected override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : new Bounds();
 }
 
+public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+
 public class Rigidbody : Component {
     public bool isKinematic, useGravity = true;
+    public RigidbodyInterpolation interpolation;
     public float mass = 1f;
     public Vector3 velocity, angularVelocity;
     public Vector3 position { get => transform.position; set => transform.position = value; }

@@ -116,6 +116,8 @@ public class Material : Object {
     public float GetFloat(string name) => m_props.TryGetValue(name, out object v) && v is float f ? f : 0f;
     public void SetTexture(string name, Texture value) { m_props[name] = value; if (!m_props.ContainsKey(name + "_ST")) m_props[name + "_ST"] = Vector2.one; }
     public Texture GetTexture(string name) => m_props.TryGetValue(name, out object v) ? v as Texture : null;
+    /// <summary>The names of the material's texture properties.</summary>
+    public string[] GetTexturePropertyNames() { var l = new List<string>(); foreach (KeyValuePair<string, object> kv in m_props) if (kv.Value is Texture || m_props.ContainsKey(kv.Key + "_ST")) l.Add(kv.Key); return l.ToArray(); }
     public void SetTextureScale(string name, Vector2 value) => m_props[name + "_ST"] = value;
     public Vector2 GetTextureScale(string name) => m_props.TryGetValue(name + "_ST", out object v) && v is Vector2 s ? s : Vector2.one;
     public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
@@ -151,11 +153,45 @@ public class MeshFilter : Component {
 }
 
 public sealed class Mesh : Object {
-    private Vector3[] m_vertices = new Vector3[0];
-    private int[] m_triangles = new int[0];
+    private Vector3[] m_vertices = new Vector3[0], m_normals = new Vector3[0];
+    private Vector4[] m_tangents = new Vector4[0];
+    private Vector2[] m_uv = new Vector2[0];
+    private int[][] m_submeshes = { new int[0] };
     public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set { m_vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
-    public int[] triangles { get => (int[])m_triangles.Clone(); set => m_triangles = (int[])value.Clone(); }
+    public Vector3[] normals { get => (Vector3[])m_normals.Clone(); set => m_normals = (Vector3[])value.Clone(); }
+    public Vector4[] tangents => (Vector4[])m_tangents.Clone();
+    public Vector2[] uv { get => (Vector2[])m_uv.Clone(); set => m_uv = (Vector2[])value.Clone(); }
+    /// <summary>Every submesh's triangles, one after another.</summary>
+    public int[] triangles { get { var all = new List<int>(); foreach (int[] s in m_submeshes) all.AddRange(s); return all.ToArray(); } set { m_submeshes = new[] { (int[])value.Clone() }; } }
     public int vertexCount => m_vertices.Length;
+    public Rendering.IndexFormat indexFormat { get; set; }
+    public int subMeshCount { get => m_submeshes.Length; set { var s = new int[value][]; for (int i = 0; i < value; i++) s[i] = i < m_submeshes.Length ? m_submeshes[i] : new int[0]; m_submeshes = s; } }
+    public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
+    public void SetNormals(List<Vector3> inNormals) => m_normals = inNormals.ToArray();
+    public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_uv = uvs.ToArray(); }
+    public void SetTriangles(List<int> triangles, int submesh) {
+        if (submesh < 0 || submesh >= m_submeshes.Length) throw new IndexOutOfRangeException("Failed setting triangles. Submesh index is out of bounds.");
+        foreach (int i in triangles) if (i < 0 || i >= m_vertices.Length) throw new ArgumentException("Failed setting triangles. Some indices are referencing out of bounds vertices.");
+        if (m_vertices.Length > 65535 && indexFormat == Rendering.IndexFormat.UInt16) throw new ArgumentException("Too many vertices for 16-bit indices.");
+        m_submeshes[submesh] = triangles.ToArray();
+    }
+    public int[] GetTriangles(int submesh) => (int[])m_submeshes[submesh].Clone();
+    /// <summary>Tangents along each triangle's u direction, averaged per vertex, w = 1.</summary>
+    public void RecalculateTangents() {
+        var acc = new Vector3[m_vertices.Length];
+        int[] tris = triangles;
+        for (int t = 0; t + 2 < tris.Length && m_uv.Length == m_vertices.Length; t += 3) {
+            int a = tris[t], b = tris[t + 1], c = tris[t + 2];
+            Vector3 e1 = m_vertices[b] - m_vertices[a], e2 = m_vertices[c] - m_vertices[a];
+            Vector2 d1 = m_uv[b] - m_uv[a], d2 = m_uv[c] - m_uv[a];
+            float det = d1.x * d2.y - d2.x * d1.y;
+            if (Mathf.Abs(det) < 1e-12f) continue;
+            Vector3 u = (e1 * d2.y - e2 * d1.y) / det;
+            acc[a] += u; acc[b] += u; acc[c] += u;
+        }
+        m_tangents = new Vector4[m_vertices.Length];
+        for (int i = 0; i < acc.Length; i++) { Vector3 u = acc[i].normalized; m_tangents[i] = new Vector4(u.x, u.y, u.z, 1f); }
+    }
     public Bounds bounds { get; set; }
     public void RecalculateBounds() {
         if (m_vertices.Length == 0) { bounds = new Bounds(); return; }

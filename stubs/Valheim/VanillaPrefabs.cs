@@ -20,6 +20,7 @@ public static class VanillaPrefabs {
         GameObject resin = Item("Resin", "$item_resin", 50);
         db.m_items.Add(resin); scene.m_prefabs.Add(resin);
         scene.m_prefabs.Add(Creature("Greydwarf", "$enemy_greydwarf", 40f, resin));
+        VanillaRocks.Fill(scene, db);
     }
 
     public static GameObject Item(string name, string sharedName, int maxStack) {

@@ -24,5 +24,12 @@ public class ZoneSystem : MonoBehaviour {
     public const float c_ZoneSize = 64f;
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
+    /// <summary>The "terrain" layer: the ground is what a ray straight down meets on it.</summary>
+    public int m_terrainRayMask = 1 << 11;
+    public bool GetGroundHeight(Vector3 p, out float height) {
+        if (Physics.Raycast(new Vector3(p.x, 6000f, p.z), Vector3.down, out RaycastHit hit, 10000f, m_terrainRayMask)) { height = hit.point.y; return true; }
+        height = p.y;
+        return false;
+    }
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
 }

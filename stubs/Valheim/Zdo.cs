@@ -49,6 +49,9 @@ public class ZDO {
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public void SetPrefab(string name) => m_prefab = name.GetStableHashCode();
 
+    /// <summary>Counts every change to the object's data, as the game does to know when to send or reload it.</summary>
+    public uint DataRevision { get; private set; }
+    private void Put(int hash, object value) { m_values[hash] = value; DataRevision++; }
     private T Get<T>(int hash, T dflt) => m_values.TryGetValue(hash, out object v) && v is T t ? t : dflt;
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
@@ -59,15 +62,15 @@ public class ZDO {
     public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public void Set(int hash, int value) => m_values[hash] = value;
-    public void Set(int hash, float value) => m_values[hash] = value;
-    public void Set(int hash, long value) => m_values[hash] = value;
-    public void Set(int hash, bool value) => m_values[hash] = value;
-    public void Set(int hash, string value) => m_values[hash] = value ?? "";
-    public void Set(int hash, Vector3 value) => m_values[hash] = value;
-    public void Set(int hash, Quaternion value) => m_values[hash] = value;
-    public void Set(int hash, ZDOID value) => m_values[hash] = value;
-    public void Set(int hash, byte[] value) => m_values[hash] = value;
+    public void Set(int hash, int value) => Put(hash, value);
+    public void Set(int hash, float value) => Put(hash, value);
+    public void Set(int hash, long value) => Put(hash, value);
+    public void Set(int hash, bool value) => Put(hash, value);
+    public void Set(int hash, string value) => Put(hash, value ?? "");
+    public void Set(int hash, Vector3 value) => Put(hash, value);
+    public void Set(int hash, Quaternion value) => Put(hash, value);
+    public void Set(int hash, ZDOID value) => Put(hash, value);
+    public void Set(int hash, byte[] value) => Put(hash, value);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
