@@ -43,6 +43,7 @@ public class Character : MonoBehaviour {
     public virtual bool IsPlayer() => false;
     public bool IsDead() => m_currentHealth <= 0f;
     public string GetHoverName() => m_name;
+    public bool InInterior() => transform.position.y > 3000f;
 }
 
 public class Humanoid : Character { }
@@ -60,6 +61,7 @@ public class Player : Humanoid {
     public string GetPlayerName() => m_playerName;
     public void SetPlayerName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
+    public BiomeSector GetCurrentBiomeData() => new BiomeSector(WorldGenerator.instance.GetBiome(transform.position));
 
     /// <summary>Called by the game once the player has spawned in the world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

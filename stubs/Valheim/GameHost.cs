@@ -57,6 +57,7 @@ public static class GameHost {
         VanillaPrefabs.Fill(scene, db);
         sceneGo.SetActive(true);
         dbGo.SetActive(true);
+        var envGo = new GameObject("_EnvMan"); envGo.AddComponent<EnvMan>(); envGo.AddComponent<RandEventSystem>(); envGo.AddComponent<PersistentEventSystem>();
         new GameObject("EnemyHud").AddComponent<EnemyHud>();
         SpawnLocalPlayer(Vector3.zero);
     }

@@ -1,0 +1,6 @@
+// Stand-in for Valheim's Utils: small helpers the game and the parts share.
+using UnityEngine;
+
+public static class Utils {
+    public static float DistanceXZ(Vector3 v0, Vector3 v1) { float dx = v1.x - v0.x, dz = v1.z - v0.z; return Mathf.Sqrt(dx * dx + dz * dz); }
+}
