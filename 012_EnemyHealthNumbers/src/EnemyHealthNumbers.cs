@@ -286,7 +286,7 @@ namespace EnemyHealthNumbers
             bool enabled = EnemyHealthNumbersPlugin.Enabled.Value;
 
             // Walks backwards so RemoveAt(i) does not skip the entry that follows.
-            for (int i = Live.Count - 1; i >= 0; i--)
+            for (int i = Live.Count - 1; i >= 0 && !_failed; i--)
             {
                 Entry entry = Live[i];
                 // Unity's overloaded == makes destroyed objects compare equal to null, so bars or

@@ -60,6 +60,9 @@ public class Player : Humanoid {
     public string GetPlayerName() => m_playerName;
     public void SetPlayerName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
+    private IDoodadController m_doodadController;
+    public IDoodadController GetDoodadController() => m_doodadController;
+    public void StartDoodadControl(IDoodadController shipControl) => m_doodadController = shipControl;
 
     /// <summary>Called by the game once the player has spawned in the world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

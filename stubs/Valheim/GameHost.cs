@@ -58,6 +58,7 @@ public static class GameHost {
         sceneGo.SetActive(true);
         dbGo.SetActive(true);
         new GameObject("EnemyHud").AddComponent<EnemyHud>();
+        new GameObject("Hud").AddComponent<Hud>();
         SpawnLocalPlayer(Vector3.zero);
     }
 

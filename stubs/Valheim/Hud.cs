@@ -1,5 +1,6 @@
 // Stand-in for Valheim's enemy health bars (EnemyHud): a bar is a copy of the base HUD with a name label
-// and the 1- and 2-star rows, shown for a character and updated each frame.
+// and the 1- and 2-star rows, shown for a character and updated each frame; and for the player's HUD (Hud)
+// with its mount panel, filled while the player rides a creature's saddle (Sadle).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -77,8 +78,39 @@ public class EnemyHud : MonoBehaviour {
     }
 }
 
+/// <summary>The player's HUD: here its mount panel, showing the ridden creature's health each frame.</summary>
+public class Hud : MonoBehaviour {
+    public static Hud instance;
+    public GameObject m_mountPanel;
+    public TextMeshProUGUI m_mountHealthText;
+
+    private void Awake() {
+        instance = this;
+        m_mountPanel = new GameObject("MountPanel", typeof(RectTransform));
+        m_mountPanel.transform.SetParent(transform, false);
+        var label = new GameObject("HealthText", typeof(RectTransform));
+        label.transform.SetParent(m_mountPanel.transform, false);
+        m_mountHealthText = label.AddComponent<TextMeshProUGUI>();
+        m_mountPanel.SetActive(false);
+    }
+    private void OnDestroy() { if (instance == this) instance = null; }
+    private void Update() { if (Player.m_localPlayer != null) UpdateMount(Player.m_localPlayer, Time.deltaTime); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateMount(Player player, float dt) {
+        Sadle sadle = player.GetDoodadController() as Sadle;
+        if (sadle == null) { m_mountPanel.SetActive(false); return; }
+        m_mountPanel.SetActive(true);
+        m_mountHealthText.text = Mathf.CeilToInt(sadle.GetCharacter().GetHealth()).ToString();
+    }
+}
+
+/// <summary>Something the player controls (a ship's helm, a saddle).</summary>
+public interface IDoodadController { }
+
 /// <summary>A saddle the player rides a creature with.</summary>
-public class Sadle : MonoBehaviour {
+public class Sadle : MonoBehaviour, IDoodadController {
     public Character m_character;
+    private void Awake() => m_character = GetComponentInParent<Character>();
     public Character GetCharacter() => m_character;
 }
