@@ -62,6 +62,9 @@ public class Player : Humanoid {
     public void SetPlayerName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
     public BiomeSector GetCurrentBiomeData() => new BiomeSector(WorldGenerator.instance.GetBiome(transform.position));
+    private IDoodadController m_doodadController;
+    public IDoodadController GetDoodadController() => m_doodadController;
+    public void StartDoodadControl(IDoodadController shipControl) => m_doodadController = shipControl;
 
     /// <summary>Called by the game once the player has spawned in the world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -59,6 +59,7 @@ public static class GameHost {
         dbGo.SetActive(true);
         var envGo = new GameObject("_EnvMan"); envGo.AddComponent<EnvMan>(); envGo.AddComponent<RandEventSystem>(); envGo.AddComponent<PersistentEventSystem>();
         new GameObject("EnemyHud").AddComponent<EnemyHud>();
+        new GameObject("Hud").AddComponent<Hud>();
         SpawnLocalPlayer(Vector3.zero);
     }
 
