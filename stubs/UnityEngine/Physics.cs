@@ -52,42 +52,56 @@ public class Rigidbody : Component {
     public Vector3 position { get => transform.position; set => transform.position = value; }
 }
 
+public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
+/// <summary>Layers by name, numbered as in Valheim's project.</summary>
+public struct LayerMask {
+    private static readonly string[] s_names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "piece_nonsolid", "character_ghost", "hitbox", "skybox", "Default_small", "WaterVolume", "weapon", "blocker", "pathblocker", "viewblock", "character_net", "character_noenv", "vehicle", "smoke" };
+    public int value;
+    public static implicit operator int(LayerMask mask) => mask.value;
+    public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
+    public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_names, layerName);
+    public static string LayerToName(int layer) => layer >= 0 && layer < s_names.Length ? s_names[layer] : "";
+    public static int GetMask(params string[] layerNames) { int m = 0; foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
+}
+
 public static class Physics {
     public const int DefaultRaycastLayers = ~0;
     public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
 
-    private static IEnumerable<Collider> Colliders(int layerMask) {
+    private static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction triggers = QueryTriggerInteraction.Ignore) {
         foreach (Collider c in Object.FindObjectsOfType<Collider>())
-            if (c.enabled && !c.isTrigger && (layerMask & (1 << c.gameObject.layer)) != 0) yield return c;
+            if (c.enabled && (!c.isTrigger || triggers == QueryTriggerInteraction.Collide) && (layerMask & (1 << c.gameObject.layer)) != 0) yield return c;
     }
 
     public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(origin, direction, out _, maxDistance, layerMask);
-    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) {
+    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
+    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) {
         hitInfo = default;
         float best = float.PositiveInfinity;
-        foreach (RaycastHit h in RaycastAll(origin, direction, maxDistance, layerMask)) if (h.distance < best) { best = h.distance; hitInfo = h; }
+        foreach (RaycastHit h in RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction)) if (h.distance < best) { best = h.distance; hitInfo = h; }
         return hitInfo.collider != null;
     }
     public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
 
     public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask);
-    public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) {
+    public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) {
         var hits = new List<RaycastHit>();
         Vector3 dir = direction.normalized;
-        foreach (Collider c in Colliders(layerMask))
+        foreach (Collider c in Colliders(layerMask, queryTriggerInteraction))
             if (Intersect(c.bounds, origin, dir, out float dist, out Vector3 normal) && dist <= maxDistance)
                 hits.Add(new RaycastHit { point = origin + dir * dist, normal = normal, distance = dist, collider = c });
         return hits.ToArray();
     }
 
-    public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers) {
+    public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) {
         var found = new List<Collider>();
         Bounds box = Mesh.WorldBounds(new Bounds(Vector3.zero, halfExtents * 2f), Matrix(center, orientation));
-        foreach (Collider c in Colliders(layerMask)) if (c.bounds.Intersects(box)) found.Add(c);
+        foreach (Collider c in Colliders(layerMask, queryTriggerInteraction)) if (c.bounds.Intersects(box)) found.Add(c);
         return found.ToArray();
     }
-    public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask = DefaultRaycastLayers) {
-        Collider[] all = OverlapBox(center, halfExtents, orientation, mask);
+    public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) {
+        Collider[] all = OverlapBox(center, halfExtents, orientation, mask, queryTriggerInteraction);
         int n = Math.Min(all.Length, results.Length);
         Array.Copy(all, results, n);
         return n;

@@ -16,9 +16,11 @@ public class Character : MonoBehaviour {
     private float m_maxHealth;
     private float m_currentHealth = -1f;
     protected ZNetView m_nview;
+    protected CapsuleCollider m_collider;
 
     protected virtual void Awake() {
         m_nview = GetComponent<ZNetView>();
+        m_collider = GetComponent<CapsuleCollider>();
         m_maxHealth = m_health;
         if (m_currentHealth < 0f) m_currentHealth = m_health;
         s_characters.Add(this);
@@ -44,6 +46,9 @@ public class Character : MonoBehaviour {
     public bool IsDead() => m_currentHealth <= 0f;
     public string GetHoverName() => m_name;
     public bool InInterior() => transform.position.y > 3000f;
+    public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public CapsuleCollider GetCollider() => m_collider;
+    public float GetRadius() => m_collider.radius;
 }
 
 public class Humanoid : Character { }
@@ -65,6 +70,10 @@ public class Player : Humanoid {
     private IDoodadController m_doodadController;
     public IDoodadController GetDoodadController() => m_doodadController;
     public void StartDoodadControl(IDoodadController shipControl) => m_doodadController = shipControl;
+    private readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
+    /// <summary>The player knows the station, at level 1 (a station without extensions).</summary>
+    public void AddKnownStation(CraftingStation station) { if (!m_knownStations.ContainsKey(station.m_name)) m_knownStations[station.m_name] = 1; }
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showOnlyIfNotHidden = false) { if (this == m_localPlayer) MessageHud.instance?.ShowMessage(type, msg, amount, icon, showOnlyIfNotHidden); }
 
     /// <summary>Called by the game once the player has spawned in the world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -60,6 +60,7 @@ public static class GameHost {
         var envGo = new GameObject("_EnvMan"); envGo.AddComponent<EnvMan>(); envGo.AddComponent<RandEventSystem>(); envGo.AddComponent<PersistentEventSystem>();
         new GameObject("EnemyHud").AddComponent<EnemyHud>();
         new GameObject("Hud").AddComponent<Hud>();
+        new GameObject("MessageHud").AddComponent<MessageHud>();
         SpawnLocalPlayer(Vector3.zero);
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's enemy health bars (EnemyHud): a bar is a copy of the base HUD with a name label
 // and the 1- and 2-star rows, shown for a character and updated each frame; and for the player's HUD (Hud)
 // with its mount panel, filled while the player rides a creature's saddle (Sadle).
+// and the 1- and 2-star rows, shown for a character and updated each frame; and the message HUD (MessageHud).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -113,4 +114,25 @@ public class Sadle : MonoBehaviour, IDoodadController {
     public Character m_character;
     private void Awake() => m_character = GetComponentInParent<Character>();
     public Character GetCharacter() => m_character;
+}
+
+/// <summary>The player's messages: the centre text shows the latest, top-left ones queue up.</summary>
+public class MessageHud : MonoBehaviour {
+    public enum MessageType { TopLeft = 1, Center = 2 }
+    public static MessageHud instance;
+    public TextMeshProUGUI m_messageCenterText;
+    public readonly List<string> m_msgQeue = new List<string>();
+
+    private void Awake() {
+        instance = this;
+        var center = new GameObject("CenterText", typeof(RectTransform));
+        center.transform.SetParent(transform, false);
+        m_messageCenterText = center.AddComponent<TextMeshProUGUI>();
+    }
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showOnlyIfNotHidden = false) {
+        if (type == MessageType.Center) m_messageCenterText.text = text;
+        else m_msgQeue.Add(amount > 0 ? text + " x" + amount : text);
+    }
 }

@@ -22,7 +22,14 @@ public class Heightmap : MonoBehaviour {
 public class ZoneSystem : MonoBehaviour {
     public static ZoneSystem instance;
     public const float c_ZoneSize = 64f;
+    public float m_waterLevel = 30f;
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
+    /// <summary>As the game: the height where a ray from high above meets the terrain.</summary>
+    public bool GetGroundHeight(Vector3 p, out float height) {
+        bool hit = Physics.Raycast(new Vector3(p.x, 6000f, p.z), Vector3.down, out RaycastHit info, 10000f, LayerMask.GetMask("terrain"));
+        height = hit ? info.point.y : p.y;
+        return hit;
+    }
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
 }

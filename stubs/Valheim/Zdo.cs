@@ -89,6 +89,20 @@ public class ZDO {
     public bool RemoveInt(int hash) => m_values.Remove(hash);
     public bool RemoveLong(int hash) => m_values.Remove(hash);
     public bool RemoveFloat(int hash) => m_values.Remove(hash);
+    private readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
+    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;
+    public void UpdateConnection(ZDOExtraData.ConnectionType connectionType, ZDOID zid) { if (zid.IsNone()) m_connections.Remove(connectionType); else m_connections[connectionType] = zid; }
+}
+
+public static class ZDOExtraData {
+    public enum ConnectionType : byte { None, Portal, SyncTransform, Spawned }
+}
+
+/// <summary>How far around a sector objects are looked for: the near area, and the distant ring beyond it.</summary>
+public struct SimulationDistance {
+    public int m_area, m_distantArea;
+    public bool m_distantOnly;
+    public SimulationDistance(int area, int distantArea, bool distantOnly) { m_area = area; m_distantArea = distantArea; m_distantOnly = distantOnly; }
 }
 
 public class ZDOMan {
@@ -109,6 +123,22 @@ public class ZDOMan {
     }
     public ZDO GetZDO(ZDOID id) => id != ZDOID.None && m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
     public void DestroyZDO(ZDO zdo) { if (zdo == null) return; zdo.m_valid = false; m_objectsByID.Remove(zdo.m_uid); }
+    /// <summary>Every portal's ZDO, loaded or not: the objects whose prefab has a TeleportWorld.</summary>
+    public List<ZDO> GetPortalList() {
+        var list = new List<ZDO>();
+        foreach (ZDO z in m_objectsByID.Values) { GameObject p = ZNetScene.instance?.GetPrefab(z.GetPrefab()); if (p != null && p.GetComponent<TeleportWorld>() != null) list.Add(z); }
+        return list;
+    }
+    /// <summary>The objects in the sectors within the area around a sector; distant ones in the ring beyond, when asked for.</summary>
+    public void FindSectorObjects(Vector2i sector, SimulationDistance distance, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null) {
+        int far = distance.m_area + distance.m_distantArea;
+        foreach (ZDO z in m_objectsByID.Values) {
+            Vector2i s = z.GetSector();
+            int d = Math.Max(Math.Abs(s.x - sector.x), Math.Abs(s.y - sector.y));
+            if (d <= distance.m_area) sectorObjects.Add(z);
+            else if (d <= far && z.Distant && distantSectorObjects != null) distantSectorObjects.Add(z);
+        }
+    }
     /// <summary>All ZDOs, for the host's part and the stand-ins' searches.</summary>
     public IEnumerable<ZDO> GetAll() => new List<ZDO>(m_objectsByID.Values);
 }
