@@ -1,5 +1,5 @@
-// Stand-in for what Valheim checks where a piece goes: the camera's view (GameCamera), the locations that forbid
-// building (Location) and the wards (PrivateArea) that only their creator and the players they permit may use.
+// Stand-in for what Valheim checks where a piece goes: the camera's view (GameCamera) and the wards (PrivateArea)
+// that only their creator and the players they permit may use.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -7,19 +7,6 @@ public class GameCamera : MonoBehaviour {
     public static GameCamera instance;
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
-}
-
-public class Location : MonoBehaviour {
-    private static readonly List<Location> s_allLocations = new List<Location>();
-    public bool m_noBuild = true;
-    public float m_exteriorRadius = 20f;
-    private void Awake() => s_allLocations.Add(this);
-    private void OnDestroy() => s_allLocations.Remove(this);
-    public bool IsInside(Vector3 point, float radius) => new Vector2(point.x - transform.position.x, point.z - transform.position.z).magnitude < m_exteriorRadius + radius;
-    public static bool IsInsideNoBuildLocation(Vector3 point) {
-        foreach (Location l in s_allLocations) if (l.m_noBuild && l.IsInside(point, 0f)) return true;
-        return false;
-    }
 }
 
 public class PrivateArea : MonoBehaviour {

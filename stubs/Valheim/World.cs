@@ -25,12 +25,6 @@ public class ZoneSystem : MonoBehaviour {
     public float m_waterLevel = 30f;
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
-    /// <summary>The "terrain" layer: the ground is what a ray straight down meets on it.</summary>
-    public int m_terrainRayMask = 1 << 11;
-    public bool GetGroundHeight(Vector3 p, out float height) {
-        if (Physics.Raycast(new Vector3(p.x, 6000f, p.z), Vector3.down, out RaycastHit hit, 10000f, m_terrainRayMask)) { height = hit.point.y; return true; }
-        height = p.y;
-        return false;
     /// <summary>As the game: the height where a ray from high above meets the terrain.</summary>
     public bool GetGroundHeight(Vector3 p, out float height) {
         bool hit = Physics.Raycast(new Vector3(p.x, 6000f, p.z), Vector3.down, out RaycastHit info, 10000f, LayerMask.GetMask("terrain"));
