@@ -58,7 +58,10 @@ public static class GameHost {
         VanillaPrefabs.Fill(scene, db);
         sceneGo.SetActive(true);
         dbGo.SetActive(true);
+        var envGo = new GameObject("_EnvMan"); envGo.AddComponent<EnvMan>(); envGo.AddComponent<RandEventSystem>(); envGo.AddComponent<PersistentEventSystem>();
         new GameObject("EnemyHud").AddComponent<EnemyHud>();
+        new GameObject("Hud").AddComponent<Hud>();
+        new GameObject("MessageHud").AddComponent<MessageHud>();
         SpawnLocalPlayer(Vector3.zero);
     }
 

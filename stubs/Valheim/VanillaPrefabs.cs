@@ -22,6 +22,7 @@ public static class VanillaPrefabs {
         foreach (GameObject item in new[] { Item("Wood", "$item_wood", 50), Item("Feathers", "$item_feathers", 50), Item("Honey", "$item_honey", 50) }) { db.m_items.Add(item); scene.m_prefabs.Add(item); }
         scene.m_prefabs.Add(Prefab("fx_GP_Stone", typeof(ZNetView)));
         scene.m_prefabs.Add(Creature("Greydwarf", "$enemy_greydwarf", 40f, resin));
+        VanillaRocks.Fill(scene, db);
     }
 
     public static GameObject Item(string name, string sharedName, int maxStack) {
