@@ -1,4 +1,4 @@
-// Stand-in for Valheim's building (Piece, CraftingStation): pieces with their build requirements, crafting stations.
+// Stand-in for Valheim's building (Piece): pieces with their build requirements.
 using System;
 using UnityEngine;
 
@@ -12,8 +12,4 @@ public class Piece : MonoBehaviour {
     }
     public string m_name = "";
     public Requirement[] m_resources = new Requirement[0];
-}
-
-public class CraftingStation : MonoBehaviour {
-    public string m_name = "";
 }

@@ -40,7 +40,6 @@ public class Character : MonoBehaviour {
     }
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public SEMan GetSEMan() => m_seman;
-    public bool InInterior() => transform.position.y > 3000f;
     public bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
     public void SetTamed(bool tamed) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed); }
     public virtual bool HaveEitr(float amount = 0f) => true;

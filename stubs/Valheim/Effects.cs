@@ -1,6 +1,3 @@
-// Stand-in for Valheim's EffectList: the visual and sound effect prefabs played at a spot (here instantiated there).
-using System;
-using System.Collections.Generic;
 // Stand-in for Valheim's effect lists (EffectList): the prefabs an event spawns where it happens.
 using System;
 using UnityEngine;
@@ -13,19 +10,6 @@ public class EffectList {
         public GameObject m_prefab;
         public bool m_enabled = true;
         public int m_variant = -1;
-        public bool m_attach;
-        public bool m_scale;
-    }
-    public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID targetParentZDO = default) {
-        var made = new List<GameObject>();
-        if (m_effectPrefabs == null) return made.ToArray();
-        foreach (EffectData e in m_effectPrefabs) {
-            if (!e.m_enabled || e.m_prefab == null || (variant >= 0 && e.m_variant >= 0 && e.m_variant != variant)) continue;
-            GameObject go = Object.Instantiate(e.m_prefab, basePos, baseRot);
-            if (e.m_scale) go.transform.localScale = e.m_prefab.transform.localScale * scale;
-            if (e.m_attach && baseParent != null) go.transform.SetParent(baseParent, true);
     }
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
