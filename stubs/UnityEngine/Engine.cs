@@ -22,7 +22,7 @@ public static class Time {
 }
 
 public static class Application {
-    public static bool isBatchMode => true;
+    public static bool isBatchMode => false;
     public static bool isPlaying => true;
     public static string version => "0.221.4";
     public static bool isEditor => false;

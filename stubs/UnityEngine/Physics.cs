@@ -56,9 +56,9 @@ public static class Physics {
     public const int DefaultRaycastLayers = ~0;
     public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
 
-    private static IEnumerable<Collider> Colliders(int layerMask) {
+    private static IEnumerable<Collider> Colliders(int layerMask, bool triggers = false) {
         foreach (Collider c in Object.FindObjectsOfType<Collider>())
-            if (c.enabled && !c.isTrigger && (layerMask & (1 << c.gameObject.layer)) != 0) yield return c;
+            if (c.enabled && (triggers || !c.isTrigger) && (layerMask & (1 << c.gameObject.layer)) != 0) yield return c;
     }
 
     public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(origin, direction, out _, maxDistance, layerMask);
@@ -71,10 +71,10 @@ public static class Physics {
     public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
 
     public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask);
-    public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) {
+    public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) {
         var hits = new List<RaycastHit>();
         Vector3 dir = direction.normalized;
-        foreach (Collider c in Colliders(layerMask))
+        foreach (Collider c in Colliders(layerMask, queryTriggerInteraction == QueryTriggerInteraction.Collide))
             if (Intersect(c.bounds, origin, dir, out float dist, out Vector3 normal) && dist <= maxDistance)
                 hits.Add(new RaycastHit { point = origin + dir * dist, normal = normal, distance = dist, collider = c });
         return hits.ToArray();

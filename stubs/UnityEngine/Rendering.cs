@@ -138,6 +138,7 @@ public class Renderer : Component {
         set => sharedMaterials = value;
     }
     [NonSerialized] private bool m_ownMaterials;
+    public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
     public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 }
 

@@ -1,16 +1,16 @@
-// Stand-in for Valheim's creatures (Character, Humanoid, Player, CharacterDrop, LevelEffects): levels, health
-// and drops computed as the game computes them.
+// Stand-in for Valheim's creatures (Character, Humanoid, Player, CharacterDrop, LevelEffects, BaseAI, AnimalAI,
+// Tameable): levels, health, hits, factions, taming and drops computed as the game computes them.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour {
+public class Character : MonoBehaviour, IDestructible {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
     private static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public Faction m_faction = Faction.ForestMonsters;
-    public bool m_boss;
+    public bool m_boss, m_flying, m_aiSkipTarget;
     public float m_health = 10f;
     protected int m_level = 1;
     private float m_maxHealth;
@@ -43,6 +43,21 @@ public class Character : MonoBehaviour {
     public virtual bool IsPlayer() => false;
     public bool IsDead() => m_currentHealth <= 0f;
     public string GetHoverName() => m_name;
+    public Faction GetFaction() => m_faction;
+    public bool IsFlying() => m_flying;
+    public BaseAI GetBaseAI() => GetComponent<BaseAI>();
+    public virtual bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
+    public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public Vector3 GetCenterPoint() { Collider c = GetComponent<Collider>(); return c != null ? c.bounds.center : transform.position + Vector3.up; }
+    public Vector3 GetVelocity() { Rigidbody body = GetComponent<Rigidbody>(); return body != null ? body.velocity : Vector3.zero; }
+    public static bool IsCharacterInRange(Vector3 point, float range) { foreach (Character c in s_characters) if (Vector3.Distance(c.transform.position, point) < range) return true; return false; }
+
+    /// <summary>As the game: the hit's total damage comes off the health.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) {
+        if (IsDead()) return;
+        SetHealth(GetHealth() - hit.GetTotalDamage());
+    }
 }
 
 public class Humanoid : Character { }
@@ -114,5 +129,46 @@ public class LevelEffects : MonoBehaviour {
         LevelSetup setup = m_levelSetups[level - 2];
         transform.localScale = new Vector3(setup.m_scale, setup.m_scale, setup.m_scale);
         if (setup.m_enableObject != null) setup.m_enableObject.SetActive(true);
+    }
+}
+
+public class BaseAI : MonoBehaviour {
+    protected Character m_character;
+    protected bool m_sleeping;
+    private bool m_aggravated;
+    protected virtual void Awake() => m_character = GetComponent<Character>();
+    public bool IsSleeping() => m_sleeping;
+    public bool IsAggravated() => m_aggravated;
+    public void SetAggravated(bool aggro) => m_aggravated = aggro;
+    /// <summary>The players' side (players, their tames and spawns) and the rest fight each other; a faction never fights itself.</summary>
+    public static bool IsEnemy(Character a, Character b) {
+        if (a == b || a.GetFaction() == b.GetFaction()) return false;
+        bool aSide = a.GetFaction() == Character.Faction.Players || a.GetFaction() == Character.Faction.PlayerSpawned || a.IsTamed();
+        bool bSide = b.GetFaction() == Character.Faction.Players || b.GetFaction() == Character.Faction.PlayerSpawned || b.IsTamed();
+        return aSide != bSide;
+    }
+}
+
+public class AnimalAI : BaseAI { }
+
+/// <summary>As the game: a fed creature counts its taming time down while it is not hungry, and is tamed at zero.</summary>
+public class Tameable : MonoBehaviour {
+    public float m_tamingTime = 1800f, m_fedDuration = 30f;
+    private ZNetView m_nview;
+    private Character m_character;
+    private void Awake() { m_nview = GetComponent<ZNetView>(); m_character = GetComponent<Character>(); }
+    public bool IsHungry() {
+        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        if (zdo == null) return true;
+        long fed = zdo.GetLong(ZDOVars.s_tameLastFeeding, 0L);
+        return fed == 0L || (ZNet.instance.GetTime() - new DateTime(fed)).TotalSeconds > m_fedDuration;
+    }
+    public void OnConsumedItem(ItemDrop.ItemData item) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_tameLastFeeding, ZNet.instance.GetTime().Ticks); }
+    private void FixedUpdate() {
+        if (m_nview == null || !m_nview.IsOwner() || m_character.IsTamed() || IsHungry()) return;
+        ZDO zdo = m_nview.GetZDO();
+        float left = zdo.GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime) - Time.fixedDeltaTime;
+        zdo.Set(ZDOVars.s_tameTimeLeft, left);
+        if (left <= 0f) zdo.Set(ZDOVars.s_tamed, true);
     }
 }

@@ -17,12 +17,17 @@ public class ItemDrop : MonoBehaviour {
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public bool m_useDurability;
+            public Sprite[] m_icons = new Sprite[0];
+            public Attack m_attack = new Attack();
+            public Attack m_secondaryAttack = new Attack();
         }
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public float m_durability = 100f;
         public int m_quality = 1;
+        public int m_variant;
         [NonSerialized] public GameObject m_dropPrefab;
+        public Sprite GetIcon() => m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
     }

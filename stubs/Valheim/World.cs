@@ -1,4 +1,5 @@
-// Stand-in for Valheim's world (Heightmap, ZoneSystem, Vector2i): biomes and 64 m zones.
+// Stand-in for Valheim's world (Heightmap, ZoneSystem, Vector2i, Plant, Pickable, Utils): biomes, 64 m zones,
+// growing plants and pickables, prefab names.
 using System;
 using UnityEngine;
 
@@ -25,4 +26,12 @@ public class ZoneSystem : MonoBehaviour {
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
+}
+
+public class Plant : MonoBehaviour { }
+public class Pickable : MonoBehaviour { }
+
+public static class Utils {
+    /// <summary>An instance's prefab name: its name without the "(Clone)" suffix.</summary>
+    public static string GetPrefabName(GameObject gameObject) => ZNetView.PrefabName(gameObject.name);
 }

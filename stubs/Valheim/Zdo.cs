@@ -15,6 +15,7 @@ public static class ZDOVars {
     public static readonly int s_lastAttack = "lastAttack".GetStableHashCode();
     public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
     public static readonly int s_durability = "durability".GetStableHashCode();
