@@ -2,5 +2,7 @@
 using UnityEngine;
 
 public static class Utils {
+    /// <summary>An instance's prefab name: its name without the "(Clone)" suffix.</summary>
+    public static string GetPrefabName(GameObject gameObject) => ZNetView.PrefabName(gameObject.name);
     public static float DistanceXZ(Vector3 v0, Vector3 v1) { float dx = v1.x - v0.x, dz = v1.z - v0.z; return Mathf.Sqrt(dx * dx + dz * dz); }
 }

@@ -1,5 +1,5 @@
-// Stand-in for Valheim's world (Heightmap, ZoneSystem, Vector2i, Plant, Pickable, Utils): biomes, 64 m zones,
-// growing plants and pickables, prefab names.
+// Stand-in for Valheim's world (Heightmap, ZoneSystem, Vector2i, Plant, Pickable): biomes, 64 m zones, growing
+// plants and pickables.
 using System;
 using UnityEngine;
 
@@ -30,8 +30,3 @@ public class ZoneSystem : MonoBehaviour {
 
 public class Plant : MonoBehaviour { }
 public class Pickable : MonoBehaviour { }
-
-public static class Utils {
-    /// <summary>An instance's prefab name: its name without the "(Clone)" suffix.</summary>
-    public static string GetPrefabName(GameObject gameObject) => ZNetView.PrefabName(gameObject.name);
-}
