@@ -1,5 +1,5 @@
-// Stand-in for Unity's lights, particle systems, LOD groups and layers: components that keep their settings
-// (nothing is drawn or emitted), and the layer names and masks physics queries filter by.
+// Stand-in for Unity's lights, particle systems and LOD groups: components that keep their settings (nothing
+// is drawn or emitted).
 using System;
 using System.Collections.Generic;
 
@@ -7,7 +7,6 @@ namespace UnityEngine;
 
 public enum LightType { Spot, Directional, Point, Area }
 public enum LightShadows { None, Hard, Soft }
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
 public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
@@ -51,20 +50,3 @@ public class ParticleSystem : Component {
 }
 
 public class ParticleSystemRenderer : Renderer { }
-
-public struct LayerMask {
-    // The game's layers by number.
-    private static readonly string[] s_names = {
-        "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain", "item", "ghost",
-        "character_trigger", "static_solid", "piece_nonsolid", "character_ghost", "hitbox", "skybox", "Default_small", "WaterVolume", "weapon",
-        "blocker", "pathblocker", "viewblock", "character_net", "character_noenv", "vehicle", "smoke" };
-    public int value;
-    public static implicit operator int(LayerMask mask) => mask.value;
-    public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_names, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < s_names.Length ? s_names[layer] : "";
-    public static int GetMask(params string[] layerNames) {
-        int mask = 0;
-        foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) mask |= 1 << l; }
-        return mask;
-    }
-}

@@ -69,9 +69,6 @@ public static class Physics {
     public const int DefaultRaycastLayers = ~0;
     public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
 
-    private static IEnumerable<Collider> Colliders(int layerMask, bool triggers = false) {
-        foreach (Collider c in Object.FindObjectsOfType<Collider>())
-            if (c.enabled && (triggers || !c.isTrigger) && (layerMask & (1 << c.gameObject.layer)) != 0) yield return c;
     private static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction triggers = QueryTriggerInteraction.Ignore) {
         foreach (Collider c in Object.FindObjectsOfType<Collider>())
             if (c.enabled && (!c.isTrigger || triggers == QueryTriggerInteraction.Collide) && (layerMask & (1 << c.gameObject.layer)) != 0) yield return c;
@@ -91,7 +88,6 @@ public static class Physics {
     public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) {
         var hits = new List<RaycastHit>();
         Vector3 dir = direction.normalized;
-        foreach (Collider c in Colliders(layerMask, queryTriggerInteraction == QueryTriggerInteraction.Collide))
         foreach (Collider c in Colliders(layerMask, queryTriggerInteraction))
             if (Intersect(c.bounds, origin, dir, out float dist, out Vector3 normal) && dist <= maxDistance)
                 hits.Add(new RaycastHit { point = origin + dir * dist, normal = normal, distance = dist, collider = c });
