@@ -49,7 +49,6 @@ public class Character : MonoBehaviour, IDestructible {
     public bool IsFlying() => m_flying;
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();
     public virtual bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
-    public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public Vector3 GetCenterPoint() { Collider c = GetComponent<Collider>(); return c != null ? c.bounds.center : transform.position + Vector3.up; }
     public Vector3 GetVelocity() { Rigidbody body = GetComponent<Rigidbody>(); return body != null ? body.velocity : Vector3.zero; }
     public static bool IsCharacterInRange(Vector3 point, float range) { foreach (Character c in s_characters) if (Vector3.Distance(c.transform.position, point) < range) return true; return false; }
