@@ -1,5 +1,5 @@
 // Stand-in for Valheim's combat (HitData, IDestructible, IProjectile, Projectile, Aoe, ShieldGenerator, Attack,
-// EffectList, Skills): a hit carries its damage to what it reaches; a projectile flies each fixed step from its
+// Skills): a hit carries its damage (scaled by resistances) to what it reaches; a projectile flies each fixed step from its
 // Setup velocity (with its gravity) and hits the first valid target's collider in its way; an area hits what is
 // within its radius; a shield stops projectiles crossing its dome.
 using System;
@@ -13,11 +13,16 @@ public class Skills {
 }
 
 public class HitData {
+    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
+    [Serializable]
+    public struct DamageModifiers {
+        public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+    }
     public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
     [Serializable]
     public struct DamageTypes {
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
     }
     public DamageTypes m_damage;
     public float m_pushForce, m_backstabBonus = 1f;
@@ -27,9 +32,42 @@ public class HitData {
     public HitType m_hitType;
     public Vector3 m_point, m_dir;
     public ZDOID m_attacker;
+    public short m_toolTier;
+    public Collider m_hitCollider;
     public HitData Clone() => (HitData)MemberwiseClone();
     public float GetTotalDamage() => m_damage.GetTotalDamage();
+    /// <summary>As the game: each damage type is scaled by its modifier; the strongest one met is reported.</summary>
+    public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier) {
+        significantModifier = DamageModifier.Normal;
+        DamageModifier seen = DamageModifier.Normal;
+        float Apply(float dmg, DamageModifier mod) {
+            if (dmg <= 0f) return dmg;
+            if (mod != DamageModifier.Normal && mod != DamageModifier.Ignore) seen = mod;
+            switch (mod) {
+                case DamageModifier.Resistant: return dmg * 0.5f;
+                case DamageModifier.VeryResistant: return dmg * 0.25f;
+                case DamageModifier.SlightlyResistant: return dmg * 0.75f;
+                case DamageModifier.Weak: return dmg * 1.5f;
+                case DamageModifier.VeryWeak: return dmg * 2f;
+                case DamageModifier.SlightlyWeak: return dmg * 1.25f;
+                case DamageModifier.Immune: case DamageModifier.Ignore: return 0f;
+                default: return dmg;
+            }
+        }
+        m_damage.m_blunt = Apply(m_damage.m_blunt, modifiers.m_blunt);
+        m_damage.m_slash = Apply(m_damage.m_slash, modifiers.m_slash);
+        m_damage.m_pierce = Apply(m_damage.m_pierce, modifiers.m_pierce);
+        m_damage.m_chop = Apply(m_damage.m_chop, modifiers.m_chop);
+        m_damage.m_pickaxe = Apply(m_damage.m_pickaxe, modifiers.m_pickaxe);
+        m_damage.m_fire = Apply(m_damage.m_fire, modifiers.m_fire);
+        m_damage.m_frost = Apply(m_damage.m_frost, modifiers.m_frost);
+        m_damage.m_lightning = Apply(m_damage.m_lightning, modifiers.m_lightning);
+        m_damage.m_poison = Apply(m_damage.m_poison, modifiers.m_poison);
+        m_damage.m_spirit = Apply(m_damage.m_spirit, modifiers.m_spirit);
+        significantModifier = seen;
+    }
 }
+
 
 public interface IDestructible { void Damage(HitData hit); }
 
@@ -39,29 +77,6 @@ public interface IProjectile { void Setup(Character owner, Vector3 velocity, flo
 public class Attack {
     public GameObject m_attackProjectile;
     public float m_attackEitr, m_projectileVel = 10f;
-}
-
-[Serializable]
-public class EffectList {
-    [Serializable]
-    public class EffectData {
-        public GameObject m_prefab;
-        public bool m_enabled = true, m_attach, m_scale;
-        public int m_variant = -1;
-    }
-    public EffectData[] m_effectPrefabs = new EffectData[0];
-    /// <summary>As the game: an instance of each enabled effect at the spot (attached to the parent when asked).</summary>
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1) {
-        var made = new List<GameObject>();
-        foreach (EffectData e in m_effectPrefabs) {
-            if (e == null || !e.m_enabled || e.m_prefab == null || (variant >= 0 && e.m_variant >= 0 && e.m_variant != variant)) continue;
-            GameObject go = Object.Instantiate(e.m_prefab, basePos, baseRot);
-            if (e.m_scale) go.transform.localScale = e.m_prefab.transform.localScale * scale;
-            if (e.m_attach && baseParent != null) go.transform.SetParent(baseParent, true);
-            made.Add(go);
-        }
-        return made.ToArray();
-    }
 }
 
 public class Projectile : MonoBehaviour, IProjectile {
@@ -220,60 +235,5 @@ public class ShieldGenerator : MonoBehaviour {
             if ((projectile.m_startPoint - c).magnitude < s.m_radius != (projectile.transform.position - c).magnitude < s.m_radius) return true;
         }
         return false;
-// Stand-in for Valheim's hits (HitData): the damage of one hit by type, the tool tier, where it struck, and the
-// resistances that scale it.
-using System;
-using UnityEngine;
-
-public class HitData {
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-
-    [Serializable]
-    public struct DamageModifiers {
-        public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-    }
-
-    [Serializable]
-    public struct DamageTypes {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
-    }
-
-    public DamageTypes m_damage;
-    public short m_toolTier;
-    public Vector3 m_point, m_dir;
-    public Collider m_hitCollider;
-
-    public float GetTotalDamage() => m_damage.GetTotalDamage();
-
-    /// <summary>As the game: each damage type is scaled by its modifier; the strongest one met is reported.</summary>
-    public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier) {
-        significantModifier = DamageModifier.Normal;
-        DamageModifier seen = DamageModifier.Normal;
-        float Apply(float dmg, DamageModifier mod) {
-            if (dmg <= 0f) return dmg;
-            if (mod != DamageModifier.Normal && mod != DamageModifier.Ignore) seen = mod;
-            switch (mod) {
-                case DamageModifier.Resistant: return dmg * 0.5f;
-                case DamageModifier.VeryResistant: return dmg * 0.25f;
-                case DamageModifier.SlightlyResistant: return dmg * 0.75f;
-                case DamageModifier.Weak: return dmg * 1.5f;
-                case DamageModifier.VeryWeak: return dmg * 2f;
-                case DamageModifier.SlightlyWeak: return dmg * 1.25f;
-                case DamageModifier.Immune: case DamageModifier.Ignore: return 0f;
-                default: return dmg;
-            }
-        }
-        m_damage.m_blunt = Apply(m_damage.m_blunt, modifiers.m_blunt);
-        m_damage.m_slash = Apply(m_damage.m_slash, modifiers.m_slash);
-        m_damage.m_pierce = Apply(m_damage.m_pierce, modifiers.m_pierce);
-        m_damage.m_chop = Apply(m_damage.m_chop, modifiers.m_chop);
-        m_damage.m_pickaxe = Apply(m_damage.m_pickaxe, modifiers.m_pickaxe);
-        m_damage.m_fire = Apply(m_damage.m_fire, modifiers.m_fire);
-        m_damage.m_frost = Apply(m_damage.m_frost, modifiers.m_frost);
-        m_damage.m_lightning = Apply(m_damage.m_lightning, modifiers.m_lightning);
-        m_damage.m_poison = Apply(m_damage.m_poison, modifiers.m_poison);
-        m_damage.m_spirit = Apply(m_damage.m_spirit, modifiers.m_spirit);
-        significantModifier = seen;
     }
 }

@@ -9,6 +9,7 @@ public class EffectList {
     public class EffectData {
         public GameObject m_prefab;
         public bool m_enabled = true;
+        public int m_variant = -1;
     }
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
