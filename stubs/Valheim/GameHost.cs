@@ -57,6 +57,7 @@ public static class GameHost {
         VanillaPrefabs.Fill(scene, db);
         sceneGo.SetActive(true);
         dbGo.SetActive(true);
+        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>().m_zoneCtrlPrefab = scene.GetPrefab("_ZoneCtrl");
         new GameObject("EnemyHud").AddComponent<EnemyHud>();
         SpawnLocalPlayer(Vector3.zero);
     }

@@ -28,6 +28,10 @@ public class ItemDrop : MonoBehaviour {
     }
     public ItemData m_itemData = new ItemData();
     private void Awake() => m_itemData.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(ZNetView.PrefabName(name));
+    public void SetQuality(int quality) {
+        m_itemData.m_quality = quality;
+        GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_quality, quality);
+    }
 }
 
 public class ObjectDB : MonoBehaviour {

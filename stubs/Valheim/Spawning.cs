@@ -31,13 +31,22 @@ public class SpawnSystem : MonoBehaviour {
     public class SpawnData {
         public string m_name = "";
         public bool m_enabled = true;
+        public bool m_devDisabled;
         public GameObject m_prefab;
         public Heightmap.Biome m_biome;
+        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public int m_maxSpawned = 1;
+        public float m_spawnChance = 100f;
+        public string m_requiredGlobalKey = "", m_requiredPersistentEvent = "";
+        public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
+        public float m_minOceanDepth, m_maxOceanDepth;
+        public float m_minDistanceFromCenter, m_maxDistanceFromCenter;
         public int m_minLevel = 1, m_maxLevel = 1;
         public float m_levelUpMinCenterDistance;
     }
     public static List<SpawnSystem> m_instances = new List<SpawnSystem>();
+    /// <summary>Set by the game's debug "nospawn" command: nothing spawns.</summary>
+    public static bool m_nospawn;
     public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
 
     private void Awake() => m_instances.Add(this);
@@ -54,6 +63,7 @@ public class SpawnSystem : MonoBehaviour {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static float GetLevelUpChance(Vector3 centerPoint, float minDistance) =>
         new Vector2(centerPoint.x, centerPoint.z).magnitude < minDistance ? 0f : 10f * Game.m_enemyLevelUpRate;
+    public static float GetLevelUpChance(Vector3 centerPoint, SpawnData critter) => GetLevelUpChance(centerPoint, critter.m_levelUpMinCenterDistance);
 }
 
 public class SpawnSystemList : MonoBehaviour { public List<SpawnSystem.SpawnData> m_spawners = new List<SpawnSystem.SpawnData>(); }

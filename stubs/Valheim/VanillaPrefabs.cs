@@ -19,7 +19,33 @@ public static class VanillaPrefabs {
     internal static void Fill(ZNetScene scene, ObjectDB db) {
         GameObject resin = Item("Resin", "$item_resin", 50);
         db.m_items.Add(resin); scene.m_prefabs.Add(resin);
-        scene.m_prefabs.Add(Creature("Greydwarf", "$enemy_greydwarf", 40f, resin));
+        GameObject greydwarf = Creature("Greydwarf", "$enemy_greydwarf", 40f, resin);
+        scene.m_prefabs.Add(greydwarf);
+        var spawns = new List<SpawnSystem.SpawnData> { new SpawnSystem.SpawnData { m_name = "Greydwarf", m_prefab = greydwarf, m_biome = Heightmap.Biome.BlackForest, m_maxLevel = 3 } };
+        GameObject splash = Prefab("fx_fish_jump");
+        scene.m_nonNetViewPrefabs.Add(splash);
+        // The fish: prefab, Tetra's depth only for the cave, the biomes whose spawn lists name them (the Tetra has none).
+        foreach ((string name, Heightmap.Biome biomes, float minDepth) in new[] {
+            ("Fish1", Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest | Heightmap.Biome.Plains, 1.5f),
+            ("Fish2", Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest | Heightmap.Biome.Plains, 1.5f),
+            ("Fish3", Heightmap.Biome.Ocean, 4f), ("Fish4_cave", Heightmap.Biome.None, 1.5f), ("Fish5", Heightmap.Biome.BlackForest, 1.5f),
+            ("Fish6", Heightmap.Biome.Swamp, 1.5f), ("Fish7", Heightmap.Biome.Plains, 1.5f), ("Fish8", Heightmap.Biome.Ocean, 1.5f),
+            ("Fish9", Heightmap.Biome.Mistlands, 1.5f), ("Fish10", Heightmap.Biome.DeepNorth, 1.5f), ("Fish11", Heightmap.Biome.AshLands, 1.5f),
+            ("Fish12", Heightmap.Biome.Ocean | Heightmap.Biome.Mistlands, 1.5f) }) {
+            GameObject fish = Item(name, "$animal_" + name.ToLowerInvariant(), 1);
+            fish.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxQuality = 5;
+            Fish f = fish.AddComponent<Fish>();
+            f.m_minDepth = minDepth; f.m_maxDepth = minDepth + 8f;
+            f.m_jumpEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = splash } };
+            db.m_items.Add(fish); scene.m_prefabs.Add(fish);
+            // Under water at least a metre deep, two at a time, up to three stars.
+            if (biomes != Heightmap.Biome.None)
+                spawns.Add(new SpawnSystem.SpawnData { m_name = name, m_prefab = fish, m_biome = biomes, m_maxAltitude = -1f, m_maxSpawned = 2, m_spawnChance = 50f, m_maxLevel = 3 });
+        }
+        GameObject zoneCtrl = Prefab("_ZoneCtrl", typeof(ZNetView), typeof(SpawnSystemList), typeof(SpawnSystem));
+        zoneCtrl.GetComponent<SpawnSystemList>().m_spawners = spawns;
+        zoneCtrl.GetComponent<SpawnSystem>().m_spawnLists.Add(zoneCtrl.GetComponent<SpawnSystemList>());
+        scene.m_prefabs.Add(zoneCtrl);
     }
 
     public static GameObject Item(string name, string sharedName, int maxStack) {
