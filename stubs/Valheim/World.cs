@@ -71,6 +71,12 @@ public class ZoneSystem : MonoBehaviour {
     private readonly Dictionary<Vector2i, Heightmap> m_zones = new Dictionary<Vector2i, Heightmap>();
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
+    /// <summary>As the game: the height where a ray from high above meets the terrain.</summary>
+    public bool GetGroundHeight(Vector3 p, out float height) {
+        bool hit = Physics.Raycast(new Vector3(p.x, 6000f, p.z), Vector3.down, out RaycastHit info, 10000f, LayerMask.GetMask("terrain"));
+        height = hit ? info.point.y : p.y;
+        return hit;
+    }
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
     public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
 
