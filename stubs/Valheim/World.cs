@@ -1,4 +1,4 @@
-// Stand-in for Valheim's world (Heightmap, ZoneSystem, Vector2i, Utils): biomes and 64 m zones. The world is an
+// Stand-in for Valheim's world (Heightmap, ZoneSystem, Vector2i): biomes and 64 m zones. The world is an
 // island around the origin: flat ground 10 m above the sea out to 20 m, sloping 1 in 4 into the sea (the shore
 // 60 m out), down to a sea floor at -20. Zones load around the local player; each has its terrain and zone control.
 using System;
@@ -15,10 +15,6 @@ public struct Vector2i : IEquatable<Vector2i> {
     public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
     public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
     public override string ToString() => x + "," + y;
-}
-
-public static class Utils {
-    public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
 }
 
 public class Heightmap : MonoBehaviour {
@@ -97,11 +93,6 @@ public class ZoneSystem : MonoBehaviour {
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
     public bool IsZoneLoaded(Vector2i zoneID) => m_zones.TryGetValue(zoneID, out Heightmap h) && h != null;
 
-    public bool GetGroundHeight(Vector3 p, out float height) {
-        Heightmap h = Heightmap.FindHeightmap(p);
-        height = h != null ? h.GetHeight(p) : 0f;
-        return h != null;
-    }
     /// <summary>The ground under a point of a loaded zone: its height (into p.y), normal, biome, biome area and heightmap.</summary>
     public void GetGroundData(ref Vector3 p, out Vector3 normal, out Heightmap.Biome biome, out Heightmap.BiomeArea biomeArea, out Heightmap hmap) {
         hmap = Heightmap.FindHeightmap(p);
@@ -111,8 +102,8 @@ public class ZoneSystem : MonoBehaviour {
         biome = hmap.GetBiome(p);
         biomeArea = hmap.GetBiomeArea();
     }
-    /// <summary>Something other than the terrain (which has no collider here) stands at the point.</summary>
-    public bool IsBlocked(Vector3 p) => Physics.Raycast(p + Vector3.up * 2000f, Vector3.down, 10000f);
+    /// <summary>As the game: a ray from high above meets something solid (not terrain) over the point.</summary>
+    public bool IsBlocked(Vector3 p) => Physics.Raycast(p + Vector3.up * 2000f, Vector3.down, 10000f, LayerMask.GetMask("Default", "static_solid", "Default_small", "piece"));
     /// <summary>The stand-in world has no Ashlands lava fields: only ground of a loaded zone answers, and it is not lava.</summary>
     public bool IsLava(Vector3 p, bool defaultTrue = false) => Heightmap.FindHeightmap(p) == null && defaultTrue;
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);

@@ -123,14 +123,6 @@ public class ZDOMan {
     }
     public ZDO GetZDO(ZDOID id) => id != ZDOID.None && m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
     public void DestroyZDO(ZDO zdo) { if (zdo == null) return; zdo.m_valid = false; m_objectsByID.Remove(zdo.m_uid); }
-    /// <summary>The objects in the sectors within the area around a sector (a square, 1 = the 3x3 around it); distant
-    /// objects out to the distant area, when asked for, go to their own list if one is given.</summary>
-    public void FindSectorObjects(Vector2i sector, SimulationDistance distance, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects) {
-        foreach (ZDO zdo in m_objectsByID.Values) {
-            Vector2i s = zdo.GetSector();
-            int d = Mathf.Max(Mathf.Abs(s.x - sector.x), Mathf.Abs(s.y - sector.y));
-            if (d <= distance.m_area && !zdo.Distant) sectorObjects.Add(zdo);
-            else if (zdo.Distant && distance.m_includeDistant && d <= Mathf.Max(distance.m_area, distance.m_distantArea)) (distantSectorObjects ?? sectorObjects).Add(zdo);
     /// <summary>Every portal's ZDO, loaded or not: the objects whose prefab has a TeleportWorld.</summary>
     public List<ZDO> GetPortalList() {
         var list = new List<ZDO>();
@@ -149,13 +141,6 @@ public class ZDOMan {
     }
     /// <summary>All ZDOs, for the host's part and the stand-ins' searches.</summary>
     public IEnumerable<ZDO> GetAll() => new List<ZDO>(m_objectsByID.Values);
-}
-
-/// <summary>How far around a sector objects are simulated: the near area, the distant area, and whether distant objects count.</summary>
-public readonly struct SimulationDistance {
-    public readonly int m_area, m_distantArea;
-    public readonly bool m_includeDistant;
-    public SimulationDistance(int area, int distantArea, bool includeDistant) { m_area = area; m_distantArea = distantArea; m_includeDistant = includeDistant; }
 }
 
 public class ZNetView : MonoBehaviour {
