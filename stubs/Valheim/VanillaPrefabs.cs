@@ -46,6 +46,8 @@ public static class VanillaPrefabs {
         zoneCtrl.GetComponent<SpawnSystemList>().m_spawners = spawns;
         zoneCtrl.GetComponent<SpawnSystem>().m_spawnLists.Add(zoneCtrl.GetComponent<SpawnSystemList>());
         scene.m_prefabs.Add(zoneCtrl);
+        scene.m_prefabs.Add(Creature("Greydwarf", "$enemy_greydwarf", 40f, resin));
+        VanillaRocks.Fill(scene, db);
     }
 
     public static GameObject Item(string name, string sharedName, int maxStack) {
