@@ -1,8 +1,3 @@
-// Stand-in for Valheim's effect lists (EffectList): each enabled effect prefab of the chosen variant is
-// instantiated at the given place, scaled and attached to the parent when it asks to be.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
 // Stand-in for Valheim's effect lists (EffectList): the prefabs an event spawns where it happens.
 using System;
 using UnityEngine;
@@ -15,26 +10,14 @@ public class EffectList {
         public GameObject m_prefab;
         public bool m_enabled = true;
         public int m_variant = -1;
-        public bool m_attach;
-        public bool m_scale;
     }
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID parentID = default) {
-        var made = new List<GameObject>();
-        foreach (EffectData e in m_effectPrefabs) {
-            if (!e.m_enabled || e.m_prefab == null || (variant >= 0 && e.m_variant >= 0 && e.m_variant != variant)) continue;
-            GameObject go = UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot);
-            if (e.m_scale) go.transform.localScale = e.m_prefab.transform.localScale * scale;
-            if (e.m_attach && baseParent != null) go.transform.SetParent(baseParent, true);
-    }
-    public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    /// <summary>Spawns every enabled effect prefab at the given pose, under the parent when one is given.</summary>
+    /// <summary>Spawns every enabled effect prefab (of the variant, when both name one) at the given pose, under the parent when one is given.</summary>
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID sourceID = default) {
         var made = new System.Collections.Generic.List<GameObject>();
         foreach (EffectData e in m_effectPrefabs) {
-            if (!e.m_enabled || e.m_prefab == null) continue;
+            if (!e.m_enabled || e.m_prefab == null || (variant >= 0 && e.m_variant >= 0 && e.m_variant != variant)) continue;
             GameObject go = Object.Instantiate(e.m_prefab, basePos, baseRot);
             if (baseParent != null) go.transform.SetParent(baseParent, true);
             if (scale != 1f) go.transform.localScale = go.transform.localScale * scale;

@@ -31,11 +31,11 @@ public class Heightmap : MonoBehaviour {
 
     /// <summary>The world's ground height at a point.</summary>
     internal static float WorldHeight(float x, float z) => Mathf.Clamp(45f - 0.25f * Mathf.Sqrt(x * x + z * z), -20f, 40f);
-    /// <summary>As the game: ocean where the base height (200 m to the unit) is at or below the ocean level, or any water when asked.</summary>
+    /// <summary>As the game: ocean where the base height (200 m to the unit) is at or below the ocean level, or any water when asked; else the world's biome there.</summary>
     internal static Biome WorldBiome(float x, float z, float oceanLevel, bool waterAlwaysOcean) {
         float h = WorldHeight(x, z);
         if (waterAlwaysOcean && h <= ZoneSystem.instance.m_waterLevel) return Biome.Ocean;
-        return h <= oceanLevel * 200f ? Biome.Ocean : Biome.Meadows;
+        return h <= oceanLevel * 200f ? Biome.Ocean : WorldGenerator.instance.GetBiome(new Vector3(x, h, z));
     }
 
     public static Heightmap FindHeightmap(Vector3 point) { foreach (Heightmap h in s_heightmaps) if (h.IsPointInside(point)) return h; return null; }
