@@ -97,13 +97,14 @@ public class MagicRevampHasteTests : GameTest {
         Assert.Equal(new[] { true, true, false, true, false }, new Character[] { caster, friend, far, tame, wild }.Select(c => c.GetSEMan().HaveStatusEffect(EffectHash)));
         Assert.NotNull(GameObject.Find("fx_GP_Stone(Clone)"));
 
+        Run(1f); // the cloud is gone
         caster.transform.position = far.transform.position = Vector3.zero;
         caster.SetMoveDir(Vector3.forward); far.SetMoveDir(Vector3.forward);
         caster.UseStamina(50f); far.UseStamina(50f);
         Run(2f);
         Assert.Equal(1.25f, caster.transform.position.z / far.transform.position.z, 3);
         Assert.Equal(2f, (caster.GetStamina() - 50f) / (far.GetStamina() - 50f), 1);
-        Run(27f);
+        Run(26f);
         Assert.True(caster.GetSEMan().HaveStatusEffect(EffectHash));
         Run(1.5f);
         Assert.False(caster.GetSEMan().HaveStatusEffect(EffectHash));

@@ -22,7 +22,6 @@ public static class Time {
 }
 
 public static class Application {
-    public static bool isBatchMode => false; // the host's part runs a game client, with graphics
     public static bool isBatchMode => false;
     public static bool isPlaying => true;
     public static string version => "0.221.4";

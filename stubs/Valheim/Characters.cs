@@ -1,7 +1,6 @@
-// Stand-in for Valheim's creatures (Character, Humanoid, Player, CharacterDrop, LevelEffects) and attacks (Attack):
-// levels, health and drops computed as the game computes them; status effects, walking, stamina and eitr.
 // Stand-in for Valheim's creatures (Character, Humanoid, Player, CharacterDrop, LevelEffects, BaseAI, AnimalAI,
-// Tameable): levels, health, hits, factions, taming and drops computed as the game computes them.
+// Tameable): levels, health, hits, factions, taming and drops computed as the game computes them; status effects,
+// walking, attacking with the held item, stamina and eitr.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -42,7 +41,6 @@ public class Character : MonoBehaviour, IDestructible {
     }
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public SEMan GetSEMan() => m_seman;
-    public bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
     public void SetTamed(bool tamed) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed); }
     public virtual bool HaveEitr(float amount = 0f) => true;
     public virtual void UseEitr(float eitr) { }
@@ -78,6 +76,7 @@ public class Character : MonoBehaviour, IDestructible {
     public void Damage(HitData hit) {
         if (IsDead()) return;
         SetHealth(GetHealth() - hit.GetTotalDamage());
+        if (hit.m_statusEffectHash != 0) m_seman.AddStatusEffect(hit.m_statusEffectHash, true);
     }
     public bool InInterior() => transform.position.y > 3000f;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
@@ -97,23 +96,6 @@ public class Humanoid : Character {
         Attack attack = weapon.m_shared.m_attack.Clone();
         if (!attack.Start(this, weapon)) return false;
         m_currentAttack = attack;
-        return true;
-    }
-}
-
-[Serializable]
-public class Attack {
-    public GameObject m_attackProjectile;
-    public float m_attackEitr;
-    public Attack Clone() => (Attack)MemberwiseClone();
-    /// <summary>Pays the eitr and spawns the projectile at the attacker, set up with its owner and weapon.</summary>
-    public bool Start(Humanoid character, ItemDrop.ItemData weapon) {
-        if (m_attackEitr > 0f && !character.HaveEitr(m_attackEitr)) return false;
-        character.UseEitr(m_attackEitr);
-        if (m_attackProjectile != null) {
-            GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, character.transform.position, character.transform.rotation);
-            go.GetComponent<IProjectile>()?.Setup(character, Vector3.zero, -1f, null, weapon, null);
-        }
         return true;
     }
 }

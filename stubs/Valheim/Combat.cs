@@ -1,6 +1,3 @@
-// Stand-in for Valheim's hits and area effects (HitData, IProjectile, Aoe): the damage of one hit by type, the tool
-// tier, where it struck, and the resistances that scale it; an area effect hits the characters within its radius that
-// its hit flags allow and gives them its status effect.
 // Stand-in for Valheim's combat (HitData, IDestructible, IProjectile, Projectile, Aoe, ShieldGenerator, Attack,
 // Skills): a hit carries its damage (scaled by resistances) to what it reaches; a projectile flies each fixed step from its
 // Setup velocity (with its gravity) and hits the first valid target's collider in its way; an area hits what is
@@ -71,8 +68,6 @@ public class HitData {
     }
 }
 
-public interface IProjectile {
-    void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo);
 
 public interface IDestructible { void Damage(HitData hit); }
 
@@ -82,6 +77,17 @@ public interface IProjectile { void Setup(Character owner, Vector3 velocity, flo
 public class Attack {
     public GameObject m_attackProjectile;
     public float m_attackEitr, m_projectileVel = 10f;
+    public Attack Clone() => (Attack)MemberwiseClone();
+    /// <summary>Pays the eitr and spawns the projectile at the attacker, set up with its owner and weapon.</summary>
+    public bool Start(Humanoid character, ItemDrop.ItemData weapon) {
+        if (m_attackEitr > 0f && !character.HaveEitr(m_attackEitr)) return false;
+        character.UseEitr(m_attackEitr);
+        if (m_attackProjectile != null) {
+            GameObject go = Object.Instantiate(m_attackProjectile, character.transform.position, character.transform.rotation);
+            go.GetComponent<IProjectile>()?.Setup(character, character.transform.forward * m_projectileVel, -1f, new HitData(), weapon, null);
+        }
+        return true;
+    }
 }
 
 public class Projectile : MonoBehaviour, IProjectile {
@@ -170,40 +176,6 @@ public class Projectile : MonoBehaviour, IProjectile {
 
 public class Aoe : MonoBehaviour, IProjectile {
     public string m_statusEffect = "", m_statusEffectIfBoss = "", m_statusEffectIfPlayer = "";
-    public bool m_useAttackSettings = true;
-    public bool m_hitOwner, m_hitSame, m_hitFriendly = true, m_hitEnemy = true, m_hitProps = true, m_hitTerrain;
-    public bool m_ignorePVP, m_blockable, m_dodgeable;
-    public float m_hitInterval = 1f, m_ttl = 4f, m_radius = 4f;
-    private Character m_owner;
-    private ItemDrop.ItemData m_ammo;
-    private float m_hitTimer;
-    private bool m_initRun = true;
-    private readonly List<GameObject> m_hitList = new List<GameObject>();
-
-    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo) { m_owner = owner; m_ammo = ammo; }
-
-    private void FixedUpdate() {
-        if (m_hitInterval > 0f) { m_hitTimer -= Time.fixedDeltaTime; if (m_hitTimer <= 0f) { m_hitTimer = m_hitInterval; m_hitList.Clear(); CheckHits(); } }
-        else if (m_initRun) { m_initRun = false; CheckHits(); }
-        if (m_ttl > 0f) { m_ttl -= Time.fixedDeltaTime; if (m_ttl <= 0f) ZNetScene.instance.Destroy(gameObject); }
-    }
-
-    private void CheckHits() {
-        foreach (Collider c in Physics.OverlapSphere(transform.position, m_radius))
-            if (ShouldHit(c)) OnHit(c, c.transform.position);
-    }
-
-    /// <summary>As the game: the owner, its own faction and friends or enemies are hit as the flags say.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool ShouldHit(Collider collider) {
-        Character character = collider.GetComponentInParent<Character>();
-        if (character == null || m_hitList.Contains(character.gameObject)) return false;
-        if (m_owner != null) {
-            if (!m_hitOwner && character == m_owner) return false;
-            if (!m_hitSame && character != m_owner && character.m_faction == m_owner.m_faction) return false;
-            bool enemy = IsEnemy(m_owner, character);
-            if (!m_hitFriendly && !enemy) return false;
-            if (!m_hitEnemy && enemy) return false;
     public bool m_useAttackSettings = true, m_hitOwner, m_hitSame, m_hitFriendly = true, m_hitEnemy = true, m_hitProps = true, m_hitTerrain, m_ignorePVP, m_blockable, m_dodgeable;
     public float m_radius = 4f, m_hitInterval = 1f, m_ttl = 4f;
     public HitData.DamageTypes m_damage;
@@ -243,18 +215,6 @@ public class Aoe : MonoBehaviour, IProjectile {
         return true;
     }
 
-    private void OnHit(Collider collider, Vector3 hitPoint) {
-        Character character = collider.GetComponentInParent<Character>();
-        m_hitList.Add(character.gameObject);
-        string se = character.IsBoss() && m_statusEffectIfBoss != "" ? m_statusEffectIfBoss : character.IsPlayer() && m_statusEffectIfPlayer != "" ? m_statusEffectIfPlayer : m_statusEffect;
-        if (!string.IsNullOrEmpty(se)) character.GetSEMan().AddStatusEffect(se.GetStableHashCode(), true);
-    }
-
-    /// <summary>As the game's BaseAI.IsEnemy: tamed creatures side with players, a faction never fights itself.</summary>
-    private static bool IsEnemy(Character a, Character b) {
-        if (a == b) return false;
-        if (a.IsTamed() || b.IsTamed()) return !(a.IsTamed() && b.IsTamed() || a.IsTamed() && b.m_faction == Character.Faction.Players || b.IsTamed() && a.m_faction == Character.Faction.Players);
-        return a.m_faction != b.m_faction;
     private void OnHit(Collider collider, Vector3 point) {
         GameObject go = Projectile.FindHitObject(collider);
         if (m_hitList.Contains(go) || !ShouldHit(collider)) return;
