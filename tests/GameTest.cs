@@ -26,6 +26,44 @@ public abstract class GameTest : IDisposable, ILogListener {
     protected bool Logged(string part) { lock (Logs) return Logs.Any(l => l.Data.ToString().Contains(part)); }
     protected int Count(string part) { lock (Logs) return Logs.Count(l => l.Data.ToString().Contains(part)); }
 
+    /// <summary>The local player's Rune Focus, held in the right hand; a new one (full energy, at the quality given) if the player holds none.</summary>
+    protected static ItemDrop.ItemData RuneFocus(int quality = 1) {
+        Player player = Player.m_localPlayer;
+        ItemDrop.ItemData held = player.GetRightItem();
+        if (held != null && held.m_shared.m_name == "$item_garneria_runefocus") return held;
+        ItemDrop.ItemData focus = player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("RuneFocus"), quality);
+        player.EquipItem(focus);
+        return focus;
+    }
+
+    /// <summary>The Rune Focus table's piece of that prefab name, learned by the local player.</summary>
+    protected static Piece Unlock(string pieceName) {
+        Piece piece = RuneFocus().m_shared.m_buildPieces.m_pieces.Find(p => p != null && p.name == pieceName)?.GetComponent<Piece>();
+        if (piece != null) Player.m_localPlayer.AddKnownPiece(piece);
+        return piece;
+    }
+
+    /// <summary>Points the camera from the player, standing 2 m south of the spot, at the spot.</summary>
+    protected static void Aim(Vector3 at) {
+        Player.m_localPlayer.transform.position = at + new Vector3(0f, 0f, -2f);
+        GameCamera.instance.transform.position = at + new Vector3(0f, 2f, -2f);
+        GameCamera.instance.transform.LookAt(at);
+    }
+
+    /// <summary>Engraves with the Rune Focus (see RuneFocus): selects the piece from its table, aims at the spot and
+    /// places it through the player's placing steps. The placed piece, or null when nothing was placed there.</summary>
+    protected static GameObject Engrave(string pieceName, Vector3 at) {
+        Player player = Player.m_localPlayer;
+        GameObject prefab = RuneFocus().m_shared.m_buildPieces.m_pieces.Find(p => p != null && p.name == pieceName);
+        if (prefab == null) return null;
+        player.SetSelectedPiece(prefab.GetComponent<Piece>());
+        Aim(at);
+        if (!player.UpdatePlacement()) return null;
+        var near = new List<Piece>();
+        Piece.GetAllPiecesInRadius(at, 0.5f, near);
+        return near.LastOrDefault(p => p.name == pieceName + "(Clone)")?.gameObject;
+    }
+
     /// <summary>A config entry of a loaded plugin: binding an existing key again gives that entry.</summary>
     protected static BepInEx.Configuration.ConfigEntry<T> Setting<T>(string guid, string section, string key) =>
         BepInEx.Bootstrap.Chainloader.PluginInfos[guid].Instance.Config.Bind(section, key, default(T), "");

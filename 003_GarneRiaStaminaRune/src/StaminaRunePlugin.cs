@@ -22,7 +22,7 @@ namespace GarneRiaStaminaRune
         public const string PluginName = "GarneRia - Stamina Rune";
         public const string PluginVersion = "1.0.1";
 
-        internal const string GarneRiaGuid = "oblatix.GarneRia";
+        internal const string GarneRiaGuid = "hyleanlegend.GarneRia";
 
         // Prefab names of the original Canopy Rune and of the cloned Stamina Rune.
         internal const string OrigName = "garneria_CanopyRune";

@@ -19,14 +19,14 @@ namespace GarneRiaFishingRune
     //  * UnlockManager.isUnlockable
     //  * UnlockManager.isUnlocked
     [BepInPlugin("cylevel.GarneRiaFishingRune", "GarneRia - Fishing Rune", "1.2.0")]
-    [BepInDependency("oblatix.GarneRia", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency("hyleanlegend.GarneRia", BepInDependency.DependencyFlags.HardDependency)]
     public class FishingRunePlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "cylevel.GarneRiaFishingRune";
         public const string PluginName = "GarneRia - Fishing Rune";
         public const string PluginVersion = "1.2.0";
 
-        internal const string GarneRiaGuid = "oblatix.GarneRia";
+        internal const string GarneRiaGuid = "hyleanlegend.GarneRia";
         internal const string OrigName = "garneria_CanopyRune";
         internal const string RuneName = "garneria_FishingRune";
         private const string RuneFocusItemName = "$item_garneria_runefocus";

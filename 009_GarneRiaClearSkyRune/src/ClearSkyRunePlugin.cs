@@ -19,7 +19,7 @@ namespace GarneRiaClearSkyRune
         public const string PluginName = "GarneRia - Clear Sky Rune";
         public const string PluginVersion = "1.0.1";
 
-        internal const string GarneRiaGuid = "oblatix.GarneRia";
+        internal const string GarneRiaGuid = "hyleanlegend.GarneRia";
         internal const string OrigName = "garneria_CanopyRune";
         internal const string RuneName = "garneria_ClearSkyRune";
         internal const string RuneCloneName = "garneria_ClearSkyRune(Clone)";

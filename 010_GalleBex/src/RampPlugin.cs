@@ -24,7 +24,7 @@ namespace GalleBex
 
         // GarneRia is addressed by name only (through reflection), never
         // through its assembly's types.
-        internal const string GarneRiaGuid = "rmauthor.GarneRia";
+        internal const string GarneRiaGuid = "hyleanlegend.GarneRia";
         internal const string CapstonePrefab = "widestone";
         internal const string CapstoneFracPrefab = "widestone_frac";
         // The Megalith rune's rock (Plains heath rock) and its Frac piece.

@@ -17,7 +17,7 @@ namespace GarneRiaSentinels
         public const string PluginName = "GarneRia - Sentinel Stones";
         public const string PluginVersion = "1.0.1";
 
-        internal const string GarneRiaGuid = "oblatix.GarneRia";
+        internal const string GarneRiaGuid = "hyleanlegend.GarneRia";
         internal const string StonePrefab = "garneria_StandingStone";
         internal const string WaygateName = "garneria_waygate";
         // Every prefab name the setup code creates, including the pieces of a build that did not adopt it.

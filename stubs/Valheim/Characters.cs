@@ -45,9 +45,9 @@ public class Character : MonoBehaviour {
     public string GetHoverName() => m_name;
 }
 
-public class Humanoid : Character { }
+public partial class Humanoid : Character { }
 
-public class Player : Humanoid {
+public partial class Player : Humanoid {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
     private string m_playerName = "Stranger";

@@ -57,9 +57,20 @@ public static class GameHost {
         VanillaPrefabs.Fill(scene, db);
         sceneGo.SetActive(true);
         dbGo.SetActive(true);
+        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        new GameObject("_GameCamera").AddComponent<GameCamera>();
+        SetUpModContent();
         new GameObject("EnemyHud").AddComponent<EnemyHud>();
         new GameObject("Hud").AddComponent<Hud>();
         SpawnLocalPlayer(Vector3.zero);
+    }
+
+    /// <summary>GarneRia finishes its setup once the scene and the item database exist (its BoulderSetupHandler, found on the loaded plugins).</summary>
+    private static void SetUpModContent() {
+        foreach (PluginInfo info in Chainloader.PluginInfos.Values) {
+            Type handler = info.Instance.GetType().Assembly.GetType("ValheimMod.BoulderSetupHandler");
+            if (handler != null) handler.GetMethod("SetUpCustomBoulderFeatures").Invoke(Activator.CreateInstance(handler), null);
+        }
     }
 
     public static Player SpawnLocalPlayer(Vector3 at) {

@@ -17,12 +17,15 @@ public class ItemDrop : MonoBehaviour {
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public bool m_useDurability;
+            public PieceTable m_buildPieces;
         }
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public float m_durability = 100f;
         public int m_quality = 1;
         [NonSerialized] public GameObject m_dropPrefab;
+        /// <summary>As the game: a copy sharing the shared data.</summary>
+        public ItemData Clone() => (ItemData)MemberwiseClone();
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
     }

@@ -24,5 +24,7 @@ public class ZoneSystem : MonoBehaviour {
     public const float c_ZoneSize = 64f;
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
+    /// <summary>The stand-in world's ground is flat at height 0.</summary>
+    public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
     public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
 }
