@@ -60,8 +60,10 @@ public static class GameHost {
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         new GameObject("_GameCamera").AddComponent<GameCamera>();
         SetUpModContent();
+        var envGo = new GameObject("_EnvMan"); envGo.AddComponent<EnvMan>(); envGo.AddComponent<RandEventSystem>(); envGo.AddComponent<PersistentEventSystem>();
         new GameObject("EnemyHud").AddComponent<EnemyHud>();
         new GameObject("Hud").AddComponent<Hud>();
+        new GameObject("MessageHud").AddComponent<MessageHud>();
         SpawnLocalPlayer(Vector3.zero);
     }
 
