@@ -1,10 +1,16 @@
-// Stand-in for Unity's particle systems and LOD groups: a particle system only knows whether it plays and emits;
-// a LOD group keeps its levels. Nothing is drawn.
+// Stand-in for Unity's particle systems, force fields and LOD groups: a particle system only knows whether it plays
+// and emits; a force field keeps its range and pull; a LOD group keeps its levels.
+// Nothing is drawn.
 namespace UnityEngine;
 
 public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
 public class ParticleSystem : Component {
+    public struct MinMaxCurve {
+        public float constant;
+        public MinMaxCurve(float constant) => this.constant = constant;
+        public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+    }
     private bool m_playing = true, m_emitting = true;
     public bool isPlaying => m_playing;
     public bool isEmitting => m_emitting;
@@ -16,6 +22,14 @@ public class ParticleSystem : Component {
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.m_playing = false;
         }
     }
+}
+
+/// <summary>Pushes or pulls particles between startRange and endRange of its centre.</summary>
+public class ParticleSystemForceField : Behaviour {
+    public float startRange;
+    public float endRange = 1f;
+    public ParticleSystem.MinMaxCurve gravity;
+    public float gravityFocus;
 }
 
 public struct LOD {

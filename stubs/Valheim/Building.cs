@@ -1,4 +1,4 @@
-// Stand-in for Valheim's building (Piece, PieceTable, WearNTear, GameCamera, Inventory, and the placing steps of
+// Stand-in for Valheim's building (Piece, PieceTable, WearNTear, Inventory, and the placing steps of
 // Humanoid and Player): a tool's piece table, selecting a piece, the placement ghost where the camera looks, and
 // placing the piece there.
 using System;
@@ -68,12 +68,6 @@ public class PieceTable : MonoBehaviour {
 
 public class WearNTear : MonoBehaviour {
     public float m_health = 100f;
-}
-
-public class GameCamera : MonoBehaviour {
-    public static GameCamera instance;
-    private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
 }
 
 public class Inventory {

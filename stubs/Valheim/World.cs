@@ -25,8 +25,6 @@ public class ZoneSystem : MonoBehaviour {
     public float m_waterLevel = 30f;
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
-    /// <summary>The stand-in world's ground is flat at height 0.</summary>
-    public bool GetGroundHeight(Vector3 p, out float height) { height = 0f; return true; }
     /// <summary>As the game: the height where a ray from high above meets the terrain.</summary>
     public bool GetGroundHeight(Vector3 p, out float height) {
         bool hit = Physics.Raycast(new Vector3(p.x, 6000f, p.z), Vector3.down, out RaycastHit info, 10000f, LayerMask.GetMask("terrain"));
