@@ -60,6 +60,7 @@ public static class GameHost {
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         new GameObject("_GameCamera").AddComponent<GameCamera>();
         SetUpModContent();
+        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>().m_zoneCtrlPrefab = scene.GetPrefab("_ZoneCtrl");
         var envGo = new GameObject("_EnvMan"); envGo.AddComponent<EnvMan>(); envGo.AddComponent<RandEventSystem>(); envGo.AddComponent<PersistentEventSystem>();
         new GameObject("EnemyHud").AddComponent<EnemyHud>();
         new GameObject("Hud").AddComponent<Hud>();

@@ -18,19 +18,28 @@ public class ItemDrop : MonoBehaviour {
             public float m_durabilityPerLevel = 50f;
             public bool m_useDurability;
             public PieceTable m_buildPieces;
+            public Sprite[] m_icons = new Sprite[0];
+            public Attack m_attack = new Attack();
+            public Attack m_secondaryAttack = new Attack();
         }
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public float m_durability = 100f;
         public int m_quality = 1;
+        public int m_variant;
         [NonSerialized] public GameObject m_dropPrefab;
         /// <summary>As the game: a copy sharing the shared data.</summary>
         public ItemData Clone() => (ItemData)MemberwiseClone();
+        public Sprite GetIcon() => m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
     }
     public ItemData m_itemData = new ItemData();
     private void Awake() => m_itemData.m_dropPrefab = ObjectDB.instance?.GetItemPrefab(ZNetView.PrefabName(name));
+    public void SetQuality(int quality) {
+        m_itemData.m_quality = quality;
+        GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_quality, quality);
+    }
 }
 
 public class ObjectDB : MonoBehaviour {
