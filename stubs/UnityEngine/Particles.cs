@@ -1,8 +1,6 @@
-// Stand-in for Unity's particle systems, force fields and LOD groups: a particle system only knows whether it plays
-// and emits; a force field keeps its range and pull; a LOD group keeps its levels.
-// Nothing is drawn.
-// Stand-in for Unity's particle systems and LOD groups: a particle system knows whether it plays and emits and
-// keeps its modules' settings (its modules are views onto it, as in Unity); a LOD group keeps its levels. Nothing is drawn.
+// Stand-in for Unity's particle systems, force fields and LOD groups: a particle system knows whether it plays and
+// emits and keeps its modules' settings (its modules are views onto it, as in Unity); a force field keeps its range
+// and pull; a LOD group keeps its levels. Nothing is drawn.
 using System;
 
 namespace UnityEngine;
@@ -11,11 +9,6 @@ public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
 
 public class ParticleSystem : Component {
-    public struct MinMaxCurve {
-        public float constant;
-        public MinMaxCurve(float constant) => this.constant = constant;
-        public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
-    }
     [Serializable]
     public struct MinMaxCurve {
         public float constant;
