@@ -1,6 +1,6 @@
-// Stand-in for Valheim's world (Heightmap, ZoneSystem, Vector2i): biomes and 64 m zones. The world is an
-// island around the origin: flat ground 10 m above the sea out to 20 m, sloping 1 in 4 into the sea (the shore
-// 60 m out), down to a sea floor at -20. Zones load around the local player; each has its terrain and zone control.
+// Stand-in for Valheim's world (Heightmap, ZoneSystem, Vector2i): biomes and 64 m zones. Zones load around the
+// local player, each with its terrain (a flat tile at the height of its root, 0 as loaded: 30 m under the water
+// level) and its zone control.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -29,23 +29,16 @@ public class Heightmap : MonoBehaviour {
     private void Awake() => s_heightmaps.Add(this);
     private void OnDestroy() => s_heightmaps.Remove(this);
 
-    /// <summary>The world's ground height at a point.</summary>
-    internal static float WorldHeight(float x, float z) => Mathf.Clamp(45f - 0.25f * Mathf.Sqrt(x * x + z * z), -20f, 40f);
-    /// <summary>As the game: ocean where the base height (200 m to the unit) is at or below the ocean level, or any water when asked; else the world's biome there.</summary>
-    internal static Biome WorldBiome(float x, float z, float oceanLevel, bool waterAlwaysOcean) {
-        float h = WorldHeight(x, z);
-        if (waterAlwaysOcean && h <= ZoneSystem.instance.m_waterLevel) return Biome.Ocean;
-        return h <= oceanLevel * 200f ? Biome.Ocean : WorldGenerator.instance.GetBiome(new Vector3(x, h, z));
-    }
-
     public static Heightmap FindHeightmap(Vector3 point) { foreach (Heightmap h in s_heightmaps) if (h.IsPointInside(point)) return h; return null; }
     public bool IsPointInside(Vector3 point, float radius = 0f) {
         float half = m_width * m_scale * 0.5f;
         Vector3 p = transform.position;
         return point.x + radius >= p.x - half && point.x - radius <= p.x + half && point.z + radius >= p.z - half && point.z - radius <= p.z + half;
     }
-    public float GetHeight(Vector3 point) => WorldHeight(point.x, point.z);
-    public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => WorldBiome(point.x, point.z, oceanLevel, waterAlwaysOcean);
+    public float GetHeight(Vector3 point) => transform.position.y;
+    /// <summary>The world's biome there; Ocean for any ground under water when asked.</summary>
+    public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) =>
+        waterAlwaysOcean && GetHeight(point) <= ZoneSystem.instance.m_waterLevel ? Biome.Ocean : WorldGenerator.instance.GetBiome(point);
     /// <summary>Median where the four corners share one biome, else Edge.</summary>
     public BiomeArea GetBiomeArea() {
         float half = m_width * m_scale * 0.5f;
@@ -98,7 +91,7 @@ public class ZoneSystem : MonoBehaviour {
         hmap = Heightmap.FindHeightmap(p);
         if (hmap == null) { normal = Vector3.up; biome = Heightmap.Biome.None; biomeArea = Heightmap.BiomeArea.Everything; return; }
         p.y = hmap.GetHeight(p);
-        normal = new Vector3(hmap.GetHeight(p - Vector3.right) - hmap.GetHeight(p + Vector3.right), 2f, hmap.GetHeight(p - Vector3.forward) - hmap.GetHeight(p + Vector3.forward)).normalized;
+        normal = Vector3.up;
         biome = hmap.GetBiome(p);
         biomeArea = hmap.GetBiomeArea();
     }
