@@ -87,7 +87,7 @@ public class MagicRevampHasteTests : GameTest {
         tame.SetTamed(true);
         Character wild = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), new Vector3(3f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
         caster.SetMaxEitr(100f, false); caster.AddEitr(50f);
-        caster.EquipItem(Object.Instantiate(ZNetScene.instance.GetPrefab("cylevel_HasteScroll")).GetComponent<ItemDrop>().m_itemData);
+        caster.EquipItem(caster.GetInventory().AddItem(ZNetScene.instance.GetPrefab("cylevel_HasteScroll"), 1));
 
         Assert.True(caster.StartAttack(null, false));
         Assert.Equal(30f, caster.GetEitr());
@@ -117,7 +117,7 @@ public class MagicRevampHasteTests : GameTest {
         Character tame = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), new Vector3(2f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
         tame.SetTamed(true);
         Setting<float>(Guid, "2 - Casting", "Eitr cost").Value = 0f;
-        Player.m_localPlayer.EquipItem(Object.Instantiate(ZNetScene.instance.GetPrefab("cylevel_HasteScroll")).GetComponent<ItemDrop>().m_itemData);
+        Player.m_localPlayer.EquipItem(Player.m_localPlayer.GetInventory().AddItem(ZNetScene.instance.GetPrefab("cylevel_HasteScroll"), 1));
         Assert.True(Player.m_localPlayer.StartAttack(null, false));
         Frames(1);
         Assert.True(Player.m_localPlayer.GetSEMan().HaveStatusEffect(EffectHash));

@@ -1,5 +1,6 @@
-// Stand-in for Unity's particle systems and LOD groups: a particle system knows whether it plays and emits and
-// keeps its modules' settings (its modules are views onto it, as in Unity); a LOD group keeps its levels. Nothing is drawn.
+// Stand-in for Unity's particle systems, force fields and LOD groups: a particle system knows whether it plays and
+// emits and keeps its modules' settings (its modules are views onto it, as in Unity); a force field keeps its range
+// and pull; a LOD group keeps its levels. Nothing is drawn.
 using System;
 
 namespace UnityEngine;
@@ -44,6 +45,13 @@ public class ParticleSystem : Component {
     }
 }
 
+/// <summary>Pushes or pulls particles between startRange and endRange of its centre.</summary>
+public class ParticleSystemForceField : Behaviour {
+    public float startRange;
+    public float endRange = 1f;
+    public ParticleSystem.MinMaxCurve gravity;
+    public float gravityFocus;
+}
 public class ParticleSystemRenderer : Renderer { }
 
 public struct LOD {

@@ -84,10 +84,8 @@ public class Character : MonoBehaviour, IDestructible {
     public float GetRadius() => m_collider.radius;
 }
 
-public class Humanoid : Character {
-    protected ItemDrop.ItemData m_rightItem;
+public partial class Humanoid : Character {
     protected Attack m_currentAttack;
-    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true) { m_rightItem = item; return true; }
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
     /// <summary>As the game: attacks with a copy of the held item's attack.</summary>
     public bool StartAttack(Character target, bool secondaryAttack) {
@@ -100,7 +98,7 @@ public class Humanoid : Character {
     }
 }
 
-public class Player : Humanoid {
+public partial class Player : Humanoid {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
     private string m_playerName = "Stranger";
