@@ -32,6 +32,8 @@ public class Piece : MonoBehaviour {
         m_inCeilingOnly, m_notOnFloor, m_onlyInTeleportArea, m_allowedInDungeons, m_vegetationGroundOnly, m_clipGround, m_clipEverything,
         m_noClipping, m_allowRotatedOverlap, m_randomInitBuildRotation, m_allowedInDeepSnow;
     public bool m_canBeRemoved = true;
+    public CraftingStation m_craftingStation;
+    public EffectList m_placeEffect = new EffectList();
     private ZNetView m_nview;
     private long m_creator;
     private bool m_invalidPlacementHeightlight;
@@ -52,6 +54,18 @@ public class Piece : MonoBehaviour {
     }
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0L;
+    /// <summary>As the game: a removed piece drops what it cost, in stacks; a third of it (at least one) if no player built it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropResources(HitData hitData = null) {
+        foreach (Requirement req in m_resources) {
+            if (req.m_resItem == null || !req.m_recover) continue;
+            int amount = IsPlacedByPlayer() ? req.m_amount : Mathf.Max(1, req.m_amount / 3);
+            for (int stack; amount > 0; amount -= stack) {
+                stack = Mathf.Min(amount, req.m_resItem.m_itemData.m_shared.m_maxStackSize);
+                Object.Instantiate(req.m_resItem.gameObject, transform.position + Vector3.up, Quaternion.identity).GetComponent<ItemDrop>().m_itemData.m_stack = stack;
+            }
+        }
+    }
     /// <summary>The ghost's red look when the spot is not valid.</summary>
     public void SetInvalidPlacementHeightlight(bool enabled) => m_invalidPlacementHeightlight = enabled;
     public bool IsInvalidPlacementHeightlight() => m_invalidPlacementHeightlight;
@@ -68,6 +82,14 @@ public class PieceTable : MonoBehaviour {
 
 public class WearNTear : MonoBehaviour {
     public float m_health = 100f;
+    private float m_createTime;
+    /// <summary>Called when a player has just built the piece: it counts as standing from the start.</summary>
+    public void OnPlaced() => m_createTime = -1f;
+    /// <summary>As the game: a piece taken down drops its resources and is gone for good.</summary>
+    public void Remove(bool blockDrop = false) {
+        if (!blockDrop) GetComponent<Piece>()?.DropResources();
+        ZNetScene.instance.Destroy(gameObject);
+    }
 }
 
 public class Inventory {

@@ -50,6 +50,36 @@ public static class VanillaPrefabs {
         scene.m_prefabs.Add(zoneCtrl);
         scene.m_prefabs.Add(Creature("Greydwarf", "$enemy_greydwarf", 40f, resin));
         VanillaRocks.Fill(scene, db);
+        GameObject fineWood = Item("FineWood", "$item_finewood", 50), eye = Item("GreydwarfEye", "$item_greydwarfeye", 50),
+            core = Item("SurtlingCore", "$item_surtlingcore", 50), wood = Item("Wood", "$item_wood", 50);
+        foreach (GameObject item in new[] { fineWood, eye, core, wood }) { db.m_items.Add(item); scene.m_prefabs.Add(item); }
+        GameObject portal = Building("portal_wood", "$piece_portal", new Vector3(3.6f, 3.3f, 1f), new Color(0.45f, 0.3f, 0.15f), (fineWood, 20), (eye, 10), (core, 2));
+        portal.AddComponent<TeleportWorld>();
+        GameObject bench = Building("piece_workbench", "$piece_workbench", new Vector3(2.6f, 1.2f, 1.3f), new Color(0.6f, 0.45f, 0.25f), (wood, 10));
+        bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+        scene.m_prefabs.Add(portal); scene.m_prefabs.Add(bench);
+    }
+
+    /// <summary>A building piece standing on its origin: a box mesh and collider of the given size, an icon, and what it costs.</summary>
+    private static GameObject Building(string name, string pieceName, Vector3 size, Color iconColor, params (GameObject item, int amount)[] cost) {
+        GameObject go = Prefab(name, typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(BoxCollider));
+        go.layer = LayerMask.NameToLayer("piece");
+        var box = go.GetComponent<BoxCollider>();
+        box.center = new Vector3(0f, size.y / 2f, 0f); box.size = size;
+        var model = new GameObject("New", typeof(MeshFilter), typeof(MeshRenderer));
+        model.transform.SetParent(go.transform, false);
+        var corners = new Vector3[8];
+        for (int i = 0; i < 8; i++) corners[i] = new Vector3(((i & 1) - 0.5f) * size.x, (i >> 1 & 1) * size.y, ((i >> 2 & 1) - 0.5f) * size.z);
+        model.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = name, vertices = corners };
+        var icon = new Texture2D(32, 32);
+        var pixels = new Color[32 * 32];
+        for (int i = 0; i < pixels.Length; i++) pixels[i] = iconColor;
+        icon.SetPixels(pixels); icon.Apply();
+        Piece piece = go.GetComponent<Piece>();
+        piece.m_name = pieceName;
+        piece.m_icon = Sprite.Create(icon, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+        piece.m_resources = Array.ConvertAll(cost, c => new Piece.Requirement { m_resItem = c.item.GetComponent<ItemDrop>(), m_amount = c.amount });
+        return go;
     }
 
     public static GameObject Item(string name, string sharedName, int maxStack) {

@@ -213,8 +213,8 @@ public class ZNetScene : MonoBehaviour {
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject p) ? p : null;
     internal void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
     internal void RemoveInstance(ZDO zdo) { if (zdo != null) m_instances.Remove(zdo); }
-    public GameObject FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) && v != null ? v.gameObject : null;
-    public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance.GetZDO(id));
+    public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) && v != null ? v : null;
+    public GameObject FindInstance(ZDOID id) { ZNetView v = FindInstance(ZDOMan.instance.GetZDO(id)); return v != null ? v.gameObject : null; }
     public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
     public List<ZNetView> GetInstances() { var l = new List<ZNetView>(); foreach (ZNetView v in m_instances.Values) if (v != null) l.Add(v); return l; }
 
