@@ -3,6 +3,7 @@
 // unlocking, energy costs, the vanilla rocks it turns into rune pieces, and engraving (the player placing a piece
 // from the Rune Focus table).
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
@@ -132,7 +133,8 @@ namespace ValheimMod {
         public static bool isUnlocked(Player player, Piece piece) => !isUnlockable(piece) || (player != null && player.IsRecipeKnown(piece.m_name));
     }
 
-    /// <summary>A piece's settings: the runic energy engraving it takes, under its config name.</summary>
+    /// <summary>A piece's settings: the runic energy engraving it takes, under its config name. Any config answers the cost of
+    /// any piece (its own config's, none for a piece without one).</summary>
     public class GarneriaPieceConfig {
         internal static readonly Dictionary<string, GarneriaPieceConfig> s_configs = new Dictionary<string, GarneriaPieceConfig>();
         private static readonly Dictionary<string, float> s_defaultCosts = new Dictionary<string, float> {
@@ -149,7 +151,7 @@ namespace ValheimMod {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public float getEnergyCost(Piece piece) => energyCost.Value;
+        public float getEnergyCost(Piece piece) => For(piece)?.energyCost.Value ?? 0f;
 
         internal static GarneriaPieceConfig For(Piece piece) => s_configs.TryGetValue(ValheimMod.PrefabName(piece.gameObject), out GarneriaPieceConfig c) ? c : null;
     }
@@ -182,7 +184,7 @@ namespace ValheimMod {
             __state = -1f;
             ItemDrop.ItemData focus = __instance.GetRightItem();
             if (focus == null || focus.m_shared.m_name != CustomContentSetupHandler.RuneFocusName || !focus.m_shared.m_buildPieces.m_pieces.Contains(piece.gameObject)) return true;
-            float cost = GarneriaPieceConfig.For(piece)?.getEnergyCost(piece) ?? 0f;
+            float cost = GarneriaPieceConfig.s_configs.Values.FirstOrDefault()?.getEnergyCost(piece) ?? 0f;
             if (!UnlockManager.isUnlocked(__instance, piece)) ValheimMod.Log.LogInfo(piece.m_name + " is not unlocked yet.");
             else if (focus.m_durability < cost) ValheimMod.Log.LogInfo("Not enough runic energy for " + piece.m_name + ": " + cost + " needed, " + focus.m_durability + " held.");
             else { __state = cost; PlayerPlacing = true; return true; }

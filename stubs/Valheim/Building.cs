@@ -25,6 +25,7 @@ public class Piece : MonoBehaviour {
     public PieceCategory m_category;
     public string m_usage = "";
     public Requirement[] m_resources = new Requirement[0];
+    public CraftingStation m_craftingStation;
     public Heightmap.Biome m_onlyInBiome;
     public ComfortGroup m_comfortGroup;
     public int m_comfort;
@@ -66,8 +67,19 @@ public class PieceTable : MonoBehaviour {
     public Piece GetSelectedPiece() => m_selectedPiece >= 0 && m_selectedPiece < m_pieces.Count && m_pieces[m_selectedPiece] != null ? m_pieces[m_selectedPiece].GetComponent<Piece>() : null;
 }
 
-public class WearNTear : MonoBehaviour {
+public class WearNTear : MonoBehaviour, IDestructible {
     public float m_health = 100f;
+    public float GetHealth() { ZNetView nview = GetComponent<ZNetView>(); return nview != null && nview.IsValid() ? nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health; }
+
+    /// <summary>As the game: the hit's damage comes off the health kept in the ZDO; at none left the piece breaks.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) {
+        ZNetView nview = GetComponent<ZNetView>();
+        if (nview == null || !nview.IsValid()) return;
+        float health = GetHealth() - hit.GetTotalDamage();
+        nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
+    }
 }
 
 public class Inventory {

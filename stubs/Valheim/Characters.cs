@@ -1,5 +1,5 @@
 // Stand-in for Valheim's creatures (Character, Humanoid, Player, CharacterDrop, LevelEffects, BaseAI, AnimalAI,
-// Tameable): levels, health, hits, factions, taming and drops computed as the game computes them.
+// MonsterAI, Tameable): levels, health, hits, factions, taming and drops computed as the game computes them.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -163,6 +163,7 @@ public class BaseAI : MonoBehaviour {
 }
 
 public class AnimalAI : BaseAI { }
+public class MonsterAI : BaseAI { }
 
 /// <summary>As the game: a fed creature counts its taming time down while it is not hungry, and is tamed at zero.</summary>
 public class Tameable : MonoBehaviour {

@@ -79,6 +79,8 @@ public static class GameHost {
     public static Player SpawnLocalPlayer(Vector3 at) {
         var go = new GameObject("Player");
         go.AddComponent<ZNetView>();
+        go.AddComponent<CapsuleCollider>().center = Vector3.up;
+        go.layer = LayerMask.NameToLayer("character");
         Player p = go.AddComponent<Player>();
         go.transform.position = at;
         Player.m_localPlayer = p;

@@ -48,6 +48,13 @@ public static class VanillaPrefabs {
         scene.m_prefabs.Add(zoneCtrl);
         scene.m_prefabs.Add(Creature("Greydwarf", "$enemy_greydwarf", 40f, resin));
         VanillaRocks.Fill(scene, db);
+        VanillaStaffs.Fill(scene, db);
+        // Wildlife that flees, and a boar that fights back and can be tamed.
+        GameObject deer = Creature("Deer", "$enemy_deer", 10f, resin, typeof(AnimalAI));
+        deer.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
+        GameObject boar = Creature("Boar", "$enemy_boar", 10f, resin, typeof(MonsterAI), typeof(Tameable));
+        boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
+        scene.m_prefabs.Add(deer); scene.m_prefabs.Add(boar);
     }
 
     public static GameObject Item(string name, string sharedName, int maxStack) {
@@ -57,8 +64,11 @@ public static class VanillaPrefabs {
         return go;
     }
 
-    private static GameObject Creature(string name, string hoverName, float health, GameObject drop) {
-        GameObject go = Prefab(name, typeof(ZNetView), typeof(Character), typeof(CharacterDrop));
+    private static GameObject Creature(string name, string hoverName, float health, GameObject drop, params Type[] more) {
+        GameObject go = Prefab(name, typeof(ZNetView), typeof(CapsuleCollider), typeof(Character), typeof(CharacterDrop));
+        foreach (Type t in more) go.AddComponent(t);
+        go.layer = LayerMask.NameToLayer("character");
+        go.GetComponent<CapsuleCollider>().center = Vector3.up;
         Character c = go.GetComponent<Character>();
         c.m_name = hoverName; c.m_health = health;
         go.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = drop, m_amountMin = 1, m_amountMax = 1 });

@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+public class GarneRiaSentinelsTests : GameTest {
+    private const string Guid = "cylevel.GarneRiaSentinels";
+    private static readonly string[] Sentinels = { "garneria_sentinel_fire", "garneria_sentinel_frost", "garneria_sentinel_lightning", "garneria_sentinel_poison", "garneria_sentinel_spirit" };
+    private static List<GameObject> Table => RuneFocus(2).m_shared.m_buildPieces.m_pieces;
+
+    private static Character Spawn(string creature, Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab(creature), at, Quaternion.identity).GetComponent<Character>();
+
+    [Fact]
+    public void TheSentinelsAreEngravedFromTheRuneFocus() {
+        Start("GarneRiaSentinels");
+        Frames(1);
+        Assert.Equal(Sentinels, Table.Skip(Table.Count - 5).Select(p => p.name));
+        Piece fire = Table.Find(p => p.name == Sentinels[0]).GetComponent<Piece>();
+        Assert.Equal("Rune of the Sentinel: Fire", fire.m_name);
+        Assert.StartsWith("Raises a sentinel stone that hurls fireballs", fire.m_description);
+        Assert.Equal(128, fire.m_icon.texture.width);
+        Sprite staff = ObjectDB.instance.GetItemPrefab("StaffFireball").GetComponent<ItemDrop>().m_itemData.GetIcon();
+        Assert.Equal(staff.texture.GetPixel(0, 0), fire.m_icon.texture.GetPixel(92, 38));
+
+        ItemDrop.ItemData focus = RuneFocus(2);
+        Assert.NotNull(Engrave(Sentinels[0], new Vector3(0f, 0f, 5f)));
+        Assert.Equal(50f, focus.m_durability);
+        Setting<float>(Guid, "General", "Energy cost").Value = 20f;
+        Assert.NotNull(Engrave(Sentinels[1], new Vector3(3f, 0f, 5f)));
+        Assert.Equal(30f, focus.m_durability);
+
+        Setting<bool>(Guid, "Poison sentinel", "Enabled").Value = false;
+        Frames(1);
+        Assert.DoesNotContain(Table, p => p.name == Sentinels[3]);
+    }
+}
