@@ -12,8 +12,17 @@ using Xunit;
 public abstract class GameTest : IDisposable, ILogListener {
     protected readonly List<LogEventArgs> Logs = new List<LogEventArgs>();
 
-    protected GameTest() { GameHost.Stop(); BepInEx.Logging.Logger.Listeners.Add(this); }
-    public void Dispose() { BepInEx.Logging.Logger.Listeners.Remove(this); GameHost.Stop(); }
+    protected GameTest() { GameHost.Stop(); ClearSavedSettings(); BepInEx.Logging.Logger.Listeners.Add(this); }
+    public void Dispose() { BepInEx.Logging.Logger.Listeners.Remove(this); GameHost.Stop(); ClearSavedSettings(); }
+    /// <summary>Ends the game and forgets saved settings, for a test that starts again.</summary>
+    protected static void Stop() { GameHost.Stop(); ClearSavedSettings(); }
+    private static void ClearSavedSettings() { if (System.IO.Directory.Exists("BepInEx/config")) System.IO.Directory.Delete("BepInEx/config", true); }
+
+    /// <summary>Writes a setting into the plugin's config file before it loads, as a player edits it between games.</summary>
+    protected static void Saved(string guid, string section, string key, object value) {
+        System.IO.Directory.CreateDirectory("BepInEx/config");
+        System.IO.File.AppendAllText("BepInEx/config/" + guid + ".cfg", "[" + section + "]\n" + key + " = " + System.Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) + "\n");
+    }
     void ILogListener.LogEvent(object sender, LogEventArgs e) { lock (Logs) Logs.Add(e); }
 
     /// <summary>Loads the plugins through the chainloader and starts the game (as a server unless told otherwise).</summary>

@@ -1,6 +1,8 @@
 // Stand-in for BepInEx 5's configuration (BepInEx.Configuration): in-memory config entries.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 
 namespace BepInEx.Configuration;
@@ -125,13 +127,23 @@ public sealed class ConfigEntry<T> : ConfigEntryBase {
     public override string ToString() => Definition + ": " + Value;
 }
 
-// Entries live in memory only; binding the same section and key again returns the same entry.
+// Entries live in memory; binding the same section and key again returns the same entry. As in BepInEx, a value
+// already in the config file at the path (`[Section]`, then `Key = value` lines) is the entry's value when bound.
 public class ConfigFile {
     private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
+    private readonly Dictionary<ConfigDefinition, string> orphaned = new Dictionary<ConfigDefinition, string>();
     public string ConfigFilePath { get; }
     public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-    public ConfigFile(string configPath, bool saveOnInit) { ConfigFilePath = configPath; }
+    public ConfigFile(string configPath, bool saveOnInit) {
+        ConfigFilePath = configPath;
+        if (!File.Exists(configPath)) return;
+        string section = "";
+        foreach (string line in File.ReadAllLines(configPath).Select(l => l.Trim())) {
+            if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
+            else if (!line.StartsWith("#") && line.Contains('=')) orphaned[new ConfigDefinition(section, line.Substring(0, line.IndexOf('=')).Trim())] = line.Substring(line.IndexOf('=') + 1).Trim();
+        }
+    }
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) {
         var definition = new ConfigDefinition(section, key);
@@ -141,6 +153,8 @@ public class ConfigFile {
                 throw new InvalidOperationException("The setting " + definition + " is already bound as " + existing.SettingType.Name + ", not " + typeof(T).Name);
             }
             var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            if (orphaned.TryGetValue(definition, out string saved))
+                entry.Value = typeof(T).IsEnum ? (T)Enum.Parse(typeof(T), saved) : (T)Convert.ChangeType(saved, typeof(T), CultureInfo.InvariantCulture);
             entries[definition] = entry;
             return entry;
         }
