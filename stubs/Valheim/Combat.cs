@@ -77,6 +77,17 @@ public interface IProjectile { void Setup(Character owner, Vector3 velocity, flo
 public class Attack {
     public GameObject m_attackProjectile;
     public float m_attackEitr, m_projectileVel = 10f;
+    public Attack Clone() => (Attack)MemberwiseClone();
+    /// <summary>Pays the eitr and spawns the projectile at the attacker, set up with its owner and weapon.</summary>
+    public bool Start(Humanoid character, ItemDrop.ItemData weapon) {
+        if (m_attackEitr > 0f && !character.HaveEitr(m_attackEitr)) return false;
+        character.UseEitr(m_attackEitr);
+        if (m_attackProjectile != null) {
+            GameObject go = Object.Instantiate(m_attackProjectile, character.transform.position, character.transform.rotation);
+            go.GetComponent<IProjectile>()?.Setup(character, character.transform.forward * m_projectileVel, -1f, new HitData(), weapon, null);
+        }
+        return true;
+    }
 }
 
 public class Projectile : MonoBehaviour, IProjectile {
