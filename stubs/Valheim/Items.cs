@@ -1,5 +1,5 @@
-// Stand-in for Valheim's item database (ObjectDB, ItemDrop, Recipe, StatusEffect): item prefabs, recipes and
-// status effects looked up by name hash.
+// Stand-in for Valheim's item database (ObjectDB, ItemDrop, Recipe): item prefabs, recipes and status effects
+// looked up by name hash.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -20,6 +20,7 @@ public class ItemDrop : MonoBehaviour {
             public PieceTable m_buildPieces;
             public Sprite[] m_icons = new Sprite[0];
             public Attack m_attack = new Attack();
+            public StatusEffect m_attackStatusEffect;
             public Attack m_secondaryAttack = new Attack();
         }
         public SharedData m_shared = new SharedData();
@@ -61,7 +62,7 @@ public class ObjectDB : MonoBehaviour {
         m_StatusEffects = new List<StatusEffect>(other.m_StatusEffects);
         UpdateRegisters();
     }
-    private void UpdateRegisters() {
+    public void UpdateRegisters() {
         m_itemByHash.Clear();
         foreach (GameObject item in m_items) if (item != null) m_itemByHash[item.name.GetStableHashCode()] = item;
     }
@@ -74,10 +75,7 @@ public class Recipe : ScriptableObject {
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-}
-
-public class StatusEffect : ScriptableObject {
-    public string m_name = "";
-    public float m_ttl;
-    public int NameHash() => name.GetStableHashCode();
+    public CraftingStation m_craftingStation;
+    public int m_minStationLevel = 1;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
