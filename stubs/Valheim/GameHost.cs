@@ -82,8 +82,6 @@ public static class GameHost {
         go.layer = 9; // the game's "character" layer
         go.AddComponent<ZNetView>();
         go.AddComponent<CapsuleCollider>().center = Vector3.up;
-        go.layer = LayerMask.NameToLayer("character");
-        go.AddComponent<CapsuleCollider>();
         Player p = go.AddComponent<Player>();
         go.transform.position = at;
         Player.m_localPlayer = p;

@@ -67,13 +67,10 @@ public static class VanillaPrefabs {
     }
 
     private static GameObject Creature(string name, string hoverName, float health, GameObject drop, params Type[] more) {
-        GameObject go = Prefab(name, typeof(ZNetView), typeof(CapsuleCollider), typeof(Character), typeof(CharacterDrop));
-        foreach (Type t in more) go.AddComponent(t);
-        go.layer = LayerMask.NameToLayer("character");
-        go.GetComponent<CapsuleCollider>().center = Vector3.up;
-    private static GameObject Creature(string name, string hoverName, float health, GameObject drop) {
         GameObject go = Prefab(name, typeof(ZNetView), typeof(Character), typeof(CharacterDrop), typeof(CapsuleCollider));
+        foreach (Type t in more) go.AddComponent(t);
         go.layer = 9; // the game's "character" layer
+        go.GetComponent<CapsuleCollider>().center = Vector3.up;
         Character c = go.GetComponent<Character>();
         c.m_name = hoverName; c.m_health = health;
         go.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = drop, m_amountMin = 1, m_amountMax = 1 });
