@@ -46,9 +46,9 @@ public class Piece : MonoBehaviour {
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) {
         foreach (Piece piece in s_allPieces) if (piece != null && Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
     }
-    public void SetCreator(long uid) {
+    public void SetCreator(long uid, Splatform.PlatformUserID platformUserID) {
         m_creator = uid;
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
+        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set(ZDOVars.s_creator, uid); m_nview.GetZDO().Set(ZDOVars.s_creatorName, platformUserID.ToString()); }
     }
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0L;
@@ -132,7 +132,8 @@ public partial class Player {
         m_placementGhost.name = piece.gameObject.name;
     }
 
-    /// <summary>As the game: the ghost goes where the camera's ray meets the ground within reach, turned by the wheel.</summary>
+    /// <summary>As the game: the ghost goes where the camera's ray meets the ground within reach, turned by the wheel;
+    /// a no-build area or a ward the player may not use there makes the spot invalid.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdatePlacementGhost(bool flashGuardStone) {
         if (m_placementGhost == null) { m_placementStatus = PlacementStatus.Invalid; return; }
@@ -140,7 +141,8 @@ public partial class Player {
         if (PieceRayTest(out Vector3 point)) {
             m_placementGhost.SetActive(true);
             m_placementGhost.transform.SetPositionAndRotation(point, Quaternion.Euler(0f, 22.5f * m_placeRotation, 0f));
-            m_placementStatus = PlacementStatus.Valid;
+            m_placementStatus = Location.IsInsideNoBuildLocation(point) ? PlacementStatus.NoBuildZone
+                : !PrivateArea.CheckAccess(point, 0f, flashGuardStone) ? PlacementStatus.PrivateZone : PlacementStatus.Valid;
         } else m_placementGhost.SetActive(false);
         Piece ghost = m_placementGhost.GetComponent<Piece>();
         if (ghost != null) ghost.SetInvalidPlacementHeightlight(m_placementStatus != PlacementStatus.Valid);
@@ -172,7 +174,7 @@ public partial class Player {
     private bool PlacePiece(Piece piece) {
         GameObject go = Object.Instantiate(piece.gameObject, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
         Piece placed = go.GetComponent<Piece>();
-        if (placed != null) placed.SetCreator(GetPlayerID());
+        if (placed != null) placed.SetCreator(GetPlayerID(), Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID);
         return true;
     }
 }

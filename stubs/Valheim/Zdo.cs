@@ -9,6 +9,7 @@ using Object = UnityEngine.Object;
 public static class ZDOVars {
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_tagauthor = "tagauthor".GetStableHashCode();
     public static readonly int s_spawnPoint = "spawnpoint".GetStableHashCode();
