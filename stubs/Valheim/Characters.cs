@@ -1,4 +1,5 @@
 // Stand-in for Valheim's creatures (Character, Humanoid, Player, CharacterDrop, LevelEffects, BaseAI, AnimalAI,
+// MonsterAI, Tameable): levels, health, hits, factions, taming and drops computed as the game computes them.
 // Tameable): levels, health, hits, factions, taming and drops computed as the game computes them; status effects,
 // walking, attacking with the held item, stamina and eitr.
 using System;
@@ -216,6 +217,7 @@ public class BaseAI : MonoBehaviour {
 }
 
 public class AnimalAI : BaseAI { }
+public class MonsterAI : BaseAI { }
 
 /// <summary>As the game: a fed creature counts its taming time down while it is not hungry, and is tamed at zero.</summary>
 public class Tameable : MonoBehaviour {

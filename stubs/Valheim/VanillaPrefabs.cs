@@ -80,6 +80,13 @@ public static class VanillaPrefabs {
         piece.m_icon = Sprite.Create(icon, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
         piece.m_resources = Array.ConvertAll(cost, c => new Piece.Requirement { m_resItem = c.item.GetComponent<ItemDrop>(), m_amount = c.amount });
         return go;
+        VanillaStaffs.Fill(scene, db);
+        // Wildlife that flees, and a boar that fights back and can be tamed.
+        GameObject deer = Creature("Deer", "$enemy_deer", 10f, resin, typeof(AnimalAI));
+        deer.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
+        GameObject boar = Creature("Boar", "$enemy_boar", 10f, resin, typeof(MonsterAI), typeof(Tameable));
+        boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
+        scene.m_prefabs.Add(deer); scene.m_prefabs.Add(boar);
     }
 
     public static GameObject Item(string name, string sharedName, int maxStack) {
@@ -89,9 +96,11 @@ public static class VanillaPrefabs {
         return go;
     }
 
-    private static GameObject Creature(string name, string hoverName, float health, GameObject drop) {
+    private static GameObject Creature(string name, string hoverName, float health, GameObject drop, params Type[] more) {
         GameObject go = Prefab(name, typeof(ZNetView), typeof(Character), typeof(CharacterDrop), typeof(CapsuleCollider));
+        foreach (Type t in more) go.AddComponent(t);
         go.layer = 9; // the game's "character" layer
+        go.GetComponent<CapsuleCollider>().center = Vector3.up;
         Character c = go.GetComponent<Character>();
         c.m_name = hoverName; c.m_health = health;
         go.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = drop, m_amountMin = 1, m_amountMax = 1 });
