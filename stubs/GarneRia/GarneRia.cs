@@ -153,11 +153,7 @@ namespace ValheimMod {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float getEnergyCost(Piece piece) => For(piece)?.energyCost.Value ?? 0f;
 
-        /// <summary>The piece's settings; a table piece GarneRia did not set up (an add-on's) gets its own on first use.</summary>
-        internal static GarneriaPieceConfig For(Piece piece) {
-            string name = ValheimMod.PrefabName(piece.gameObject);
-            return s_configs.TryGetValue(name, out GarneriaPieceConfig c) ? c : new GarneriaPieceConfig(Heightmap.Biome.None, name, name);
-        }
+        internal static GarneriaPieceConfig For(Piece piece) => s_configs.TryGetValue(ValheimMod.PrefabName(piece.gameObject), out GarneriaPieceConfig c) ? c : null;
     }
 
     /// <summary>The vanilla rocks GarneRia engraves: the Waystone and the Capstone.</summary>

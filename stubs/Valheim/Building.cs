@@ -33,7 +33,6 @@ public class Piece : MonoBehaviour {
         m_inCeilingOnly, m_notOnFloor, m_onlyInTeleportArea, m_allowedInDungeons, m_vegetationGroundOnly, m_clipGround, m_clipEverything,
         m_noClipping, m_allowRotatedOverlap, m_randomInitBuildRotation, m_allowedInDeepSnow;
     public bool m_canBeRemoved = true;
-    public CraftingStation m_craftingStation;
     public EffectList m_placeEffect = new EffectList();
     private ZNetView m_nview;
     private long m_creator;
@@ -90,6 +89,7 @@ public class WearNTear : MonoBehaviour, IDestructible {
     public void Remove(bool blockDrop = false) {
         if (!blockDrop) GetComponent<Piece>()?.DropResources();
         ZNetScene.instance.Destroy(gameObject);
+    }
     public float GetHealth() { ZNetView nview = GetComponent<ZNetView>(); return nview != null && nview.IsValid() ? nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health; }
 
     /// <summary>As the game: the hit's damage comes off the health kept in the ZDO; at none left the piece breaks.</summary>

@@ -51,13 +51,20 @@ public static class VanillaPrefabs {
         scene.m_prefabs.Add(Creature("Greydwarf", "$enemy_greydwarf", 40f, resin));
         VanillaRocks.Fill(scene, db);
         GameObject fineWood = Item("FineWood", "$item_finewood", 50), eye = Item("GreydwarfEye", "$item_greydwarfeye", 50),
-            core = Item("SurtlingCore", "$item_surtlingcore", 50), wood = Item("Wood", "$item_wood", 50);
-        foreach (GameObject item in new[] { fineWood, eye, core, wood }) { db.m_items.Add(item); scene.m_prefabs.Add(item); }
+            core = Item("SurtlingCore", "$item_surtlingcore", 50), wood = db.m_items.Find(i => i.name == "Wood");
+        foreach (GameObject item in new[] { fineWood, eye, core }) { db.m_items.Add(item); scene.m_prefabs.Add(item); }
         GameObject portal = Building("portal_wood", "$piece_portal", new Vector3(3.6f, 3.3f, 1f), new Color(0.45f, 0.3f, 0.15f), (fineWood, 20), (eye, 10), (core, 2));
         portal.AddComponent<TeleportWorld>();
         GameObject bench = Building("piece_workbench", "$piece_workbench", new Vector3(2.6f, 1.2f, 1.3f), new Color(0.6f, 0.45f, 0.25f), (wood, 10));
         bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
         scene.m_prefabs.Add(portal); scene.m_prefabs.Add(bench);
+        VanillaStaffs.Fill(scene, db);
+        // Wildlife that flees, and a boar that fights back and can be tamed.
+        GameObject deer = Creature("Deer", "$enemy_deer", 10f, resin, typeof(AnimalAI));
+        deer.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
+        GameObject boar = Creature("Boar", "$enemy_boar", 10f, resin, typeof(MonsterAI), typeof(Tameable));
+        boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
+        scene.m_prefabs.Add(deer); scene.m_prefabs.Add(boar);
     }
 
     /// <summary>A building piece standing on its origin: a box mesh and collider of the given size, an icon, and what it costs.</summary>
@@ -80,13 +87,6 @@ public static class VanillaPrefabs {
         piece.m_icon = Sprite.Create(icon, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
         piece.m_resources = Array.ConvertAll(cost, c => new Piece.Requirement { m_resItem = c.item.GetComponent<ItemDrop>(), m_amount = c.amount });
         return go;
-        VanillaStaffs.Fill(scene, db);
-        // Wildlife that flees, and a boar that fights back and can be tamed.
-        GameObject deer = Creature("Deer", "$enemy_deer", 10f, resin, typeof(AnimalAI));
-        deer.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
-        GameObject boar = Creature("Boar", "$enemy_boar", 10f, resin, typeof(MonsterAI), typeof(Tameable));
-        boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
-        scene.m_prefabs.Add(deer); scene.m_prefabs.Add(boar);
     }
 
     public static GameObject Item(string name, string sharedName, int maxStack) {
