@@ -178,6 +178,7 @@ namespace GarneRiaStaminaRune
                 // Keep the live instance's multiplier equal to the slider so changing it does not
                 // wait for walking out and back in.
                 float wanted = StaminaRunePlugin.RegenMultiplier.Value;
+                _player = player;
                 // Both the template and the instance on the player are set, so the value holds
                 // whichever one is in use.
                 _template.m_staminaRegenMultiplier = wanted;
@@ -190,7 +191,6 @@ namespace GarneRiaStaminaRune
                 {
                     cur.m_staminaRegenMultiplier = wanted;
                 }
-                _player = player;
             }
             else if (se.HaveStatusEffect(_hash))
             {
