@@ -154,7 +154,7 @@ namespace ValheimMod {
         internal static GarneriaPieceConfig For(Piece piece) => s_configs.TryGetValue(ValheimMod.PrefabName(piece.gameObject), out GarneriaPieceConfig c) ? c : null;
     }
 
-    /// <summary>The vanilla rocks GarneRia engraves: the Waystone and the Capstone.</summary>
+    /// <summary>The vanilla rocks GarneRia engraves: the Waystone, the Capstone, the Megalith and the Arch.</summary>
     public class BoulderSetupHandler {
         /// <summary>Run once the scene and the item database exist: the rocks become rune pieces in the Rune Focus table.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -163,6 +163,10 @@ namespace ValheimMod {
             if (waystone != null) CustomContentSetupHandler.AddRunePiece(waystone, "$piece_garneria_waystone", "garneria_stone_waystone", new Color(0.5f, 0.7f, 1f), Heightmap.Biome.Meadows);
             GameObject capstone = ZNetScene.instance?.GetPrefab("widestone");
             if (capstone != null) CustomContentSetupHandler.AddRunePiece(capstone, "$piece_garneria_capstone", "garneria_stone_capstone", new Color(0.9f, 0.7f, 0.4f), Heightmap.Biome.Meadows);
+            GameObject megalith = ZNetScene.instance?.GetPrefab("HeathRockPillar");
+            if (megalith != null) CustomContentSetupHandler.AddRunePiece(megalith, "$piece_garneria_megalith", "garneria_stone_megalith", new Color(0.85f, 0.75f, 0.5f), Heightmap.Biome.Plains);
+            GameObject arch = ZNetScene.instance?.GetPrefab("cliff_ashlands3_Arch_1");
+            if (arch != null) CustomContentSetupHandler.AddRunePiece(arch, "$piece_garneria_arch", "garneria_stone_arch", new Color(0.45f, 0.2f, 0.15f), Heightmap.Biome.AshLands);
         }
 
         /// <summary>The summoning circle GarneRia lays around an engraved stone.</summary>

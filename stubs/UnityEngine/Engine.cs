@@ -15,7 +15,9 @@ public static class Time {
     public static int frameCount { get; internal set; }
     public static float unscaledTime => time;
     public static float unscaledDeltaTime => deltaTime;
-    public static float realtimeSinceStartup => time;
+    private static readonly System.Diagnostics.Stopwatch s_realtime = System.Diagnostics.Stopwatch.StartNew();
+    /// <summary>Real (wall-clock) seconds since the program started, as Unity's.</summary>
+    public static float realtimeSinceStartup => (float)s_realtime.Elapsed.TotalSeconds;
     public static double timeAsDouble => time;
     public static float smoothDeltaTime => deltaTime;
     public static bool inFixedTimeStep { get; internal set; }

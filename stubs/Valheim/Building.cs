@@ -21,6 +21,7 @@ public class Piece : MonoBehaviour {
     public string m_name = "";
     public string m_description = "";
     public Sprite m_icon;
+    public EffectList m_placeEffect = new EffectList();
     public bool m_enabled = true;
     public PieceCategory m_category;
     public string m_usage = "";
