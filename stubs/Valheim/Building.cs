@@ -21,10 +21,12 @@ public class Piece : MonoBehaviour {
     public string m_name = "";
     public string m_description = "";
     public Sprite m_icon;
+    public EffectList m_placeEffect = new EffectList();
     public bool m_enabled = true;
     public PieceCategory m_category;
     public string m_usage = "";
     public Requirement[] m_resources = new Requirement[0];
+    public CraftingStation m_craftingStation;
     public Heightmap.Biome m_onlyInBiome;
     public ComfortGroup m_comfortGroup;
     public int m_comfort;
@@ -46,9 +48,9 @@ public class Piece : MonoBehaviour {
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) {
         foreach (Piece piece in s_allPieces) if (piece != null && Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
     }
-    public void SetCreator(long uid) {
+    public void SetCreator(long uid, Splatform.PlatformUserID platformUserID) {
         m_creator = uid;
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
+        if (m_nview != null && m_nview.IsValid()) { m_nview.GetZDO().Set(ZDOVars.s_creator, uid); m_nview.GetZDO().Set(ZDOVars.s_creatorName, platformUserID.ToString()); }
     }
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0L;
@@ -66,8 +68,19 @@ public class PieceTable : MonoBehaviour {
     public Piece GetSelectedPiece() => m_selectedPiece >= 0 && m_selectedPiece < m_pieces.Count && m_pieces[m_selectedPiece] != null ? m_pieces[m_selectedPiece].GetComponent<Piece>() : null;
 }
 
-public class WearNTear : MonoBehaviour {
+public class WearNTear : MonoBehaviour, IDestructible {
     public float m_health = 100f;
+    public float GetHealth() { ZNetView nview = GetComponent<ZNetView>(); return nview != null && nview.IsValid() ? nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health; }
+
+    /// <summary>As the game: the hit's damage comes off the health kept in the ZDO; at none left the piece breaks.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Damage(HitData hit) {
+        ZNetView nview = GetComponent<ZNetView>();
+        if (nview == null || !nview.IsValid()) return;
+        float health = GetHealth() - hit.GetTotalDamage();
+        nview.GetZDO().Set(ZDOVars.s_health, health);
+        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
+    }
 }
 
 public class Inventory {
@@ -132,7 +145,8 @@ public partial class Player {
         m_placementGhost.name = piece.gameObject.name;
     }
 
-    /// <summary>As the game: the ghost goes where the camera's ray meets the ground within reach, turned by the wheel.</summary>
+    /// <summary>As the game: the ghost goes where the camera's ray meets the ground within reach, turned by the wheel;
+    /// a no-build area or a ward the player may not use there makes the spot invalid.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdatePlacementGhost(bool flashGuardStone) {
         if (m_placementGhost == null) { m_placementStatus = PlacementStatus.Invalid; return; }
@@ -140,7 +154,8 @@ public partial class Player {
         if (PieceRayTest(out Vector3 point)) {
             m_placementGhost.SetActive(true);
             m_placementGhost.transform.SetPositionAndRotation(point, Quaternion.Euler(0f, 22.5f * m_placeRotation, 0f));
-            m_placementStatus = PlacementStatus.Valid;
+            m_placementStatus = Location.IsInsideNoBuildLocation(point) ? PlacementStatus.NoBuildZone
+                : !PrivateArea.CheckAccess(point, 0f, flashGuardStone) ? PlacementStatus.PrivateZone : PlacementStatus.Valid;
         } else m_placementGhost.SetActive(false);
         Piece ghost = m_placementGhost.GetComponent<Piece>();
         if (ghost != null) ghost.SetInvalidPlacementHeightlight(m_placementStatus != PlacementStatus.Valid);
@@ -172,7 +187,7 @@ public partial class Player {
     private bool PlacePiece(Piece piece) {
         GameObject go = Object.Instantiate(piece.gameObject, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
         Piece placed = go.GetComponent<Piece>();
-        if (placed != null) placed.SetCreator(GetPlayerID());
+        if (placed != null) placed.SetCreator(GetPlayerID(), Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID);
         return true;
     }
 }
