@@ -34,7 +34,6 @@ public class Piece : MonoBehaviour {
         m_inCeilingOnly, m_notOnFloor, m_onlyInTeleportArea, m_allowedInDungeons, m_vegetationGroundOnly, m_clipGround, m_clipEverything,
         m_noClipping, m_allowRotatedOverlap, m_randomInitBuildRotation, m_allowedInDeepSnow;
     public bool m_canBeRemoved = true;
-    public EffectList m_placeEffect = new EffectList();
     private ZNetView m_nview;
     private long m_creator;
     private bool m_invalidPlacementHeightlight;
