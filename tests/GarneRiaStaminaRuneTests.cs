@@ -86,6 +86,12 @@ public class GarneRiaStaminaRuneTests : GameTest {
         Me.transform.position = Spot + new Vector3(0f, 31f, 0f);
         Run(0.3f);
         Assert.False(Boosted);
+        Me.transform.position = Spot + new Vector3(20f, 20f, 0f);
+        Run(0.3f);
+        Assert.True(Boosted);
+        Me.SetHealth(0f);
+        Run(0.3f);
+        Assert.False(Boosted);
     }
 
     [Fact]
