@@ -37,4 +37,24 @@ public class GarneRiaSentinelsTests : GameTest {
         Frames(1);
         Assert.DoesNotContain(Table, p => p.name == Sentinels[3]);
     }
+
+    [Fact]
+    public void ASentinelShootsTheNearestHostileInRange() {
+        Start("GarneRiaSentinels");
+        Setting<float>(Guid, "Fire sentinel", "Fire damage").Value = 10f;
+        Setting<float>(Guid, "Fire sentinel", "Physical damage").Value = 5f;
+        Setting<int>(Guid, "Fire sentinel", "Projectiles per volley").Value = 2;
+        Frames(1);
+        RuneFocus(2);
+        GameObject sentinel = Engrave(Sentinels[0], new Vector3(0f, 0f, 5f));
+        Character near = Spawn("Greydwarf", new Vector3(0f, 0f, 20f)), far = Spawn("Greydwarf", new Vector3(0f, 0f, 37f));
+        Run(1.8f);
+        Assert.Equal(10f, near.GetHealth());
+        Transform pivot = sentinel.transform.Find("OrbPivot");
+        Assert.True(Vector3.Dot(pivot.forward, (near.GetCenterPoint() - pivot.position).normalized) > 0.999f);
+        Assert.True(sentinel.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_lastAttack) > 0f);
+        Run(4f);
+        Assert.True(near.IsDead());
+        Assert.Equal(40f, far.GetHealth());
+    }
 }

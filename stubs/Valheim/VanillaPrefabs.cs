@@ -11,8 +11,10 @@ public static class VanillaPrefabs {
     /// <summary>A new prefab: an object under the inactive holder with the given components.</summary>
     public static GameObject Prefab(string name, params Type[] components) {
         if (s_holder == null) { s_holder = new GameObject("_VanillaPrefabs"); s_holder.SetActive(false); Object.DontDestroyOnLoad(s_holder); }
-        var go = new GameObject(name, components);
+        // Under the holder before the components come, so none of them wakes.
+        var go = new GameObject(name);
         go.transform.SetParent(s_holder.transform, false);
+        foreach (Type t in components) go.AddComponent(t);
         return go;
     }
 
