@@ -91,6 +91,7 @@ namespace GarneRiaFishingRune
                 "This add-on was verified against GarneRia 1.5.x. With any other version it stays off unless this is true.");
 
             // Every variant, in menu order.
+            Variants.Clear();
             AddVariant(Heightmap.Biome.None, "", "", -1, "");
             AddVariant(Heightmap.Biome.Meadows, "Meadows", "Meadows", 0, "Perch, Pike");
             AddVariant(Heightmap.Biome.BlackForest, "BlackForest", "Black Forest", 1, "Perch, Pike, Trollfish");

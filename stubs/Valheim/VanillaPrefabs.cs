@@ -11,8 +11,9 @@ public static class VanillaPrefabs {
     /// <summary>A new prefab: an object under the inactive holder with the given components.</summary>
     public static GameObject Prefab(string name, params Type[] components) {
         if (s_holder == null) { s_holder = new GameObject("_VanillaPrefabs"); s_holder.SetActive(false); Object.DontDestroyOnLoad(s_holder); }
-        var go = new GameObject(name, components);
+        var go = new GameObject(name);
         go.transform.SetParent(s_holder.transform, false);
+        foreach (Type t in components) go.AddComponent(t);
         return go;
     }
 
