@@ -81,7 +81,7 @@ public static class GameHost {
         var go = new GameObject("Player");
         go.layer = 9; // the game's "character" layer
         go.AddComponent<ZNetView>();
-        go.AddComponent<CapsuleCollider>();
+        go.AddComponent<CapsuleCollider>().center = Vector3.up;
         Player p = go.AddComponent<Player>();
         go.transform.position = at;
         Player.m_localPlayer = p;
