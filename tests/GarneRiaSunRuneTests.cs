@@ -11,7 +11,13 @@ using ValheimMod.Monobehaviours;
 using Xunit;
 
 public class GarneRiaSunRuneTests : GameTest {
+    // Each test is a new game session: the plugin's session-long switch-off starts clear, as after a restart.
+    public GarneRiaSunRuneTests() => AccessTools.Field(typeof(GarneRiaSunRune.Patches), "_failed").SetValue(null, false);
+
     private const string Guid = "cylevel.GarneRiaSunRune", Sun = "garneria_SunRune", Canopy = "garneria_CanopyRune";
+    private static EnvMan Env => EnvMan.instance;
+    private static string Centre => MessageHud.instance.m_messageCenterText.text;
+    private static void GarneRiaVersion(string v) => AccessTools.Property(typeof(BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(v));
     private static List<GameObject> Table => CustomContentSetupHandler.RegisteredItemPrefabs.Single(p => p.name == "RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
 
     [Fact]
@@ -34,5 +40,118 @@ public class GarneRiaSunRuneTests : GameTest {
         Assert.Null(Engrave(Sun, new Vector3(10f, 0f, 10f)));
         Assert.True(Logged("Not enough runic energy for Sun Rune: 70 needed, 50 held."));
         Assert.Empty(Lines(LogLevel.Warning | LogLevel.Error));
+    }
+
+    /// <summary>Starts at night (real day fraction 0.05, the sky's 0.083), the Canopy Rune learned and a focus of 200 energy held.</summary>
+    private static void StartAtNight(params string[] plugins) {
+        Start(plugins);
+        ZNet.instance.SetNetTime(3660.0);
+        RuneFocus(2);
+        Unlock(Canopy);
+    }
+
+    [Fact]
+    public void AtNightTheSkyNearTheRuneBlendsToNoonAndBack() {
+        StartAtNight("GarneRiaSunRune");
+        Engrave(Sun, new Vector3(5f, 0f, 5f));
+        Run(2f);
+        Assert.True(Env.m_debugTimeOfDay);
+        Assert.InRange(Env.m_debugTime, 0.27f, 0.31f);
+        Run(2.1f);
+        Assert.Equal(0.5f, Env.m_debugTime);
+        Player.m_localPlayer.transform.position = new Vector3(5f, 0f, 60f);
+        Run(2f);
+        Assert.InRange(Env.m_debugTime, 0.27f, 0.31f);
+        Run(2.1f);
+        Assert.False(Env.m_debugTimeOfDay);
+        Assert.InRange(Env.GetDayFraction(), 0.08f, 0.1f);
+    }
+
+    [Fact]
+    public void GameplayKeepsTheRealClockUnlessItFollowsTheRune() {
+        StartAtNight("GarneRiaSunRune");
+        Engrave(Sun, new Vector3(5f, 0f, 5f));
+        Run(4.2f);
+        Assert.Equal(0.5f, Env.m_debugTime);
+        Assert.InRange(Env.GetDayFraction(), 0.08f, 0.1f);
+        Assert.NotEqual("$msg_newday", Centre);
+        ZNet.instance.SetNetTime(3778.01); // real morning comes in 2 s
+        Run(3f);
+        Assert.Equal("$msg_newday", Centre);
+        Assert.Equal(0.5f, Env.m_debugTime);
+
+        Setting<float>(Guid, "General", "Time of day inside").Value = 0.35f;
+        Run(0.1f);
+        Assert.Equal(0.35f, Env.m_debugTime);
+        Assert.InRange(Env.GetDayFraction(), 0.25f, 0.26f);
+        Setting<bool>(Guid, "General", "Gameplay follows the rune").Value = true;
+        Run(0.1f);
+        Assert.Equal((0.5f, 0.5f), (Env.m_debugTime, Env.GetDayFraction()));
+    }
+
+    [Fact]
+    public void ADebugTimeSetByAnotherIsNeverTakenOver() {
+        StartAtNight("GarneRiaSunRune");
+        Env.m_debugTimeOfDay = true; Env.m_debugTime = 0.1f;
+        Engrave(Sun, new Vector3(5f, 0f, 5f));
+        Run(1f);
+        Assert.Equal(0.1f, Env.m_debugTime);
+        Env.m_debugTimeOfDay = false;
+        Run(4.2f);
+        Assert.Equal(0.5f, Env.m_debugTime);
+        Env.m_debugTime = 0.9f;
+        Run(1f);
+        Player.m_localPlayer.transform.position = new Vector3(5f, 0f, 60f);
+        Run(5f);
+        Assert.Equal((true, 0.9f), (Env.m_debugTimeOfDay, Env.m_debugTime));
+    }
+
+    [Fact]
+    public void SwitchedOffWrongGarneRiaOrUnloadedItLetsTheSkyGo() {
+        Saved(Guid, "General", "Enabled", false);
+        Start("GarneRiaSunRune");
+        Assert.True(Logged("Sun Rune is OFF on this game instance."));
+        Assert.DoesNotContain(Table, p => p.name == Sun);
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+
+        Stop();
+        GameHost.LoadPlugins("GarneRia");
+        GarneRiaVersion("1.6.0");
+        Start("GarneRiaSunRune");
+        Assert.True(Logged("Setup failed - the Sun Rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
+        Assert.DoesNotContain(Table, p => p.name == Sun);
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+
+        Stop();
+        Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
+        GameHost.LoadPlugins("GarneRia");
+        GarneRiaVersion("1.6.0");
+        StartAtNight("GarneRiaSunRune");
+        Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+        GameObject sun = Table.Single(p => p.name == Sun);
+        Engrave(Sun, new Vector3(5f, 0f, 5f));
+        Run(4.2f);
+        Assert.True(Env.m_debugTimeOfDay);
+        UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
+        Assert.False(Env.m_debugTimeOfDay);
+        Assert.DoesNotContain(sun, Table);
+        Assert.DoesNotContain(sun, CustomContentSetupHandler.RegisteredNonItemPrefabs);
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+    }
+
+    [Fact]
+    public void AnErrorInTheDaylightHookSwitchesItOffForTheSession() {
+        StartAtNight("GarneRiaSunRune");
+        Engrave(Sun, new Vector3(5f, 0f, 5f));
+        Run(4.2f);
+        Player player = Player.m_localPlayer;
+        Player.m_localPlayer = new Player(); // a local player left without a body
+        Frames(1);
+        Assert.Equal(1, Count("Sun Rune daylight disabled for this session after an error: System.NullReferenceException"));
+        Assert.False(Env.m_debugTimeOfDay);
+        Player.m_localPlayer = player;
+        Run(2f);
+        Assert.False(Env.m_debugTimeOfDay);
+        Assert.Equal(1, Count("Sun Rune daylight disabled"));
     }
 }

@@ -134,15 +134,12 @@ public class EnvMan : MonoBehaviour {
         return f < 0.5f ? f / 0.15f * 0.25f : 0.75f + (f - 0.85f) / 0.15f * 0.25f;
     }
 
-    /// <summary>As the game: crossing into the morning or the evening plays the biome's time-of-day triggers.</summary>
+    /// <summary>As the game: crossing into the morning greets the new day.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateTriggers(float oldDayFraction, float newDayFraction, Heightmap.Biome biome, float dt) {
         if (Player.m_localPlayer == null || biome == Heightmap.Biome.None) return;
-        if (oldDayFraction > 0.2f && oldDayFraction < 0.25f && newDayFraction > 0.25f && newDayFraction < 0.3f) OnMorning(biome);
-        if (oldDayFraction > 0.7f && oldDayFraction < 0.75f && newDayFraction > 0.75f && newDayFraction < 0.8f) OnEvening(biome);
+        if (oldDayFraction > 0.2f && oldDayFraction < 0.25f && newDayFraction > 0.25f && newDayFraction < 0.3f) Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$msg_newday");
     }
-    private void OnMorning(Heightmap.Biome biome) { }
-    private void OnEvening(Heightmap.Biome biome) { }
 
     private void UpdateEnvironment(long seconds, BiomeSector sector) {
         string forced = GetEnvironmentOverride();
