@@ -7,6 +7,7 @@ using HarmonyLib;
 using UnityEngine;
 using ValheimMod;
 using FortressSide = LanvaLio.FortressPlugin.ArchSide;
+using FortressStyle = LanvaLio.FortressPlugin.RockStyle;
 using Xunit;
 
 public class LanvaLioTests : GameTest {
@@ -196,6 +197,93 @@ public class LanvaLioTests : GameTest {
         Assert.Equal(1, Count("A fortress raised by an older version of the add-on was restored whole in the new rock shape."));
         Assert.Equal(Enumerable.Repeat(120f, 173), Health(fortress));   // whole at the block health set now
         Assert.True(fortress.transform.Find("Rock_003").GetComponent<MeshRenderer>().enabled);
+    }
+
+    [Fact]
+    public void TheRockStyleGivesTheFortressAndItsIconThatRocksLook() {
+        Start("LanvaLio");
+        Material[] Look() => ZNetScene.instance.GetPrefab("garneria_fortress_short").transform.Find("Rock_000").GetComponent<MeshRenderer>().sharedMaterials;
+        Color IconColour() => RunePiece.m_icon.texture.GetPixel(30, 40);
+        Assert.Equal(("rock_heath (Stone Fortress)", "rock_moss"), (Look()[0].name, Look()[1].name));
+        Assert.Equal(4f * 10f / 59f, Look()[0].GetTextureScale("_MainTex").x, 4);
+        Color megalith = IconColour();
+        Assert.True(megalith.r > megalith.b + 0.2f);   // the heath rock's warm sand
+
+        Setting<FortressStyle>(Guid, "General", "Rock style").Value = FortressStyle.Arch;
+        Assert.Equal(("rock_ashlands (Stone Fortress)", "rock_ashlands (Stone Fortress)"), (Look()[0].name, Look()[1].name));
+        Assert.True(IconColour().r < megalith.r - 0.2f);   // the dark Ashlands rock
+
+        Setting<FortressStyle>(Guid, "General", "Rock style").Value = FortressStyle.Capstone;
+        Assert.Equal(("rock_mountain (Stone Fortress)", "rock_moss"), (Look()[0].name, Look()[1].name));
+        Assert.Equal(2f * 10f / 11f, Look()[0].GetTextureScale("_MainTex").x, 4);
+        Assert.Empty(Lines(LogLevel.Warning | LogLevel.Error));
+
+        Stop();
+        Start("LanvaLio");
+        ZNetScene.instance.m_prefabs.RemoveAll(p => p.name == "cliff_ashlands3_Arch_1");
+        Setting<FortressStyle>(Guid, "General", "Rock style").Value = FortressStyle.Arch;
+        Assert.Equal(new[] { "The Arch rock was not found; using the Capstone's look." }, Lines(LogLevel.Warning | LogLevel.Error));
+        Assert.Equal(("rock_mountain (Stone Fortress)", "rock_mountain (Stone Fortress)"), (Look()[0].name, Look()[1].name));
+    }
+
+    [Fact]
+    public void SwitchedOffOrUnloadedItLeavesTheGameAsItWas() {
+        Saved(Guid, "General", "Enabled", false);
+        Start("LanvaLio");
+        Assert.True(Logged("Stone Fortress is OFF on this game instance."));
+        Assert.DoesNotContain(Table, p => p.name == Rune);
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+
+        Stop();
+        GameHost.LoadPlugins("GarneRia");
+        AccessTools.Property(typeof(BepInEx.BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version("1.6.0"));
+        Start("LanvaLio");
+        Assert.True(Logged("Setup failed - the Stone Fortress rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
+        Assert.DoesNotContain(Table, p => p.name == Rune);
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+
+        Stop();
+        Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
+        GameHost.LoadPlugins("GarneRia");
+        AccessTools.Property(typeof(BepInEx.BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version("1.6.0"));
+        Start("LanvaLio");
+        Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+        GameObject rune = Table.Single(p => p.name == Rune);
+        UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
+        Assert.DoesNotContain(rune, Table);
+        Assert.DoesNotContain(ZNetScene.instance.m_prefabs, p => p != null && (p.name == Rune || p.name.StartsWith("garneria_fortress_")));
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+    }
+
+    [Fact]
+    public void TheFourFortressesAreBuiltAlikeEachRunWithTheirWallsTwoMetresThick() {
+        Start("LanvaLio");
+        string registered = Lines(LogLevel.Info).Single(l => l.StartsWith("Stone Fortress registered"));
+        string Layout(string line) => line.Substring(0, line.IndexOf(", built in"));
+        Assert.StartsWith("Stone Fortress registered (138 / 138 / 173 / 173 chunks, layout checksum ", registered);
+        string[] names = { "long", "short", "long_roof", "short_roof" };
+        Assert.Equal(new[] { 138, 138, 173, 173 }, names.Select(n => ZNetScene.instance.GetPrefab("garneria_fortress_" + n).transform.childCount));
+
+        // Each variant's outer wall faces stand 2 m beyond the 12 x 8 m hall: a no-build area reaching 10 cm past the
+        // far wall's outer face refuses the spot, one stopping 10 cm short of it does not.
+        Prepare(new Vector3(20f, 0f, 20f));
+        var location = new GameObject("Ruin", typeof(Location)).GetComponent<Location>();
+        location.m_exteriorRadius = 1f;
+        foreach ((FortressSide side, float depth) in new[] { (FortressSide.Long, 12f), (FortressSide.Short, 16f) })
+            foreach (bool roof in new[] { false, true }) {
+                Setting<FortressSide>(Guid, "General", "Gateway in the").Value = side;
+                Setting<bool>(Guid, "General", "Roof").Value = roof;
+                location.transform.position = new Vector3(20f, 0f, 20f + depth + 0.9f);
+                Frames(1);
+                Assert.Equal(Player.PlacementStatus.NoBuildZone, Status);
+                location.transform.position = new Vector3(20f, 0f, 20f + depth + 1.1f);
+                Frames(1);
+                Assert.Equal(Player.PlacementStatus.Valid, Status);
+            }
+
+        Stop();
+        Start("LanvaLio");
+        Assert.Equal(Layout(registered), Layout(Lines(LogLevel.Info).Last(l => l.StartsWith("Stone Fortress registered"))));
     }
 
     private static GameObject Ward(Vector3 at, float radius) {
