@@ -165,6 +165,7 @@ public sealed class Mesh : Object {
     /// <summary>Every submesh's triangles, one after another.</summary>
     public int[] triangles { get { var all = new List<int>(); foreach (int[] s in m_submeshes) all.AddRange(s); return all.ToArray(); } set { m_submeshes = new[] { (int[])value.Clone() }; } }
     public int vertexCount => m_vertices.Length;
+    public bool isReadable => true;
     public Rendering.IndexFormat indexFormat { get; set; }
     public int subMeshCount { get => m_submeshes.Length; set { var s = new int[value][]; for (int i = 0; i < value; i++) s[i] = i < m_submeshes.Length ? m_submeshes[i] : new int[0]; m_submeshes = s; } }
     public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();

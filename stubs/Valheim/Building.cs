@@ -25,6 +25,7 @@ public class Piece : MonoBehaviour {
     public PieceCategory m_category;
     public string m_usage = "";
     public Requirement[] m_resources = new Requirement[0];
+    public EffectList m_placeEffect = new EffectList();
     public Heightmap.Biome m_onlyInBiome;
     public ComfortGroup m_comfortGroup;
     public int m_comfort;

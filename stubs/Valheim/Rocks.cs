@@ -157,6 +157,8 @@ internal static class VanillaRocks {
         pillar.AddComponent<Destructible>().m_spawnWhenDestroyed = pillarFrac;
         GameObject arch = Rock("cliff_ashlands3_Arch_1", new Vector3(20f, 12f, 6f), 1, ash);
         scene.m_prefabs.AddRange(new[] { widestone, frac, pillar, pillarFrac, arch });
+        // The Waystone: a standing stone, its long side along its local z.
+        scene.m_prefabs.Add(Rock("MountainGraveStone01", new Vector3(0.8f, 2.6f, 1.6f), 1, grey));
     }
 
     private static GameObject Effect(string name) {
