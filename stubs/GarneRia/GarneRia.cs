@@ -3,6 +3,7 @@
 // unlocking, energy costs, the vanilla rocks it turns into rune pieces, and engraving (the player placing a piece
 // from the Rune Focus table).
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
@@ -132,7 +133,8 @@ namespace ValheimMod {
         public static bool isUnlocked(Player player, Piece piece) => !isUnlockable(piece) || (player != null && player.IsRecipeKnown(piece.m_name));
     }
 
-    /// <summary>A piece's settings: the runic energy engraving it takes, under its config name.</summary>
+    /// <summary>A piece's settings: the runic energy engraving it takes, under its config name. Any config answers the cost of
+    /// any piece (its own config's, none for a piece without one).</summary>
     public class GarneriaPieceConfig {
         internal static readonly Dictionary<string, GarneriaPieceConfig> s_configs = new Dictionary<string, GarneriaPieceConfig>();
         private static readonly Dictionary<string, float> s_defaultCosts = new Dictionary<string, float> {
@@ -149,12 +151,12 @@ namespace ValheimMod {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public float getEnergyCost(Piece piece) => energyCost.Value;
+        public float getEnergyCost(Piece piece) => For(piece)?.energyCost.Value ?? 0f;
 
         internal static GarneriaPieceConfig For(Piece piece) => s_configs.TryGetValue(ValheimMod.PrefabName(piece.gameObject), out GarneriaPieceConfig c) ? c : null;
     }
 
-    /// <summary>The vanilla rocks GarneRia engraves: the Waystone and the Capstone.</summary>
+    /// <summary>The vanilla rocks GarneRia engraves: the Waystone, the Capstone, the Megalith and the Arch.</summary>
     public class BoulderSetupHandler {
         /// <summary>Run once the scene and the item database exist: the rocks become rune pieces in the Rune Focus table.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -163,6 +165,10 @@ namespace ValheimMod {
             if (waystone != null) CustomContentSetupHandler.AddRunePiece(waystone, "$piece_garneria_waystone", "garneria_stone_waystone", new Color(0.5f, 0.7f, 1f), Heightmap.Biome.Meadows);
             GameObject capstone = ZNetScene.instance?.GetPrefab("widestone");
             if (capstone != null) CustomContentSetupHandler.AddRunePiece(capstone, "$piece_garneria_capstone", "garneria_stone_capstone", new Color(0.9f, 0.7f, 0.4f), Heightmap.Biome.Meadows);
+            GameObject megalith = ZNetScene.instance?.GetPrefab("HeathRockPillar");
+            if (megalith != null) CustomContentSetupHandler.AddRunePiece(megalith, "$piece_garneria_megalith", "garneria_stone_megalith", new Color(0.85f, 0.75f, 0.5f), Heightmap.Biome.Plains);
+            GameObject arch = ZNetScene.instance?.GetPrefab("cliff_ashlands3_Arch_1");
+            if (arch != null) CustomContentSetupHandler.AddRunePiece(arch, "$piece_garneria_arch", "garneria_stone_arch", new Color(0.45f, 0.2f, 0.15f), Heightmap.Biome.AshLands);
         }
 
         /// <summary>The summoning circle GarneRia lays around an engraved stone.</summary>
@@ -182,7 +188,7 @@ namespace ValheimMod {
             __state = -1f;
             ItemDrop.ItemData focus = __instance.GetRightItem();
             if (focus == null || focus.m_shared.m_name != CustomContentSetupHandler.RuneFocusName || !focus.m_shared.m_buildPieces.m_pieces.Contains(piece.gameObject)) return true;
-            float cost = GarneriaPieceConfig.For(piece)?.getEnergyCost(piece) ?? 0f;
+            float cost = GarneriaPieceConfig.s_configs.Values.FirstOrDefault()?.getEnergyCost(piece) ?? 0f;
             if (!UnlockManager.isUnlocked(__instance, piece)) ValheimMod.Log.LogInfo(piece.m_name + " is not unlocked yet.");
             else if (focus.m_durability < cost) ValheimMod.Log.LogInfo("Not enough runic energy for " + piece.m_name + ": " + cost + " needed, " + focus.m_durability + " held.");
             else { __state = cost; PlayerPlacing = true; return true; }

@@ -11,8 +11,10 @@ public static class VanillaPrefabs {
     /// <summary>A new prefab: an object under the inactive holder with the given components.</summary>
     public static GameObject Prefab(string name, params Type[] components) {
         if (s_holder == null) { s_holder = new GameObject("_VanillaPrefabs"); s_holder.SetActive(false); Object.DontDestroyOnLoad(s_holder); }
-        var go = new GameObject(name, components);
+        // Under the holder before the components come, so none of them wakes.
+        var go = new GameObject(name);
         go.transform.SetParent(s_holder.transform, false);
+        foreach (Type t in components) go.AddComponent(t);
         return go;
     }
 
@@ -50,6 +52,13 @@ public static class VanillaPrefabs {
         scene.m_prefabs.Add(zoneCtrl);
         scene.m_prefabs.Add(Creature("Greydwarf", "$enemy_greydwarf", 40f, resin));
         VanillaRocks.Fill(scene, db);
+        VanillaStaffs.Fill(scene, db);
+        // Wildlife that flees, and a boar that fights back and can be tamed.
+        GameObject deer = Creature("Deer", "$enemy_deer", 10f, resin, typeof(AnimalAI));
+        deer.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
+        GameObject boar = Creature("Boar", "$enemy_boar", 10f, resin, typeof(MonsterAI), typeof(Tameable));
+        boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
+        scene.m_prefabs.Add(deer); scene.m_prefabs.Add(boar);
     }
 
     public static GameObject Item(string name, string sharedName, int maxStack) {
@@ -59,9 +68,11 @@ public static class VanillaPrefabs {
         return go;
     }
 
-    private static GameObject Creature(string name, string hoverName, float health, GameObject drop) {
+    private static GameObject Creature(string name, string hoverName, float health, GameObject drop, params Type[] more) {
         GameObject go = Prefab(name, typeof(ZNetView), typeof(Character), typeof(CharacterDrop), typeof(CapsuleCollider));
+        foreach (Type t in more) go.AddComponent(t);
         go.layer = 9; // the game's "character" layer
+        go.GetComponent<CapsuleCollider>().center = Vector3.up;
         Character c = go.GetComponent<Character>();
         c.m_name = hoverName; c.m_health = health;
         go.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = drop, m_amountMin = 1, m_amountMax = 1 });
