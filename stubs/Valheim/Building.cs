@@ -26,7 +26,6 @@ public class Piece : MonoBehaviour {
     public PieceCategory m_category;
     public string m_usage = "";
     public Requirement[] m_resources = new Requirement[0];
-    public EffectList m_placeEffect = new EffectList();
     public CraftingStation m_craftingStation;
     public Heightmap.Biome m_onlyInBiome;
     public ComfortGroup m_comfortGroup;
