@@ -1,17 +1,24 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using ValheimMod;
 using ValheimMod.Monobehaviours;
 using Xunit;
+using Object = UnityEngine.Object;
 
 public class GarneRiaFishingRuneTests : GameTest {
     private const string Guid = "cylevel.GarneRiaFishingRune", General = "General", Rune = "garneria_FishingRune";
     private static readonly string[] Biomes = { "Meadows", "BlackForest", "Swamp", "Mountain", "Plains", "Ocean", "Mistlands", "AshLands", "DeepNorth" };
     private static readonly int LastRelease = "cylevel_FishingRune_lastRelease".GetStableHashCode();
     private static readonly Vector3 Spot = new Vector3(10f, 0f, 10f);
+    private static List<GameObject> Table => ObjectDB.instance.GetItemPrefab("RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+    private static bool Patched => Harmony.GetAllPatchedMethods().Any(m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+    private static void GarneRiaVersion(string v) => AccessTools.Property(typeof(BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(v));
 
     private static List<Fish> FishNear(Vector3 at, float r = 21f) => Fish.Instances.OfType<Fish>().Where(f => Utils.DistanceXZ(f.transform.position, at) <= r).ToList();
     private static string Kind(Fish f) => f.GetComponent<ZNetView>().GetPrefabName();
@@ -28,10 +35,15 @@ public class GarneRiaFishingRuneTests : GameTest {
 
     [Fact]
     public void TenFishingRunesAreEngravedFromTheRuneFocus() {
+        Saved(Guid, "Ocean Fishing Rune", "In build menu", false);
         Start("GarneRiaFishingRune");
         Assert.True(Logged("Fishing Runes registered (10 runes)"));
-        List<string> table = RuneFocus(4).m_shared.m_buildPieces.m_pieces.Select(p => p.name).ToList();
-        Assert.Equal(new[] { Rune }.Concat(Biomes.Select(b => Rune + "_" + b)), table.Skip(table.IndexOf("garneria_CanopyRune") + 1).Take(10));
+        RuneFocus(4);
+        List<string> table = Table.Select(p => p.name).ToList();
+        Assert.Equal(new[] { Rune }.Concat(Biomes.Where(b => b != "Ocean").Select(b => Rune + "_" + b)), table.Skip(table.IndexOf("garneria_CanopyRune") + 1).Take(9));
+        Assert.DoesNotContain(Rune + "_Ocean", table);
+        Assert.Contains(CustomContentSetupHandler.RegisteredNonItemPrefabs, p => p.name == Rune + "_Ocean");
+        Assert.NotNull(ZNetScene.instance.GetPrefab(Rune + "_Ocean"));
         Piece swamp = ZNetScene.instance.GetPrefab(Rune + "_Swamp").GetComponent<Piece>();
         Assert.Equal("Swamp Fishing Rune", swamp.m_name);
         Assert.EndsWith("stocked with the fish of the Swamp: Giant herring.", swamp.m_description);
@@ -86,5 +98,81 @@ public class GarneRiaFishingRuneTests : GameTest {
         Run(8f);
         Assert.Equal((2, 1), (FishNear(Spot).Count, Splashes));
         Assert.Equal(2f, glyph.intensity, 3);
+    }
+
+    [Fact]
+    public void SwitchedOffOrOnAnUntestedGarneRiaNothingIsRegisteredAndUnloadingTakesTheRunesAway() {
+        Saved(Guid, General, "Enabled", false);
+        Start("GarneRiaFishingRune");
+        Assert.True(Logged("Fishing Runes are OFF on this game instance."));
+        Assert.DoesNotContain(Table, p => p.name.StartsWith(Rune));
+        Assert.False(Patched);
+
+        Stop();
+        GameHost.LoadPlugins("GarneRia");
+        GarneRiaVersion("1.6.0");
+        Start("GarneRiaFishingRune");
+        Assert.True(Logged("Setup failed - the Fishing Runes will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
+        Assert.DoesNotContain(Table, p => p.name.StartsWith(Rune));
+        Assert.False(Patched);
+
+        Stop();
+        Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
+        GameHost.LoadPlugins("GarneRia");
+        GarneRiaVersion("1.6.0");
+        Start("GarneRiaFishingRune");
+        Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+        Assert.Equal(10, Table.Count(p => p.name.StartsWith(Rune)));
+        Assert.True(Patched);
+
+        Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
+        Assert.DoesNotContain(Table, p => p.name.StartsWith(Rune));
+        Assert.DoesNotContain(CustomContentSetupHandler.RegisteredNonItemPrefabs, p => p.name.StartsWith(Rune));
+        Assert.False(Patched);
+    }
+
+    [Fact]
+    public void SpeciesFallBackFromTheListToTheBiomeToTheCaveFish() {
+        Begin(5f, 6);
+        Setting<string>(Guid, "Fishing Rune", "Species").Value = "Fish3, Salmon";
+        Setting<string>(Guid, "Swamp Fishing Rune", "Species").Value = "Salmon";
+        Vector3 swamp = Spot + new Vector3(50f, 0f, 0f), mountain = Spot + new Vector3(100f, 0f, 0f);
+        Engrave(Rune, Spot);
+        Engrave(Rune + "_Swamp", swamp);
+        Engrave(Rune + "_Mountain", mountain);
+        Run(20f);
+        Assert.Equal(new[] { "Fish3" }, FishNear(Spot).Select(Kind).Distinct());
+        Assert.Equal(new[] { "Fish6" }, FishNear(swamp).Select(Kind).Distinct());
+        Assert.Equal(new[] { "Fish4_cave" }, FishNear(mountain).Select(Kind).Distinct());
+        Assert.Equal(1, Count("Fishing Rune Species: Salmon is not a fish prefab and is ignored."));
+        Assert.Equal(1, Count("Swamp Fishing Rune Species: Salmon is not a fish prefab and is ignored; releasing the rune's usual fish instead."));
+    }
+
+    [Fact]
+    public void ARuneCountsOnlyItsOwnKindsInReachEvenWhenTheyRoam() {
+        Begin(5f, 2);
+        Vector3 swamp = Spot + new Vector3(50f, 0f, 0f), under = new Vector3(0f, 25f, 0f);
+        GameObject perch = ZNetScene.instance.GetPrefab("Fish1");
+        foreach (Vector3 at in new[] { Spot, swamp }) foreach (float x in new[] { -3f, 3f }) Object.Instantiate(perch, at + under + new Vector3(x, 0f, 0f), Quaternion.identity);
+        FishNear(Spot).First().transform.position += new Vector3(-30f, 0f, 0f); // roams off, at home in the plain rune's reach
+        Engrave(Rune, Spot);
+        Engrave(Rune + "_Swamp", swamp);
+        Run(30f);
+        Assert.Equal(new[] { "Fish1", "Fish1", "Fish1", "Fish1", "Fish6", "Fish6" }, Fish.Instances.OfType<Fish>().Select(Kind).OrderBy(k => k));
+    }
+
+    [Fact]
+    public void WaterTooShallowForTheKindWarnsOnce() {
+        Begin(5f, 6);
+        Setting<string>(Guid, "Fishing Rune", "Species").Value = "Fish3";
+        ZoneSystem.instance.m_waterLevel = 3f; // deep enough for Perch and Pike, not for Tuna
+        Vector3 meadows = Spot + new Vector3(50f, 0f, 0f);
+        Engrave(Rune, Spot);
+        Engrave(Rune + "_Meadows", meadows);
+        Run(40f);
+        Assert.Empty(FishNear(Spot).Where(f => Kind(f) == "Fish3"));
+        Assert.NotEmpty(FishNear(meadows));
+        Assert.All(FishNear(meadows), f => Assert.InRange(3f - f.transform.position.y, 1.5f, 2.7f));
+        Assert.Equal(1, Count("A Fishing Rune at 10, 10 found no open water deep enough for its fish"));
     }
 }
