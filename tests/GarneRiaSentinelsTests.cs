@@ -57,4 +57,68 @@ public class GarneRiaSentinelsTests : GameTest {
         Assert.True(near.IsDead());
         Assert.Equal(40f, far.GetHealth());
     }
+
+    private static GameObject FireSentinel() {
+        Setting<float>(Guid, "Fire sentinel", "Fire damage").Value = 10f;
+        Setting<float>(Guid, "Fire sentinel", "Physical damage").Value = 5f;
+        Frames(1);
+        RuneFocus(2);
+        return Engrave(Sentinels[0], new Vector3(0f, 0f, 5f));
+    }
+
+    [Fact]
+    public void SentinelShotsPassThroughFriendsAndOtherShotsAreUntouched() {
+        Start("GarneRiaSentinels");
+        GameObject sentinel = FireSentinel();
+        Player player = Player.m_localPlayer;
+        player.transform.position = new Vector3(0f, 0f, 12f);
+        var wall = new GameObject("wall", typeof(ZNetView), typeof(BoxCollider), typeof(WearNTear));
+        wall.layer = LayerMask.NameToLayer("piece");
+        wall.transform.position = new Vector3(0f, 0f, 16f);
+        wall.GetComponent<BoxCollider>().size = new Vector3(4f, 4f, 0.3f);
+        var shield = new GameObject("shield", typeof(ShieldGenerator)).GetComponent<ShieldGenerator>();
+        shield.transform.position = sentinel.transform.position;
+        shield.m_radius = 8f;
+        Character dwarf = Spawn("Greydwarf", new Vector3(0f, 0f, 20f));
+        Run(1.8f);
+        Assert.Equal(25f, dwarf.GetHealth());
+        Assert.Equal((10f, 100f), (player.GetHealth(), wall.GetComponent<WearNTear>().GetHealth()));
+
+        void Fireball() {
+            GameObject shot = Object.Instantiate(ZNetScene.instance.GetPrefab("Imp_fireball_projectile"), new Vector3(5f, 1f, 12f), Quaternion.identity);
+            shot.GetComponent<Projectile>().Setup(null, new Vector3(-20f, 0f, 0f), 0f, new HitData { m_damage = new HitData.DamageTypes { m_fire = 4f } }, null, null);
+            Run(0.5f);
+        }
+        Fireball();
+        Assert.Equal(10f, player.GetHealth());
+        Object.Destroy(shield.gameObject);
+        Fireball();
+        Assert.Equal(6f, player.GetHealth());
+        wall.GetComponent<WearNTear>().Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 30f } });
+        wall.GetComponent<WearNTear>().Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 30f }, m_hitType = (HitData.HitType)150 });
+        player.Damage(new HitData { m_damage = new HitData.DamageTypes { m_fire = 3f }, m_hitType = (HitData.HitType)150 });
+        Assert.Equal((6f, 70f), (player.GetHealth(), wall.GetComponent<WearNTear>().GetHealth()));
+    }
+
+    [Fact]
+    public void OnlyCreaturesThatFightBackAndAreNotBeingTamedAreTargets() {
+        Start("GarneRiaSentinels");
+        FireSentinel();
+        Character deer = Spawn("Deer", new Vector3(0f, 0f, 12f)), tamed = Spawn("Boar", new Vector3(2f, 0f, 14f)), taming = Spawn("Boar", new Vector3(-2f, 0f, 16f));
+        tamed.GetComponent<Tameable>().m_tamingTime = 0.1f;
+        tamed.GetComponent<Tameable>().OnConsumedItem(null);
+        taming.GetComponent<Tameable>().OnConsumedItem(null);
+        Run(3f);
+        Assert.True(tamed.IsTamed());
+        Assert.Equal(new[] { 10f, 10f, 10f }, new[] { deer, tamed, taming }.Select(c => c.GetHealth()));
+        Setting<bool>(Guid, "General", "Shoot wildlife").Value = true;
+        Run(3f);
+        Assert.True(deer.IsDead());
+        Assert.Equal(10f, taming.GetHealth());
+        Setting<bool>(Guid, "General", "Spare creatures being tamed").Value = false;
+        Run(3f);
+        Assert.True(taming.IsDead());
+        Assert.Equal(10f, tamed.GetHealth());
+        Assert.Equal(10f, Player.m_localPlayer.GetHealth());
+    }
 }
