@@ -54,6 +54,18 @@ public class Piece : MonoBehaviour {
     }
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0L;
+    /// <summary>As the game: a removed piece drops what it cost, in stacks; a third of it (at least one) if no player built it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropResources(HitData hitData = null) {
+        foreach (Requirement req in m_resources) {
+            if (req.m_resItem == null || !req.m_recover) continue;
+            int amount = IsPlacedByPlayer() ? req.m_amount : Mathf.Max(1, req.m_amount / 3);
+            for (int stack; amount > 0; amount -= stack) {
+                stack = Mathf.Min(amount, req.m_resItem.m_itemData.m_shared.m_maxStackSize);
+                Object.Instantiate(req.m_resItem.gameObject, transform.position + Vector3.up, Quaternion.identity).GetComponent<ItemDrop>().m_itemData.m_stack = stack;
+            }
+        }
+    }
     /// <summary>The ghost's red look when the spot is not valid.</summary>
     public void SetInvalidPlacementHeightlight(bool enabled) => m_invalidPlacementHeightlight = enabled;
     public bool IsInvalidPlacementHeightlight() => m_invalidPlacementHeightlight;
@@ -70,6 +82,14 @@ public class PieceTable : MonoBehaviour {
 
 public class WearNTear : MonoBehaviour, IDestructible {
     public float m_health = 100f;
+    private float m_createTime;
+    /// <summary>Called when a player has just built the piece: it counts as standing from the start.</summary>
+    public void OnPlaced() => m_createTime = -1f;
+    /// <summary>As the game: a piece taken down drops its resources and is gone for good.</summary>
+    public void Remove(bool blockDrop = false) {
+        if (!blockDrop) GetComponent<Piece>()?.DropResources();
+        ZNetScene.instance.Destroy(gameObject);
+    }
     public float GetHealth() { ZNetView nview = GetComponent<ZNetView>(); return nview != null && nview.IsValid() ? nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health; }
 
     /// <summary>As the game: the hit's damage comes off the health kept in the ZDO; at none left the piece breaks.</summary>
