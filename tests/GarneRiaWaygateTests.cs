@@ -1,9 +1,15 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
+using XPortal;
+using XPortal.RPC;
 using Xunit;
+using Object = UnityEngine.Object;
 
 public class GarneRiaWaygateTests : GameTest {
     private const string Guid = "cylevel.GarneRiaWaygate", Rune = "garneria_waygate";
@@ -24,6 +30,25 @@ public class GarneRiaWaygateTests : GameTest {
     private static Player.PlacementStatus Status => Traverse.Create(Player.m_localPlayer).Field<Player.PlacementStatus>("m_placementStatus").Value;
     private static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 0.01f, "expected " + expected + ", got " + actual);
     private static void Turned(float yaw, Quaternion actual) => Assert.True(Mathf.Abs(Mathf.Repeat(actual.eulerAngles.y - yaw + 180f, 360f) - 180f) < 0.1f, "expected yaw " + yaw + ", got " + actual.eulerAngles);
+    private static ZDOID Id(GameObject go) => Zdo(go).m_uid;
+    private static string Message => MessageHud.instance.m_messageCenterText.text;
+    private static GameObject Built(string prefab, Vector3 at) {
+        GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+        go.GetComponent<Piece>().SetCreator(Player.m_localPlayer.GetPlayerID(), Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID);
+        return go;
+    }
+    /// <summary>A portal built by hand far away and known to XPortal under the name given.</summary>
+    private static GameObject KnownPortal(string name, Vector3 at, ZDOID target = default) {
+        GameObject go = Built("portal_wood", at);
+        SendToServer.AddOrUpdateRequest(new KnownPortal(Id(go), at) { Name = name, Target = target });
+        return go;
+    }
+    private static KnownPortal Known(ZDOID id) => KnownPortalsManager.Instance.GetKnownPortalById(id);
+    /// <summary>Runs the frames up to the Waygate's next upkeep on the server (every 5 s).</summary>
+    private static void Upkeep() => Run((float)AccessTools.Field(AccessTools.TypeByName("GarneRiaWaygate.Crumbler"), "_next").GetValue(null) - Time.time + 0.05f);
+    private static GameObject Raise(Vector3 at) { Engrave(Rune, at); Frames(1); return Instances("portal_wood").Single(g => g.transform.position == at); }
+    private static void GarneRiaVersion(string v) => AccessTools.Property(typeof(BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(v));
+
     /// <summary>Starts with the Waygate (and the plugins named), on dry land, with a Rune Focus of 200 energy and the portal's recipe known.</summary>
     private static void StartOnLand(params string[] plugins) {
         Start(plugins.Length > 0 ? plugins : new[] { "GarneRiaWaygate" });
@@ -40,7 +65,8 @@ public class GarneRiaWaygateTests : GameTest {
         RuneFocus(quality: 2);
         Piece rune = RunePiece;
         Assert.Equal(rune.gameObject, RuneFocus().m_shared.m_buildPieces.m_pieces.Last());
-        Assert.NotNull(rune.m_icon);
+        Texture2D icon = rune.m_icon.texture; // the portal's icon with the workbench's in front of its lower right
+        Assert.Equal((128, new Color(0.45f, 0.3f, 0.15f), new Color(0.6f, 0.45f, 0.25f)), (icon.width, icon.GetPixel(30, 100), icon.GetPixel(100, 20)));
         Assert.Equal("Raises a portal with a workbench beside it. The portal is named \"Waygate\" and links with your portal of that name at home. Your previous Waygate crumbles.", rune.m_description);
         Setting<bool>(Guid, "General", "Workbench").Value = false;
         Setting<string>(Guid, "General", "Portal name").Value = "";
@@ -141,15 +167,153 @@ public class GarneRiaWaygateTests : GameTest {
         Player.m_localPlayer.SetPlayerName("Bo");
         string Raised(string setting, float z) {
             Setting<string>(Guid, "General", "Portal name").Value = setting;
-            Engrave(Rune, Spot + new Vector3(0f, 0f, z));
-            return Zdo(Instances("portal_wood").Last()).GetString(ZDOVars.s_tag);
+            return Zdo(Raise(Spot + new Vector3(0f, 0f, z))).GetString(ZDOVars.s_tag);
         }
         Assert.Equal("Bo gate", Raised(" {Player} gate ", 0f));
         Assert.Equal("Bo's far g", Raised("{player}'s far gate", 10f));
         Assert.Equal("Home Town", Raised("Home Town Gate", 20f));
         Assert.Equal(1, Count("is longer than the 10 characters"));
         Assert.Equal("", Raised("", 30f));
-        Assert.Equal("", Zdo(Instances("portal_wood").Last()).GetString("cylevel_waygate_tag"));
+        Assert.Equal("", Zdo(Instances("portal_wood").Single(g => g.transform.position.z == 30f)).GetString("cylevel_waygate_tag"));
         Assert.Equal("Waygate raised: name the portal to link it", MessageHud.instance.m_messageCenterText.text);
+    }
+
+    [Fact]
+    public void WithXPortalTheGateIsAnnouncedLeadsToTheDefaultPortalAndHomeIsAimedAtIt() {
+        StartOnLand("XPortal", "GarneRiaWaygate");
+        Setting<float>(Guid, "General", "Energy cost").Value = 0f;
+        Assert.True(Logged("XPortal found: Waygates lead to your XPortal default portal and are kept in its portal list."));
+        Assert.Equal("Raises a portal with a workbench beside it. It leads to your XPortal default portal, which is aimed back at it. Your previous Waygate crumbles.", RunePiece.m_description);
+        GameObject home = KnownPortal("Home", new Vector3(100f, 32f, 100f));
+        Setting<string>("yay.spikehimself.xportal", "General", "Default portal").Value = "Home";
+        ZDOID gate = Id(Raise(Spot));
+        Assert.Equal(("Waygate", "Waygate"), (Known(gate).Name, ZDOMan.instance.GetZDO(gate).GetString(ZDOVars.s_tag)));
+        Assert.Equal(gate, Known(Id(home)).Target);
+        Assert.Equal("Waygate raised: it leads to Home, and Home now leads here", Message);
+
+        Setting<bool>(Guid, "General", "Aim home at the new Waygate").Value = false;
+        Raise(Spot + new Vector3(0f, 0f, 20f));
+        Assert.Equal(gate, Known(Id(home)).Target);
+        Assert.Equal("Waygate raised: it leads to Home; pick it at Home to come back", Message);
+        Setting<string>("yay.spikehimself.xportal", "General", "Default portal").Value = "";
+        Raise(Spot + new Vector3(0f, 0f, 40f));
+        Assert.Equal("Waygate raised: choose where it leads in its portal list (you have no XPortal default portal)", Message);
+        Assert.Empty(Lines(LogLevel.Warning | LogLevel.Error));
+    }
+
+    [Fact]
+    public void WithoutXPortalTheGateLinksWithThePortalOfItsName() {
+        StartOnLand();
+        GameObject home = Built("portal_wood", new Vector3(100f, 32f, 100f));
+        Zdo(home).Set(ZDOVars.s_tag, "Waygate");
+        GameObject gate = Raise(Spot);
+        Assert.Equal((Id(gate), Id(home)), (Zdo(home).GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal), Zdo(gate).GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal)));
+    }
+
+    [Fact]
+    public void OnlyTheNewestWaygateStandsAndXPortalsPortalsFollowIt() {
+        StartOnLand("XPortal", "GarneRiaWaygate");
+        Setting<float>(Guid, "General", "Energy cost").Value = 0f;
+        Setting<string>("yay.spikehimself.xportal", "General", "Default portal").Value = "Home";
+        GameObject home = KnownPortal("Home", new Vector3(100f, 32f, 100f));
+        ZDOID first = Id(Raise(Spot));
+        GameObject shed = KnownPortal("Shed", new Vector3(-100f, 32f, 100f), first);
+        Upkeep();
+        Assert.NotNull(ZDOMan.instance.GetZDO(first)); // a lone Waygate stays
+        ZDOID second = Id(Raise(Spot + new Vector3(0f, 0f, 20f)));
+        Upkeep();
+        Assert.Null(ZDOMan.instance.GetZDO(first));
+        Assert.Single(Instances("piece_workbench"));
+        Assert.True(Logged("A previous Waygate at (0, 0) crumbled; its name is free for the newest one."));
+        Assert.False(KnownPortalsManager.Instance.ContainsId(first));
+        Assert.Equal((second, second), (Known(Id(home)).Target, Known(Id(shed)).Target));
+
+        Known(second).Name = "Camp"; SendToServer.AddOrUpdateRequest(Known(second)); // renamed by hand: kept for good
+        ZDOID third = Id(Raise(Spot + new Vector3(0f, 0f, 40f)));
+        Upkeep();
+        Assert.Equal(1L, ZDOMan.instance.GetZDO(second).GetLong("cylevel_waygate_released"));
+        Known(third).Name = ""; SendToServer.AddOrUpdateRequest(Known(third)); // XPortal cleared its name
+        Upkeep();
+        Assert.Equal(("Waygate", "Waygate"), (Known(third).Name, ZDOMan.instance.GetZDO(third).GetString(ZDOVars.s_tag)));
+        Assert.Equal(4, Instances("portal_wood").Count); // home, shed, the renamed one and the newest
+        Assert.Empty(Lines(LogLevel.Warning | LogLevel.Error));
+    }
+
+    [Fact]
+    public void WithoutXPortalTheFirstWaygateStaysUntilAHomeHoldsItsNameAndOnlyTheServerReplaces() {
+        StartOnLand();
+        Setting<float>(Guid, "General", "Energy cost").Value = 0f;
+        GameObject first = Raise(Spot), second = Raise(Spot + new Vector3(0f, 0f, 20f));
+        Upkeep();
+        Assert.Equal(2, Instances("portal_wood").Count);
+        GameObject home = Built("portal_wood", new Vector3(100f, 32f, 100f));
+        Zdo(home).Set(ZDOVars.s_tag, "Waygate");
+        Upkeep();
+        Assert.True(first == null);
+        Assert.Equal(2, Instances("portal_wood").Count);
+        Frames(1);
+        Assert.Equal(Id(second), Zdo(home).GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
+
+        Setting<bool>(Guid, "General", "Replace previous Waygate").Value = false;
+        Raise(Spot + new Vector3(0f, 0f, 40f));
+        Upkeep();
+        Assert.Equal(3, Instances("portal_wood").Count);
+        Stop();
+        StartClient("GarneRiaWaygate");
+        Ground(Spot); RuneFocus(quality: 2); Player.m_localPlayer.AddKnownPiece(PortalPiece);
+        Setting<float>(Guid, "General", "Energy cost").Value = 0f;
+        Raise(Spot); Raise(Spot + new Vector3(0f, 0f, 20f));
+        Built("portal_wood", new Vector3(100f, 32f, 100f)).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tag, "Waygate");
+        Upkeep();
+        Assert.Equal(3, Instances("portal_wood").Count);
+    }
+
+    [Fact]
+    public void ConjuredPiecesGiveNothingBackAndTheirWorkbenchNeedsNoRoof() {
+        StartOnLand();
+        Setting<float>(Guid, "General", "Energy cost").Value = 0f;
+        GameObject gate = Raise(Spot), bench = Instances("piece_workbench").Single();
+        GameObject ownPortal = Built("portal_wood", Spot + new Vector3(0f, 0f, 20f)), ownBench = Built("piece_workbench", Spot + new Vector3(5f, 0f, 20f));
+        Frames(1);
+        Assert.Equal((false, true), (bench.GetComponent<CraftingStation>().m_craftRequireRoof, ownBench.GetComponent<CraftingStation>().m_craftRequireRoof));
+        gate.GetComponent<WearNTear>().Remove(); bench.GetComponent<WearNTear>().Remove();
+        Assert.Empty(Object.FindObjectsOfType<ItemDrop>());
+        ownPortal.GetComponent<WearNTear>().Remove(); ownBench.GetComponent<WearNTear>().Remove();
+        var drops = Object.FindObjectsOfType<ItemDrop>().ToDictionary(d => d.name, d => d.m_itemData.m_stack);
+        Assert.Equal(new Dictionary<string, int> { { "FineWood(Clone)", 20 }, { "GreydwarfEye(Clone)", 10 }, { "SurtlingCore(Clone)", 2 }, { "Wood(Clone)", 10 } }, drops);
+
+        Setting<bool>(Guid, "General", "Workbench needs no roof").Value = false;
+        Raise(Spot + new Vector3(0f, 0f, 40f));
+        Frames(1);
+        Assert.True(Instances("piece_workbench").Single().GetComponent<CraftingStation>().m_craftRequireRoof);
+    }
+
+    [Fact]
+    public void SwitchedOffWrongGarneRiaOrUnloadedTheRuneIsGone() {
+        Saved(Guid, "General", "Enabled", false);
+        Start("GarneRiaWaygate");
+        Assert.True(Logged("Waygate is OFF."));
+        Assert.Null(RunePiece);
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+
+        Stop();
+        GameHost.LoadPlugins("GarneRia");
+        GarneRiaVersion("1.6.0");
+        Start("GarneRiaWaygate");
+        Assert.True(Logged("Setup failed - the Waygate rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
+        Assert.Null(RunePiece);
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+
+        Stop();
+        Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
+        GameHost.LoadPlugins("GarneRia");
+        GarneRiaVersion("1.6.0");
+        StartOnLand();
+        Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+        Assert.NotNull(RunePiece);
+        Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
+        Assert.Null(RunePiece);
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.Null(ZNetScene.instance.m_prefabs.Find(p => p.name == Rune));
     }
 }
