@@ -12,6 +12,9 @@ public class GarneRiaSentinelsTests : GameTest {
     private static readonly string[] Sentinels = { "garneria_sentinel_fire", "garneria_sentinel_frost", "garneria_sentinel_lightning", "garneria_sentinel_poison", "garneria_sentinel_spirit" };
     private static List<GameObject> Table => RuneFocus(2).m_shared.m_buildPieces.m_pieces;
 
+    // The add-on keeps its tuning in statics, as a plugin loaded once per game does; each test is a new game in this process.
+    public GarneRiaSentinelsTests() => typeof(GarneRiaSentinels.SentinelsPlugin).Assembly.GetType("GarneRiaSentinels.Tuning").GetField("_local", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+
     private static Character Spawn(string creature, Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab(creature), at, Quaternion.identity).GetComponent<Character>();
 
     [Fact]
@@ -120,5 +123,55 @@ public class GarneRiaSentinelsTests : GameTest {
         Assert.True(taming.IsDead());
         Assert.Equal(10f, tamed.GetHealth());
         Assert.Equal(10f, Player.m_localPlayer.GetHealth());
+    }
+
+    /// <summary>The host's settings as it sends them: version, element count, switch, range, wildlife, taming, cost, then per element.</summary>
+    private static ZPackage HostSettings(int version, int count, bool armed, float cost, bool offerPoison) {
+        var pkg = new ZPackage();
+        pkg.Write(version); pkg.Write(count); pkg.Write(armed); pkg.Write(30f); pkg.Write(false); pkg.Write(true); pkg.Write(cost);
+        for (int i = 0; i < count; i++) { pkg.Write(10f); pkg.Write(5f); pkg.Write(2f); pkg.Write(1); pkg.Write(1f); pkg.Write(i != 3 || offerPoison); }
+        return pkg;
+    }
+
+    [Fact]
+    public void ClientsUseTheHostsSettingsFromTheServerOnly() {
+        StartClient("GarneRiaSentinels");
+        ZRoutedRpc client = ZRoutedRpc.instance, server = client.m_remote;
+        var asked = new List<long>();
+        server.Register("cylevel_Sentinels_ConfigRequest", new Action<long>(asked.Add));
+        Frames(1);
+        Assert.Equal(new[] { client.m_id }, asked);
+
+        client.InvokeRoutedRPC(client.m_id, "cylevel_Sentinels_Config", HostSettings(2, 5, true, 5000f, false));
+        server.InvokeRoutedRPC(client.m_id, "cylevel_Sentinels_Config", HostSettings(1, 5, true, 5000f, false));
+        server.InvokeRoutedRPC(client.m_id, "cylevel_Sentinels_Config", HostSettings(2, 4, true, 5000f, false));
+        Frames(1);
+        Assert.False(Logged("host's sentinel settings"));
+        Assert.DoesNotContain(Table, p => p.name.StartsWith("garneria_sentinel_"));
+
+        server.InvokeRoutedRPC(client.m_id, "cylevel_Sentinels_Config", HostSettings(2, 5, true, 5000f, false));
+        Frames(1);
+        Assert.True(Logged("Using the host's sentinel settings."));
+        Assert.Equal(Sentinels.Where(n => n != Sentinels[3]), Table.Select(p => p.name).Where(n => n.StartsWith("garneria_sentinel_")));
+        Assert.Null(Engrave(Sentinels[0], new Vector3(0f, 0f, 5f)));
+        Assert.True(Logged("Not enough runic energy for Rune of the Sentinel: Fire: 1000 needed"));
+
+        server.InvokeRoutedRPC(client.m_id, "cylevel_Sentinels_Config", HostSettings(2, 5, false, 100f, true));
+        Frames(1);
+        Assert.True(Logged("The host has Sentinel Stones switched off or unavailable: sentinels here stay inert."));
+        Assert.DoesNotContain(Table, p => p.name.StartsWith("garneria_sentinel_"));
+    }
+
+    [Fact]
+    public void TheHostBroadcastsAChangedSetting() {
+        Start("GarneRiaSentinels");
+        var got = new List<ZPackage>();
+        ZRoutedRpc.instance.m_remote.Register<ZPackage>("cylevel_Sentinels_Config", new Action<long, ZPackage>((s, p) => got.Add(p)));
+        Frames(1);
+        got.Clear();
+        Setting<float>(Guid, "General", "Range").Value = 45f;
+        Frames(1);
+        ZPackage pkg = got.Single();
+        Assert.Equal((2, 5, true, 45f), (pkg.ReadInt(), pkg.ReadInt(), pkg.ReadBool(), pkg.ReadSingle()));
     }
 }
