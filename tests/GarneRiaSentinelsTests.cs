@@ -174,4 +174,47 @@ public class GarneRiaSentinelsTests : GameTest {
         ZPackage pkg = got.Single();
         Assert.Equal((2, 5, true, 45f), (pkg.ReadInt(), pkg.ReadInt(), pkg.ReadBool(), pkg.ReadSingle()));
     }
+
+    [Fact]
+    public void PlacedSentinelsAreKeptWithTheAddOnOff() {
+        Saved(Guid, "General", "Enabled", false);
+        Start("GarneRiaSentinels");
+        Frames(1);
+        Assert.True(Logged("Sentinel Stones is OFF: placed sentinels are kept but inert."));
+        Assert.DoesNotContain(Table, p => p.name.StartsWith("garneria_sentinel_"));
+        // The scene makes a saved sentinel again from its prefab: it stands, and stays still.
+        Object.Instantiate(ZNetScene.instance.GetPrefab(Sentinels[0]), new Vector3(0f, 0f, 5f), Quaternion.identity);
+        Character dwarf = Spawn("Greydwarf", new Vector3(0f, 0f, 15f));
+        Run(3f);
+        Assert.Equal(40f, dwarf.GetHealth());
+    }
+
+    private static void StartWithGarneRia(Version version) {
+        GameHost.LoadPlugins("GarneRia");
+        typeof(BepInEx.BepInPlugin).GetProperty("Version").SetValue(BepInEx.Bootstrap.Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, version);
+        GameHost.LoadPlugins("GarneRiaSentinels");
+        GameHost.StartGame();
+        Frames(1);
+    }
+
+    [Fact]
+    public void AnUntestedGarneRiaStopsSetupUnlessAllowedAndUnloadingCleansUp() {
+        StartWithGarneRia(new Version(1, 6, 0));
+        Assert.True(Logged("Setup failed - sentinels stay inert and are not offered in the menu (placed ones are kept). System.InvalidOperationException: GarneRia 1.6.0 is untested"));
+        Assert.NotNull(ZNetScene.instance.GetPrefab(Sentinels[0]));
+        Assert.DoesNotContain(Table, p => p.name.StartsWith("garneria_sentinel_"));
+
+        Stop();
+        Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
+        StartWithGarneRia(new Version(1, 6, 0));
+        Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+        Assert.Equal(5, Table.Count(p => p.name.StartsWith("garneria_sentinel_")));
+        var damage = typeof(Character).GetMethod("Damage");
+        Assert.Contains(Guid, HarmonyLib.Harmony.GetPatchInfo(damage).Owners);
+
+        Object.DestroyImmediate(BepInEx.Bootstrap.Chainloader.PluginInfos[Guid].Instance);
+        Assert.DoesNotContain(Table, p => p.name.StartsWith("garneria_sentinel_"));
+        Assert.DoesNotContain(ZNetScene.instance.m_prefabs, p => p.name.StartsWith("garneria_sentinel_"));
+        Assert.True(HarmonyLib.Harmony.GetPatchInfo(damage) == null || !HarmonyLib.Harmony.GetPatchInfo(damage).Owners.Contains(Guid));
+    }
 }
