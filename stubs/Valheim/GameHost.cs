@@ -58,10 +58,9 @@ public static class GameHost {
         VanillaPrefabs.Fill(scene, db);
         sceneGo.SetActive(true);
         dbGo.SetActive(true);
-        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>().m_zoneCtrlPrefab = scene.GetPrefab("_ZoneCtrl");
         new GameObject("_GameCamera").AddComponent<GameCamera>();
         SetUpModContent();
-        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>().m_zoneCtrlPrefab = scene.GetPrefab("_ZoneCtrl");
         var envGo = new GameObject("_EnvMan"); envGo.AddComponent<EnvMan>(); envGo.AddComponent<RandEventSystem>(); envGo.AddComponent<PersistentEventSystem>();
         new GameObject("EnemyHud").AddComponent<EnemyHud>();
         new GameObject("Hud").AddComponent<Hud>();
