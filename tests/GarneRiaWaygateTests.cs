@@ -109,7 +109,7 @@ public class GarneRiaWaygateTests : GameTest {
     }
 
     [Fact]
-    public void ClippingCharactersWaterNoBuildAreasAndForeignWardsMakeTheSpotInvalid() {
+    public void ClippingCharactersSlopesWaterNoBuildAreasAndForeignWardsMakeTheSpotInvalid() {
         StartOnLand();
         Player.m_localPlayer.SetSelectedPiece(RunePiece);
         Aim(Spot);
@@ -129,6 +129,9 @@ public class GarneRiaWaygateTests : GameTest {
         ward.GetComponent<PrivateArea>().m_radius = 2f;
         Zdo(ward).Set("enabled", true); Zdo(ward).Set(ZDOVars.s_creator, 999L);
         Assert.Equal(Player.PlacementStatus.PrivateZone, With(ward));
+        GameObject slope = Ground(bench + new Vector3(0f, 0.5f, 0f), 4f); // a bank, 40 degrees steep, where the bench goes
+        slope.transform.rotation = Quaternion.Euler(40f, 0f, 0f);
+        Assert.Equal(Player.PlacementStatus.Invalid, With(slope));
         Object.DestroyImmediate(GameObject.Find("Ground"));
         Ground(Spot, 6f); Ground(Spot + new Vector3(0f, -4f, 0f)); // a ridge, its side under water where the bench goes
         Frames(1);

@@ -1,5 +1,5 @@
 // Stand-in for Unity's colliders and physics queries. There is no physics engine: queries test rays and boxes
-// against the colliders' world bounds.
+// against the colliders' world bounds (rays against a box collider's own turned box).
 using System;
 using System.Collections.Generic;
 
@@ -92,7 +92,7 @@ public static class Physics {
         var hits = new List<RaycastHit>();
         Vector3 dir = direction.normalized;
         foreach (Collider c in Colliders(layerMask, queryTriggerInteraction))
-            if (Intersect(c.bounds, origin, dir, out float dist, out Vector3 normal) && dist <= maxDistance)
+            if ((c is BoxCollider box ? IntersectBox(box, origin, dir, out float dist, out Vector3 normal) : Intersect(c.bounds, origin, dir, out dist, out normal)) && dist <= maxDistance)
                 hits.Add(new RaycastHit { point = origin + dir * dist, normal = normal, distance = dist, collider = c });
         return hits.ToArray();
     }
@@ -123,6 +123,14 @@ public static class Physics {
         if (s_scratch == null) { var go = new GameObject("_overlap"); go.SetActive(false); s_scratch = go.transform; }
         s_scratch.SetPositionAndRotation(center, orientation);
         return s_scratch;
+    }
+
+    // A box collider is met in its own frame, so a tilted box answers with its tilted face's normal.
+    private static bool IntersectBox(BoxCollider box, Vector3 o, Vector3 d, out float dist, out Vector3 normal) {
+        Matrix4x4 toLocal = box.transform.worldToLocalMatrix;
+        bool hit = Intersect(new Bounds(box.center, box.size), toLocal.MultiplyPoint3x4(o), toLocal.MultiplyVector(d), out dist, out normal);
+        normal = (box.transform.rotation * normal).normalized;
+        return hit;
     }
 
     // Slab test of a ray against a box.
