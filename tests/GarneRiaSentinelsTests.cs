@@ -42,6 +42,19 @@ public class GarneRiaSentinelsTests : GameTest {
     }
 
     [Fact]
+    public void ASentinelOfferedAgainGoesBeforeTheWaygate() {
+        Start("GarneRiaSentinels", "GarneRiaWaygate");
+        Frames(1);
+        Setting<bool>(Guid, "Fire sentinel", "Enabled").Value = false;
+        Frames(1);
+        Setting<bool>(Guid, "Fire sentinel", "Enabled").Value = true;
+        Frames(1);
+        List<string> names = Table.Select(p => p.name).ToList();
+        Assert.Equal(names.IndexOf("garneria_waygate") - 1, names.IndexOf(Sentinels[0]));
+        Assert.True(names.IndexOf(Sentinels[4]) < names.IndexOf(Sentinels[0]));
+    }
+
+    [Fact]
     public void ASentinelShootsTheNearestHostileInRange() {
         Start("GarneRiaSentinels");
         Setting<float>(Guid, "Fire sentinel", "Fire damage").Value = 10f;
