@@ -261,4 +261,20 @@ public class GalleBexTests : GameTest {
         Start("GalleBex");
         Assert.Equal(Layout(registered), Layout(Lines(LogLevel.Info).Last(l => l.StartsWith("Stone Ramp registered"))));
     }
+
+    [Fact]
+    public void AStaleMenuEntryIsDroppedAndARuneNotEngravedRaisesNothing() {
+        GameHost.LoadPlugins("GarneRia");
+        var stale = new GameObject(Rune);
+        Table.Add(stale);
+        Start("GalleBex");
+        Assert.DoesNotContain(stale, Table);
+        Assert.Single(Table, p => p.name == Rune);
+        GameObject rune = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(Rune), new Vector3(5f, 0f, 5f), Quaternion.identity);
+        Run(1.5f);
+        Assert.True(rune != null);
+        Run(1f);
+        Assert.True(rune == null);
+        Assert.Null(Ramp(15));
+    }
 }

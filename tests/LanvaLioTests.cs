@@ -294,4 +294,20 @@ public class LanvaLioTests : GameTest {
         zdo.Set("enabled", true); zdo.Set(ZDOVars.s_creator, 777L);
         return ward;
     }
+
+    [Fact]
+    public void AStaleMenuEntryIsDroppedAndARuneNotEngravedRaisesNothing() {
+        GameHost.LoadPlugins("GarneRia");
+        var stale = new GameObject(Rune);
+        Table.Add(stale);
+        Start("LanvaLio");
+        Assert.DoesNotContain(stale, Table);
+        Assert.Single(Table, p => p.name == Rune);
+        GameObject rune = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(Rune), new Vector3(5f, 0f, 5f), Quaternion.identity);
+        Run(1.5f);
+        Assert.True(rune != null);
+        Run(1f);
+        Assert.True(rune == null);
+        Assert.Null(Fortress(new Vector3(5f, 0f, 5f)));
+    }
 }
