@@ -50,7 +50,6 @@ public static class VanillaPrefabs {
         zoneCtrl.GetComponent<SpawnSystemList>().m_spawners = spawns;
         zoneCtrl.GetComponent<SpawnSystem>().m_spawnLists.Add(zoneCtrl.GetComponent<SpawnSystemList>());
         scene.m_prefabs.Add(zoneCtrl);
-        scene.m_prefabs.Add(Creature("Greydwarf", "$enemy_greydwarf", 40f, resin));
         VanillaRocks.Fill(scene, db);
         GameObject fineWood = Item("FineWood", "$item_finewood", 50), eye = Item("GreydwarfEye", "$item_greydwarfeye", 50),
             core = Item("SurtlingCore", "$item_surtlingcore", 50), wood = db.m_items.Find(i => i.name == "Wood");
