@@ -64,6 +64,11 @@ public class GarneRiaSentinelsTests : GameTest {
         RuneFocus(2);
         GameObject sentinel = Engrave(Sentinels[0], new Vector3(0f, 0f, 5f));
         Character near = Spawn("Greydwarf", new Vector3(0f, 0f, 20f)), far = Spawn("Greydwarf", new Vector3(0f, 0f, 37f));
+        // Nearer, but behind a rock.
+        Character hidden = Spawn("Greydwarf", new Vector3(8f, 0f, 11f));
+        var rock = new GameObject("rock", typeof(BoxCollider));
+        rock.transform.position = new Vector3(4f, 0f, 8f);
+        rock.GetComponent<BoxCollider>().size = new Vector3(1f, 6f, 1f);
         Run(1.8f);
         Assert.Equal(10f, near.GetHealth());
         Transform pivot = sentinel.transform.Find("OrbPivot");
@@ -71,7 +76,7 @@ public class GarneRiaSentinelsTests : GameTest {
         Assert.True(sentinel.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_lastAttack) > 0f);
         Run(4f);
         Assert.True(near.IsDead());
-        Assert.Equal(40f, far.GetHealth());
+        Assert.Equal((40f, 40f), (far.GetHealth(), hidden.GetHealth()));
     }
 
     private static GameObject FireSentinel() {
