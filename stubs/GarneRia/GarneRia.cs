@@ -73,8 +73,10 @@ namespace ValheimMod {
         }
 
         internal static GameObject Prefab(string name, params System.Type[] components) {
-            var go = new GameObject(name, components);
+            // Components are added under the inactive holder, so an asset never wakes (no ZDO, no Update).
+            var go = new GameObject(name);
             go.transform.SetParent(s_holder.transform, false);
+            foreach (System.Type t in components) go.AddComponent(t);
             return go;
         }
 
