@@ -69,7 +69,11 @@ public class GarneRiaSentinelsTests : GameTest {
         var rock = new GameObject("rock", typeof(BoxCollider));
         rock.transform.position = new Vector3(4f, 0f, 8f);
         rock.GetComponent<BoxCollider>().size = new Vector3(1f, 6f, 1f);
-        Run(1.8f);
+        Projectile[] volley;
+        do Frames(1); while ((volley = Object.FindObjectsOfType<Projectile>()).Length == 0);
+        float angle = (float)Math.Acos(Mathf.Clamp(Vector3.Dot(volley[0].GetVelocity().normalized, volley[1].GetVelocity().normalized), -1f, 1f)) * Mathf.Rad2Deg; // each shot within 1 degree (the default spread) of the aim, both ways
+        Assert.True(angle > 0.01f && angle < 2.83f, "volley spread " + angle);
+        Run(1f);
         Assert.Equal(10f, near.GetHealth());
         Transform pivot = sentinel.transform.Find("OrbPivot");
         Assert.True(Vector3.Dot(pivot.forward, (near.GetCenterPoint() - pivot.position).normalized) > 0.999f);
@@ -126,12 +130,15 @@ public class GarneRiaSentinelsTests : GameTest {
         Start("GarneRiaSentinels");
         FireSentinel();
         Character deer = Spawn("Deer", new Vector3(0f, 0f, 12f)), tamed = Spawn("Boar", new Vector3(2f, 0f, 14f)), taming = Spawn("Boar", new Vector3(-2f, 0f, 16f));
+        Character dverger = Spawn("Boar", new Vector3(4f, 0f, 18f)), sleeper = Spawn("Boar", new Vector3(-4f, 0f, 20f));
+        dverger.m_faction = Character.Faction.Dverger;
+        HarmonyLib.Traverse.Create(sleeper.GetBaseAI()).Field("m_sleeping").SetValue(true);
         tamed.GetComponent<Tameable>().m_tamingTime = 0.1f;
         tamed.GetComponent<Tameable>().OnConsumedItem(null);
         taming.GetComponent<Tameable>().OnConsumedItem(null);
         Run(3f);
         Assert.True(tamed.IsTamed());
-        Assert.Equal(new[] { 10f, 10f, 10f }, new[] { deer, tamed, taming }.Select(c => c.GetHealth()));
+        Assert.Equal(new[] { 10f, 10f, 10f, 10f, 10f }, new[] { deer, tamed, taming, dverger, sleeper }.Select(c => c.GetHealth()));
         Setting<bool>(Guid, "General", "Shoot wildlife").Value = true;
         Run(3f);
         Assert.True(deer.IsDead());
@@ -139,6 +146,10 @@ public class GarneRiaSentinelsTests : GameTest {
         Setting<bool>(Guid, "General", "Spare creatures being tamed").Value = false;
         Run(3f);
         Assert.True(taming.IsDead());
+        dverger.GetBaseAI().SetAggravated(true); // an angered dverger, and the sleeper once awake, are fair game
+        HarmonyLib.Traverse.Create(sleeper.GetBaseAI()).Field("m_sleeping").SetValue(false);
+        Run(6f);
+        Assert.True(dverger.IsDead() && sleeper.IsDead());
         Assert.Equal(10f, tamed.GetHealth());
         Assert.Equal(10f, Player.m_localPlayer.GetHealth());
     }
