@@ -66,6 +66,7 @@ public class GarneRiaFishingRuneTests : GameTest {
     [Fact]
     public void ARuneKeepsTheWaterStockedAndResumesItsIntervalAfterAReload() {
         Begin(60f, 3);
+        foreach (float x in new[] { -3f, 0f, 3f }) Object.Instantiate(ZNetScene.instance.GetPrefab("Fish1"), Spot + new Vector3(40f + x, 25f, 0f), Quaternion.identity); // out of reach: not counted
         GameObject rune = Engrave(Rune, Spot);
         Run(10f);
         Fish first = FishNear(Spot).Single();

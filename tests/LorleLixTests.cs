@@ -157,16 +157,19 @@ public class LorleLixTests : GameTest {
         Frames(1);
         Assert.True(carrier == null);
 
-        // A ward comes up over one outer spot between the preview and the placing: that stone stays down.
+        // A ward comes up over one outer spot and a no-build area over the other between the preview and the placing: those stones stay down.
         Vector3 there = Spot + new Vector3(20f, 0f, 0f);
         RuneFocus().m_durability = 200f;
         Vector3[] next = Preview(there);
         Ward(there + next[0], 999L);
+        var ruins = new GameObject("ruins");
+        ruins.transform.position = there + next[2];
+        ruins.AddComponent<Location>().m_exteriorRadius = 1f;
         Assert.True(Traverse.Create(Player.m_localPlayer).Method("PlacePiece", new[] { typeof(Piece) }).GetValue<bool>(TrioPiece));
         near.Clear();
         Piece.GetAllPiecesInRadius(there, 5f, near);
-        Assert.Equal(2, near.Count(p => p.name == Waystone + "(Clone)"));
-        Assert.Equal("1 waystone could not rise there (ward or no-build area)", MessageHud.instance.m_messageCenterText.text);
+        Assert.Equal(1, near.Count(p => p.name == Waystone + "(Clone)"));
+        Assert.Equal("2 waystones could not rise there (ward or no-build area)", MessageHud.instance.m_messageCenterText.text);
     }
 
     [Fact]
