@@ -125,8 +125,10 @@ public class GalleBexTests : GameTest {
         Prepare(at);
         Setting<float>(Guid, "General", "Rise seconds").Value = 6f;
         double placedAt = ZNet.instance.GetTimeSeconds();
+        Player.m_localPlayer.AddPlaceRotation(2);   // the wheel turns the ghost an eighth, to face north-east
         GameObject rune = Engrave(Rune, at);
         GameObject ramp = Ramp(15);
+        Assert.Equal(45f, ramp.transform.rotation.eulerAngles.y, 2);
         ZDO zdo = ramp.GetComponent<ZNetView>().GetZDO();
         Assert.Equal(((long)(placedAt * 1000.0), 6f), (zdo.GetLong("cylevel_ramp_rise_ms"), zdo.GetFloat("cylevel_ramp_rise_len")));
         Assert.True(ramp.transform.position.y < -15f);

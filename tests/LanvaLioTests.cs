@@ -114,13 +114,15 @@ public class LanvaLioTests : GameTest {
         Prepare(new Vector3(20f, 0f, 20f));
         Setting<float>(Guid, "General", "Rise seconds").Value = 6f;
         double placedAt = ZNet.instance.GetTimeSeconds();
+        Player.m_localPlayer.AddPlaceRotation(4);   // the wheel turns the ghost a quarter, to face east
         GameObject rune = Engrave(Rune, new Vector3(20f, 0f, 20f));
         GameObject fortress = Fortress(new Vector3(20f, 0f, 20f));
         ZDO zdo = fortress.GetComponent<ZNetView>().GetZDO();
         Assert.Equal(((long)(placedAt * 1000.0), 6f), (zdo.GetLong("cylevel_fortress_rise_ms"), zdo.GetFloat("cylevel_fortress_rise_len")));
         Assert.Equal(5, Named("vfx_RockDestroyed(Clone)"));   // at the gate and the four corners
         Assert.True(fortress.transform.position.y < -10f);
-        Assert.Equal(new Vector3(20f, 0f, 26f), new Vector3(fortress.transform.position.x, 0f, fortress.transform.position.z));
+        Assert.Equal(new Vector3(26f, 0f, 20f), new Vector3(fortress.transform.position.x, 0f, fortress.transform.position.z));
+        Assert.Equal(90f, fortress.transform.rotation.eulerAngles.y, 2);
         Assert.Equal(14, Dust().Length);   // 4 + 3 + 4 + 3 around the footprint
         Frames(1);
         Assert.True(rune == null);
