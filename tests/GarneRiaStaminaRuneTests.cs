@@ -28,11 +28,12 @@ public class GarneRiaStaminaRuneTests : GameTest {
     private static void GarneRiaVersion(string v) => AccessTools.Property(typeof(BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(v));
 
     /// <summary>Engraves the Stamina Rune (with a quality 2 focus, after learning the Canopy Rune) and lets a check pass.</summary>
-    private static void Engraved() {
+    private static GameObject Engraved() {
         RuneFocus(2);
         Unlock("garneria_CanopyRune");
-        Engrave(Rune, Spot);
+        GameObject rune = Engrave(Rune, Spot);
         Run(0.3f);
+        return rune;
     }
 
     /// <summary>Stamina regained in 0.2 s once the regen delay after spending down to 10 is over.</summary>
@@ -50,6 +51,7 @@ public class GarneRiaStaminaRuneTests : GameTest {
         int canopy = Table.FindIndex(p => p.name == "garneria_CanopyRune");
         Piece piece = Table[canopy + 1].GetComponent<Piece>();
         Assert.Equal((Rune, "Stamina Rune", "StaminaRuneGlyph"), (piece.name, piece.m_name, piece.m_icon.texture.name));
+        Assert.Equal((1f, 0f), (piece.m_icon.texture.GetPixel(420, 255).a, piece.m_icon.texture.GetPixel(0, 0).a));
         Assert.True(UnlockManager.isUnlockable(piece));
         Assert.Null(Engrave(Rune, Spot));
         Assert.True(Logged("Stamina Rune is not unlocked yet."));
@@ -76,7 +78,7 @@ public class GarneRiaStaminaRuneTests : GameTest {
         Assert.NotNull(ObjectDB.instance.GetStatusEffect(Effect));
 
         Setting<bool>(Guid, "General", "Regenerate while using stamina").Value = false;
-        Engraved();
+        GameObject rune = Engraved();
         Assert.True(Boosted);
         float inside = Regen();
         Me.transform.position = Spot + new Vector3(0f, 0f, -31f);
@@ -89,6 +91,10 @@ public class GarneRiaStaminaRuneTests : GameTest {
         Me.transform.position = Spot + new Vector3(20f, 20f, 0f);
         Run(0.3f);
         Assert.True(Boosted);
+        rune.transform.position += Vector3.up * 5000f; Me.transform.position += Vector3.up * 5000f; // both in a dungeon
+        Run(0.3f);
+        Assert.False(Boosted);
+        rune.transform.position = Me.transform.position = Spot;
         Me.SetHealth(0f);
         Run(0.3f);
         Assert.False(Boosted);

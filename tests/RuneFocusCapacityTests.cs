@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using BepInEx.Logging;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -42,5 +44,20 @@ public class RuneFocusCapacityTests : GameTest {
         Object.DestroyImmediate(BepInEx.Bootstrap.Chainloader.PluginInfos[Guid].Instance.gameObject);
         Assert.Equal((100f, 100f), Amounts);
         Assert.Equal(2, Count("Rune Focus capacity back to GarneRia's own amounts."));
+
+        Stop(); // a new session, where another mod's broken patch on ObjectDB.Awake makes the start fail
+        GameHost.LoadPlugins("GarneRia");
+        var other = new Harmony("other");
+        other.Patch(AccessTools.Method(typeof(ObjectDB), "Awake"), transpiler: new HarmonyMethod(typeof(RuneFocusCapacityTests), nameof(Broken)));
+        s_broken = true;
+        AccessTools.Field(typeof(RuneFocusCapacity.RuneFocusCapacityPlugin), "_lastReport").SetValue(null, null);
+        try { Start("RuneFocusCapacity"); } finally { s_broken = false; other.UnpatchSelf(); }
+        Assert.True(Logged("Rune Focus Capacity failed to start; the Rune Focus keeps GarneRia's amounts."));
+        Assert.Equal((100f, 100f), Amounts);
+        Assert.Equal(3, Count("Rune Focus capacity back to GarneRia's own amounts."));
     }
+
+    private static bool s_broken;
+    private static IEnumerable<CodeInstruction> Broken(IEnumerable<CodeInstruction> instructions) =>
+        s_broken ? throw new System.InvalidOperationException("broken patch") : instructions;
 }
