@@ -1,11 +1,6 @@
-// Stand-in for Valheim's world (Heightmap, ZoneSystem, Vector2i): biomes and 64 m zones. Zones load around the
-// local player, each with its terrain (a flat tile at the height of its root, 0 as loaded: 30 m under the water
-// level) and its zone control.
-// Stand-in for Valheim's world (Heightmap, ZoneSystem, Vector2i, Plant, Pickable): biomes, 64 m zones, growing
-// plants and pickables.
-// Stand-in for Valheim's world (Heightmap, ZoneSystem, Vector2i): biomes and 64 m zones. The world is an
-// island around the origin: flat ground 10 m above the sea out to 20 m, sloping 1 in 4 into the sea (the shore
-// 60 m out), down to a sea floor at -20. Zones load around the local player; each has its terrain and zone control.
+// Stand-in for Valheim's world (Heightmap, ZoneSystem, Vector2i, Plant, Pickable): biomes and 64 m zones. Zones load
+// around the local player, each with its terrain (a flat tile at the height of its root, 0 as loaded: 30 m under the
+// water level) and its zone control.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
