@@ -106,6 +106,11 @@ public class GarneRiaWaygateTests : GameTest {
         Near(Spot + new Vector3(0f, 0f, 1.8f + 2f + 0.65f), Ghost.transform.Find("Bench").position); // left of the view is north
         Turned(0f, Ghost.transform.Find("Bench").rotation);
         Assert.Equal(Player.PlacementStatus.Valid, Status);
+        Renderer[] bench = Ghost.transform.Find("Bench").GetComponentsInChildren<Renderer>(true);
+        Assert.True(bench.Length > 0 && bench.All(r => r.enabled));
+        Setting<bool>(Guid, "General", "Workbench").Value = false;
+        Frames(1);
+        Assert.True(bench.All(r => !r.enabled));   // the ghost shows the portal alone
     }
 
     [Fact]
