@@ -104,10 +104,13 @@ public class GarneRiaSentinelsTests : GameTest {
         var shield = new GameObject("shield", typeof(ShieldGenerator)).GetComponent<ShieldGenerator>();
         shield.transform.position = sentinel.transform.position;
         shield.m_radius = 8f;
+        var sapling = new GameObject("sapling", typeof(BoxCollider), typeof(Destructible), typeof(Plant));
+        sapling.transform.position = new Vector3(0f, 0f, 14f);
+        sapling.GetComponent<BoxCollider>().size = new Vector3(1f, 6f, 0.3f);
         Character dwarf = Spawn("Greydwarf", new Vector3(0f, 0f, 20f));
         Run(1.8f);
         Assert.Equal(25f, dwarf.GetHealth());
-        Assert.Equal((10f, 100f), (player.GetHealth(), wall.GetComponent<WearNTear>().GetHealth()));
+        Assert.Equal((10f, 100f, 1f), (player.GetHealth(), wall.GetComponent<WearNTear>().GetHealth(), sapling.GetComponent<Destructible>().m_health));
 
         void Fireball() {
             GameObject shot = Object.Instantiate(ZNetScene.instance.GetPrefab("Imp_fireball_projectile"), new Vector3(5f, 1f, 12f), Quaternion.identity);

@@ -118,9 +118,10 @@ public class MineRock5 : MonoBehaviour {
     }
 }
 
-public class Destructible : MonoBehaviour {
+public class Destructible : MonoBehaviour, IDestructible {
     public float m_health = 1f;
     public GameObject m_spawnWhenDestroyed;
+    public void Damage(HitData hit) => m_health -= hit.GetTotalDamage();
 }
 
 public class TimedDestruction : MonoBehaviour {
