@@ -64,6 +64,7 @@ public class EnemyHealthNumbersTests : GameTest {
         Assert.Equal("13", label.text);
         UnityEngine.Object.Destroy(gone.gameObject); Frames(3);
         Assert.Equal(1, EnemyHud.instance.m_hudRoot.transform.childCount);
+        Assert.Single((System.Collections.IList)typeof(EnemyHealthNumbers.Patches).GetField("Live", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
         Setting<bool>(Guid, "General", "Enabled").Value = false; Frames(1);
         Assert.Equal("", label.text);
         Setting<bool>(Guid, "General", "Enabled").Value = true; Frames(1);

@@ -60,6 +60,10 @@ public class MagicRevampHasteTests : GameTest {
         Assert.Equal(Db.GetItemPrefab("cylevel_HasteScroll"), recipe.m_item.gameObject);
         Assert.Equal((2, 20, true), (recipe.m_minStationLevel, recipe.m_amount, recipe.m_enabled));
         Assert.Equal("BMR_PaperHigh:20,Feathers:10,Honey:10", Costs(recipe));
+        var moved = new GameObject("forge", typeof(CraftingStation)).GetComponent<CraftingStation>();
+        Db.m_recipes.Single(r => r.name == "Recipe_BMR_SailingScroll").m_craftingStation = moved; // Magic Revamp's config moved the Wind Spell
+        Setting<int>(Guid, Crafting, "Crafting station level").Value = 3;
+        Assert.Equal(moved, HasteRecipe.m_craftingStation);
     }
 
     [Fact]
@@ -135,9 +139,10 @@ public class MagicRevampHasteTests : GameTest {
         Setting<float>(Guid, Haste, "Radius").Value = 12f;
         Setting<float>(Guid, Haste, "Duration (minutes)").Value = 1f;
         Setting<float>(Guid, Haste, "Stamina regeneration bonus (%)").Value = 0f;
+        string changed = "A gust of wind gathers at the caster's heels and spreads to every ally within 12 m. For 1 minute they move 25% faster.";
+        Assert.Equal(changed, loc.Localize("$bmr_scroll_haste_description"));
         loc.SetupLanguage("English");
-        Assert.Equal("A gust of wind gathers at the caster's heels and spreads to every ally within 12 m. For 1 minute they move 25% faster.",
-            loc.Localize("$bmr_scroll_haste_description"));
+        Assert.Equal(changed, loc.Localize("$bmr_scroll_haste_description"));
     }
 
     [Fact]
