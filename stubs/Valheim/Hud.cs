@@ -1,7 +1,6 @@
 // Stand-in for Valheim's enemy health bars (EnemyHud): a bar is a copy of the base HUD with a name label
 // and the 1- and 2-star rows, shown for a character and updated each frame; and for the player's HUD (Hud)
-// with its mount panel, filled while the player rides a creature's saddle (Sadle).
-// and the 1- and 2-star rows, shown for a character and updated each frame; and the message HUD (MessageHud).
+// with its mount panel, filled while the player rides a creature's saddle (Sadle); and the message HUD (MessageHud).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
