@@ -63,6 +63,8 @@ public class GarneRiaSentinelsTests : GameTest {
         Frames(1);
         RuneFocus(2);
         GameObject sentinel = Engrave(Sentinels[0], new Vector3(0f, 0f, 5f));
+        var told = new List<ZDOID>();   // what the other clients hear
+        sentinel.GetComponent<ZNetView>().Register<ZDOID>("cylevel_Sentinel_Target", (sender, id) => told.Add(id));
         Character near = Spawn("Greydwarf", new Vector3(0f, 0f, 20f)), far = Spawn("Greydwarf", new Vector3(0f, 0f, 37f));
         // Nearer, but behind a rock.
         Character hidden = Spawn("Greydwarf", new Vector3(8f, 0f, 11f));
@@ -77,6 +79,7 @@ public class GarneRiaSentinelsTests : GameTest {
         Assert.Equal(10f, near.GetHealth());
         Transform pivot = sentinel.transform.Find("OrbPivot");
         Assert.True(Vector3.Dot(pivot.forward, (near.GetCenterPoint() - pivot.position).normalized) > 0.999f);
+        Assert.Equal(new[] { near.GetZDOID() }, told);
         Assert.True(sentinel.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_lastAttack) > 0f);
         Run(4f);
         Assert.True(near.IsDead());
