@@ -36,7 +36,6 @@ public abstract class AcceptableValueBase {
     protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
     public abstract object Clamp(object value);
     public abstract bool IsValid(object value);
-    public abstract string ToDescriptionString();
 }
 
 // Values outside [MinValue, MaxValue] are clamped to the nearer end.
@@ -55,7 +54,6 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
         return value;
     }
     public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-    public override string ToDescriptionString() => "# Acceptable value range: From " + MinValue + " to " + MaxValue;
 }
 
 // A value not in the list snaps to the first item.
@@ -68,7 +66,6 @@ public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T
     }
     public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
     public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-    public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => x.ToString()).ToArray());
 }
 
 public sealed class SettingChangedEventArgs : EventArgs {
@@ -82,7 +79,6 @@ public abstract class ConfigEntryBase {
     public ConfigDescription Description { get; }
     public Type SettingType { get; }
     public object DefaultValue { get; }
-    public abstract object BoxedValue { get; set; }
 
     protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription configDescription) {
         ConfigFile = configFile ?? throw new ArgumentNullException(nameof(configFile));
@@ -122,7 +118,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase {
         }
     }
 
-    public override object BoxedValue { get => Value; set => Value = (T)value; }
 
     public override string ToString() => Definition + ": " + Value;
 }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's player loop, Time and Debug: the host's part runs frames here (FixedUpdate each fixed
-// step, Start before a script's first Update, Update, LateUpdate, coroutines, then end-of-frame destroys).
+// step, Start before a script's first Update, Update, LateUpdate, then end-of-frame destroys).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -11,23 +11,16 @@ public static class Time {
     public static float deltaTime { get; internal set; } = 0.02f;
     public static float fixedDeltaTime { get; set; } = 0.02f;
     public static float fixedTime { get; internal set; }
-    public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; internal set; }
-    public static float unscaledTime => time;
-    public static float unscaledDeltaTime => deltaTime;
     private static readonly System.Diagnostics.Stopwatch s_realtime = System.Diagnostics.Stopwatch.StartNew();
     /// <summary>Real (wall-clock) seconds since the program started, as Unity's.</summary>
     public static float realtimeSinceStartup => (float)s_realtime.Elapsed.TotalSeconds;
-    public static double timeAsDouble => time;
-    public static float smoothDeltaTime => deltaTime;
     public static bool inFixedTimeStep { get; internal set; }
 }
 
 public static class Application {
     public static bool isBatchMode => false;
-    public static bool isPlaying => true;
     public static string version => "0.221.4";
-    public static bool isEditor => false;
 }
 
 public static class Debug {
@@ -35,7 +28,6 @@ public static class Debug {
     public static void LogWarning(object message) => Console.WriteLine("[Warning: Unity Log] " + message);
     public static void LogError(object message) => Console.WriteLine("[Error  : Unity Log] " + message);
     public static void LogException(Exception exception) { Engine.Exceptions.Add(exception); Console.WriteLine("[Error  : Unity Log] " + exception); }
-    public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
 }
 
 // The frame loop itself. Not a Unity API: the host's part and the tests drive it.
@@ -44,7 +36,7 @@ public static class Engine {
     private static readonly List<Object> s_endOfFrame = new List<Object>();
     private static readonly List<ScriptableObject> s_assets = new List<ScriptableObject>();
     private static readonly List<(Object obj, float at)> s_later = new List<(Object, float)>();
-    private static readonly List<(MonoBehaviour mb, string method, float at, float repeat)> s_invokes = new List<(MonoBehaviour, string, float, float)>();
+    private static readonly List<(MonoBehaviour mb, string method, float at)> s_invokes = new List<(MonoBehaviour, string, float)>();
     private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
     private static float s_fixedAccumulator;
     /// <summary>Exceptions thrown out of Unity messages in this run; Unity logs them and goes on.</summary>
@@ -70,7 +62,7 @@ public static class Engine {
         catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
     }
 
-    /// <summary>Runs one frame: fixed steps for the elapsed time, Start, Update, coroutines, LateUpdate, then the end-of-frame destroys.</summary>
+    /// <summary>Runs one frame: fixed steps for the elapsed time, Start, Update, LateUpdate, then the end-of-frame destroys.</summary>
     public static void Frame() {
         Time.frameCount++;
         Time.time += Time.deltaTime;
@@ -85,7 +77,6 @@ public static class Engine {
         ForEach(mb => { if (!mb.m_started) { mb.m_started = true; Send(mb, "Start"); } });
         ForEach(mb => Send(mb, "Update"));
         RunInvokes();
-        ForEach(mb => mb.StepCoroutines());
         ForEach(mb => Send(mb, "LateUpdate"));
         foreach ((Object obj, float at) l in s_later.ToArray()) if (l.at <= Time.time) { s_later.Remove(l); s_endOfFrame.Add(l.obj); }
         Object[] doomed = s_endOfFrame.ToArray();
@@ -106,15 +97,13 @@ public static class Engine {
     internal static void DestroyAtEndOfFrame(Object o) { if (!s_endOfFrame.Contains(o)) s_endOfFrame.Add(o); }
     internal static void DestroyLater(Object o, float at) => s_later.Add((o, at));
 
-    internal static void Later(MonoBehaviour mb, string method, float delay, float repeat) => s_invokes.Add((mb, method, Time.time + delay, repeat));
+    internal static void Later(MonoBehaviour mb, string method, float delay) => s_invokes.Add((mb, method, Time.time + delay));
     internal static void CancelLater(MonoBehaviour mb, string method) => s_invokes.RemoveAll(i => ReferenceEquals(i.mb, mb) && (method == null || i.method == method));
-    internal static bool IsLater(MonoBehaviour mb, string method) => s_invokes.Exists(i => ReferenceEquals(i.mb, mb) && i.method == method);
     private static void RunInvokes() {
         foreach (var inv in s_invokes.ToArray()) {
             if (inv.at > Time.time || !s_invokes.Contains(inv)) continue;
             s_invokes.Remove(inv);
             if (inv.mb.m_destroyed) continue;
-            if (inv.repeat >= 0f) s_invokes.Add((inv.mb, inv.method, inv.at + Mathf.Max(inv.repeat, Time.deltaTime), inv.repeat));
             MethodInfo m = inv.mb.GetType().GetMethod(inv.method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
             try { m?.Invoke(inv.mb, null); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }

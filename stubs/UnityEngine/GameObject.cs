@@ -31,8 +31,6 @@ public sealed class GameObject : Object {
     public Transform transform => m_transform;
     public bool activeSelf => m_activeSelf;
     public bool activeInHierarchy => !m_destroyed && m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.gameObject.activeInHierarchy);
-    public bool isStatic { get; set; }
-    public bool CompareTag(string t) => tag == t;
 
     public void SetActive(bool value) {
         if (m_activeSelf == value || m_destroyed) return;
@@ -122,7 +120,6 @@ public class Component : Object {
     public Transform transform => m_gameObject?.transform;
     public override string name { get => m_gameObject != null ? m_gameObject.name : base.name; set { if (m_gameObject != null) m_gameObject.name = value; else base.name = value; } }
     public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
-    public bool CompareTag(string t) => m_gameObject.tag == t;
 
     internal virtual void Activate() { }
     internal virtual void Deactivate() { }
@@ -167,7 +164,6 @@ public class Behaviour : Component {
 // Scripts: Unity finds Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable and OnDestroy by name.
 public class MonoBehaviour : Behaviour {
     [NonSerialized] internal bool m_awoken, m_started, m_isEnabled;
-    [NonSerialized] private readonly List<Coroutine> m_coroutines = new List<Coroutine>();
 
     internal override void Activate() {
         if (!m_awoken) { m_awoken = true; Engine.Register(this); Engine.Send(this, "Awake"); }
@@ -175,7 +171,7 @@ public class MonoBehaviour : Behaviour {
     }
     internal override void Deactivate() { if (m_isEnabled) OnDisabled(); }
     internal override void OnEnabled() { if (m_isEnabled || !m_awoken) return; m_isEnabled = true; Engine.Send(this, "OnEnable"); }
-    internal override void OnDisabled() { if (!m_isEnabled) return; m_isEnabled = false; m_coroutines.Clear(); Engine.Send(this, "OnDisable"); }
+    internal override void OnDisabled() { if (!m_isEnabled) return; m_isEnabled = false; Engine.Send(this, "OnDisable"); }
     internal override void Destroyed() {
         if (m_destroyed) return;
         bool awoken = m_awoken;
@@ -186,38 +182,8 @@ public class MonoBehaviour : Behaviour {
         CancelInvoke();
     }
 
-    // ---- coroutines and Invoke, driven once a frame ----
-    public Coroutine StartCoroutine(System.Collections.IEnumerator routine) {
-        var co = new Coroutine(routine);
-        m_coroutines.Add(co);
-        co.Step();
-        if (co.done) m_coroutines.Remove(co);
-        return co;
-    }
-    public void StopCoroutine(Coroutine routine) => m_coroutines.Remove(routine);
-    public void StopAllCoroutines() => m_coroutines.Clear();
-    internal void StepCoroutines() {
-        foreach (Coroutine co in m_coroutines.ToArray()) { if (!m_isEnabled) return; if (!co.done && co.Ready()) co.Step(); if (co.done) m_coroutines.Remove(co); }
-    }
-    public void Invoke(string methodName, float time) => Engine.Later(this, methodName, time, -1f);
-    public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.Later(this, methodName, time, repeatRate);
+    // ---- Invoke, driven once a frame ----
+    public void Invoke(string methodName, float time) => Engine.Later(this, methodName, time);
     public void CancelInvoke() => Engine.CancelLater(this, null);
     public void CancelInvoke(string methodName) => Engine.CancelLater(this, methodName);
-    public bool IsInvoking(string methodName) => Engine.IsLater(this, methodName);
-}
-
-public class YieldInstruction { }
-public sealed class WaitForSeconds : YieldInstruction { internal readonly float m_seconds; public WaitForSeconds(float seconds) => m_seconds = seconds; }
-public sealed class WaitForFixedUpdate : YieldInstruction { }
-public sealed class WaitForEndOfFrame : YieldInstruction { }
-public sealed class Coroutine : YieldInstruction {
-    private readonly System.Collections.IEnumerator m_routine;
-    private float m_resumeAt;
-    internal bool done;
-    internal Coroutine(System.Collections.IEnumerator routine) => m_routine = routine;
-    internal bool Ready() => Time.time >= m_resumeAt;
-    internal void Step() {
-        if (!m_routine.MoveNext()) { done = true; return; }
-        m_resumeAt = m_routine.Current is WaitForSeconds w ? Time.time + w.m_seconds : Time.time;
-    }
 }

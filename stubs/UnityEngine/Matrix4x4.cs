@@ -89,13 +89,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4> {
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-    // General transform of a point, with the divide by w.
-    public Vector3 MultiplyPoint(Vector3 p) {
-        Vector3 v = MultiplyPoint3x4(p);
-        float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-        return w == 1f || w == 0f ? v : v / w;
-    }
-
     // Direction: the upper 3x3 only, no translation.
     public Vector3 MultiplyVector(Vector3 v) => new Vector3(
         m00 * v.x + m01 * v.y + m02 * v.z,

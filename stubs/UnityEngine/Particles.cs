@@ -32,16 +32,11 @@ public class ParticleSystem : Component {
     internal ParticleSystemScalingMode m_scalingMode = ParticleSystemScalingMode.Local;
     public MainModule main => new MainModule(this);
     public EmissionModule emission => new EmissionModule(this);
-    private bool m_playing = true, m_emitting = true;
-    public bool isPlaying => m_playing;
+    private bool m_emitting = true;
     public bool isEmitting => m_emitting;
-    public void Play() { m_playing = m_emitting = true; }
-    /// <summary>Stops emitting; particles in the air live on unless cleared. With children, the child systems stop too.</summary>
+    /// <summary>Stops emitting. With children, the child systems stop too.</summary>
     public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) {
-        foreach (ParticleSystem ps in withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this }) {
-            ps.m_emitting = false;
-            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.m_playing = false;
-        }
+        foreach (ParticleSystem ps in withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this }) ps.m_emitting = false;
     }
 }
 
@@ -65,5 +60,4 @@ public class LODGroup : Component {
     public Vector3 localReferencePoint;
     public float size = 1f;
     public void SetLODs(LOD[] lods) => m_lods = (LOD[])lods.Clone();
-    public LOD[] GetLODs() => (LOD[])m_lods.Clone();
 }

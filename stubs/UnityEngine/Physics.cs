@@ -8,7 +8,6 @@ namespace UnityEngine;
 public struct Ray {
     public Vector3 origin, direction;
     public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-    public Vector3 GetPoint(float distance) => origin + direction * distance;
 }
 
 public struct RaycastHit {
@@ -50,8 +49,7 @@ public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
 public class Rigidbody : Component {
     public bool isKinematic, useGravity = true;
     public RigidbodyInterpolation interpolation;
-    public float mass = 1f;
-    public Vector3 velocity, angularVelocity;
+    public Vector3 velocity;
     public Vector3 position { get => transform.position; set => transform.position = value; }
 }
 
@@ -64,7 +62,6 @@ public struct LayerMask {
     public static implicit operator int(LayerMask mask) => mask.value;
     public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
     public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_names, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < s_names.Length ? s_names[layer] : "";
     public static int GetMask(params string[] layerNames) { int m = 0; foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
 }
 

@@ -19,7 +19,6 @@ public class Texture : Object {
     public virtual int height { get => m_height; set => m_height = value; }
     public TextureWrapMode wrapMode { get; set; }
     public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-    public int anisoLevel { get; set; } = 1;
     public int mipmapCount { get; protected set; } = 1;
     internal Color Pixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)];
 }
@@ -38,7 +37,6 @@ public sealed class Texture2D : Texture {
     }
     private void CheckReadable() { if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable."); }
     public Color[] GetPixels() { CheckReadable(); return (Color[])m_pixels.Clone(); }
-    public Color32[] GetPixels32() { CheckReadable(); var r = new Color32[m_pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = m_pixels[i]; return r; }
     public void SetPixels(Color[] colors) { CheckReadable(); if (colors.Length != m_pixels.Length) throw new ArgumentException("Array size must be at least width*height"); Array.Copy(colors, m_pixels, colors.Length); }
     public void SetPixels32(Color32[] colors) { CheckReadable(); if (colors.Length != m_pixels.Length) throw new ArgumentException("Array size must be at least width*height"); for (int i = 0; i < colors.Length; i++) m_pixels[i] = colors[i]; }
     public Color GetPixel(int x, int y) => Pixel(x, y);
@@ -92,7 +90,6 @@ public sealed class Sprite : Object {
 public sealed class Shader : Object {
     private static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
     public static Shader Find(string name) { if (!s_shaders.TryGetValue(name, out Shader s)) s_shaders[name] = s = new Shader { name = name }; return s; }
-    public static int PropertyToID(string name) => name.GetHashCode();
 }
 
 /// <summary>A material keeps its shader and named properties.</summary>
@@ -107,12 +104,9 @@ public class Material : Object {
         m_keywords.UnionWith(source.m_keywords);
     }
     public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-    public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
     public bool HasProperty(string name) => m_props.ContainsKey(name) || m_props.ContainsKey(name + "_ST");
     public void SetColor(string name, Color value) => m_props[name] = value;
     public Color GetColor(string name) => m_props.TryGetValue(name, out object v) && v is Color c ? c : new Color(0f, 0f, 0f, 0f);
-    public void SetFloat(string name, float value) => m_props[name] = value;
     public float GetFloat(string name) => m_props.TryGetValue(name, out object v) && v is float f ? f : 0f;
     public void SetTexture(string name, Texture value) { m_props[name] = value; if (!m_props.ContainsKey(name + "_ST")) m_props[name + "_ST"] = Vector2.one; }
     public Texture GetTexture(string name) => m_props.TryGetValue(name, out object v) ? v as Texture : null;
@@ -121,8 +115,6 @@ public class Material : Object {
     public void SetTextureScale(string name, Vector2 value) => m_props[name + "_ST"] = value;
     public Vector2 GetTextureScale(string name) => m_props.TryGetValue(name + "_ST", out object v) && v is Vector2 s ? s : Vector2.one;
     public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-    public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
 }
 
 public class Renderer : Component {
@@ -160,11 +152,8 @@ public sealed class Mesh : Object {
     private int[][] m_submeshes = { new int[0] };
     public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set { m_vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
     public Vector3[] normals { get => (Vector3[])m_normals.Clone(); set => m_normals = (Vector3[])value.Clone(); }
-    public Vector4[] tangents => (Vector4[])m_tangents.Clone();
-    public Vector2[] uv { get => (Vector2[])m_uv.Clone(); set => m_uv = (Vector2[])value.Clone(); }
     /// <summary>Every submesh's triangles, one after another.</summary>
     public int[] triangles { get { var all = new List<int>(); foreach (int[] s in m_submeshes) all.AddRange(s); return all.ToArray(); } set { m_submeshes = new[] { (int[])value.Clone() }; } }
-    public int vertexCount => m_vertices.Length;
     public bool isReadable => true;
     public Rendering.IndexFormat indexFormat { get; set; }
     public int subMeshCount { get => m_submeshes.Length; set { var s = new int[value][]; for (int i = 0; i < value; i++) s[i] = i < m_submeshes.Length ? m_submeshes[i] : new int[0]; m_submeshes = s; } }
@@ -177,7 +166,6 @@ public sealed class Mesh : Object {
         if (m_vertices.Length > 65535 && indexFormat == Rendering.IndexFormat.UInt16) throw new ArgumentException("Too many vertices for 16-bit indices.");
         m_submeshes[submesh] = triangles.ToArray();
     }
-    public int[] GetTriangles(int submesh) => (int[])m_submeshes[submesh].Clone();
     /// <summary>Tangents along each triangle's u direction, averaged per vertex, w = 1.</summary>
     public void RecalculateTangents() {
         var acc = new Vector3[m_vertices.Length];

@@ -20,9 +20,7 @@ public class Transform : Component, IEnumerable {
     public int childCount => m_children.Count;
     public Transform GetChild(int index) => m_children[index];
     public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
-    public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
     public void SetSiblingIndex(int index) { if (m_parent == null) return; m_parent.m_children.Remove(this); m_parent.m_children.Insert(Math.Clamp(index, 0, m_parent.m_children.Count), this); }
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
     public bool IsChildOf(Transform parent) { for (Transform t = this; t != null; t = t.m_parent) if (t == parent) return true; return false; }
 
@@ -56,12 +54,10 @@ public class Transform : Component, IEnumerable {
         else if (wasActive && !isActive) GameObject.Disable(gameObject);
     }
     private static float Div(float a, float b) => b == 0f ? a : a / b;
-    public void DetachChildren() { foreach (Transform c in m_children.ToArray()) c.SetParent(null, true); }
 
     public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
     public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
     public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-    public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
 
     public Matrix4x4 localToWorldMatrix {
         get {
@@ -84,16 +80,10 @@ public class Transform : Component, IEnumerable {
     public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
     public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-    public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { m_localPosition = p; m_localRotation = r; }
-    public void GetPositionAndRotation(out Vector3 p, out Quaternion r) { p = position; r = rotation; }
 
     public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
     public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-    public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-    public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-    public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 
     public void Translate(Vector3 t) => Translate(t, Space.Self);
     public void Translate(Vector3 t, Space relativeTo) => position += relativeTo == Space.Self ? TransformDirection(t) : t;
@@ -108,11 +98,6 @@ public class Transform : Component, IEnumerable {
         Quaternion q = Quaternion.AngleAxis(angle, axis);
         if (relativeTo == Space.Self) m_localRotation = m_localRotation * q; else rotation = q * rotation;
     }
-    public void RotateAround(Vector3 point, Vector3 axis, float angle) {
-        Quaternion q = Quaternion.AngleAxis(angle, axis);
-        position = point + q * (position - point);
-        rotation = q * rotation;
-    }
     public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
     public void LookAt(Vector3 worldPosition, Vector3 worldUp) { Vector3 d = worldPosition - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp); }
     public void LookAt(Transform target) => LookAt(target.position);
@@ -126,8 +111,6 @@ public sealed class RectTransform : Transform {
     public Vector2 offsetMax { get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot); set { Vector2 d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); } }
     // With no canvas to lay out against, the rectangle is the size delta around the pivot.
     public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
-    public void SetSizeWithCurrentAnchors(Axis axis, float size) { if (axis == Axis.Horizontal) sizeDelta = new Vector2(size, sizeDelta.y); else sizeDelta = new Vector2(sizeDelta.x, size); }
-    public enum Axis { Horizontal, Vertical }
     internal static void CopyLayout(RectTransform from, RectTransform to) {
         to.anchorMin = from.anchorMin; to.anchorMax = from.anchorMax; to.pivot = from.pivot; to.sizeDelta = from.sizeDelta;
     }

@@ -113,9 +113,7 @@ public class Inventory {
         AddItem(item);
         return item;
     }
-    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 }
 
 public partial class Humanoid {

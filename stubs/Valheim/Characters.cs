@@ -110,7 +110,6 @@ public partial class Player : Humanoid {
     protected override void Awake() { base.Awake(); m_faction = Faction.Players; s_players.Add(this); }
     protected override void OnDestroy() { base.OnDestroy(); s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
     public override bool IsPlayer() => true;
-    public static List<Player> GetAllPlayers() => s_players;
     public string GetPlayerName() => m_playerName;
     public void SetPlayerName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
@@ -127,7 +126,6 @@ public partial class Player : Humanoid {
         if (m_eitr < m_maxEitr) m_eitr = Mathf.Min(m_maxEitr, m_eitr + m_eitrRegen * dt);
     }
     public float GetStamina() => m_stamina;
-    public float GetMaxStamina() => m_maxStamina;
     public void UseStamina(float v) { m_stamina = Mathf.Max(0f, m_stamina - v); m_staminaRegenTimer = m_staminaRegenDelay; }
     public float GetEitr() => m_eitr;
     public void SetMaxEitr(float eitr, bool flashBar) => m_maxEitr = eitr;
@@ -154,7 +152,6 @@ public class CharacterDrop : MonoBehaviour {
         public GameObject m_prefab;
         public int m_amountMin = 1, m_amountMax = 1;
         public float m_chance = 1f;
-        public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
     }
     public List<Drop> m_drops = new List<Drop>();
@@ -183,11 +180,9 @@ public class LevelEffects : MonoBehaviour {
     [Serializable]
     public class LevelSetup {
         public float m_scale = 1f;
-        public float m_hue, m_saturation, m_value;
         public GameObject m_enableObject;
     }
     public List<LevelSetup> m_levelSetups = new List<LevelSetup>();
-    public Transform m_mainRender;
 
     /// <summary>As the game: level 2 uses the first setup, level 3 the second, and so on.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

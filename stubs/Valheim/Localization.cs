@@ -18,7 +18,6 @@ public class Localization {
         m_translations.Clear();
         return true;
     }
-    public string GetSelectedLanguage() => m_language;
     public void AddWord(string key, string text) { m_translations.Remove(key); m_translations.Add(key, text); }
     public string Localize(string text) => Regex.Replace(text ?? "", @"\$([\w\.]+)", m => Translate(m.Groups[1].Value));
     public string Translate(string word) => m_translations.TryGetValue(word, out string text) ? text : "[" + word + "]";

@@ -41,13 +41,10 @@ public class ZNet : MonoBehaviour {
     private void FixedUpdate() => m_netTime += Time.fixedDeltaTime;
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
-    public long GetUID() => ZDOMan.GetSessionID();
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => new DateTime(2020, 1, 1).AddSeconds(m_netTime);
     public void SetNetTime(double time) => m_netTime = time;
     public ZNetPeer GetServerPeer() => m_serverPeer;
-    public List<ZNetPeer> GetPeers() => m_serverPeer != null ? new List<ZNetPeer> { m_serverPeer } : new List<ZNetPeer>(ZRoutedRpc.instance.m_remote != null ? new[] { new ZNetPeer(ZRoutedRpc.instance.m_remote.m_id) } : new ZNetPeer[0]);
 }
 
 /// <summary>Routed calls between peers. This process is one peer; <see cref="m_remote"/> is the other side of the host's part.</summary>
@@ -130,21 +127,11 @@ public class ZPackage {
     public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
     public void Write(ZPackage p) => Write(p.GetArray());
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public bool ReadBool() => m_reader.ReadBoolean();
     public byte ReadByte() => m_reader.ReadByte();
     public string ReadString() => m_reader.ReadString();
-    public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public byte[] GetArray() => m_stream.ToArray();
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public int Size() => (int)m_stream.Length;
-    public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
 }

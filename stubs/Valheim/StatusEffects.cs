@@ -23,7 +23,6 @@ public class StatusEffect : ScriptableObject {
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public virtual void Stop() => m_stopEffects.Create(m_character.transform.position, m_character.transform.rotation);
     public void ResetTime() => m_time = 0f;
-    public float GetRemaningTime() => m_ttl - m_time;
     public Character GetCharacter() => m_character;
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
     public virtual void ModifyStaminaRegen(ref float staminaRegen) { }
@@ -57,7 +56,6 @@ public class SEMan {
     }
     public StatusEffect GetStatusEffect(int nameHash) { foreach (StatusEffect se in m_statusEffects) if (se.NameHash() == nameHash) return se; return null; }
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public bool RemoveStatusEffect(int nameHash, bool quiet = false) {
         StatusEffect se = GetStatusEffect(nameHash);
         if (se == null) return false;

@@ -17,11 +17,7 @@ public static class ZDOVars {
     public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
     public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
-    public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_target = "target".GetStableHashCode();
 }
 
 public class ZDO {
@@ -39,7 +35,6 @@ public class ZDO {
     public ZDO(ZDOID id, Vector3 position) { m_uid = id; m_position = position; }
     public bool IsValid() => m_valid;
     public Vector3 GetPosition() => m_position;
-    public void SetPosition(Vector3 pos) => m_position = pos;
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
     public Vector2i GetSector() => ZoneSystem.GetZone(m_position);
@@ -89,11 +84,6 @@ public class ZDO {
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
     public ZDOID GetZDOID(string name) => Get(name.GetStableHashCode(), ZDOID.None);
     public ZDOID GetZDOID(int hash) => Get(hash, ZDOID.None);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => Get(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
-    public bool RemoveInt(int hash) => m_values.Remove(hash);
-    public bool RemoveLong(int hash) => m_values.Remove(hash);
-    public bool RemoveFloat(int hash) => m_values.Remove(hash);
     private readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;
     public void UpdateConnection(ZDOExtraData.ConnectionType connectionType, ZDOID zid) { if (zid.IsNone()) m_connections.Remove(connectionType); else m_connections[connectionType] = zid; }
@@ -145,7 +135,6 @@ public class ZDOMan {
         }
     }
     /// <summary>All ZDOs, for the host's part and the stand-ins' searches.</summary>
-    public IEnumerable<ZDO> GetAll() => new List<ZDO>(m_objectsByID.Values);
 }
 
 public class ZNetView : MonoBehaviour {
@@ -174,7 +163,6 @@ public class ZNetView : MonoBehaviour {
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public string GetPrefabName() => PrefabName(name);
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 
@@ -216,7 +204,6 @@ public class ZNetScene : MonoBehaviour {
     internal void RemoveInstance(ZDO zdo) { if (zdo != null) m_instances.Remove(zdo); }
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) && v != null ? v : null;
     public GameObject FindInstance(ZDOID id) { ZNetView v = FindInstance(ZDOMan.instance.GetZDO(id)); return v != null ? v.gameObject : null; }
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
     public List<ZNetView> GetInstances() { var l = new List<ZNetView>(); foreach (ZNetView v in m_instances.Values) if (v != null) l.Add(v); return l; }
 
     /// <summary>Removes a networked object for good: its ZDO goes with it.</summary>
@@ -237,5 +224,4 @@ public class ZNetScene : MonoBehaviour {
         try { return Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); } finally { s_loadingZdo = null; }
     }
     public bool OutsideActiveArea(Vector3 point) => false;
-    public bool IsAreaReady(Vector3 point) => true;
 }
