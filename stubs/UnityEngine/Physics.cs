@@ -30,10 +30,6 @@ public class BoxCollider : Collider {
     public Vector3 center, size = Vector3.one;
     protected override Bounds LocalBounds => new Bounds(center, size);
 }
-public class SphereCollider : Collider {
-    public Vector3 center; public float radius = 0.5f;
-    protected override Bounds LocalBounds => new Bounds(center, Vector3.one * radius * 2f);
-}
 public class CapsuleCollider : Collider {
     public Vector3 center; public float radius = 0.5f, height = 2f;
     protected override Bounds LocalBounds => new Bounds(center, new Vector3(radius * 2f, height, radius * 2f));
