@@ -13,8 +13,6 @@ public class GalleBexTests : GameTest {
     private const string Guid = "cylevel.GalleBex", Rune = "garneria_stone_ramp";
     private static List<GameObject> Table => CustomContentSetupHandler.RegisteredItemPrefabs.Single(p => p.name == "RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
     private static Piece RunePiece => Table.Single(p => p.name == Rune).GetComponent<Piece>();
-    private static GameObject Ghost => Traverse.Create(Player.m_localPlayer).Field<GameObject>("m_placementGhost").Value;
-    private static Player.PlacementStatus Status => Traverse.Create(Player.m_localPlayer).Field<Player.PlacementStatus>("m_placementStatus").Value;
     private static GameObject Ramp(int height) => UnityEngine.Object.FindObjectsOfType<MineRock5>().Select(r => r.gameObject).SingleOrDefault(g => g.name == "garneria_ramp_" + height + "(Clone)");
     private static ParticleSystem[] Dust() => UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Where(p => p.name == "StoneRamp_Dust(Clone)").ToArray();
     private static bool Near(Vector3 a, Vector3 b) => Vector3.Distance(a, b) < 0.001f;
@@ -232,7 +230,7 @@ public class GalleBexTests : GameTest {
 
         Stop();
         GameHost.LoadPlugins("GarneRia");
-        AccessTools.Property(typeof(BepInEx.BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version("1.4.9"));
+        GarneRiaVersion("1.4.9");
         Start("GalleBex");
         Assert.True(Logged("Setup failed - the Stone Ramp rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.4.9 is untested"));
         Assert.DoesNotContain(Table, p => p.name == Rune);
@@ -241,7 +239,7 @@ public class GalleBexTests : GameTest {
         Stop();
         Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
         GameHost.LoadPlugins("GarneRia");
-        AccessTools.Property(typeof(BepInEx.BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version("1.4.9"));
+        GarneRiaVersion("1.4.9");
         Start("GalleBex");
         Assert.True(Logged("GarneRia 1.4.9 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
         GameObject rune = Table.Single(p => p.name == Rune);

@@ -73,6 +73,13 @@ public abstract class GameTest : IDisposable, ILogListener {
         return near.LastOrDefault(p => p.name == pieceName + "(Clone)")?.gameObject;
     }
 
+    /// <summary>Makes the loaded GarneRia stand-in report another version, as an untested GarneRia would.</summary>
+    protected static void GarneRiaVersion(string v) =>
+        HarmonyLib.AccessTools.Property(typeof(BepInEx.BepInPlugin), "Version").SetValue(BepInEx.Bootstrap.Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(v));
+    /// <summary>The local player's placement ghost and its status, as the placing steps left them.</summary>
+    protected static GameObject Ghost => HarmonyLib.Traverse.Create(Player.m_localPlayer).Field<GameObject>("m_placementGhost").Value;
+    protected static Player.PlacementStatus Status => HarmonyLib.Traverse.Create(Player.m_localPlayer).Field<Player.PlacementStatus>("m_placementStatus").Value;
+
     /// <summary>A config entry of a loaded plugin: binding an existing key again gives that entry.</summary>
     protected static BepInEx.Configuration.ConfigEntry<T> Setting<T>(string guid, string section, string key) =>
         BepInEx.Bootstrap.Chainloader.PluginInfos[guid].Instance.Config.Bind(section, key, default(T), "");

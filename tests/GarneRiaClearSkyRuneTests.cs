@@ -18,7 +18,6 @@ public class GarneRiaClearSkyRuneTests : GameTest {
     private static readonly Vector3 Swamp = new Vector3(-2000f, 0f, 0f);
     private static EnvMan Env => EnvMan.instance;
     private static string Weather => Env.GetCurrentEnvironment().m_name;
-    private static void GarneRiaVersion(string v) => AccessTools.Property(typeof(BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(v));
     private static void StandAt(Vector3 at) { Player.m_localPlayer.transform.position = at; Frames(1); }
     private static List<GameObject> Table => CustomContentSetupHandler.RegisteredItemPrefabs.Single(p => p.name == "RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
 

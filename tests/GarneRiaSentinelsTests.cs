@@ -226,7 +226,7 @@ public class GarneRiaSentinelsTests : GameTest {
 
     private static void StartWithGarneRia(Version version) {
         GameHost.LoadPlugins("GarneRia");
-        typeof(BepInEx.BepInPlugin).GetProperty("Version").SetValue(BepInEx.Bootstrap.Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, version);
+        GarneRiaVersion(version.ToString());
         GameHost.LoadPlugins("GarneRiaSentinels");
         GameHost.StartGame();
         Frames(1);

@@ -25,7 +25,6 @@ public class GarneRiaStaminaRuneTests : GameTest {
         AccessTools.Field(plugin, "_failed").SetValue(null, false);
     }
 
-    private static void GarneRiaVersion(string v) => AccessTools.Property(typeof(BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(v));
 
     /// <summary>Engraves the Stamina Rune (with a quality 2 focus, after learning the Canopy Rune) and lets a check pass.</summary>
     private static GameObject Engraved() {

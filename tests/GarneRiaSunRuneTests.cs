@@ -17,7 +17,6 @@ public class GarneRiaSunRuneTests : GameTest {
     private const string Guid = "cylevel.GarneRiaSunRune", Sun = "garneria_SunRune", Canopy = "garneria_CanopyRune";
     private static EnvMan Env => EnvMan.instance;
     private static string Centre => MessageHud.instance.m_messageCenterText.text;
-    private static void GarneRiaVersion(string v) => AccessTools.Property(typeof(BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(v));
     private static List<GameObject> Table => CustomContentSetupHandler.RegisteredItemPrefabs.Single(p => p.name == "RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
 
     [Fact]

@@ -26,8 +26,6 @@ public class GarneRiaWaygateTests : GameTest {
     private static Piece RunePiece => RuneFocus().m_shared.m_buildPieces.m_pieces.Find(p => p.name == Rune)?.GetComponent<Piece>();
     private static List<GameObject> Instances(string prefab) => ZNetScene.instance.GetInstances().Select(v => v.gameObject).Where(g => g.name == prefab + "(Clone)").ToList();
     private static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
-    private static GameObject Ghost => Traverse.Create(Player.m_localPlayer).Field<GameObject>("m_placementGhost").Value;
-    private static Player.PlacementStatus Status => Traverse.Create(Player.m_localPlayer).Field<Player.PlacementStatus>("m_placementStatus").Value;
     private static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 0.01f, "expected " + expected + ", got " + actual);
     private static void Turned(float yaw, Quaternion actual) => Assert.True(Mathf.Abs(Mathf.Repeat(actual.eulerAngles.y - yaw + 180f, 360f) - 180f) < 0.1f, "expected yaw " + yaw + ", got " + actual.eulerAngles);
     private static ZDOID Id(GameObject go) => Zdo(go).m_uid;
@@ -47,7 +45,6 @@ public class GarneRiaWaygateTests : GameTest {
     /// <summary>Runs the frames up to the Waygate's next upkeep on the server (every 5 s).</summary>
     private static void Upkeep() => Run((float)AccessTools.Field(AccessTools.TypeByName("GarneRiaWaygate.Crumbler"), "_next").GetValue(null) - Time.time + 0.05f);
     private static GameObject Raise(Vector3 at) { Engrave(Rune, at); Frames(1); return Instances("portal_wood").Single(g => g.transform.position == at); }
-    private static void GarneRiaVersion(string v) => AccessTools.Property(typeof(BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(v));
 
     /// <summary>Starts with the Waygate (and the plugins named), on dry land, with a Rune Focus of 200 energy and the portal's recipe known.</summary>
     private static void StartOnLand(params string[] plugins) {

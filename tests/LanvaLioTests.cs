@@ -14,8 +14,6 @@ public class LanvaLioTests : GameTest {
     private const string Guid = "cylevel.LanvaLio", Rune = "garneria_stone_fortress";
     private static List<GameObject> Table => CustomContentSetupHandler.RegisteredItemPrefabs.Single(p => p.name == "RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
     private static Piece RunePiece => Table.Single(p => p.name == Rune).GetComponent<Piece>();
-    private static GameObject Ghost => Traverse.Create(Player.m_localPlayer).Field<GameObject>("m_placementGhost").Value;
-    private static Player.PlacementStatus Status => Traverse.Create(Player.m_localPlayer).Field<Player.PlacementStatus>("m_placementStatus").Value;
     /// <summary>The fortress raised from the gate at that spot.</summary>
     private static GameObject Fortress(Vector3 gate, string variant = "long_roof") => UnityEngine.Object.FindObjectsOfType<MineRock5>().Select(r => r.gameObject)
         .SingleOrDefault(g => g.name == "garneria_fortress_" + variant + "(Clone)" && (new Vector2(g.transform.position.x - gate.x, g.transform.position.z - gate.z)).magnitude < 10f);
@@ -238,7 +236,7 @@ public class LanvaLioTests : GameTest {
 
         Stop();
         GameHost.LoadPlugins("GarneRia");
-        AccessTools.Property(typeof(BepInEx.BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version("1.6.0"));
+        GarneRiaVersion("1.6.0");
         Start("LanvaLio");
         Assert.True(Logged("Setup failed - the Stone Fortress rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
         Assert.DoesNotContain(Table, p => p.name == Rune);
@@ -247,7 +245,7 @@ public class LanvaLioTests : GameTest {
         Stop();
         Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
         GameHost.LoadPlugins("GarneRia");
-        AccessTools.Property(typeof(BepInEx.BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version("1.6.0"));
+        GarneRiaVersion("1.6.0");
         Start("LanvaLio");
         Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
         GameObject rune = Table.Single(p => p.name == Rune);

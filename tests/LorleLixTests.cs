@@ -14,9 +14,6 @@ public class LorleLixTests : GameTest {
     private static readonly Vector3 Spot = new Vector3(10f, 0f, 10f);
     private static List<GameObject> Table => CustomContentSetupHandler.RegisteredItemPrefabs.Single(p => p.name == "RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
     private static Piece TrioPiece => Table.Single(p => p.name == Trio).GetComponent<Piece>();
-    private static GameObject Ghost => Traverse.Create(Player.m_localPlayer).Field<GameObject>("m_placementGhost").Value;
-    private static Player.PlacementStatus Status => Traverse.Create(Player.m_localPlayer).Field<Player.PlacementStatus>("m_placementStatus").Value;
-    private static void GarneRiaVersion(string v) => AccessTools.Property(typeof(BepInPlugin), "Version").SetValue(Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(v));
 
     /// <summary>Selects the rune with the Rune Focus, aims at the spot and runs a frame: the ghost's stones, relative to the ghost.</summary>
     private static Vector3[] Preview(Vector3 at) {
