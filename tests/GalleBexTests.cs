@@ -226,27 +226,25 @@ public class GalleBexTests : GameTest {
         Start("GalleBex");
         Assert.True(Logged("Stone Ramp is OFF on this game instance."));
         Assert.DoesNotContain(Table, p => p.name == Rune);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
 
         Stop();
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.4.9");
+        LoadGarneRia("1.4.9");
         Start("GalleBex");
         Assert.True(Logged("Setup failed - the Stone Ramp rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.4.9 is untested"));
         Assert.DoesNotContain(Table, p => p.name == Rune);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
 
         Stop();
         Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.4.9");
+        LoadGarneRia("1.4.9");
         Start("GalleBex");
         Assert.True(Logged("GarneRia 1.4.9 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
         GameObject rune = Table.Single(p => p.name == Rune);
         UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
         Assert.DoesNotContain(rune, Table);
         Assert.DoesNotContain(ZNetScene.instance.m_prefabs, p => p != null && (p.name == Rune || p.name.StartsWith("garneria_ramp_")));
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
         Assert.Equal(new[] { "hyleanlegend.GarneRia" }, Harmony.GetPatchInfo(AccessTools.Method(typeof(ZNetScene), "Awake")).Owners);
     }
 

@@ -73,9 +73,13 @@ public abstract class GameTest : IDisposable, ILogListener {
         return near.LastOrDefault(p => p.name == pieceName + "(Clone)")?.gameObject;
     }
 
-    /// <summary>Makes the loaded GarneRia stand-in report another version, as an untested GarneRia would.</summary>
-    protected static void GarneRiaVersion(string v) =>
-        HarmonyLib.AccessTools.Property(typeof(BepInEx.BepInPlugin), "Version").SetValue(BepInEx.Bootstrap.Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(v));
+    /// <summary>Loads the GarneRia stand-in reporting another version, as an untested GarneRia would.</summary>
+    protected static void LoadGarneRia(string version) {
+        GameHost.LoadPlugins("GarneRia");
+        HarmonyLib.AccessTools.Property(typeof(BepInEx.BepInPlugin), "Version").SetValue(BepInEx.Bootstrap.Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(version));
+    }
+    /// <summary>Whether any patch of that Harmony owner is on.</summary>
+    protected static bool PatchedBy(string owner) => HarmonyLib.Harmony.GetAllPatchedMethods().Any(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains(owner));
     /// <summary>The local player's placement ghost and its status, as the placing steps left them.</summary>
     protected static GameObject Ghost => HarmonyLib.Traverse.Create(Player.m_localPlayer).Field<GameObject>("m_placementGhost").Value;
     protected static Player.PlacementStatus Status => HarmonyLib.Traverse.Create(Player.m_localPlayer).Field<Player.PlacementStatus>("m_placementStatus").Value;

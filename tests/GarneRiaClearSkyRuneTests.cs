@@ -122,20 +122,18 @@ public class GarneRiaClearSkyRuneTests : GameTest {
         Start("GarneRiaClearSkyRune");
         Assert.True(Logged("Clear Sky Rune is OFF on this game instance."));
         Assert.DoesNotContain(Table, p => p.name == Rune);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
 
         Stop();
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         Start("GarneRiaClearSkyRune");
         Assert.True(Logged("Setup failed - the Clear Sky Rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
         Assert.DoesNotContain(Table, p => p.name == Rune);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
 
         Stop();
         Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         StartInTheSwamp("GarneRiaClearSkyRune");
         Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
         GameObject prefab = Table.Single(p => p.name == Rune);
@@ -148,7 +146,7 @@ public class GarneRiaClearSkyRuneTests : GameTest {
         Assert.Equal("SwampRain", Weather);
         Assert.DoesNotContain(prefab, Table);
         Assert.DoesNotContain(prefab, CustomContentSetupHandler.RegisteredNonItemPrefabs);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
     }
 
     [Fact]

@@ -17,7 +17,6 @@ public class GarneRiaFishingRuneTests : GameTest {
     private static readonly int LastRelease = "cylevel_FishingRune_lastRelease".GetStableHashCode();
     private static readonly Vector3 Spot = new Vector3(10f, 0f, 10f);
     private static List<GameObject> Table => ObjectDB.instance.GetItemPrefab("RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
-    private static bool Patched => Harmony.GetAllPatchedMethods().Any(m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
 
     private static List<Fish> FishNear(Vector3 at, float r = 21f) => Fish.Instances.OfType<Fish>().Where(f => Utils.DistanceXZ(f.transform.position, at) <= r).ToList();
     private static string Kind(Fish f) => f.GetComponent<ZNetView>().GetPrefabName();
@@ -106,29 +105,27 @@ public class GarneRiaFishingRuneTests : GameTest {
         Start("GarneRiaFishingRune");
         Assert.True(Logged("Fishing Runes are OFF on this game instance."));
         Assert.DoesNotContain(Table, p => p.name.StartsWith(Rune));
-        Assert.False(Patched);
+        Assert.False(PatchedBy(Guid));
 
         Stop();
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         Start("GarneRiaFishingRune");
         Assert.True(Logged("Setup failed - the Fishing Runes will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
         Assert.DoesNotContain(Table, p => p.name.StartsWith(Rune));
-        Assert.False(Patched);
+        Assert.False(PatchedBy(Guid));
 
         Stop();
         Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         Start("GarneRiaFishingRune");
         Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
         Assert.Equal(10, Table.Count(p => p.name.StartsWith(Rune)));
-        Assert.True(Patched);
+        Assert.True(PatchedBy(Guid));
 
         Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
         Assert.DoesNotContain(Table, p => p.name.StartsWith(Rune));
         Assert.DoesNotContain(CustomContentSetupHandler.RegisteredNonItemPrefabs, p => p.name.StartsWith(Rune));
-        Assert.False(Patched);
+        Assert.False(PatchedBy(Guid));
     }
 
     [Fact]

@@ -225,8 +225,7 @@ public class GarneRiaSentinelsTests : GameTest {
     }
 
     private static void StartWithGarneRia(Version version) {
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion(version.ToString());
+        LoadGarneRia(version.ToString());
         GameHost.LoadPlugins("GarneRiaSentinels");
         GameHost.StartGame();
         Frames(1);

@@ -121,17 +121,15 @@ public class GarneRiaStaminaRuneTests : GameTest {
         Assert.Null(ObjectDB.instance.GetStatusEffect(Effect));
 
         Stop();
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         Start("GarneRiaStaminaRune");
         Assert.True(Logged("Setup failed - the Stamina Rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
         Assert.DoesNotContain(Table, p => p.name == Rune);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
 
         Stop();
         Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         Start("GarneRiaStaminaRune");
         Assert.Contains(Table, p => p.name == Rune);
     }
@@ -155,6 +153,6 @@ public class GarneRiaStaminaRuneTests : GameTest {
         Assert.False(Boosted);
         Assert.DoesNotContain(rune, Table);
         Assert.DoesNotContain(rune, CustomContentSetupHandler.RegisteredNonItemPrefabs);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
     }
 }

@@ -111,20 +111,18 @@ public class GarneRiaSunRuneTests : GameTest {
         Start("GarneRiaSunRune");
         Assert.True(Logged("Sun Rune is OFF on this game instance."));
         Assert.DoesNotContain(Table, p => p.name == Sun);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
 
         Stop();
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         Start("GarneRiaSunRune");
         Assert.True(Logged("Setup failed - the Sun Rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
         Assert.DoesNotContain(Table, p => p.name == Sun);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
 
         Stop();
         Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         StartAtNight("GarneRiaSunRune");
         Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
         GameObject sun = Table.Single(p => p.name == Sun);
@@ -135,7 +133,7 @@ public class GarneRiaSunRuneTests : GameTest {
         Assert.False(Env.m_debugTimeOfDay);
         Assert.DoesNotContain(sun, Table);
         Assert.DoesNotContain(sun, CustomContentSetupHandler.RegisteredNonItemPrefabs);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
     }
 
     [Fact]

@@ -299,26 +299,24 @@ public class GarneRiaWaygateTests : GameTest {
         Start("GarneRiaWaygate");
         Assert.True(Logged("Waygate is OFF."));
         Assert.Null(RunePiece);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
 
         Stop();
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         Start("GarneRiaWaygate");
         Assert.True(Logged("Setup failed - the Waygate rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
         Assert.Null(RunePiece);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
 
         Stop();
         Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         StartOnLand();
         Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
         Assert.NotNull(RunePiece);
         Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
         Assert.Null(RunePiece);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
         Assert.Null(ZNetScene.instance.m_prefabs.Find(p => p.name == Rune));
     }
 }

@@ -71,7 +71,7 @@ public class GarneRiaWispRuneTests : GameTest {
         Start("GarneRiaWispRune");
         Assert.True(Logged("Wisp Rune is OFF on this game instance."));
         Assert.DoesNotContain(Table, p => p.name == Wisp);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
 
         Stop();
         Start("GarneRiaWispRune");
@@ -81,22 +81,20 @@ public class GarneRiaWispRuneTests : GameTest {
         UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
         Assert.DoesNotContain(wisp, Table);
         Assert.DoesNotContain(wisp, CustomContentSetupHandler.RegisteredNonItemPrefabs);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
         Assert.Equal(new[] { "other" }, Harmony.GetPatchInfo(isUnlocked).Owners);
     }
 
     [Fact]
     public void AnUntestedGarneRiaVersionStopsSetupUnlessAllowed() {
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         Start("GarneRiaWispRune");
         Assert.True(Logged("Setup failed - the Wisp Rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
         Assert.DoesNotContain(Table, p => p.name == Wisp);
 
         Stop();
         Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         Start("GarneRiaWispRune");
         Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
         Assert.Contains(Table, p => p.name == Wisp);

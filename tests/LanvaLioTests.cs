@@ -232,27 +232,25 @@ public class LanvaLioTests : GameTest {
         Start("LanvaLio");
         Assert.True(Logged("Stone Fortress is OFF on this game instance."));
         Assert.DoesNotContain(Table, p => p.name == Rune);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
 
         Stop();
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         Start("LanvaLio");
         Assert.True(Logged("Setup failed - the Stone Fortress rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
         Assert.DoesNotContain(Table, p => p.name == Rune);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
 
         Stop();
         Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         Start("LanvaLio");
         Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
         GameObject rune = Table.Single(p => p.name == Rune);
         UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
         Assert.DoesNotContain(rune, Table);
         Assert.DoesNotContain(ZNetScene.instance.m_prefabs, p => p != null && (p.name == Rune || p.name.StartsWith("garneria_fortress_")));
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
     }
 
     [Fact]

@@ -175,19 +175,17 @@ public class LorleLixTests : GameTest {
         Start("LorleLix");
         Assert.True(Logged("Three Waystones is OFF."));
         Assert.DoesNotContain(Table, p => p.name == Trio);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
 
         Stop();
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         Start("LorleLix");
         Assert.True(Logged("Setup failed - the Three Waystones rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
         Assert.DoesNotContain(Table, p => p.name == Trio);
 
         Stop();
         Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        GameHost.LoadPlugins("GarneRia");
-        GarneRiaVersion("1.6.0");
+        LoadGarneRia("1.6.0");
         Start("LorleLix");
         Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
         Assert.Contains(Table, p => p.name == Trio);
@@ -200,7 +198,7 @@ public class LorleLixTests : GameTest {
         UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
         Assert.DoesNotContain(trio, Table);
         Assert.DoesNotContain(trio, ZNetScene.instance.m_prefabs);
-        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Guid));
+        Assert.False(PatchedBy(Guid));
         Assert.Contains("hyleanlegend.GarneRia", Harmony.GetPatchInfo(AccessTools.Method(typeof(Player), "PlacePiece")).Owners);
     }
 }
