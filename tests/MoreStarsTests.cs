@@ -61,9 +61,11 @@ public class MoreStarsTests : GameTest {
     public void StarChanceIsScaledByTheMultiplier() {
         Start("MoreStars");
         Setting<float>(Guid, Gameplay, "Star chance multiplier").Value = 2.5f;
-        Assert.Equal(25f, SpawnSystem.GetLevelUpChance(Vector3.zero, 0f), 3);
         Assert.Equal(37.5f, Spawner<SpawnArea>().GetLevelUpChance(), 3);
-        Setting<float>(Guid, Gameplay, "Star chance multiplier").Value = 10f;
+        Setting<float>(Guid, Gameplay, "Star chance multiplier").Value = 10f; // 10 % rolls become 100 %
+        var creature = Spawner<CreatureSpawner>();
+        creature.m_creaturePrefab = Greydwarf; creature.m_maxLevel = 3;
+        for (int i = 0; i < 3; i++) Assert.Equal(5, Level(creature.Spawn().gameObject));
         var trigger = Spawner<TriggerSpawner>();
         trigger.m_creaturePrefabs = new[] { Greydwarf }; trigger.m_maxLevel = 3;
         trigger.Spawn();

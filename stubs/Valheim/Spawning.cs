@@ -55,15 +55,16 @@ public class SpawnSystem : MonoBehaviour {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner) {
         GameObject go = Instantiate(critter.m_prefab, spawnPoint, Quaternion.identity);
-        LevelRoll.Apply(go, critter.m_minLevel, critter.m_maxLevel, () => GetLevelUpChance(spawnPoint, critter.m_levelUpMinCenterDistance));
+        LevelRoll.Apply(go, critter.m_minLevel, critter.m_maxLevel, () => GetLevelUpChance(spawnPoint, critter));
         return go;
     }
 
-    /// <summary>10 % per roll times the world's level-up rate, past the minimum distance from the world's centre.</summary>
+    /// <summary>The level-up chance in percent times the world's level-up rate.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static float GetLevelUpChance(Vector3 centerPoint, float minDistance) =>
-        new Vector2(centerPoint.x, centerPoint.z).magnitude < minDistance ? 0f : 10f * Game.m_enemyLevelUpRate;
-    public static float GetLevelUpChance(Vector3 centerPoint, SpawnData critter) => GetLevelUpChance(centerPoint, critter.m_levelUpMinCenterDistance);
+    public static float GetLevelUpChance(Vector3 centerPoint, float levelUpChance) => levelUpChance * Game.m_enemyLevelUpRate;
+    /// <summary>The world spawner's 10 %, past the row's minimum distance from the world's centre.</summary>
+    public static float GetLevelUpChance(Vector3 centerPoint, SpawnData critter) =>
+        new Vector2(centerPoint.x, centerPoint.z).magnitude < critter.m_levelUpMinCenterDistance ? 0f : GetLevelUpChance(centerPoint, 10f);
 }
 
 public class SpawnSystemList : MonoBehaviour { public List<SpawnSystem.SpawnData> m_spawners = new List<SpawnSystem.SpawnData>(); }
@@ -109,7 +110,7 @@ public class CreatureSpawner : MonoBehaviour {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public ZNetView Spawn() {
         GameObject go = Instantiate(m_creaturePrefab, transform.position, transform.rotation);
-        LevelRoll.Apply(go, m_minLevel, m_maxLevel, () => m_levelupChance * Game.m_enemyLevelUpRate);
+        LevelRoll.Apply(go, m_minLevel, m_maxLevel, () => SpawnSystem.GetLevelUpChance(transform.position, m_levelupChance));
         return go.GetComponent<ZNetView>();
     }
 }
