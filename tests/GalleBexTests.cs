@@ -11,7 +11,6 @@ using RampStyle = GalleBex.RampPlugin.RockStyle;
 
 public class GalleBexTests : GameTest {
     private const string Guid = "cylevel.GalleBex", Rune = "garneria_stone_ramp";
-    private static List<GameObject> Table => CustomContentSetupHandler.RegisteredItemPrefabs.Single(p => p.name == "RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
     private static Piece RunePiece => Table.Single(p => p.name == Rune).GetComponent<Piece>();
     private static GameObject Ramp(int height) => UnityEngine.Object.FindObjectsOfType<MineRock5>().Select(r => r.gameObject).SingleOrDefault(g => g.name == "garneria_ramp_" + height + "(Clone)");
     private static ParticleSystem[] Dust() => UnityEngine.Object.FindObjectsOfType<ParticleSystem>().Where(p => p.name == "StoneRamp_Dust(Clone)").ToArray();

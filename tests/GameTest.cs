@@ -45,6 +45,9 @@ public abstract class GameTest : IDisposable, ILogListener {
         return focus;
     }
 
+    /// <summary>The pieces of GarneRia's Rune Focus table.</summary>
+    protected static List<GameObject> Table => ValheimMod.CustomContentSetupHandler.RegisteredItemPrefabs.Single(p => p.name == "RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+
     /// <summary>The Rune Focus table's piece of that prefab name, learned by the local player.</summary>
     protected static Piece Unlock(string pieceName) {
         Piece piece = RuneFocus().m_shared.m_buildPieces.m_pieces.Find(p => p != null && p.name == pieceName)?.GetComponent<Piece>();

@@ -19,7 +19,6 @@ public class GarneRiaClearSkyRuneTests : GameTest {
     private static EnvMan Env => EnvMan.instance;
     private static string Weather => Env.GetCurrentEnvironment().m_name;
     private static void StandAt(Vector3 at) { Player.m_localPlayer.transform.position = at; Frames(1); }
-    private static List<GameObject> Table => CustomContentSetupHandler.RegisteredItemPrefabs.Single(p => p.name == "RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
 
     [Fact]
     public void TheClearSkyRuneIsEngravedWithTheRuneFocus() {

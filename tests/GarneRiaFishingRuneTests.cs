@@ -16,7 +16,6 @@ public class GarneRiaFishingRuneTests : GameTest {
     private static readonly string[] Biomes = { "Meadows", "BlackForest", "Swamp", "Mountain", "Plains", "Ocean", "Mistlands", "AshLands", "DeepNorth" };
     private static readonly int LastRelease = "cylevel_FishingRune_lastRelease".GetStableHashCode();
     private static readonly Vector3 Spot = new Vector3(10f, 0f, 10f);
-    private static List<GameObject> Table => ObjectDB.instance.GetItemPrefab("RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
 
     private static List<Fish> FishNear(Vector3 at, float r = 21f) => Fish.Instances.OfType<Fish>().Where(f => Utils.DistanceXZ(f.transform.position, at) <= r).ToList();
     private static string Kind(Fish f) => f.GetComponent<ZNetView>().GetPrefabName();

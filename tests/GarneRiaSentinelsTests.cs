@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 public class GarneRiaSentinelsTests : GameTest {
     private const string Guid = "cylevel.GarneRiaSentinels";
     private static readonly string[] Sentinels = { "garneria_sentinel_fire", "garneria_sentinel_frost", "garneria_sentinel_lightning", "garneria_sentinel_poison", "garneria_sentinel_spirit" };
-    private static List<GameObject> Table => RuneFocus(2).m_shared.m_buildPieces.m_pieces;
+    private new static List<GameObject> Table => RuneFocus(2).m_shared.m_buildPieces.m_pieces;
 
     // The add-on keeps its tuning in statics, as a plugin loaded once per game does; each test is a new game in this process.
     public GarneRiaSentinelsTests() => typeof(GarneRiaSentinels.SentinelsPlugin).Assembly.GetType("GarneRiaSentinels.Tuning").GetField("_local", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);

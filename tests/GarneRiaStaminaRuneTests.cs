@@ -14,7 +14,7 @@ public class GarneRiaStaminaRuneTests : GameTest {
     private const string Guid = "cylevel.GarneRiaStaminaRune", Rune = "garneria_StaminaRune";
     private static readonly int Effect = "SE_cylevel_StaminaRune".GetStableHashCode();
     private static readonly Vector3 Spot = new Vector3(10f, 0f, 10f);
-    private static List<GameObject> Table => RuneFocus(2).m_shared.m_buildPieces.m_pieces;
+    private new static List<GameObject> Table => RuneFocus(2).m_shared.m_buildPieces.m_pieces;
     private static Player Me => Player.m_localPlayer;
     private static bool Boosted => Me.GetSEMan().HaveStatusEffect(Effect);
     /// <summary>Each test is a new session whose clock starts at 0 again: so does the plugin's check schedule, and a

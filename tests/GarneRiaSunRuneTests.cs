@@ -17,7 +17,6 @@ public class GarneRiaSunRuneTests : GameTest {
     private const string Guid = "cylevel.GarneRiaSunRune", Sun = "garneria_SunRune", Canopy = "garneria_CanopyRune";
     private static EnvMan Env => EnvMan.instance;
     private static string Centre => MessageHud.instance.m_messageCenterText.text;
-    private static List<GameObject> Table => CustomContentSetupHandler.RegisteredItemPrefabs.Single(p => p.name == "RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
 
     [Fact]
     public void TheSunRuneIsEngravedWithTheRuneFocus() {

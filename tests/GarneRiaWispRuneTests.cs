@@ -12,7 +12,6 @@ using Xunit;
 
 public class GarneRiaWispRuneTests : GameTest {
     private const string Guid = "cylevel.GarneRiaWispRune", Wisp = "garneria_WispRune", Canopy = "garneria_CanopyRune";
-    private static List<GameObject> Table => CustomContentSetupHandler.RegisteredItemPrefabs.Single(p => p.name == "RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
 
     [Fact]
     public void TheWispRuneIsEngravedWithTheRuneFocus() {

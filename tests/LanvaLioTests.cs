@@ -12,7 +12,6 @@ using Xunit;
 
 public class LanvaLioTests : GameTest {
     private const string Guid = "cylevel.LanvaLio", Rune = "garneria_stone_fortress";
-    private static List<GameObject> Table => CustomContentSetupHandler.RegisteredItemPrefabs.Single(p => p.name == "RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
     private static Piece RunePiece => Table.Single(p => p.name == Rune).GetComponent<Piece>();
     /// <summary>The fortress raised from the gate at that spot.</summary>
     private static GameObject Fortress(Vector3 gate, string variant = "long_roof") => UnityEngine.Object.FindObjectsOfType<MineRock5>().Select(r => r.gameObject)

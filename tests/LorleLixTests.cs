@@ -12,7 +12,6 @@ using Xunit;
 public class LorleLixTests : GameTest {
     private const string Guid = "cylevel.LorleLix", Trio = "garneria_stone_waystone3", Waystone = "MountainGraveStone01";
     private static readonly Vector3 Spot = new Vector3(10f, 0f, 10f);
-    private static List<GameObject> Table => CustomContentSetupHandler.RegisteredItemPrefabs.Single(p => p.name == "RuneFocus").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
     private static Piece TrioPiece => Table.Single(p => p.name == Trio).GetComponent<Piece>();
 
     /// <summary>Selects the rune with the Rune Focus, aims at the spot and runs a frame: the ghost's stones, relative to the ghost.</summary>
