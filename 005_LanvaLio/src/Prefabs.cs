@@ -63,7 +63,6 @@ internal static class Prefabs
 
         // Keeps the whole structure visible until it is a tiny part of the screen.
         LODGroup lod = root.AddComponent<LODGroup>();
-        lod.SetLODs(new[] { new LOD(0.01f, new Renderer[0]) });
         // Reference point at the blueprint's mid height, e.g. MinY 0 and MaxY 10 give 5.
         lod.localReferencePoint = new Vector3(0f, (plan.MinY + plan.MaxY) * 0.5f, 0f);
         lod.size = 26f;
@@ -90,6 +89,7 @@ internal static class Prefabs
             // Baked ahead of time so the collider is ready when the fortress is spawned.
             try { Physics.BakeMesh(def.Mesh.GetInstanceID(), false); } catch (System.Exception) { }
         }
+        lod.SetLODs(new[] { new LOD(0.01f, root.GetComponentsInChildren<Renderer>(true)) });
 
         return root;
     }

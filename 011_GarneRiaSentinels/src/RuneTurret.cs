@@ -189,9 +189,9 @@ namespace GarneRiaSentinels
                 Character c = all[i];
                 if (!Hostility.IsHostile(c)) continue;
                 float d = Vector3.Distance(eye, c.GetCenterPoint());
-                // The cheap distance test runs before the sleep and line-of-sight checks. On equal
-                // distance, the first one found is kept.
-                if (d > range || d >= bestD) continue;
+                // The cheap distance test runs before the sleep and line-of-sight checks; the held
+                // target passes it up to range + 2 m. On equal distance, the first one found is kept.
+                if (d > (c == _target ? range + 2f : range) || d >= bestD) continue;
                 // Only awake enemies are taken under fire.
                 BaseAI ai = c.GetBaseAI();
                 if (ai != null && ai.IsSleeping()) continue;

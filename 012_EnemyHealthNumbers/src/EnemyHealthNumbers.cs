@@ -311,12 +311,20 @@ namespace EnemyHealthNumbers
                 {
                     // Dropping the entry stops one broken bar from raising on every frame.
                     Live.RemoveAt(i);
-                    // With Text null, ShowHudPostfix treats this character as not yet numbered and
-                    // builds a new entry next time.
-                    entry.Text = null; // a visual leftover, nothing more
+                    // Its text goes too, so no stale number stays under the new one. With Text null,
+                    // ShowHudPostfix treats this character as not yet numbered and builds a new entry
+                    // next time.
+                    UnityEngine.Object.Destroy(entry.Text.gameObject);
+                    entry.Text = null;
                     Trouble("updating a health number", e);
                 }
             }
+
+            // Characters that died or unloaded leave no key behind, skipped ones included.
+            List<Character> gone = null;
+            foreach (KeyValuePair<Character, Entry> kv in Entries)
+                if (kv.Key == null) (gone ?? (gone = new List<Character>())).Add(kv.Key);
+            if (gone != null) for (int i = 0; i < gone.Count; i++) Entries.Remove(gone[i]);
         }
 
         /// <summary>The ridden mount's panel already lives in the Hud; just reformat it (it shows only
