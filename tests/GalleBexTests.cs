@@ -234,11 +234,7 @@ public class GalleBexTests : GameTest {
         Assert.DoesNotContain(Table, p => p.name == Rune);
         Assert.False(PatchedBy(Guid));
 
-        Stop();
-        Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        LoadGarneRia("1.4.9");
-        Start("GalleBex");
-        Assert.True(Logged("GarneRia 1.4.9 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+        StartAllowingUntestedGarneRia(Guid, "1.4.9", () => Start("GalleBex"));
         GameObject rune = Table.Single(p => p.name == Rune);
         UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
         Assert.DoesNotContain(rune, Table);

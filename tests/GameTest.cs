@@ -81,6 +81,14 @@ public abstract class GameTest : IDisposable, ILogListener {
         GameHost.LoadPlugins("GarneRia");
         HarmonyLib.AccessTools.Property(typeof(BepInEx.BepInPlugin), "Version").SetValue(BepInEx.Bootstrap.Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(version));
     }
+    /// <summary>Starts again on that untested GarneRia with the part's "Allow untested GarneRia version" on: the part says it goes on.</summary>
+    protected void StartAllowingUntestedGarneRia(string guid, string version, Action start) {
+        Stop();
+        Saved(guid, "Advanced", "Allow untested GarneRia version", true);
+        LoadGarneRia(version);
+        start();
+        Assert.True(Logged("GarneRia " + version + " is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+    }
     /// <summary>Whether any patch of that Harmony owner is on.</summary>
     protected static bool PatchedBy(string owner) => HarmonyLib.Harmony.GetAllPatchedMethods().Any(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains(owner));
     /// <summary>The local player's placement ghost and its status, as the placing steps left them.</summary>

@@ -130,11 +130,7 @@ public class GarneRiaClearSkyRuneTests : GameTest {
         Assert.DoesNotContain(Table, p => p.name == Rune);
         Assert.False(PatchedBy(Guid));
 
-        Stop();
-        Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        LoadGarneRia("1.6.0");
-        StartInTheSwamp("GarneRiaClearSkyRune");
-        Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+        StartAllowingUntestedGarneRia(Guid, "1.6.0", () => StartInTheSwamp("GarneRiaClearSkyRune"));
         GameObject prefab = Table.Single(p => p.name == Rune);
         Engrave(Rune, Swamp);
         Frames(1);

@@ -113,11 +113,7 @@ public class GarneRiaFishingRuneTests : GameTest {
         Assert.DoesNotContain(Table, p => p.name.StartsWith(Rune));
         Assert.False(PatchedBy(Guid));
 
-        Stop();
-        Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        LoadGarneRia("1.6.0");
-        Start("GarneRiaFishingRune");
-        Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+        StartAllowingUntestedGarneRia(Guid, "1.6.0", () => Start("GarneRiaFishingRune"));
         Assert.Equal(10, Table.Count(p => p.name.StartsWith(Rune)));
         Assert.True(PatchedBy(Guid));
 

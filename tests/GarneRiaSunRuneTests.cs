@@ -119,11 +119,7 @@ public class GarneRiaSunRuneTests : GameTest {
         Assert.DoesNotContain(Table, p => p.name == Sun);
         Assert.False(PatchedBy(Guid));
 
-        Stop();
-        Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        LoadGarneRia("1.6.0");
-        StartAtNight("GarneRiaSunRune");
-        Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+        StartAllowingUntestedGarneRia(Guid, "1.6.0", () => StartAtNight("GarneRiaSunRune"));
         GameObject sun = Table.Single(p => p.name == Sun);
         Engrave(Sun, new Vector3(5f, 0f, 5f));
         Run(4.2f);

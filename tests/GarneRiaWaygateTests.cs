@@ -308,11 +308,7 @@ public class GarneRiaWaygateTests : GameTest {
         Assert.Null(RunePiece);
         Assert.False(PatchedBy(Guid));
 
-        Stop();
-        Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        LoadGarneRia("1.6.0");
-        StartOnLand();
-        Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+        StartAllowingUntestedGarneRia(Guid, "1.6.0", () => StartOnLand());
         Assert.NotNull(RunePiece);
         Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
         Assert.Null(RunePiece);

@@ -91,11 +91,7 @@ public class GarneRiaWispRuneTests : GameTest {
         Assert.True(Logged("Setup failed - the Wisp Rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
         Assert.DoesNotContain(Table, p => p.name == Wisp);
 
-        Stop();
-        Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        LoadGarneRia("1.6.0");
-        Start("GarneRiaWispRune");
-        Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+        StartAllowingUntestedGarneRia(Guid, "1.6.0", () => Start("GarneRiaWispRune"));
         Assert.Contains(Table, p => p.name == Wisp);
     }
 

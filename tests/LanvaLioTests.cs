@@ -240,11 +240,7 @@ public class LanvaLioTests : GameTest {
         Assert.DoesNotContain(Table, p => p.name == Rune);
         Assert.False(PatchedBy(Guid));
 
-        Stop();
-        Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        LoadGarneRia("1.6.0");
-        Start("LanvaLio");
-        Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+        StartAllowingUntestedGarneRia(Guid, "1.6.0", () => Start("LanvaLio"));
         GameObject rune = Table.Single(p => p.name == Rune);
         UnityEngine.Object.DestroyImmediate(Chainloader.PluginInfos[Guid].Instance.gameObject);
         Assert.DoesNotContain(rune, Table);

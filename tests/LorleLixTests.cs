@@ -182,11 +182,7 @@ public class LorleLixTests : GameTest {
         Assert.True(Logged("Setup failed - the Three Waystones rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
         Assert.DoesNotContain(Table, p => p.name == Trio);
 
-        Stop();
-        Saved(Guid, "Advanced", "Allow untested GarneRia version", true);
-        LoadGarneRia("1.6.0");
-        Start("LorleLix");
-        Assert.True(Logged("GarneRia 1.6.0 is untested with this add-on (verified with 1.5.x); continuing because the config allows it."));
+        StartAllowingUntestedGarneRia(Guid, "1.6.0", () => Start("LorleLix"));
         Assert.Contains(Table, p => p.name == Trio);
     }
 
