@@ -232,11 +232,11 @@ namespace GarneRiaWispRune
             PieceTable table = null;
             foreach (GameObject go in regItems)
             {
-                ItemDrop id = go != null ? go.GetComponent<ItemDrop>() : null;
-                if (id != null && id.m_itemData != null && id.m_itemData.m_shared != null &&
-                    id.m_itemData.m_shared.m_name == RuneFocusItemName)
+                ItemDrop itemDrop = go != null ? go.GetComponent<ItemDrop>() : null;
+                if (itemDrop != null && itemDrop.m_itemData != null && itemDrop.m_itemData.m_shared != null &&
+                    itemDrop.m_itemData.m_shared.m_name == RuneFocusItemName)
                 {
-                    table = id.m_itemData.m_shared.m_buildPieces;
+                    table = itemDrop.m_itemData.m_shared.m_buildPieces;
                     break;
                 }
             }
@@ -376,23 +376,23 @@ namespace GarneRiaWispRune
             {
                 // Clamped again to the config range; falls back to 50 if the config was never
                 // bound.
-                float r = WispRunePlugin.Radius != null ? Mathf.Clamp(WispRunePlugin.Radius.Value, 2f, 100f) : 50f;
-                if (_field != null && r != _appliedRadius)
+                float radius = WispRunePlugin.Radius != null ? Mathf.Clamp(WispRunePlugin.Radius.Value, 2f, 100f) : 50f;
+                if (_field != null && radius != _appliedRadius)
                 {
-                    _field.endRange = r;
-                    _appliedRadius = r;
+                    _field.endRange = radius;
+                    _appliedRadius = radius;
                 }
 
-                float g = WispRunePlugin.Glow != null ? WispRunePlugin.Glow.Value : 1.2f;
-                if (g != _appliedGlow && SetIntensityMethod != null && ProjectorType != null)
+                float glow = WispRunePlugin.Glow != null ? WispRunePlugin.Glow.Value : 1.2f;
+                if (glow != _appliedGlow && SetIntensityMethod != null && ProjectorType != null)
                 {
                     if (_projector == null) _projector = GetComponent(ProjectorType);
                     if (_projector != null)
                     {
-                        SetIntensityMethod.Invoke(_projector, new object[] { g });
+                        SetIntensityMethod.Invoke(_projector, new object[] { glow });
                         // Recorded only after a successful call, so a missing projector is retried
                         // every second.
-                        _appliedGlow = g;
+                        _appliedGlow = glow;
                     }
                 }
             }
@@ -400,8 +400,8 @@ namespace GarneRiaWispRune
             {
                 // MethodInfo.Invoke wraps the target's exception in a TargetInvocationException,
                 // so the inner one is logged.
-                Exception x = e.InnerException != null ? e.InnerException : e;
-                WispRunePlugin.Log.LogWarning("Wisp Rune update failed: " + x.GetType().Name + ": " + x.Message);
+                Exception cause = e.InnerException != null ? e.InnerException : e;
+                WispRunePlugin.Log.LogWarning("Wisp Rune update failed: " + cause.GetType().Name + ": " + cause.Message);
                 _nextCheck = Time.time + 30f; // back off so an incompatibility does not spam
             }
         }
