@@ -138,8 +138,8 @@ namespace MagicRevampHaste
 
             // Every reflected member is resolved before the first patch, so a missing member
             // throws while nothing is patched yet.
-            MethodInfo adbAwake = RequireMethod(typeof(ObjectDB), "Awake", Type.EmptyTypes);
-            MethodInfo adbCopy = RequireMethod(typeof(ObjectDB), "CopyOtherDB", new[] { typeof(ObjectDB) });
+            MethodInfo objectDbAwake = RequireMethod(typeof(ObjectDB), "Awake", Type.EmptyTypes);
+            MethodInfo objectDbCopy = RequireMethod(typeof(ObjectDB), "CopyOtherDB", new[] { typeof(ObjectDB) });
             MethodInfo zsAwake = RequireMethod(typeof(ZNetScene), "Awake", Type.EmptyTypes);
             MethodInfo setupLanguage = RequireMethod(typeof(Localization), "SetupLanguage", new[] { typeof(string) });
 
@@ -152,8 +152,8 @@ namespace MagicRevampHaste
                 throw new InvalidOperationException("StatusEffect.CanAdd(Character) not found");
 
             _harmony = new Harmony(PluginGuid);
-            _harmony.Patch(adbAwake, postfix: Last("ObjectDBPostfix"));
-            _harmony.Patch(adbCopy, postfix: Last("ObjectDBPostfix"));
+            _harmony.Patch(objectDbAwake, postfix: Last("ObjectDBPostfix"));
+            _harmony.Patch(objectDbCopy, postfix: Last("ObjectDBPostfix"));
             _harmony.Patch(zsAwake, postfix: Last("ZNetSceneAwakePostfix"));
             _harmony.Patch(setupLanguage, postfix: Last("SetupLanguagePostfix"));
 
@@ -275,8 +275,8 @@ namespace MagicRevampHaste
 
                 GameObject scroll = UnityEngine.Object.Instantiate(source, _holder.transform, false);
                 scroll.name = HastePlugin.ScrollName;
-                ItemDrop i = scroll.GetComponent<ItemDrop>();
-                ItemDrop.ItemData.SharedData shared = i.m_itemData.m_shared;
+                ItemDrop scrollDrop = scroll.GetComponent<ItemDrop>();
+                ItemDrop.ItemData.SharedData shared = scrollDrop.m_itemData.m_shared;
                 // Editing the clone must not alter the Wind Spell; if the clone still shares the
                 // same SharedData or Attack instance, building stops here before anything is
                 // changed.
@@ -288,7 +288,7 @@ namespace MagicRevampHaste
                 shared.m_attack.m_attackProjectile = clone;
                 // The item data now names the clone as its own prefab, not the Wind Spell it was
                 // copied from.
-                i.m_itemData.m_dropPrefab = scroll;
+                scrollDrop.m_itemData.m_dropPrefab = scroll;
 
                 // Without a source icon, Make returns null and the cloned icons are left as they
                 // are.
