@@ -341,8 +341,8 @@ namespace EnemyHealthNumbers
             {
                 // The controller may be something other than a saddle; the as-cast then gives null
                 // and the method returns.
-                var raw = player == null ? null : player.GetDoodadController();
-                Sadle sadle = raw as Sadle;
+                var controller = player == null ? null : player.GetDoodadController();
+                Sadle sadle = controller as Sadle;
                 if (sadle == null || __instance.m_mountHealthText == null) return;
 
                 Character mount = sadle.GetCharacter();
