@@ -68,7 +68,7 @@ namespace LorleLix
                 return rootRot;
 
             // Converts radians to degrees. Atan2(x, z) makes +z yaw 0.
-            float yaw = Mathf.Atan2(forward.x, forward.z) * 57.2957795f;
+            float yaw = Mathf.Atan2(forward.x, forward.z) * Mathf.Rad2Deg;
             return Quaternion.Euler(0f, yaw + rootRot.eulerAngles.y, 0f);
         }
 
@@ -96,7 +96,7 @@ namespace LorleLix
         {
             turn = 0f;
             WaystoneTrioPlugin.Formation formation = WaystoneTrioPlugin.Shape != null
-                ? (WaystoneTrioPlugin.Formation)WaystoneTrioPlugin.Shape.Value
+                ? WaystoneTrioPlugin.Shape.Value
                 : WaystoneTrioPlugin.Formation.Arc;
 
             if (formation == WaystoneTrioPlugin.Formation.Triangle)

@@ -42,7 +42,7 @@ namespace LorleLix
             string n = piece.gameObject.name;
             // Matches both the registered prefab and an instance of it, which Unity names with
             // "(Clone)".
-            return n == "garneria_stone_waystone3" || n == "garneria_stone_waystone3(Clone)";
+            return n == WaystoneTrioPlugin.RuneName || n == WaystoneTrioPlugin.RuneCloneName;
         }
 
         private static Piece WaystonePiece()
@@ -50,7 +50,7 @@ namespace LorleLix
             // Unity's null check also catches a cached prefab destroyed with a previous scene.
             if (_waystonePiece == null && ZNetScene.instance != null)
             {
-                GameObject go = ZNetScene.instance.GetPrefab("MountainGraveStone01");
+                GameObject go = ZNetScene.instance.GetPrefab(WaystoneTrioPlugin.WaystonePrefab);
                 _waystonePiece = go != null ? go.GetComponent<Piece>() : null;
             }
             return _waystonePiece;

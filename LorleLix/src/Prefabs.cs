@@ -22,7 +22,7 @@ namespace LorleLix
             // a 0.5 m stone gives 1 m.
             WaystoneTrioPlugin.AutoSpacing = Mathf.Max(1f, Footprint * 1.35f);
 
-            GameObject root = new GameObject("garneria_stone_waystone3");
+            GameObject root = new GameObject(WaystoneTrioPlugin.RuneName);
             root.transform.SetParent(container, false);
 
             ZNetView zNet = root.AddComponent<ZNetView>();
@@ -85,8 +85,7 @@ namespace LorleLix
             // The cost is charged as energy instead; see Patches.EnergyCostPostfix (three
             // Waystones, or the flat override).
             piece.m_resources = new Piece.Requirement[0];
-            piece.m_description = "Engrave the ground and three waystones rise at once, side by side in a gentle arc " +
-                                  "(or a row, or a triangle) around the point you choose. " + WaystoneTrioPlugin.CostSentence();
+            piece.m_description = WaystoneTrioPlugin.DescriptionBody + WaystoneTrioPlugin.CostSentence();
             // The icon is composed from the shape chosen at this moment. A later shape change does
             // not redraw it here.
             piece.m_icon = Icon.Compose(waystone.m_icon, WaystoneTrioPlugin.Shape.Value);
@@ -146,7 +145,7 @@ namespace LorleLix
                         string reason;
                         // For this prefab name the turn is fixed at 90 degrees, whatever the
                         // measurements say.
-                        if (prefab.name == "MountainGraveStone01")
+                        if (prefab.name == WaystoneTrioPlugin.WaystonePrefab)
                         {
                             Layout.AcrossTurn = 90f;
                             reason = "the Waystone's long side runs along its local Z";

@@ -160,7 +160,7 @@ namespace LorleLix
         private void Raise()
         {
             GameObject waystone = ZNetScene.instance != null
-                ? ZNetScene.instance.GetPrefab("MountainGraveStone01")
+                ? ZNetScene.instance.GetPrefab(WaystoneTrioPlugin.WaystonePrefab)
                 : null;
             if (waystone == null || waystone.GetComponent<Piece>() == null)
             {

@@ -23,13 +23,13 @@ namespace LorleLix
         internal const string WaystonePrefab = "MountainGraveStone01";
         internal const string WaystoneConfigName = "garneria_stone_waystone";
         internal const string RuneName = "garneria_stone_waystone3";
+        internal const string RuneCloneName = "garneria_stone_waystone3(Clone)"; // as logged by Valheim
+        private const string RuneFocusItemName = "$item_garneria_runefocus";
+
         /// <summary>
         /// Only the major and minor numbers are compared, so any GarneRia 1.5.x release passes
         /// the version gate without the override.
         /// </summary>
-        internal const string RuneCloneName = "garneria_stone_waystone3(Clone)"; // as logged by Valheim
-        private const string RuneFocusItemName = "$item_garneria_runefocus";
-
         private const int TestedMajor = 1;
         private const int TestedMinor = 5;
 
@@ -380,7 +380,7 @@ namespace LorleLix
             HarmonyMethod zneAwakePrefix = H("ZNetSceneAwakePrefix");
             // 800 is Harmony's Priority.First, so this prefix runs ahead of other prefixes on
             // ZNetScene.Awake.
-            zneAwakePrefix.priority = 800;
+            zneAwakePrefix.priority = Priority.First;
             _harmony.Patch(zneAwake, prefix: zneAwakePrefix);
 
             // The container is inactive, so a prefab built under it stays inactive in the
