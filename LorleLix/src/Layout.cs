@@ -117,14 +117,14 @@ namespace LorleLix
             // Arc: the stones on a circle, each gap turning by the bend; a positive bend
             // draws the outer stones back.
             float sign = bend > 0f ? 1f : -1f;
-            float angleB = Mathf.Abs(bend);
+            float bendAngle = Mathf.Abs(bend);
             // The radius is chosen so that neighbouring stones are exactly spacing apart. For
             // spacing 3 and bend 30 it is about 5.80, and the outer stones land at (±2.90, -0.78).
-            float radiusB = spacing / (2f * Mathf.Sin(angleB * 0.5f * Mathf.Deg2Rad));
-            float angleI = (i - 1) * angleB * Mathf.Deg2Rad;
+            float arcRadius = spacing / (2f * Mathf.Sin(bendAngle * 0.5f * Mathf.Deg2Rad));
+            float stoneAngle = (i - 1) * bendAngle * Mathf.Deg2Rad;
             // Each outer stone is turned by the bend so that it follows the curve.
-            turn = (i - 1) * angleB * sign;
-            return new Vector2(radiusB * Mathf.Sin(angleI), -sign * radiusB * (1f - Mathf.Cos(angleI)));
+            turn = (i - 1) * bendAngle * sign;
+            return new Vector2(arcRadius * Mathf.Sin(stoneAngle), -sign * arcRadius * (1f - Mathf.Cos(stoneAngle)));
         }
 
         internal static void NewJitter()
