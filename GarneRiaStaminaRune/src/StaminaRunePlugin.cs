@@ -265,36 +265,36 @@ namespace GarneRiaStaminaRune
                     "(isModAwake is false)");
             }
 
-            Type caneRuT = RequireType("ValheimMod.Monobehaviours.CanopyRune");
-            Type rpT = RequireType("ValheimMod.Monobehaviours.RuneProjector");
-            Type unlt = RequireType("ValheimMod.UnlockManager");
-            Type rpcT = RequireType("ValheimMod.GarneriaPieceConfig");
-            Type csh = RequireType("ValheimMod.CustomContentSetupHandler");
+            Type canopyRuneType = RequireType("ValheimMod.Monobehaviours.CanopyRune");
+            Type projectorType = RequireType("ValheimMod.Monobehaviours.RuneProjector");
+            Type unlockType = RequireType("ValheimMod.UnlockManager");
+            Type configType = RequireType("ValheimMod.GarneriaPieceConfig");
+            Type setupHandler = RequireType("ValheimMod.CustomContentSetupHandler");
 
-            MethodInfo isUnlockableM = RequireMethod(unlt, "isUnlockable", new[] { typeof(Piece) });
-            MethodInfo isUnlockedM = RequireMethod(unlt, "isUnlocked", new[] { typeof(Player), typeof(Piece) });
-            MethodInfo runeConfigEnergyM = RequireMethod(rpcT, "getEnergyCost", new[] { typeof(Piece) });
-            MethodInfo regPrefabM = RequireMethod(csh, "RegisterPrefab", new[] { typeof(GameObject) });
+            MethodInfo isUnlockableM = RequireMethod(unlockType, "isUnlockable", new[] { typeof(Piece) });
+            MethodInfo isUnlockedM = RequireMethod(unlockType, "isUnlocked", new[] { typeof(Player), typeof(Piece) });
+            MethodInfo runeConfigEnergyM = RequireMethod(configType, "getEnergyCost", new[] { typeof(Piece) });
+            MethodInfo regPrefabM = RequireMethod(setupHandler, "RegisterPrefab", new[] { typeof(GameObject) });
             MethodInfo updatestatsM = RequireMethod(typeof(Player), "UpdateStats", new[] { typeof(float) });
             MethodInfo objDbAwake = RequireMethod(typeof(ObjectDB), "Awake", Type.EmptyTypes);
             MethodInfo objDbCopyOther = RequireMethod(typeof(ObjectDB), "CopyOtherDB", new[] { typeof(ObjectDB) });
             // Presence only: the prefix receives this field by name.
             RequireField(typeof(Player), "m_staminaRegenTimer");
 
-            FieldInfo projectorTextureF = RequireField(rpT, "runeTexture");
+            FieldInfo projectorTextureF = RequireField(projectorType, "runeTexture");
 
             // Used by the rune's controller to set the projector's brightness from the Glow setting.
-            StaminaRuneController.SetIntensityMethod = RequireMethod(rpT, "setIntensity", new[] { typeof(float) });
-            StaminaRuneController.ProjectorType = rpT;
+            StaminaRuneController.SetIntensityMethod = RequireMethod(projectorType, "setIntensity", new[] { typeof(float) });
+            StaminaRuneController.ProjectorType = projectorType;
 
-            ConstructorInfo piecePayload = rpcT.GetConstructor(new[] { typeof(Heightmap.Biome), typeof(string), typeof(string) });
-            if (piecePayload == null)
+            ConstructorInfo configCtor = configType.GetConstructor(new[] { typeof(Heightmap.Biome), typeof(string), typeof(string) });
+            if (configCtor == null)
             {
                 throw new InvalidOperationException("GarneriaPieceConfig(Biome, string, string) constructor not found");
             }
             // Static fields, hence GetValue(null).
-            List<GameObject> itemPrefabs = RequireField(csh, "RegisteredItemPrefabs").GetValue(null) as List<GameObject>;
-            List<GameObject> nonItemPrefabs = RequireField(csh, "RegisteredNonItemPrefabs").GetValue(null) as List<GameObject>;
+            List<GameObject> itemPrefabs = RequireField(setupHandler, "RegisteredItemPrefabs").GetValue(null) as List<GameObject>;
+            List<GameObject> nonItemPrefabs = RequireField(setupHandler, "RegisteredNonItemPrefabs").GetValue(null) as List<GameObject>;
             if (itemPrefabs == null || nonItemPrefabs == null)
             {
                 throw new InvalidOperationException("GarneRia's prefab lists have an unexpected type");
@@ -343,9 +343,9 @@ namespace GarneRiaStaminaRune
                 table.m_pieces.Remove(p);
                 nonItemPrefabs.Remove(p);
             }
-            // The Canopy Rune must carry both Piece and caneRuT. Otherwise setup stops here,
+            // The Canopy Rune must carry both Piece and canopyRuneType. Otherwise setup stops here,
             // before anything is patched or registered.
-            if (original == null || original.GetComponent<Piece>() == null || original.GetComponent(caneRuT) == null)
+            if (original == null || original.GetComponent<Piece>() == null || original.GetComponent(canopyRuneType) == null)
             {
                 throw new InvalidOperationException("Canopy Rune prefab not found in the Rune Focus piece table");
             }
@@ -390,25 +390,25 @@ namespace GarneRiaStaminaRune
             GameObject clone = UnityEngine.Object.Instantiate(original, _container.transform);
             clone.name = RuneName;
 
-            Component r = clone.GetComponent(caneRuT);
-            if (r != null)
+            Component canopyRune = clone.GetComponent(canopyRuneType);
+            if (canopyRune != null)
             {
                 // DestroyImmediate rather than Destroy, because Destroy only takes effect at the
                 // end of the frame. Otherwise the check below and the registration would still see
                 // the CanopyRune component.
-                UnityEngine.Object.DestroyImmediate(r);
+                UnityEngine.Object.DestroyImmediate(canopyRune);
             }
-            Demister dm = clone.GetComponent<Demister>();
-            if (dm != null)
+            Demister demister = clone.GetComponent<Demister>();
+            if (demister != null)
             {
-                UnityEngine.Object.DestroyImmediate(dm);
+                UnityEngine.Object.DestroyImmediate(demister);
             }
-            ParticleSystemForceField pff = clone.GetComponent<ParticleSystemForceField>();
-            if (pff != null)
+            ParticleSystemForceField forceField = clone.GetComponent<ParticleSystemForceField>();
+            if (forceField != null)
             {
-                UnityEngine.Object.DestroyImmediate(pff);
+                UnityEngine.Object.DestroyImmediate(forceField);
             }
-            if (clone.GetComponent(caneRuT) != null)
+            if (clone.GetComponent(canopyRuneType) != null)
             {
                 throw new InvalidOperationException("Could not remove the CanopyRune component from the clone");
             }
@@ -423,7 +423,7 @@ namespace GarneRiaStaminaRune
                 "pause.";
             piece.m_icon = icon;
 
-            Component proj = clone.GetComponent(rpT);
+            Component proj = clone.GetComponent(projectorType);
             if (proj != null)
             {
                 projectorTextureF.SetValue(proj, _glyph);
@@ -437,7 +437,7 @@ namespace GarneRiaStaminaRune
 
             // The created object is discarded; the constructor is called only for what it does
             // with the biome and the two prefab names.
-            piecePayload.Invoke(new object[] { Heightmap.Biome.BlackForest, RuneName, OrigName });
+            configCtor.Invoke(new object[] { Heightmap.Biome.BlackForest, RuneName, OrigName });
             regPrefabM.Invoke(null, new object[] { clone });
 
             // Right after the Canopy Rune in the piece table.
