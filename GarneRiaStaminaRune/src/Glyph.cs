@@ -66,17 +66,15 @@ namespace GarneRiaStaminaRune
             // clipped.
             float half = HalfLine + 2.0f; // + margin for the soft edge
 
-            foreach (float[] seg in lines)
+            foreach (float[] s in lines)
             {
-                float[] s = seg;
                 Stamp(best, Mathf.Min(s[0], s[2]) - half, Mathf.Min(s[1], s[3]) - half,
                       Mathf.Max(s[0], s[2]) + half, Mathf.Max(s[1], s[3]) + half,
                       (px, py) => DistanceToSegment(px, py, s));
             }
 
-            foreach (float[] ring in rings)
+            foreach (float[] r in rings)
             {
-                float[] r = ring;
                 Stamp(best, r[0] - r[2] - half, r[1] - r[2] - half, r[0] + r[2] + half, r[1] + r[2] + half,
                       (px, py) =>
                       {
