@@ -333,17 +333,17 @@ namespace GarneRiaFishingRune
                 if (Mathf.Abs(at.y - water) > InteriorGap) continue;
                 // A fish lying above the water and out of it is not counted.
                 if (at.y > water && fish.IsOutOfWater()) continue;
-                ZDO counted_zdo = null;
+                ZDO fishZdo = null;
                 if (kinds != null)
                 {
-                    counted_zdo = ZdoOf(fish);
-                    if (counted_zdo == null || !kinds.Contains(counted_zdo.GetPrefab())) continue;
+                    fishZdo = ZdoOf(fish);
+                    if (fishZdo == null || !kinds.Contains(fishZdo.GetPrefab())) continue;
                 }
                 // A fish that has swum out of reach still counts if its spawn point lies in reach,
                 // so it keeps holding its place in this rune's stock.
                 if (Within(at, centre, r)) { counted++; continue; }
-                if (counted_zdo == null) counted_zdo = ZdoOf(fish);
-                if (counted_zdo != null && Within(counted_zdo.GetVec3(ZDOVars.s_spawnPoint, at), centre, r))
+                if (fishZdo == null) fishZdo = ZdoOf(fish);
+                if (fishZdo != null && Within(fishZdo.GetVec3(ZDOVars.s_spawnPoint, at), centre, r))
                 {
                     counted++;
                 }
@@ -357,8 +357,8 @@ namespace GarneRiaFishingRune
                 ZDO zdo = Zdos[i];
                 if (zdo == null) continue;
                 int id = zdo.GetPrefab();
-                bool fish_here = kinds != null ? kinds.Contains(id) : IsFishPrefab(scene, id);
-                if (!fish_here) continue;
+                bool isFish = kinds != null ? kinds.Contains(id) : IsFishPrefab(scene, id);
+                if (!isFish) continue;
                 // Fish that are instantiated were already handled in the loop above, so they are
                 // skipped here to avoid counting them twice.
                 if (scene.FindInstance(zdo) != null) continue;
@@ -468,11 +468,11 @@ namespace GarneRiaFishingRune
                 // machine has loaded finds water in only part of its radius.
                 if (!zones.IsZoneLoaded(ground)) continue;
                 if (scene.OutsideActiveArea(ground)) continue;
-                Vector3 stack;
-                Heightmap.Biome point;
+                Vector3 normal;
+                Heightmap.Biome pointBiome;
                 Heightmap.BiomeArea area;
                 Heightmap map;
-                zones.GetGroundData(ref ground, out stack, out point, out area, out map);
+                zones.GetGroundData(ref ground, out normal, out pointBiome, out area, out map);
                 if (map == null) continue;
 
                 // Example: water level 30 and ground at 27.5 give 2.5 m of water.
@@ -506,7 +506,7 @@ namespace GarneRiaFishingRune
                 {
                     if (depth < fish.Fish.m_minDepth + DepthMargin) continue;
                     SpawnSystem.SpawnData d = fish.Data;
-                    bool allowedBiome = (d.m_biome & point) != Heightmap.Biome.None;
+                    bool allowedBiome = (d.m_biome & pointBiome) != Heightmap.Biome.None;
                     if (allowedBiome && (d.m_biomeArea & area) != Heightmap.BiomeArea.None
                         && relativeAltitude >= d.m_minAltitude && relativeAltitude <= d.m_maxAltitude
                         && OceanDepthOk(d, map, ground) && CentreDistanceOk(d, ground))
@@ -553,8 +553,8 @@ namespace GarneRiaFishingRune
             // Equal minimum and maximum ocean depth, for example both 0, means the row sets no
             // ocean-depth limit.
             if (d.m_minOceanDepth == d.m_maxOceanDepth) return true;
-            float d2 = map.GetOceanDepth(p);
-            return d2 >= d.m_minOceanDepth && d2 <= d.m_maxOceanDepth;
+            float oceanDepth = map.GetOceanDepth(p);
+            return oceanDepth >= d.m_minOceanDepth && oceanDepth <= d.m_maxOceanDepth;
         }
 
         private static bool CentreDistanceOk(SpawnSystem.SpawnData d, Vector3 p)
@@ -670,7 +670,7 @@ namespace GarneRiaFishingRune
                         Fish = fish,
                         Data = data,
                         // Chance times how many of them the row allows at once.
-                        Weight = Mathf.Max(1, data.m_maxSpawned) * Mathf.Clamp(data.m_spawnChance, 1f, InteriorGap) / InteriorGap
+                        Weight = Mathf.Max(1, data.m_maxSpawned) * Mathf.Clamp(data.m_spawnChance, 1f, 100f) / 100f
                     });
                 }
             }
