@@ -178,12 +178,12 @@ namespace GarneRiaClearSkyRune
             Type projType = RequireType("ValheimMod.Monobehaviours.RuneProjector");
             Type unlockManager = RequireType("ValheimMod.UnlockManager");
             Type pieceCfg = RequireType("ValheimMod.GarneriaPieceConfig");
-            Type csInfo = RequireType("ValheimMod.CustomContentSetupHandler");
+            Type setupHandler = RequireType("ValheimMod.CustomContentSetupHandler");
 
             MethodInfo isUnlockable = RequireMethod(unlockManager, "isUnlockable", new[] { typeof(Piece) });
             MethodInfo isUnlocked = RequireMethod(unlockManager, "isUnlocked", new[] { typeof(Player), typeof(Piece) });
             MethodInfo getEnergy = RequireMethod(pieceCfg, "getEnergyCost", new[] { typeof(Piece) });
-            MethodInfo register = RequireMethod(csInfo, "RegisterPrefab", new[] { typeof(GameObject) });
+            MethodInfo register = RequireMethod(setupHandler, "RegisterPrefab", new[] { typeof(GameObject) });
             MethodInfo envUpdate = RequireMethod(typeof(EnvMan), "FixedUpdate", Type.EmptyTypes);
             // Touched by the prefix since v1 - must still exist.
             if (AccessTools.Field(typeof(EnvMan), "m_debugEnv") == null ||
@@ -197,8 +197,8 @@ namespace GarneRiaClearSkyRune
             ConstructorInfo pieceCfgCtor = pieceCfg.GetConstructor(new[] { typeof(Heightmap.Biome), typeof(string), typeof(string) });
             if (pieceCfgCtor == null) throw new InvalidOperationException("GarneriaPieceConfig(Biome, string, string) constructor not found");
 
-            List<GameObject> itemPrefabs = RequireField(csInfo, "RegisteredItemPrefabs").GetValue(null) as List<GameObject>;
-            List<GameObject> nonItemPrefabs = RequireField(csInfo, "RegisteredNonItemPrefabs").GetValue(null) as List<GameObject>;
+            List<GameObject> itemPrefabs = RequireField(setupHandler, "RegisteredItemPrefabs").GetValue(null) as List<GameObject>;
+            List<GameObject> nonItemPrefabs = RequireField(setupHandler, "RegisteredNonItemPrefabs").GetValue(null) as List<GameObject>;
             if (itemPrefabs == null || nonItemPrefabs == null) throw new InvalidOperationException("GarneRia's prefab lists have an unexpected type");
 
             // The delegate is bound before the postfix is attached below, but it calls the method
@@ -462,10 +462,10 @@ namespace GarneRiaClearSkyRune
                     // stands in that region.
                     if (entry.m_ashlandsOverride && !ash) continue;
                     if (entry.m_deepnorthOverride && !north) continue;
-                    EnvSetup env2 = entry.m_env;
-                    if (env2 == null || string.IsNullOrEmpty(env2.m_name)) continue;
-                    float s = Score(env2);
-                    if (s < bestScore) { bestScore = s; best = env2.m_name; }
+                    EnvSetup envSetup = entry.m_env;
+                    if (envSetup == null || string.IsNullOrEmpty(envSetup.m_name)) continue;
+                    float s = Score(envSetup);
+                    if (s < bestScore) { bestScore = s; best = envSetup.m_name; }
                 }
             }
 
@@ -566,7 +566,7 @@ namespace GarneRiaClearSkyRune
             if (piece == null) return false;
             string n = piece.gameObject.name;
             // Matches both the registered prefab and instances spawned from it.
-            return n == "garneria_ClearSkyRune" || n == "garneria_ClearSkyRune(Clone)";
+            return n == ClearSkyRunePlugin.RuneName || n == ClearSkyRunePlugin.RuneCloneName;
         }
 
         public static void IsUnlockablePostfix(Piece piece, ref bool __result)
