@@ -101,16 +101,16 @@ public static class Hud {
         rt.sizeDelta = level2.sizeDelta;
 
         // At least 8 pixels: an icon 6 wide gets a step of 8.
-        float step2 = MoreStarsPlugin.HudStarSpacing.Value > 0f ? MoreStarsPlugin.HudStarSpacing.Value : Mathf.Max(8f, level2.rect.width);
+        float spacing = MoreStarsPlugin.HudStarSpacing.Value > 0f ? MoreStarsPlugin.HudStarSpacing.Value : Mathf.Max(8f, level2.rect.width);
         for (int j = 0; j < stars; j++) {
             GameObject star = Object.Instantiate(level2.gameObject, go.transform);
             star.SetActive(true);
             RectTransform st = star.GetComponent<RectTransform>();
-            // Centre anchors: stars run rightward from the row's centre at 0, step2, 2·step2.
+            // Centre anchors: stars run rightward from the row's centre at 0, spacing, 2·spacing.
             st.anchorMin = st.anchorMax = new Vector2(0.5f, 0.5f);
-            st.anchoredPosition = new Vector2(step2 * j, 0f);
+            st.anchoredPosition = new Vector2(spacing * j, 0f);
         }
-        LogLayout("built from the 1-star icon, step " + step2);
+        LogLayout("built from the 1-star icon, step " + spacing);
         return go.transform;
     }
 
