@@ -157,7 +157,7 @@ namespace LanvaLio
                     }
                     if (inside) faces.AddRange(cell.Faces);
                 }
-                faces.RemoveAll(face => face.Tag == -2);
+                faces.RemoveAll(face => face.Tag == PolyFace.Seam);
                 // Empty cells are dropped, so a block's index is not its seed's index.
                 if (faces.Count > 0) solids.Add(faces);
             }
@@ -178,7 +178,7 @@ namespace LanvaLio
                     if (pts.Count < 3) continue;
                     // Seams (-2) are gone and cut faces carry seed indices, so Tag -1 is left only
                     // for faces of the grammar's surface.
-                    data.AddPolygon(pts, faces[f].N, faces[f].Tag == -1, bp);
+                    data.AddPolygon(pts, faces[f].N, faces[f].Tag == PolyFace.Surface, bp);
                 }
                 if (data.Outer.Count + data.Inner.Count == 0) continue;
                 BlockDef block = new BlockDef();
@@ -243,9 +243,9 @@ namespace LanvaLio
             // Column edges: outer and inner wall faces and the gateway jambs.
             float[] xs = { -ox, -hx, -GateHalf, 0f, GateHalf, hx, ox };
             float[] zs = { -oz, -hz, hz, oz };
-            // Spring + 2 is the crown height, Spring + GateRadius; AddSpandrel fills exactly the
-            // band from Spring to there, so this 2 must follow GateRadius.
-            List<float> ys = new List<float>(new float[] { -Footing, Spring, Spring + 2f, Height });
+            // Spring + GateRadius is the crown height; AddSpandrel fills exactly the band from
+            // Spring to there.
+            List<float> ys = new List<float>(new float[] { -Footing, Spring, Spring + GateRadius, Height });
             if (bp.Roof) ys.Add(bp.Top);
 
             List<Poly> pieces = new List<Poly>();
@@ -268,7 +268,7 @@ namespace LanvaLio
                             // stays open too, as in InGateway's y < Spring.
                             if (q1.y <= Spring) continue;   // the opening below the springing
                             // The band from the springing to the crown holds the arch.
-                            if (q0.y < Spring + 2f) { AddSpandrel(pieces, mid.x > 0f, q0.z, q1.z); continue; }
+                            if (q0.y < Spring + GateRadius) { AddSpandrel(pieces, mid.x > 0f, q0.z, q1.z); continue; }
                         }
                         pieces.Add(Poly.FromBox(q0, q1));
                     }
@@ -298,7 +298,7 @@ namespace LanvaLio
             int k = 0;
             for (int p = 0; p < pieces.Count; p++)
                 for (int f = 0; f < pieces[p].Faces.Count; f++, k++)
-                    if (seen[keys[k]] > 1) pieces[p].Faces[f].Tag = -2;
+                    if (seen[keys[k]] > 1) pieces[p].Faces[f].Tag = PolyFace.Seam;
         }
 
         private static string FaceKey(List<Vector3> pts)

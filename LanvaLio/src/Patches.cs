@@ -35,7 +35,7 @@ public static class Patches
         if (piece == null) return false;
         string name = piece.gameObject.name;
         // Matches the prefab itself and its instantiated copies.
-        return name == "garneria_stone_fortress" || name == "garneria_stone_fortress(Clone)";
+        return name == FortressPlugin.RuneName || name == FortressPlugin.RuneCloneName;
     }
 
     private static Piece CapstonePiece()
@@ -44,7 +44,7 @@ public static class Patches
         if (_capstonePiece == null && ZNetScene.instance != null)
         {
             // The "widestone" prefab's Piece is the one treated as the Capstone.
-            GameObject prefab = ZNetScene.instance.GetPrefab("widestone");
+            GameObject prefab = ZNetScene.instance.GetPrefab(FortressPlugin.CapstonePrefab);
             _capstonePiece = prefab != null ? prefab.GetComponent<Piece>() : null;
         }
         return _capstonePiece;
@@ -62,9 +62,8 @@ public static class Patches
         if (!IsFortress(piece) || IsUnlockedOriginal == null) return;
         Piece capstone = CapstonePiece();
         // No Capstone prefab found means locked.
-        bool gate = capstone != null && IsUnlockedOriginal(player, capstone);
         // Overrides the game's answer in both directions.
-        __result = gate;
+        __result = capstone != null && IsUnlockedOriginal(player, capstone);
     }
 
     // The configured energy cost, never negative.

@@ -98,7 +98,7 @@ internal static class Prefabs
     // script, and one ghost mesh per variant as children.
     internal static GameObject BuildRune(Material[] materials, Transform container)
     {
-        GameObject root = new GameObject("garneria_stone_fortress");
+        GameObject root = new GameObject(FortressPlugin.RuneName);
         root.transform.SetParent(container, false);
         ZNetView rootNView = root.AddComponent<ZNetView>();
         // Not persistent, so a placed engraving is never saved; it removes itself after raising
@@ -181,9 +181,7 @@ internal static class Prefabs
         piece.m_placeEffect = new EffectList();
         // No resources. The cost is the energy cost set by the patch in Patches.
         piece.m_resources = new Piece.Requirement[0];
-        piece.m_description = "Engrave the ground where the gate should stand and a fortress of living rock rises: walls two "
-                              + "metres thick and ten high around a twelve by eight metre hall, an arched gateway facing you "
-                              + "and a roof of stone. Like the Capstone, it can only be undone piece by piece with a pickaxe. " + FortressPlugin.CostSentence();
+        piece.m_description = FortressPlugin.DescriptionBody + FortressPlugin.CostSentence();
         // Falls back to the Capstone's icon when none is supplied.
         piece.m_icon = icon != null ? icon : capstone.m_icon;
         piece.m_enabled = true;
