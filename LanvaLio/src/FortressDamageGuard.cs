@@ -71,9 +71,9 @@ public class FortressDamageGuard : MonoBehaviour
             if (!owner) return;
             MineRock5 rock = GetComponent<MineRock5>();
             float baseHealth = rock != null ? rock.m_health : 30f;
-            float worldLevel = Game.instance != null ? Game.instance.m_worldLevelMineHPMultiplier : 0f;
+            float levelMultiplier = Game.instance != null ? Game.instance.m_worldLevelMineHPMultiplier : 0f;
             // E.g. base 30, world level 2, multiplier 0.5: 30 + 2 × 30 × 0.5 = 60 per chunk.
-            float fullHealth = baseHealth + Game.m_worldLevel * baseHealth * worldLevel;
+            float fullHealth = baseHealth + Game.m_worldLevel * baseHealth * levelMultiplier;
             ZPackage rebuilt = new ZPackage();
             rebuilt.Write(ChunkCount);
             for (int index = 0; index < ChunkCount; index++) rebuilt.Write(fullHealth);

@@ -334,7 +334,7 @@ namespace LanvaLio
             return f;
         }
 
-        private static HarmonyMethod H(string name)
+        private static HarmonyMethod PatchMethod(string name)
         {
             MethodInfo m = AccessTools.Method(typeof(Patches), name);
             if (m == null) throw new InvalidOperationException("Patch method missing: " + name);
@@ -414,20 +414,20 @@ namespace LanvaLio
             // The Harmony id is PluginGuid. Teardown unpatches by this same owner id.
             _harmony = new Harmony(PluginGuid);
             _harmony.Patch(isUnlockable,
-                postfix: H("IsUnlockablePostfix"));
+                postfix: PatchMethod("IsUnlockablePostfix"));
             _harmony.Patch(isUnlockedOriginal,
-                postfix: H("IsUnlockedPostfix"));
+                postfix: PatchMethod("IsUnlockedPostfix"));
             _harmony.Patch(energyCost,
-                postfix: H("EnergyCostPostfix"));
+                postfix: PatchMethod("EnergyCostPostfix"));
             _harmony.Patch(boulderSetupMethod,
-                postfix: H("BoulderSetupPostfix"));
+                postfix: PatchMethod("BoulderSetupPostfix"));
             _harmony.Patch(updatePlacementGhost,
-                postfix: H("PlacementGhostPostfix"));
+                postfix: PatchMethod("PlacementGhostPostfix"));
             _harmony.Patch(setupPlacementGhost,
-                prefix: H("SetupPlacementGhostPrefix"), postfix: H("SetupPlacementGhostPostfix"));
+                prefix: PatchMethod("SetupPlacementGhostPrefix"), postfix: PatchMethod("SetupPlacementGhostPostfix"));
             _harmony.Patch(mineRockDamage,
-                prefix: H("MineRockDamagePrefix"));
-            HarmonyMethod awakePrefix = H("ZNetSceneAwakePrefix");
+                prefix: PatchMethod("MineRockDamagePrefix"));
+            HarmonyMethod awakePrefix = PatchMethod("ZNetSceneAwakePrefix");
             awakePrefix.priority = Priority.First; // before the other prefixes on ZNetScene.Awake
             _harmony.Patch(zNetSceneAwake, prefix: awakePrefix);
 
@@ -613,18 +613,18 @@ namespace LanvaLio
             float density = 11f;
             // A renderer with a single slot uses its first material for both slots.
             Material second = vanilla.Length > 1 ? vanilla[1] : vanilla[0];
-            Material[] prefab;
+            Material[] rockMaterials;
             if (style == RockStyle.Megalith)
             {
-                prefab = Prefabs.RendererMaterials(FindPrefab(MegalithFracPrefab));
+                rockMaterials = Prefabs.RendererMaterials(FindPrefab(MegalithFracPrefab));
                 // The fractured heath rock is tried first, then the whole pillar.
-                if (prefab == null) prefab = Prefabs.RendererMaterials(FindPrefab(MegalithPrefab));
-                if (prefab != null) { source = prefab[0]; density = 59f; }
+                if (rockMaterials == null) rockMaterials = Prefabs.RendererMaterials(FindPrefab(MegalithPrefab));
+                if (rockMaterials != null) { source = rockMaterials[0]; density = 59f; }
             }
             else if (style == RockStyle.Arch)
             {
-                prefab = Prefabs.RendererMaterials(FindPrefab(ArchPrefab));
-                if (prefab != null) { source = prefab[0]; density = 59f; }
+                rockMaterials = Prefabs.RendererMaterials(FindPrefab(ArchPrefab));
+                if (rockMaterials != null) { source = rockMaterials[0]; density = 59f; }
             }
             if (source == null)
             {

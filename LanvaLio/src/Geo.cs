@@ -383,7 +383,7 @@ namespace LanvaLio
         {
             System.Random rng = new System.Random(randomSeed);
             List<Vector3> seeds = new List<Vector3>();
-            float std = 1f;
+            float halfWall = 1f;
             float ox = bp.OuterHalfX, oz = bp.OuterHalfZ;
 
             float[] lvls = { -2f, 1f, 3f, 5f, 7f, 9f };
@@ -403,10 +403,10 @@ namespace LanvaLio
                         float a = t + j1, h = lvls[l] + j2;
                         Vector3 pos;
                         // 1 m in from the inner face is half of Thickness, the wall's mid-plane.
-                        if (f == 0) pos = new Vector3(a, h, -(bp.HalfZ + std) + j3);
-                        else if (f == 1) pos = new Vector3(a, h, bp.HalfZ + std + j3);
-                        else if (f == 2) pos = new Vector3(bp.HalfX + std + j3, h, a);
-                        else pos = new Vector3(-(bp.HalfX + std) + j3, h, a);
+                        if (f == 0) pos = new Vector3(a, h, -(bp.HalfZ + halfWall) + j3);
+                        else if (f == 1) pos = new Vector3(a, h, bp.HalfZ + halfWall + j3);
+                        else if (f == 2) pos = new Vector3(bp.HalfX + halfWall + j3, h, a);
+                        else pos = new Vector3(-(bp.HalfX + halfWall) + j3, h, a);
                         TryAddSeed(bp, seeds, pos);
                     }
             }
@@ -530,9 +530,9 @@ namespace LanvaLio
                 // the wall top and 1 at the roof top; the centre of the top rises by Dome, a point
                 // halfway to the x edge by 0.75 m.
                 float cx = p.x / bp.OuterHalfX, cz = p.z / bp.OuterHalfZ;
-                float gate = Mathf.Clamp01(1f - cx * cx) * Mathf.Clamp01(1f - cz * cz);
+                float centre = Mathf.Clamp01(1f - cx * cx) * Mathf.Clamp01(1f - cz * cz);
                 float zone = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((p.y - Height) / RoofThickness));
-                displacement.y += Dome * gate * zone;
+                displacement.y += Dome * centre * zone;
             }
 
             return pos + displacement;

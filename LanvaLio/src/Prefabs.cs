@@ -120,11 +120,11 @@ internal static class Prefabs
         {
             // FortressRune.Awake finds these children by this exact name, so both must change
             // together.
-            GameObject ward = new GameObject("Ghost_" + index);
-            ward.transform.SetParent(root.transform, false);
-            MeshFilter filter = ward.AddComponent<MeshFilter>();
+            GameObject ghost = new GameObject("Ghost_" + index);
+            ghost.transform.SetParent(root.transform, false);
+            MeshFilter filter = ghost.AddComponent<MeshFilter>();
             filter.sharedMesh = FortressPlugin.Plans[index].GhostMesh;
-            MeshRenderer renderer = ward.AddComponent<MeshRenderer>();
+            MeshRenderer renderer = ghost.AddComponent<MeshRenderer>();
             renderer.sharedMaterials = materials;
         }
         return root;
