@@ -40,7 +40,7 @@ namespace GalleBex
         private const float MaxReach      = 3.3f;
 
         /// <summary>
-        /// Pieces passes -1 literally as the slope-cut tag, so the two values must stay equal. Cell
+        /// Pieces passes it as the slope-cut tag. Cell
         /// faces cut by another seed carry that seed's index, 0 or above, so only -1 faces count as
         /// outer.
         /// </summary>
@@ -114,7 +114,7 @@ namespace GalleBex
             {
                 Poly p = Poly.FromBox(new Vector3(x[i], -Footing, 0f),
                                       new Vector3(x[i + 1], bp.Height, bp.End));
-                if (!p.Clip(normal, 0f, -1)) throw new InvalidOperationException("A ramp strip came out empty");
+                if (!p.Clip(normal, 0f, OuterTag)) throw new InvalidOperationException("A ramp strip came out empty");
                 pieces.Add(p);
             }
             MarkSeams(pieces);

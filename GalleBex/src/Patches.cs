@@ -42,7 +42,7 @@ namespace GalleBex
             }
             string name = piece.gameObject.name;
             // Matches both the prefab and its instances.
-            return name == "garneria_stone_ramp" || name == "garneria_stone_ramp(Clone)";
+            return name == RampPlugin.RuneName || name == RampPlugin.RuneCloneName;
         }
 
         private static Piece CapstonePiece()
@@ -50,7 +50,7 @@ namespace GalleBex
             // Looked up once the scene exists, then cached until Reset.
             if (_capstonePiece == null && ZNetScene.instance != null)
             {
-                GameObject prefab = ZNetScene.instance.GetPrefab("widestone");
+                GameObject prefab = ZNetScene.instance.GetPrefab(RampPlugin.CapstonePrefab);
                 _capstonePiece = prefab != null ? prefab.GetComponent<Piece>() : null;
             }
             return _capstonePiece;

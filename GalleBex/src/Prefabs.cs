@@ -87,7 +87,7 @@ namespace GalleBex
         // The rune piece, with one ghost mesh per ramp tier.
         internal static GameObject BuildRune(Material[] materials, Transform container)
         {
-            var rune = new GameObject("garneria_stone_ramp");
+            var rune = new GameObject(RampPlugin.RuneName);
             rune.transform.SetParent(container, false);
 
             var zdo = rune.AddComponent<ZNetView>();

@@ -441,10 +441,10 @@ namespace GalleBex
 
             // Register our prefabs with the scene before vanilla scans.
             HarmonyMethod awakePrefix = H("ZNetSceneAwakePrefix");
-            // 800 equals Harmony's Priority.First. This prefix therefore runs ahead of other
+            // Priority.First: this prefix runs ahead of other
             // prefixes on ZNetScene.Awake, and the ramp prefabs are in m_prefabs before the scene
             // indexes them.
-            awakePrefix.priority = 800;
+            awakePrefix.priority = Priority.First;
             _harmony.Patch(znetAwake, prefix: awakePrefix);
 
             _container = new GameObject("GalleBex_Prefabs");

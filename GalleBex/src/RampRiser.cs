@@ -70,7 +70,7 @@ namespace GalleBex
             }
             Blueprint plan = RampPlugin.Plan(Variant);
             // Without a plan, the depth covers the last height plus 5.
-            _depth = plan != null ? plan.RiseDepth : 4f + Geo.Heights[Geo.Heights.Length - 1] + 1f;
+            _depth = plan != null ? plan.RiseDepth : Geo.Footing + Geo.Heights[Geo.Heights.Length - 1] + 1f;
             _rising = true;
 
             // Non-convex colliders are switched off while the kinematic body is added, then back on.
