@@ -162,7 +162,7 @@ namespace GalleBex
             bp.Run = height / TanSlope;
             bp.End = bp.Run + Landing;
 
-            List<Poly> halfSpaces = Pieces(bp);
+            List<Poly> pieces = Pieces(bp);
             // The seed depends only on height (10 gives 4071), so a tier always carves the same
             // blocks.
             List<Vector3> seeds = Seeds(bp, 4001 + height * 7);
@@ -194,12 +194,12 @@ namespace GalleBex
                 Array.Sort(dist.ToArray(), order);
 
                 var faces = new List<PolyFace>();
-                foreach (Poly half in halfSpaces)
+                foreach (Poly piece in pieces)
                 {
                     // The whole strip lies beyond reach plus PathNoise, so this seed gets no cell
                     // there.
-                    if (DistanceToBox(half.Box, sp) > reach + PathNoise) continue;   // Cannot reach this half-space.
-                    Poly cell = half.Clone();
+                    if (DistanceToBox(piece.Box, sp) > reach + PathNoise) continue;   // Cannot reach this piece.
+                    Poly cell = piece.Clone();
                     bool alive = true;
                     for (int k = 0; k < order.Length && alive; k++)
                     {

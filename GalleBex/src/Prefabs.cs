@@ -28,11 +28,11 @@ namespace GalleBex
             root.transform.SetParent(container, false);
             root.layer = layer;
 
-            var zdo = root.AddComponent<ZNetView>();
-            zdo.m_persistent = true;
-            zdo.m_distant = true;
-            zdo.m_type = ZDO.ObjectType.Solid;
-            zdo.m_syncInitialScale = false;
+            var nview = root.AddComponent<ZNetView>();
+            nview.m_persistent = true;
+            nview.m_distant = true;
+            nview.m_type = ZDO.ObjectType.Solid;
+            nview.m_syncInitialScale = false;
 
             RampDamageGuard guard = root.AddComponent<RampDamageGuard>();
             // Must equal the number of Rock_ children made below.
@@ -50,8 +50,8 @@ namespace GalleBex
             rock.m_hoverOffset = capstone.m_hoverOffset;
             RampPlugin.ApplyRockSettings(rock, capstone);
 
-            RampRiser risen = root.AddComponent<RampRiser>();
-            risen.Variant = variant;
+            RampRiser riser = root.AddComponent<RampRiser>();
+            riser.Variant = variant;
 
             var group = root.AddComponent<LODGroup>();
             group.SetLODs(new[] { new LOD(0.01f, new Renderer[0]) });
@@ -90,11 +90,11 @@ namespace GalleBex
             var rune = new GameObject(RampPlugin.RuneName);
             rune.transform.SetParent(container, false);
 
-            var zdo = rune.AddComponent<ZNetView>();
-            zdo.m_persistent = false;
-            zdo.m_distant = false;
-            zdo.m_type = ZDO.ObjectType.Default;
-            zdo.m_syncInitialScale = false;
+            var nview = rune.AddComponent<ZNetView>();
+            nview.m_persistent = false;
+            nview.m_distant = false;
+            nview.m_type = ZDO.ObjectType.Default;
+            nview.m_syncInitialScale = false;
 
             Piece piece = rune.AddComponent<Piece>();
             piece.m_name = "Rune of the Stonecaller: Ramp";

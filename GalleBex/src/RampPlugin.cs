@@ -347,7 +347,7 @@ namespace GalleBex
             return f;
         }
 
-        private static HarmonyMethod H(string name)
+        private static HarmonyMethod PatchMethod(string name)
         {
             MethodInfo m = AccessTools.Method(typeof(Patches), name);
             if (m == null) throw new InvalidOperationException("Patch method missing: " + name);
@@ -431,16 +431,16 @@ namespace GalleBex
             Patches.PlayerPlacingField = playerPlacing;
 
             _harmony = new Harmony(PluginGuid);
-            _harmony.Patch(isUnlockable, postfix: H("IsUnlockablePostfix"));
-            _harmony.Patch(isUnlockedOriginal, postfix: H("IsUnlockedPostfix"));
-            _harmony.Patch(energyCostGetter, postfix: H("EnergyCostPostfix"));
-            _harmony.Patch(boulderSetup, postfix: H("BoulderSetupPostfix"));
-            _harmony.Patch(updateGhost, postfix: H("PlacementGhostPostfix"));
-            _harmony.Patch(setupGhost, prefix: H("SetupPlacementGhostPrefix"), postfix: H("SetupPlacementGhostPostfix"));
-            _harmony.Patch(mineDamage, prefix: H("MineRockDamagePrefix"));
+            _harmony.Patch(isUnlockable, postfix: PatchMethod("IsUnlockablePostfix"));
+            _harmony.Patch(isUnlockedOriginal, postfix: PatchMethod("IsUnlockedPostfix"));
+            _harmony.Patch(energyCostGetter, postfix: PatchMethod("EnergyCostPostfix"));
+            _harmony.Patch(boulderSetup, postfix: PatchMethod("BoulderSetupPostfix"));
+            _harmony.Patch(updateGhost, postfix: PatchMethod("PlacementGhostPostfix"));
+            _harmony.Patch(setupGhost, prefix: PatchMethod("SetupPlacementGhostPrefix"), postfix: PatchMethod("SetupPlacementGhostPostfix"));
+            _harmony.Patch(mineDamage, prefix: PatchMethod("MineRockDamagePrefix"));
 
             // Register our prefabs with the scene before vanilla scans.
-            HarmonyMethod awakePrefix = H("ZNetSceneAwakePrefix");
+            HarmonyMethod awakePrefix = PatchMethod("ZNetSceneAwakePrefix");
             // Priority.First: this prefix runs ahead of other
             // prefixes on ZNetScene.Awake, and the ramp prefabs are in m_prefabs before the scene
             // indexes them.
@@ -625,32 +625,32 @@ namespace GalleBex
             if (capstone == null) return null;
 
             Material surface = null;
-            float sourceMats = 11f;
+            float density = 11f;
             // With a single Capstone material, that material serves for both the surface and the
             // sides.
             Material body = capstone.Length > 1 ? capstone[1] : capstone[0];
 
-            Material[] piece = null;
+            Material[] rockMaterials = null;
             if (style == RockStyle.Megalith)
             {
-                piece = Prefabs.RendererMaterials(FindPrefab(MegalithFracPrefab));
+                rockMaterials = Prefabs.RendererMaterials(FindPrefab(MegalithFracPrefab));
                 // Falling back to the full Megalith rock still yields that rock's look rather than
                 // the Capstone's.
-                if (piece == null) // no Frac piece: use the full rock
-                    piece = Prefabs.RendererMaterials(FindPrefab(MegalithPrefab));
-                if (piece != null) { surface = piece[0]; sourceMats = 59f; }
+                if (rockMaterials == null) // no Frac piece: use the full rock
+                    rockMaterials = Prefabs.RendererMaterials(FindPrefab(MegalithPrefab));
+                if (rockMaterials != null) { surface = rockMaterials[0]; density = 59f; }
             }
             else if (style == RockStyle.Arch)
             {
-                piece = Prefabs.RendererMaterials(FindPrefab(ArchPrefab));
-                if (piece != null) { surface = piece[0]; sourceMats = 59f; }
+                rockMaterials = Prefabs.RendererMaterials(FindPrefab(ArchPrefab));
+                if (rockMaterials != null) { surface = rockMaterials[0]; density = 59f; }
             }
             if (surface == null)
             {
                 if (style != RockStyle.Capstone)
                     Log.LogWarning("The " + style + " rock was not found; using the Capstone's look.");
                 surface = capstone[0];
-                sourceMats = 11f;
+                density = 11f;
             }
             // The surface material is copied, so scaling it does not change the material the
             // source rock uses.
@@ -658,7 +658,7 @@ namespace GalleBex
             top.name = surface.name + " (Stone Ramp)";
             // For example, 10 / 59 gives about 0.17 times the source tiling, and 10 / 11 gives
             // about 0.91.
-            float scale = 10f / sourceMats;
+            float scale = 10f / density;
             string[] props = surface.GetTexturePropertyNames();
             for (int k = 0; k < props.Length; k++)
                 if (surface.HasProperty(props[k]))

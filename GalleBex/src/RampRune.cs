@@ -278,11 +278,11 @@ namespace GalleBex
                 }
                 MineRock5 rock = GetComponent<MineRock5>();
                 float health = rock != null ? rock.m_health : 30f;
-                float level = Game.instance != null ? Game.instance.m_worldLevelMineHPMultiplier : 0f;
+                float levelMultiplier = Game.instance != null ? Game.instance.m_worldLevelMineHPMultiplier : 0f;
                 // Chunk health scaled by world level. For example, health 30 at level 2 with
                 // multiplier 0.5 gives 30 + 2 × 30 × 0.5 = 60. Health is 30 without a MineRock5,
                 // and the multiplier is 0 without a game.
-                float full = health + Game.m_worldLevel * health * level;
+                float full = health + Game.m_worldLevel * health * levelMultiplier;
                 ZPackage package = new ZPackage();
                 package.Write(ChunkCount);
                 for (int i = 0; i < ChunkCount; i++)
