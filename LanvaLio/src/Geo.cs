@@ -125,19 +125,19 @@ namespace LanvaLio
 
                 // Nearby sites, nearest first, for the Voronoi clips.
                 List<int> near = new List<int>();
-                List<float> nd = new List<float>();
+                List<float> distances = new List<float>();
                 for (int o = 0; o < seeds.Count; o++)
                 {
                     float d = (seeds[o] - site).magnitude;
                     // Every solid point lies within reach of its nearest seed, so the bisector
                     // with a seed farther than 2 × reach sits beyond reach of this site and cannot
                     // trim its cell; 0.2 m is slack.
-                    if (o != s && d <= 2f * reach + 0.2f) { near.Add(o); nd.Add(d); }
+                    if (o != s && d <= 2f * reach + 0.2f) { near.Add(o); distances.Add(d); }
                 }
                 int[] order = near.ToArray();
                 // Reorders the neighbour indices by distance; near planes cut most, so an emptied
                 // cell ends the clip loop early.
-                Array.Sort(nd.ToArray(), order);
+                Array.Sort(distances.ToArray(), order);
 
                 List<PolyFace> faces = new List<PolyFace>();
                 for (int p = 0; p < pieces.Count; p++)

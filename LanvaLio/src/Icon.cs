@@ -27,20 +27,20 @@ namespace LanvaLio
                     avg = Average(rock, avg);
                 }
 
-                var px = new Color[Size * Size];
-                for (int py = 0; py < Size; py++)
+                var shape = new Color[Size * Size];
+                for (int y = 0; y < Size; y++)
                 {
                     for (int x = 0; x < Size; x++)
                     {
-                        float dim = Shade(x + 0.5f, py + 0.5f);
+                        float dim = Shade(x + 0.5f, y + 0.5f);
                         // Skipped pixels keep the default all-zero colour, and the outline pass
                         // treats alpha 0 as outside the block.
                         if (dim <= 0f)
                             continue;
 
-                        Color c = Stone(rock, rw, rh, avg, x, py);
+                        Color c = Stone(rock, rw, rh, avg, x, y);
                         // The top face brightens up to 1.24, so each channel is clamped.
-                        px[py * Size + x] = new Color(
+                        shape[y * Size + x] = new Color(
                             Mathf.Clamp01(c.r * dim),
                             Mathf.Clamp01(c.g * dim),
                             Mathf.Clamp01(c.b * dim), 1f);
@@ -49,14 +49,14 @@ namespace LanvaLio
 
                 // Outline the silhouette: a one pixel ring of near black around the outside, which
                 // keeps it legible on the dark wood of the inventory grid.
-                Color[] result = (Color[])px.Clone();
+                Color[] result = (Color[])shape.Clone();
                 var outline = new Color(0.09f, 0.08f, 0.07f, 1f);
                 for (int y = 0; y < Size; y++)
                 for (int x = 0; x < Size; x++)
                 {
-                    // Neighbours are read from px, not result, so the ring stays one pixel wide
+                    // Neighbours are read from shape, not result, so the ring stays one pixel wide
                     // instead of spreading.
-                    if (px[y * Size + x].a > 0f)
+                    if (shape[y * Size + x].a > 0f)
                         continue;
 
                     bool near = false;
@@ -64,7 +64,7 @@ namespace LanvaLio
                     for (int ox = -1; ox <= 1 && !near; ox++)
                     {
                         int nx = x + ox, ny = y + oy;
-                        if (nx >= 0 && ny >= 0 && nx < Size && ny < Size && px[ny * Size + nx].a > 0f)
+                        if (nx >= 0 && ny >= 0 && nx < Size && ny < Size && shape[ny * Size + nx].a > 0f)
                             near = true;
                     }
                     if (near)
