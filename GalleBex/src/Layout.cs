@@ -32,8 +32,8 @@ namespace GalleBex
 
             // Yaw is measured from +z: a view along +x gives 90°, which is added to the piece's
             // own yaw.
-            float want = Mathf.Atan2(toward.x, toward.z) * Mathf.Rad2Deg;
-            return Quaternion.Euler(0f, want + rootRot.eulerAngles.y, 0f);
+            float yaw = Mathf.Atan2(toward.x, toward.z) * Mathf.Rad2Deg;
+            return Quaternion.Euler(0f, yaw + rootRot.eulerAngles.y, 0f);
         }
 
         // The pose turns the bank toward the view and sinks it slightly.
