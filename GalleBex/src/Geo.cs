@@ -40,7 +40,7 @@ namespace GalleBex
         private const float MaxReach      = 3.3f;
 
         /// <summary>
-        /// Pieces passes -1 literally as the slope-cut tag, so the two values must stay equal. Cell
+        /// Pieces passes it as the slope-cut tag. Cell
         /// faces cut by another seed carry that seed's index, 0 or above, so only -1 faces count as
         /// outer.
         /// </summary>
@@ -114,7 +114,7 @@ namespace GalleBex
             {
                 Poly p = Poly.FromBox(new Vector3(x[i], -Footing, 0f),
                                       new Vector3(x[i + 1], bp.Height, bp.End));
-                if (!p.Clip(normal, 0f, -1)) throw new InvalidOperationException("A ramp strip came out empty");
+                if (!p.Clip(normal, 0f, OuterTag)) throw new InvalidOperationException("A ramp strip came out empty");
                 pieces.Add(p);
             }
             MarkSeams(pieces);
@@ -162,7 +162,7 @@ namespace GalleBex
             bp.Run = height / TanSlope;
             bp.End = bp.Run + Landing;
 
-            List<Poly> halfSpaces = Pieces(bp);
+            List<Poly> pieces = Pieces(bp);
             // The seed depends only on height (10 gives 4071), so a tier always carves the same
             // blocks.
             List<Vector3> seeds = Seeds(bp, 4001 + height * 7);
@@ -194,12 +194,12 @@ namespace GalleBex
                 Array.Sort(dist.ToArray(), order);
 
                 var faces = new List<PolyFace>();
-                foreach (Poly half in halfSpaces)
+                foreach (Poly piece in pieces)
                 {
                     // The whole strip lies beyond reach plus PathNoise, so this seed gets no cell
                     // there.
-                    if (DistanceToBox(half.Box, sp) > reach + PathNoise) continue;   // Cannot reach this half-space.
-                    Poly cell = half.Clone();
+                    if (DistanceToBox(piece.Box, sp) > reach + PathNoise) continue;   // Cannot reach this piece.
+                    Poly cell = piece.Clone();
                     bool alive = true;
                     for (int k = 0; k < order.Length && alive; k++)
                     {

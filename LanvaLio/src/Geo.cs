@@ -125,19 +125,19 @@ namespace LanvaLio
 
                 // Nearby sites, nearest first, for the Voronoi clips.
                 List<int> near = new List<int>();
-                List<float> nd = new List<float>();
+                List<float> distances = new List<float>();
                 for (int o = 0; o < seeds.Count; o++)
                 {
                     float d = (seeds[o] - site).magnitude;
                     // Every solid point lies within reach of its nearest seed, so the bisector
                     // with a seed farther than 2 × reach sits beyond reach of this site and cannot
                     // trim its cell; 0.2 m is slack.
-                    if (o != s && d <= 2f * reach + 0.2f) { near.Add(o); nd.Add(d); }
+                    if (o != s && d <= 2f * reach + 0.2f) { near.Add(o); distances.Add(d); }
                 }
                 int[] order = near.ToArray();
                 // Reorders the neighbour indices by distance; near planes cut most, so an emptied
                 // cell ends the clip loop early.
-                Array.Sort(nd.ToArray(), order);
+                Array.Sort(distances.ToArray(), order);
 
                 List<PolyFace> faces = new List<PolyFace>();
                 for (int p = 0; p < pieces.Count; p++)
@@ -157,7 +157,7 @@ namespace LanvaLio
                     }
                     if (inside) faces.AddRange(cell.Faces);
                 }
-                faces.RemoveAll(face => face.Tag == -2);
+                faces.RemoveAll(face => face.Tag == PolyFace.Seam);
                 // Empty cells are dropped, so a block's index is not its seed's index.
                 if (faces.Count > 0) solids.Add(faces);
             }
@@ -178,7 +178,7 @@ namespace LanvaLio
                     if (pts.Count < 3) continue;
                     // Seams (-2) are gone and cut faces carry seed indices, so Tag -1 is left only
                     // for faces of the grammar's surface.
-                    data.AddPolygon(pts, faces[f].N, faces[f].Tag == -1, bp);
+                    data.AddPolygon(pts, faces[f].N, faces[f].Tag == PolyFace.Surface, bp);
                 }
                 if (data.Outer.Count + data.Inner.Count == 0) continue;
                 BlockDef block = new BlockDef();
@@ -243,9 +243,9 @@ namespace LanvaLio
             // Column edges: outer and inner wall faces and the gateway jambs.
             float[] xs = { -ox, -hx, -GateHalf, 0f, GateHalf, hx, ox };
             float[] zs = { -oz, -hz, hz, oz };
-            // Spring + 2 is the crown height, Spring + GateRadius; AddSpandrel fills exactly the
-            // band from Spring to there, so this 2 must follow GateRadius.
-            List<float> ys = new List<float>(new float[] { -Footing, Spring, Spring + 2f, Height });
+            // Spring + GateRadius is the crown height; AddSpandrel fills exactly the band from
+            // Spring to there.
+            List<float> ys = new List<float>(new float[] { -Footing, Spring, Spring + GateRadius, Height });
             if (bp.Roof) ys.Add(bp.Top);
 
             List<Poly> pieces = new List<Poly>();
@@ -268,7 +268,7 @@ namespace LanvaLio
                             // stays open too, as in InGateway's y < Spring.
                             if (q1.y <= Spring) continue;   // the opening below the springing
                             // The band from the springing to the crown holds the arch.
-                            if (q0.y < Spring + 2f) { AddSpandrel(pieces, mid.x > 0f, q0.z, q1.z); continue; }
+                            if (q0.y < Spring + GateRadius) { AddSpandrel(pieces, mid.x > 0f, q0.z, q1.z); continue; }
                         }
                         pieces.Add(Poly.FromBox(q0, q1));
                     }
@@ -298,7 +298,7 @@ namespace LanvaLio
             int k = 0;
             for (int p = 0; p < pieces.Count; p++)
                 for (int f = 0; f < pieces[p].Faces.Count; f++, k++)
-                    if (seen[keys[k]] > 1) pieces[p].Faces[f].Tag = -2;
+                    if (seen[keys[k]] > 1) pieces[p].Faces[f].Tag = PolyFace.Seam;
         }
 
         private static string FaceKey(List<Vector3> pts)
@@ -383,7 +383,7 @@ namespace LanvaLio
         {
             System.Random rng = new System.Random(randomSeed);
             List<Vector3> seeds = new List<Vector3>();
-            float std = 1f;
+            float halfWall = 1f;
             float ox = bp.OuterHalfX, oz = bp.OuterHalfZ;
 
             float[] lvls = { -2f, 1f, 3f, 5f, 7f, 9f };
@@ -403,10 +403,10 @@ namespace LanvaLio
                         float a = t + j1, h = lvls[l] + j2;
                         Vector3 pos;
                         // 1 m in from the inner face is half of Thickness, the wall's mid-plane.
-                        if (f == 0) pos = new Vector3(a, h, -(bp.HalfZ + std) + j3);
-                        else if (f == 1) pos = new Vector3(a, h, bp.HalfZ + std + j3);
-                        else if (f == 2) pos = new Vector3(bp.HalfX + std + j3, h, a);
-                        else pos = new Vector3(-(bp.HalfX + std) + j3, h, a);
+                        if (f == 0) pos = new Vector3(a, h, -(bp.HalfZ + halfWall) + j3);
+                        else if (f == 1) pos = new Vector3(a, h, bp.HalfZ + halfWall + j3);
+                        else if (f == 2) pos = new Vector3(bp.HalfX + halfWall + j3, h, a);
+                        else pos = new Vector3(-(bp.HalfX + halfWall) + j3, h, a);
                         TryAddSeed(bp, seeds, pos);
                     }
             }
@@ -530,9 +530,9 @@ namespace LanvaLio
                 // the wall top and 1 at the roof top; the centre of the top rises by Dome, a point
                 // halfway to the x edge by 0.75 m.
                 float cx = p.x / bp.OuterHalfX, cz = p.z / bp.OuterHalfZ;
-                float gate = Mathf.Clamp01(1f - cx * cx) * Mathf.Clamp01(1f - cz * cz);
+                float centre = Mathf.Clamp01(1f - cx * cx) * Mathf.Clamp01(1f - cz * cz);
                 float zone = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((p.y - Height) / RoofThickness));
-                displacement.y += Dome * gate * zone;
+                displacement.y += Dome * centre * zone;
             }
 
             return pos + displacement;
