@@ -73,12 +73,12 @@ namespace GarneRiaWaygate
             benchRot = baseRot * Quaternion.Euler(0f, 180f + turn, 0f);
 
             // Half the bench's footprint along the portal's width, turned with it.
-            float a = turn * Mathf.Deg2Rad;
+            float turnRadians = turn * Mathf.Deg2Rad;
             Vector3 size = Prefabs.BenchBounds.size;
             // The turned bench's extent along the portal's width. With the default bounds, a turn
             // of 0° gives 0.5 × 3 = 1.5 m and a turn of 90° gives 0.5 × 1.3 = 0.65 m.
-            float halfFootprint = 0.5f * (Mathf.Abs(Mathf.Cos(a)) * size.x +
-                                          Mathf.Abs(Mathf.Sin(a)) * size.z);
+            float halfFootprint = 0.5f * (Mathf.Abs(Mathf.Cos(turnRadians)) * size.x +
+                                          Mathf.Abs(Mathf.Sin(turnRadians)) * size.z);
 
             float gap = WaygatePlugin.BenchGap != null ? WaygatePlugin.BenchGap.Value : 1f;
             float side = (WaygatePlugin.BenchSide != null &&
@@ -88,11 +88,11 @@ namespace GarneRiaWaygate
                          + Mathf.Max(0f, gap)
                          + halfFootprint;
             // Left is the base rotation's −x. With the defaults: 2.1 + 1 + 1.5 = 4.6 m.
-            Vector3 out_ = baseRot * new Vector3(side * offset, 0f, 0f);
+            Vector3 sideOffset = baseRot * new Vector3(side * offset, 0f, 0f);
 
             // Grounded on its own: the floor under the bench need not be at the aimed height.
-            Vector3 gx = aimed + out_;
-            benchPos = new Vector3(gx.x, GroundHeight(gx, aimed.y), gx.z);
+            Vector3 benchSpot = aimed + sideOffset;
+            benchPos = new Vector3(benchSpot.x, GroundHeight(benchSpot, aimed.y), benchSpot.z);
         }
 
         private static int _mask = -1;

@@ -25,13 +25,13 @@ namespace GarneRiaWaygate
             // The false argument keeps the holder's local pose instead of its world pose.
             root.transform.SetParent(container, false);
             {
-                ZNetView z = root.AddComponent<ZNetView>();
+                ZNetView nview = root.AddComponent<ZNetView>();
                 // A rune is never saved with the world; a placed one removes itself within
                 // seconds.
-                z.m_persistent = false;
-                z.m_distant = false;
-                z.m_type = ZDO.ObjectType.Default;
-                z.m_syncInitialScale = false;
+                nview.m_persistent = false;
+                nview.m_distant = false;
+                nview.m_type = ZDO.ObjectType.Default;
+                nview.m_syncInitialScale = false;
             }
             Piece rootPiece = root.AddComponent<Piece>();
             rootPiece.m_name = "Rune of the Wayfarer: Waygate";
@@ -204,8 +204,8 @@ namespace GarneRiaWaygate
 
             for (int pass = 0; pass < 8; pass++)
             {
-                bool activated = false;
-                bool hasColliders = false;
+                bool removedAny = false;
+                bool anyLeft = false;
                 Component[] components = go.GetComponentsInChildren<Component>(true);
                 foreach (Component c in components)
                 {
@@ -214,20 +214,20 @@ namespace GarneRiaWaygate
                     // go before the components they may require.
                     if (pass < 2 && !(c is MonoBehaviour))
                     {
-                        hasColliders = true;
+                        anyLeft = true;
                         continue;
                     }
                     try { UnityEngine.Object.DestroyImmediate(c); }
                     catch (Exception) { /* reported after cleanup */ }
                     // Unity's == treats a destroyed object as null, so null means this removal
                     // went through; a survivor marks the pass unfinished.
-                    if (c == null) activated = true; else hasColliders = true;
+                    if (c == null) removedAny = true; else anyLeft = true;
                 }
                 // Nothing left to remove.
-                if (!hasColliders) return;
+                if (!anyLeft) return;
                 // After the first two passes, a pass that removes nothing ends the loop; at most
                 // eight passes run.
-                if (!activated && pass >= 2) break;
+                if (!removedAny && pass >= 2) break;
             }
 
             // Anything that survived the passes makes the build fail here instead of leaving live

@@ -352,7 +352,7 @@ namespace GarneRiaWaygate
             if (placingField.FieldType != typeof(bool) || !placingField.IsStatic)
                 throw new InvalidOperationException("PlayerPatch.PlayerPlacing has an unexpected shape");
 
-            MethodInfo zniAwake = RequireMethod(typeof(ZNetScene), "Awake", Type.EmptyTypes);
+            MethodInfo sceneAwake = RequireMethod(typeof(ZNetScene), "Awake", Type.EmptyTypes);
             MethodInfo ghostUpdate = RequireMethod(typeof(Player), "UpdatePlacementGhost", new Type[] { typeof(bool) });
             MethodInfo ghostSetup = RequireMethod(typeof(Player), "SetupPlacementGhost", Type.EmptyTypes);
             MethodInfo dropResources = RequireMethod(typeof(Piece), "DropResources", new Type[] { typeof(HitData) });
@@ -373,8 +373,7 @@ namespace GarneRiaWaygate
                 ItemDrop drop = p != null ? p.GetComponent<ItemDrop>() : null;
                 if (drop == null || drop.m_itemData == null || drop.m_itemData.m_shared == null) continue;
 
-                string n = drop.m_itemData.m_shared.m_name;
-                if (n != RuneFocusItemName) continue;
+                if (drop.m_itemData.m_shared.m_name != RuneFocusItemName) continue;
 
                 runeFocusTable = drop.m_itemData.m_shared.m_buildPieces;
                 break;
@@ -403,11 +402,11 @@ namespace GarneRiaWaygate
             // A Waygate workbench works without a roof.
             _harmony.Patch(stationStart, postfix: H("StationStartPostfix"));
 
-            HarmonyMethod zniPrefix = H("ZNetSceneAwakePrefix");
+            HarmonyMethod sceneAwakePrefix = H("ZNetSceneAwakePrefix");
             // Priority.First orders this prefix ahead of other Harmony prefixes on
             // ZNetScene.Awake.
-            zniPrefix.priority = Priority.First; // our ConfigurePiece must run before PiecePatch.Awake
-            _harmony.Patch(zniAwake, zniPrefix);
+            sceneAwakePrefix.priority = Priority.First; // our ConfigurePiece must run before PiecePatch.Awake
+            _harmony.Patch(sceneAwake, sceneAwakePrefix);
 
             // The container stays inactive so the prefab built under it never runs in the world.
             // DontDestroyOnLoad keeps it, and the one built prefab, across scene loads.

@@ -160,15 +160,15 @@ namespace GarneRiaWaygate
                 {
                     try
                     {
-                        ZDOID zdo = z.m_uid;
-                        XPortalBridge.Announce(zdo, portal.transform.position, tag);
+                        ZDOID gate = z.m_uid;
+                        XPortalBridge.Announce(gate, portal.transform.position, tag);
 
                         ZDOID taken = XPortalBridge.DefaultPortal();
                         string takenName = XPortalBridge.NameOf(taken);
                         if (taken.IsNone())
                             where = "Waygate raised: choose where it leads in its portal list (you have no XPortal default portal)";
                         else if (WaygatePlugin.AimHome == null || WaygatePlugin.AimHome.Value)
-                            where = XPortalBridge.Aim(taken, zdo)
+                            where = XPortalBridge.Aim(taken, gate)
                                 ? "Waygate raised: it leads to " + takenName + ", and " + takenName + " now leads here"
                                 : "Waygate raised: it leads to " + takenName;
                         else
