@@ -64,12 +64,12 @@ namespace GarneRiaWaygate
             {
                 ZDO zdo = portals[i];
                 // A creator of 0 marks a portal that was not raised as a Waygate.
-                if (zdo == null || !zdo.IsValid() || zdo.GetLong("cylevel_waygate_creator", 0L) == 0L) continue;
+                if (zdo == null || !zdo.IsValid() || zdo.GetLong(WaygatePlugin.KeyCreator, 0L) == 0L) continue;
 
                 TrackRename(zdo);
                 if (IsLineMember(zdo) && zdo.GetString(ZDOVars.s_tag, "").Length <= 0)
                 {
-                    string saved = zdo.GetString("cylevel_waygate_tag", "");
+                    string saved = zdo.GetString(WaygatePlugin.KeyTag, "");
                     if (saved.Length > 0)
                         XPortalBridge.Rename(zdo.m_uid, saved);
                 }
@@ -79,10 +79,10 @@ namespace GarneRiaWaygate
         // A raised Waygate that still carries the name it was raised with.
         internal static bool IsLineMember(ZDO z)
         {
-            if (z == null || z.GetLong("cylevel_waygate_creator", 0L) == 0L || z.GetLong("cylevel_waygate_released", 0L) != 0L)
+            if (z == null || z.GetLong(WaygatePlugin.KeyCreator, 0L) == 0L || z.GetLong(WaygatePlugin.KeyReleased, 0L) != 0L)
                 return false;
 
-            string saved = z.GetString("cylevel_waygate_tag", "");
+            string saved = z.GetString(WaygatePlugin.KeyTag, "");
             string tag = z.GetString(ZDOVars.s_tag, "");
             // With XPortal, a cleared name still counts as the raised one; without it, the name
             // must equal a non-empty saved tag.
@@ -95,9 +95,9 @@ namespace GarneRiaWaygate
         private static void TrackRename(ZDO z)
         {
             // Release is permanent: nothing ever resets the flag.
-            if (z.GetLong("cylevel_waygate_released", 0L) != 0L) return;
+            if (z.GetLong(WaygatePlugin.KeyReleased, 0L) != 0L) return;
 
-            string saved = z.GetString("cylevel_waygate_tag", "");
+            string saved = z.GetString(WaygatePlugin.KeyTag, "");
             string tag = z.GetString(ZDOVars.s_tag, "");
             bool renamed = XPortalBridge.Present
                 ? tag.Length > 0 && tag != saved
@@ -106,7 +106,7 @@ namespace GarneRiaWaygate
             {
                 // The server takes ownership before it writes the flag.
                 z.SetOwner(ZDOMan.GetSessionID());
-                z.Set("cylevel_waygate_released", 1L);
+                z.Set(WaygatePlugin.KeyReleased, 1L);
             }
         }
 
@@ -124,7 +124,7 @@ namespace GarneRiaWaygate
                 ZDO zdo = portals[i];
                 if (zdo == null || !zdo.IsValid()) continue;
 
-                long creator = zdo.GetLong("cylevel_waygate_creator", 0L);
+                long creator = zdo.GetLong(WaygatePlugin.KeyCreator, 0L);
                 if (creator != 0L) TrackRename(zdo);
                 string tag = zdo.GetString(ZDOVars.s_tag, "");
 
@@ -151,7 +151,7 @@ namespace GarneRiaWaygate
                 }
                 Entry entry = new Entry();
                 entry.Zdo = zdo;
-                entry.Time = zdo.GetLong("cylevel_waygate_time", 0L);
+                entry.Time = zdo.GetLong(WaygatePlugin.KeyTime, 0L);
                 entry.Tag = tag;
                 entry.Creator = creator;
                 entry.Author = zdo.GetString(ZDOVars.s_tagauthor, "");
@@ -242,8 +242,8 @@ namespace GarneRiaWaygate
         // Removes a portal and the pieces raised with it.
         private static void Crumble(ZDO portal)
         {
-            long creator = portal.GetLong("cylevel_waygate_creator", 0L);
-            long camp = portal.GetLong("cylevel_waygate_camp", 0L);
+            long creator = portal.GetLong(WaygatePlugin.KeyCreator, 0L);
+            long camp = portal.GetLong(WaygatePlugin.KeyCamp, 0L);
             Vector3 pos = portal.GetPosition();
             // With no camp recorded, only the portal itself is removed.
             if (camp != 0L)
@@ -256,8 +256,8 @@ namespace GarneRiaWaygate
                 {
                     ZDO zdo = near[i];
                     if (zdo != null && zdo != portal && zdo.IsValid() &&
-                        zdo.GetLong("cylevel_waygate_camp", 0L) == camp &&
-                        zdo.GetLong("cylevel_waygate_creator", 0L) == creator)
+                        zdo.GetLong(WaygatePlugin.KeyCamp, 0L) == camp &&
+                        zdo.GetLong(WaygatePlugin.KeyCreator, 0L) == creator)
                         Remove(zdo);
                 }
             }

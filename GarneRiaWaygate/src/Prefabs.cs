@@ -21,7 +21,7 @@ namespace GarneRiaWaygate
                 ", workbench " + Metres(BenchBounds.size) + " (width x height x depth).");
 
             // The holder; its name is the prefab's name.
-            GameObject root = new GameObject("garneria_waygate");
+            GameObject root = new GameObject(WaygatePlugin.RuneName);
             // The false argument keeps the holder's local pose instead of its world pose.
             root.transform.SetParent(container, false);
             {

@@ -12,7 +12,7 @@ namespace GarneRiaWaygate
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency(GarneRiaGuid, BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("yay.spikehimself.xportal", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(XPortalBridge.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public class WaygatePlugin : BaseUnityPlugin
     {
         public enum Side { Right, Left }

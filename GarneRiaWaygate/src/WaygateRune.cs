@@ -92,8 +92,8 @@ namespace GarneRiaWaygate
         private void Raise()
         {
             ZNetScene scene = ZNetScene.instance;
-            GameObject portalPrefab = scene != null ? scene.GetPrefab("portal_wood") : null;
-            GameObject benchPrefab = scene != null ? scene.GetPrefab("piece_workbench") : null;
+            GameObject portalPrefab = scene != null ? scene.GetPrefab(WaygatePlugin.PortalPrefab) : null;
+            GameObject benchPrefab = scene != null ? scene.GetPrefab(WaygatePlugin.BenchPrefab) : null;
             // Without a portal, nothing is raised, not even the bench.
             if (portalPrefab == null)
             {
@@ -148,7 +148,7 @@ namespace GarneRiaWaygate
                 z.Set(ZDOVars.s_tagauthor, userId.ToString());
                 // The saved tag is what Crumbler later compares names with, to restore a cleared
                 // name or release a renamed portal.
-                z.Set("cylevel_waygate_tag", tag);
+                z.Set(WaygatePlugin.KeyTag, tag);
             }
 
             string where;
@@ -206,9 +206,9 @@ namespace GarneRiaWaygate
             // Creator, time and camp, so an older Waygate and its pieces can be found later.
             ZDO zdo = nview.GetZDO();
             // With no local player this is 0, and Crumbler skips any portal whose creator is 0.
-            zdo.Set("cylevel_waygate_creator", playerId);
-            zdo.Set("cylevel_waygate_time", now);
-            zdo.Set("cylevel_waygate_camp", camp);
+            zdo.Set(WaygatePlugin.KeyCreator, playerId);
+            zdo.Set(WaygatePlugin.KeyTime, now);
+            zdo.Set(WaygatePlugin.KeyCamp, camp);
 
             // The piece's own place effects, at its position and orientation.
             if (piece != null && piece.m_placeEffect != null)

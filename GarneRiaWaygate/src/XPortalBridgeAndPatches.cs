@@ -232,7 +232,7 @@ namespace GarneRiaWaygate
             if (piece == null) return false;
             string name = piece.gameObject.name;
             // Matches the prefab name and the "(Clone)" name Unity gives to instances.
-            return name == "garneria_waygate" || name == "garneria_waygate(Clone)";
+            return name == WaygatePlugin.RuneName || name == WaygatePlugin.RuneCloneName;
         }
 
         private static bool IsConjured(Component c)
@@ -240,7 +240,7 @@ namespace GarneRiaWaygate
             ZNetView nview = c != null ? c.GetComponent<ZNetView>() : null;
             // A zero creator, which is also the default, means not conjured. A piece without a
             // valid network view is never conjured.
-            return nview != null && nview.IsValid() && nview.GetZDO().GetLong("cylevel_waygate_creator", 0L) != 0L;
+            return nview != null && nview.IsValid() && nview.GetZDO().GetLong(WaygatePlugin.KeyCreator, 0L) != 0L;
         }
 
         public static void IsUnlockablePostfix(Piece piece, ref bool __result)
