@@ -83,11 +83,11 @@ namespace GarneRiaSentinels
             for (int y = y0; y < y1; y++)
             {
                 // Pixel centres map to 0..1 across the box. Pixels outside it are skipped.
-                float a2 = (y + 0.5f - oy) / h; if (a2 < 0f || a2 >= 1f) continue;
+                float v = (y + 0.5f - oy) / h; if (v < 0f || v >= 1f) continue;
                 for (int x = x0; x < x1; x++)
                 {
-                    float a1 = (x + 0.5f - ox) / w; if (a1 < 0f || a1 >= 1f) continue;
-                    Color s = Sample(src, sw, sh, a1, a2); if (s.a <= 0f) continue;
+                    float u = (x + 0.5f - ox) / w; if (u < 0f || u >= 1f) continue;
+                    Color s = Sample(src, sw, sh, u, v); if (s.a <= 0f) continue;
                     int idx = y * Size + x;
                     // This is the "over" blend. dst starts fully transparent, so the first stamp
                     // copies the source as is.

@@ -23,7 +23,7 @@ namespace GarneRiaSentinels
         internal const string WaygateName = "garneria_waygate";
         // Every prefab name the setup code creates, including the pieces of a build that did not adopt it.
         internal const string NamePrefix = "garneria_sentinel_";
-        // TheRuneFocus: the piece table lives in its ItemData, not in a static field.
+        // The Rune Focus: the piece table lives in its ItemData, not in a static field.
         private const string RuneFocusItemName = "$item_garneria_runefocus";
 
         // Reflection targets were verified against GarneRia 1.5.x.
@@ -50,7 +50,7 @@ namespace GarneRiaSentinels
         private static PieceTable _table;
         private static bool _piecesConfigured;
         private static Texture _staveTexture;
-        private static List<GameObject> _rmPrefabs;
+        private static List<GameObject> _registeredPrefabs;
 
         private void Awake()
         {
@@ -117,7 +117,7 @@ namespace GarneRiaSentinels
                 ? AccessTools.Field(customSetup, "RegisteredNonItemPrefabs") : null;
             // Stays null if GarneRia's type or field is missing or holds another type; FindStone
             // then always returns null.
-            _rmPrefabs = registered != null ? registered.GetValue(null) as List<GameObject> : null;
+            _registeredPrefabs = registered != null ? registered.GetValue(null) as List<GameObject> : null;
             GameObject stone = FindStone();
             // The texture is read here, even with the add-on off, so prefabs built later can glow.
             if (stone != null) CaptureStave(stone);
@@ -128,7 +128,7 @@ namespace GarneRiaSentinels
             // The container outlives scene loads, so the same prefabs serve every world.
             DontDestroyOnLoad(_container);
             _sceneAwake = RequireMethod(typeof(ZNetScene), "Awake", Type.EmptyTypes);
-            var pre = H("ZNetSceneAwakePrefix");
+            var pre = PatchMethod("ZNetSceneAwakePrefix");
             // Harmony runs higher-priority prefixes first, so this one reads the scene list after
             // those other prefixes have already added to it.
             pre.priority = Priority.Low;
@@ -230,7 +230,7 @@ namespace GarneRiaSentinels
         }
 
         // Every patch method is static in Patches; a missing one must fail the setup, never apply null.
-        private static HarmonyMethod H(string name)
+        private static HarmonyMethod PatchMethod(string name)
         {
             MethodInfo m = AccessTools.Method(typeof(Patches), name);
             if (m == null) throw new InvalidOperationException("Patch method missing: " + name);
@@ -294,15 +294,15 @@ namespace GarneRiaSentinels
             // Patching starts only after every type, method and field lookup above has succeeded,
             // so a missing member throws before anything is patched. A throw after this point goes
             // to Disarm.
-            _harmony.Patch(isUnlockable, postfix: H("IsUnlockablePostfix"));
-            _harmony.Patch(isUnlocked, postfix: H("IsUnlockedPostfix"));
-            _harmony.Patch(getEnergyCost, postfix: H("EnergyCostPostfix"));
-            _harmony.Patch(boulderSetup, postfix: H("BoulderSetupPostfix"));
-            _harmony.Patch(validTarget, prefix: H("ValidTargetPrefix"));
-            _harmony.Patch(shouldHit, prefix: H("ShouldHitPrefix"));
-            _harmony.Patch(charDamage, prefix: H("CharacterDamagePrefix"));
-            _harmony.Patch(wntDamage, prefix: H("WearNTearDamagePrefix"));
-            _harmony.Patch(shieldCheck, prefix: H("ShieldCheckPrefix"));
+            _harmony.Patch(isUnlockable, postfix: PatchMethod("IsUnlockablePostfix"));
+            _harmony.Patch(isUnlocked, postfix: PatchMethod("IsUnlockedPostfix"));
+            _harmony.Patch(getEnergyCost, postfix: PatchMethod("EnergyCostPostfix"));
+            _harmony.Patch(boulderSetup, postfix: PatchMethod("BoulderSetupPostfix"));
+            _harmony.Patch(validTarget, prefix: PatchMethod("ValidTargetPrefix"));
+            _harmony.Patch(shouldHit, prefix: PatchMethod("ShouldHitPrefix"));
+            _harmony.Patch(charDamage, prefix: PatchMethod("CharacterDamagePrefix"));
+            _harmony.Patch(wntDamage, prefix: PatchMethod("WearNTearDamagePrefix"));
+            _harmony.Patch(shieldCheck, prefix: PatchMethod("ShieldCheckPrefix"));
             // Each friendly-fire prefix is confirmed present after patching; an absent one fails
             // setup and leads to Disarm.
             foreach (MethodBase m in new MethodBase[] { validTarget, shouldHit, charDamage, wntDamage, shieldCheck })
@@ -338,9 +338,9 @@ namespace GarneRiaSentinels
 
         private static GameObject FindStone()
         {
-            if (_rmPrefabs == null) return null;
-            for (int i = 0; i < _rmPrefabs.Count; i++)
-                if (_rmPrefabs[i] != null && _rmPrefabs[i].name == StonePrefab) return _rmPrefabs[i];
+            if (_registeredPrefabs == null) return null;
+            for (int i = 0; i < _registeredPrefabs.Count; i++)
+                if (_registeredPrefabs[i] != null && _registeredPrefabs[i].name == StonePrefab) return _registeredPrefabs[i];
             return null;
         }
 
