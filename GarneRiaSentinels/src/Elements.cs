@@ -44,7 +44,7 @@ namespace GarneRiaSentinels
         internal GameObject Prefab;
         internal bool Failed;
 
-        internal string PrefabName { get { return "garneria_sentinel_" + Key; } }
+        internal string PrefabName { get { return SentinelsPlugin.NamePrefix + Key; } }
 
         internal bool Offerable()
         {
@@ -658,20 +658,16 @@ namespace GarneRiaSentinels
     // Decides which characters and objects a sentinel's shot may hit.
     internal static class Hostility
     {
-        const int FactionPlayers = 0;                 // Faction.Players
-        const int FactionDverger = 10;                // Faction.Dverger
-        const int FactionPlayerSpawned = 11;          // Faction.PlayerSpawned
-
         internal static bool IsHostile(Character c)
         {
             if (c == null || c.IsDead() || c.IsPlayer() || c.IsTamed()) return false;
             if (c.m_aiSkipTarget || c.GetComponent<Piece>() != null) return false;
 
-            var faction = (int)c.GetFaction();
-            if (faction == FactionPlayers || faction == FactionPlayerSpawned) return false;
+            var faction = c.GetFaction();
+            if (faction == Character.Faction.Players || faction == Character.Faction.PlayerSpawned) return false;
             var ai = c.GetBaseAI();
             // Dvergr are hit only once their AI is aggravated. A dverger with no AI is never hit.
-            if (faction == FactionDverger && (ai == null || !ai.IsAggravated())) return false;
+            if (faction == Character.Faction.Dverger && (ai == null || !ai.IsAggravated())) return false;
 
             // Read per hit, so a raised sentinel follows its host's settings right away.
             var values = Tuning.Current;

@@ -11,11 +11,6 @@ namespace GarneRiaSentinels
     /// </summary>
     public static class Patches
     {
-        /// <summary>
-        /// Must equal RuneTurret.SentinelHitType.
-        /// </summary>
-        private const int SentinelHitType = 150;
-
         // Reads Projectile.m_ammo; a sentinel shot carries the set-up tag there.
         internal static Func<Projectile, ItemDrop.ItemData> ProjectileAmmo;
 
@@ -99,7 +94,7 @@ namespace GarneRiaSentinels
         {
             // Drops sentinel damage on non-hostile characters, a second layer behind the
             // projectile checks.
-            if (hit != null && (int)hit.m_hitType == SentinelHitType && !Hostility.IsHostile(__instance))
+            if (hit != null && hit.m_hitType == Shot.Marker && !Hostility.IsHostile(__instance))
                 return false;
             return true;
         }
@@ -107,7 +102,7 @@ namespace GarneRiaSentinels
         public static bool WearNTearDamagePrefix(HitData hit)
         {
             // Buildings never take damage from a sentinel hit.
-            return hit == null || (int)hit.m_hitType != SentinelHitType;
+            return hit == null || hit.m_hitType != Shot.Marker;
         }
 
         // --- shield check --------------------------------------------

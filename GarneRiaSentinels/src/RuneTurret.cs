@@ -12,7 +12,6 @@ namespace GarneRiaSentinels
     public class RuneTurret : MonoBehaviour
     {
         private const string RpcTarget = "cylevel_Sentinel_Target";
-        private const int SentinelHitType = 150;
 
         public int ElementIndex;
 
@@ -67,7 +66,7 @@ namespace GarneRiaSentinels
         private Vector3 Eye()
         {
             // Without a pivot, the eye is taken 2.6 m above the base.
-            return _pivot != null ? _pivot.position : transform.position + Vector3.up * 2.6f;
+            return _pivot != null ? _pivot.position : transform.position + Vector3.up * Prefabs.OrbHeight;
         }
 
         // The simulation runs on the FixedUpdate ticks, on the owner only.
@@ -102,9 +101,9 @@ namespace GarneRiaSentinels
         private void Update()
         {
             // Gentle bob of the orb; the pivot follows the target synced by the RPC below.
-            float a = Time.time + _phase;
+            float time = Time.time + _phase;
             if (_orb != null)
-                _orb.localPosition = new Vector3(0f, Mathf.Sin(a * 1.8f) * 0.08f, 0f);
+                _orb.localPosition = new Vector3(0f, Mathf.Sin(time * 1.8f) * 0.08f, 0f);
 
             if (_pivot != null)
             {
@@ -132,7 +131,7 @@ namespace GarneRiaSentinels
             // times its base intensity.
             if (_light != null && _el != null && _el.Flicker)
                 _light.intensity = _lightBase *
-                    (0.55f + 0.9f * Mathf.PerlinNoise(a * 9f, _phase));
+                    (0.55f + 0.9f * Mathf.PerlinNoise(time * 9f, _phase));
         }
 
         // --- Target handshake --------------------------------------
@@ -243,10 +242,9 @@ namespace GarneRiaSentinels
             // Hostility is checked again because the target may have changed since the last scan.
             if (target == null || !Hostility.IsHostile(target)) return;
 
-            int shotType = ElementIndex;
             ZDO zdo = _nview.GetZDO();
             double now = ZNet.instance.GetTimeSeconds();
-            float cooldown = v.Cooldown[shotType];
+            float cooldown = v.Cooldown[ElementIndex];
 
             // The cooldown is stored on the ZDO, so a new owner carries on with it. A stored time
             // more than 1 s ahead of now does not block firing. With cooldown 2 and last 100, the
@@ -258,7 +256,7 @@ namespace GarneRiaSentinels
             Vector3 eye = Eye();
             Vector3 dir = Aim(eye, target);
 
-            int shots = v.Shots[shotType];
+            int shots = v.Shots[ElementIndex];
 
             // Spread tightens with range: the cone is kept inside
             // 0.35 m of the target centre so every shot still connects.
@@ -267,11 +265,11 @@ namespace GarneRiaSentinels
             // The half-angle is capped at atan(0.35 / dist). At 20 m that is about 1.0 degree.
             // Below 0.5 m the configured spread is used as is.
             float spread = dist > 0.5f
-                ? Mathf.Min(v.Spread[shotType], Mathf.Atan2(0.35f, dist) * Mathf.Rad2Deg)
-                : v.Spread[shotType];
+                ? Mathf.Min(v.Spread[ElementIndex], Mathf.Atan2(0.35f, dist) * Mathf.Rad2Deg)
+                : v.Spread[ElementIndex];
 
             // Built once per volley and shared by every bolt in it.
-            HitData.DamageTypes damage = _el.DamageTypes(v.Damage[shotType], v.Physical[shotType]);
+            HitData.DamageTypes damage = _el.DamageTypes(v.Damage[ElementIndex], v.Physical[ElementIndex]);
 
             for (int i = 0; i < shots; i++)
             {
@@ -396,9 +394,8 @@ namespace GarneRiaSentinels
             hit.m_blockable = true;
             hit.m_dodgeable = true;
             hit.m_skill = Skills.SkillType.None;
-            // The Patches damage filters recognise sentinel hits by this hit type, so both values
-            // must match.
-            hit.m_hitType = (HitData.HitType)SentinelHitType;
+            // The Patches damage filters recognise sentinel hits by this hit type.
+            hit.m_hitType = Shot.Marker;
 
             try
             {
