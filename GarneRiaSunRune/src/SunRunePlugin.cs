@@ -29,7 +29,7 @@ namespace GarneRiaSunRune
         /// </summary>
         internal const string OrigName = "garneria_CanopyRune";
         internal const string SunName = "garneria_SunRune";
-        // GameObject.name of anything instantiated from a prefab, including RM's own registration clone.
+        // GameObject.name of anything instantiated from a prefab, including GarneRia's own registration clone.
         internal const string SunCloneName = "garneria_SunRune(Clone)";
         private const string RuneFocusItemName = "$item_garneria_runefocus";
         /// <summary>
@@ -208,7 +208,7 @@ namespace GarneRiaSunRune
         /// Patch methods are looked up by name on Patches, so a renamed method fails here with its
         /// name.
         /// </summary>
-        private static HarmonyMethod H(string name)
+        private static HarmonyMethod PatchMethod(string name)
         {
             MethodInfo m = AccessTools.Method(typeof(Patches), name);
             if (m == null) throw new InvalidOperationException("Patch method missing: " + name);
@@ -235,7 +235,7 @@ namespace GarneRiaSunRune
             MethodInfo isUnlocked = RequireMethod(unlockManager, "isUnlocked", new[] { typeof(Player), typeof(Piece) });
             MethodInfo getEnergy = RequireMethod(configsT, "getEnergyCost", new[] { typeof(Piece) });
             MethodInfo registerPrefab = RequireMethod(registrar, "RegisterPrefab", new[] { typeof(GameObject) });
-            MethodInfo envEarlyUpdate = RequireMethod(typeof(EnvMan), "FixedUpdate", Type.EmptyTypes);
+            MethodInfo envFixedUpdate = RequireMethod(typeof(EnvMan), "FixedUpdate", Type.EmptyTypes);
             MethodInfo envTriggers = RequireMethod(typeof(EnvMan), "UpdateTriggers", new[] { typeof(float), typeof(float), typeof(Heightmap.Biome), typeof(float) });
             MethodInfo envDayFraction = RequireMethod(typeof(EnvMan), "GetDayFraction", Type.EmptyTypes);
 
@@ -245,8 +245,7 @@ namespace GarneRiaSunRune
             ConstructorInfo configsCtor = configsT.GetConstructor(new[] { typeof(Heightmap.Biome), typeof(string), typeof(string) });
             if (configsCtor == null) throw new InvalidOperationException("GarneriaPieceConfig(Biome, string, string) constructor not found");
             // Read with a null target, so these are static lists shared with GarneRia.
-            object listsChecked = RequireField(registrar, "RegisteredItemPrefabs").GetValue(null);
-            var itemList = listsChecked as List<GameObject>;
+            var itemList = RequireField(registrar, "RegisteredItemPrefabs").GetValue(null) as List<GameObject>;
             var nonItemList = RequireField(registrar, "RegisteredNonItemPrefabs").GetValue(null) as List<GameObject>;
             if (itemList == null || nonItemList == null) throw new InvalidOperationException("GarneRia's prefab lists have an unexpected type");
 
@@ -285,14 +284,14 @@ namespace GarneRiaSunRune
 
             // The Harmony id equals the owner passed to Unpatch in Teardown.
             _harmony = new Harmony(PluginGuid);
-            _harmony.Patch(isUnlockableAccess, postfix: H(nameof(Patches.IsUnlockablePostfix)));
-            _harmony.Patch(isUnlocked, postfix: H(nameof(Patches.IsUnlockedPostfix)));
-            _harmony.Patch(getEnergy, postfix: H(nameof(Patches.EnergyCostPostfix)));
+            _harmony.Patch(isUnlockableAccess, postfix: PatchMethod(nameof(Patches.IsUnlockablePostfix)));
+            _harmony.Patch(isUnlocked, postfix: PatchMethod(nameof(Patches.IsUnlockedPostfix)));
+            _harmony.Patch(getEnergy, postfix: PatchMethod(nameof(Patches.EnergyCostPostfix)));
             // A prefix, so the debug time written by Tick is in place before FixedUpdate's body
             // runs in the same step.
-            _harmony.Patch(envEarlyUpdate, prefix: H(nameof(Patches.EnvManFixedUpdatePrefix)));
-            _harmony.Patch(envTriggers, prefix: H(nameof(Patches.UpdateTriggersPrefix)));
-            _harmony.Patch(envDayFraction, postfix: H(nameof(Patches.GetDayFractionPostfix)));
+            _harmony.Patch(envFixedUpdate, prefix: PatchMethod(nameof(Patches.EnvManFixedUpdatePrefix)));
+            _harmony.Patch(envTriggers, prefix: PatchMethod(nameof(Patches.UpdateTriggersPrefix)));
+            _harmony.Patch(envDayFraction, postfix: PatchMethod(nameof(Patches.GetDayFractionPostfix)));
 
             // Inactive parent: the clone stays dormant under it.
             _container = new GameObject("GarneRiaSunRune_Prefabs");
