@@ -20,68 +20,62 @@ namespace GarneRiaSunRune
             var discs = new System.Collections.Generic.List<float[]>();
 
             float coreRadius = 34f;
-            float starInner = 78f;
-            float starOuter = 196f;
-            float rectOuter = 150f;
-            float rectThickness = 12f;
+            float ringRadius = 78f;
+            float longSpoke = 196f;
+            float shortSpoke = 150f;
+            float capRadius = 12f;
 
             discs.Add(new[] { 0f, 0f, coreRadius });
-            discs.Add(new[] { 0f, 0f, starInner });
+            discs.Add(new[] { 0f, 0f, ringRadius });
 
-            int l;
-            for (l = 0; l < 16; l++)
+            for (int l = 0; l < 16; l++)
             {
                 float angle = l * Mathf.PI / 8f;
                 float cos = Mathf.Cos(angle);
                 float sin = Mathf.Sin(angle);
-                bool star = l % 2 == 0;
-                float length = star ? starOuter : rectOuter;
-                // Spokes start 10 px outside the inner star ring. Long ones stop 12 px short, at
+                bool isLong = l % 2 == 0;
+                float length = isLong ? longSpoke : shortSpoke;
+                // Spokes start 10 px outside the larger centre ring. Long ones stop 12 px short, at
                 // the inner edge of their cap ring.
                 segments.Add(new[]
                 {
-                    cos * (starInner + 10f), sin * (starInner + 10f),
-                    cos * (length - (star ? rectThickness : 0f)),
-                    sin * (length - (star ? rectThickness : 0f))
+                    cos * (ringRadius + 10f), sin * (ringRadius + 10f),
+                    cos * (length - (isLong ? capRadius : 0f)),
+                    sin * (length - (isLong ? capRadius : 0f))
                 });
-                if (star)
+                if (isLong)
                 {
-                    discs.Add(new[] { cos * length, sin * length, rectThickness });
+                    discs.Add(new[] { cos * length, sin * length, capRadius });
                 }
             }
 
-            int i;
             // Odd multiples of 45° only, giving the four diagonal links.
-            for (i = 1; i < 8; i += 2)
+            for (int i = 1; i < 8; i += 2)
             {
                 float angle = i * Mathf.PI / 4f;
                 segments.Add(new[]
                 {
                     Mathf.Cos(angle) * coreRadius, Mathf.Sin(angle) * coreRadius,
-                    Mathf.Cos(angle) * starInner, Mathf.Sin(angle) * starInner
+                    Mathf.Cos(angle) * ringRadius, Mathf.Sin(angle) * ringRadius
                 });
             }
 
             var pixels = new Color32[Size * Size];
             // 196 + 12 + 2.4 + 2 = 212.4 px reaches past the outermost cap ring's stroke. It must
             // stay below 255.5, or the glyph would clip at the texture edge.
-            float bound = starOuter + rectThickness + HalfLine + 2f;
-            int y;
-            for (y = 0; y < Size; y++)
+            float bound = longSpoke + capRadius + HalfLine + 2f;
+            for (int y = 0; y < Size; y++)
             {
                 float dy = y - Centre;
-                int x;
-                for (x = 0; x < Size; x++)
+                for (int x = 0; x < Size; x++)
                 {
                     float dx = x - Centre;
                     byte alpha = 0;
                     if (!(Mathf.Abs(dx) > bound || Mathf.Abs(dy) > bound))
                     {
                         float best = float.MaxValue;
-                        int k;
-                        int j;
 
-                        for (j = 0; j < segments.Count; j++)
+                        for (int j = 0; j < segments.Count; j++)
                         {
                             float d = DistanceToSegment(dx, dy, segments[j]);
                             if (d < best)
@@ -89,7 +83,7 @@ namespace GarneRiaSunRune
                                 best = d;
                             }
                         }
-                        for (k = 0; k < discs.Count; k++)
+                        for (int k = 0; k < discs.Count; k++)
                         {
                             float ddx = dx - discs[k][0];
                             float ddy = dy - discs[k][1];
