@@ -381,7 +381,7 @@ namespace GarneRiaSentinels
                 _registeredOn = rpc;
                 _host = null;
                 _nextRequest = 0f;
-                rpc.Register(RpcRequest, (System.Action<long>)OnRequest);
+                rpc.Register(RpcRequest, OnRequest);
                 rpc.Register(RpcConfig, (System.Action<long, ZPackage>)OnConfig);
             }
 

@@ -72,7 +72,7 @@ namespace GarneRiaSentinels
                     Character c = hitObj.GetComponent<Character>();
                     // AllowHit gets the Character when there is one, otherwise the object's
                     // transform.
-                    object target = c != null ? (object)c : hitObj.transform;
+                    object target = c != null ? c : hitObj.transform;
                     if (!Hostility.AllowHit(target))
                     {
                         __result = false;
