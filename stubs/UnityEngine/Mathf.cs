@@ -6,7 +6,7 @@ namespace UnityEngine;
 public static class Mathf {
     public const float PI = MathF.PI;
     public const float Deg2Rad = MathF.PI / 180f;
-    public const float Rad2Deg = 180f / MathF.PI;
+    public const float Rad2Deg = 1f / Deg2Rad;
 
     public static float Abs(float f) => MathF.Abs(f);
     public static int Abs(int i) => Math.Abs(i);
