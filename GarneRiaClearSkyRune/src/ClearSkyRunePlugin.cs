@@ -158,7 +158,7 @@ namespace GarneRiaClearSkyRune
             return f;
         }
 
-        private static HarmonyMethod H(string name)
+        private static HarmonyMethod PatchMethod(string name)
         {
             MethodInfo m = AccessTools.Method(typeof(Patches), name);
             if (m == null) throw new InvalidOperationException("Patch method missing: " + name);
@@ -244,10 +244,10 @@ namespace GarneRiaClearSkyRune
             Sprite icon = Sprite.Create(_glyph, new Rect(0, 0, _glyph.width, _glyph.height), new Vector2(0.5f, 0.5f), 100f);
 
             _harmony = new Harmony(PluginGuid);
-            _harmony.Patch(isUnlockable, postfix: H("IsUnlockablePostfix"));
-            _harmony.Patch(isUnlocked, postfix: H("IsUnlockedPostfix"));
-            _harmony.Patch(getEnergy, postfix: H("EnergyCostPostfix"));
-            _harmony.Patch(envUpdate, prefix: H("EnvManFixedUpdatePrefix"));
+            _harmony.Patch(isUnlockable, postfix: PatchMethod("IsUnlockablePostfix"));
+            _harmony.Patch(isUnlocked, postfix: PatchMethod("IsUnlockedPostfix"));
+            _harmony.Patch(getEnergy, postfix: PatchMethod("EnergyCostPostfix"));
+            _harmony.Patch(envUpdate, prefix: PatchMethod("EnvManFixedUpdatePrefix"));
 
             _container = new GameObject("GarneRiaClearSkyRune_Prefabs");
             // Inactive before instantiating into it, so the clone inherits an inactive parent and

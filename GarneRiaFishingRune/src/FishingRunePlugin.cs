@@ -268,7 +268,7 @@ namespace GarneRiaFishingRune
             return f;
         }
 
-        private static HarmonyMethod H(string name)
+        private static HarmonyMethod PatchMethod(string name)
         {
             MethodInfo m = AccessTools.Method(typeof(Patches), name);
             if (m == null) throw new InvalidOperationException("Patch method missing: " + name);
@@ -356,9 +356,9 @@ namespace GarneRiaFishingRune
             Patches.OrigPiece = canopy.GetComponent<Piece>();
 
             _harmony = new Harmony(PluginGuid);
-            _harmony.Patch(isUnlockableM, postfix: H("IsUnlockablePostfix"));
-            _harmony.Patch(isUnlockedM, postfix: H("IsUnlockedPostfix"));
-            _harmony.Patch(energyM, postfix: H("EnergyCostPostfix"));
+            _harmony.Patch(isUnlockableM, postfix: PatchMethod("IsUnlockablePostfix"));
+            _harmony.Patch(isUnlockedM, postfix: PatchMethod("IsUnlockedPostfix"));
+            _harmony.Patch(energyM, postfix: PatchMethod("EnergyCostPostfix"));
 
             // Hidden host for the prefab clones.
             _container = new GameObject("GarneRiaFishingRune_Prefabs");

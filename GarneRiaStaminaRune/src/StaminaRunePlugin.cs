@@ -242,7 +242,7 @@ namespace GarneRiaStaminaRune
             return f;
         }
 
-        private static HarmonyMethod H(string name)
+        private static HarmonyMethod PatchMethod(string name)
         {
             MethodInfo m = AccessTools.Method(typeof(Patches), name);
             if (m == null)
@@ -361,14 +361,14 @@ namespace GarneRiaStaminaRune
             Boost.CreateEffect(icon);
 
             _harmony = new Harmony(PluginGuid);
-            _harmony.Patch(isUnlockableM, postfix: H("IsUnlockablePostfix"));
-            _harmony.Patch(isUnlockedM, postfix: H("IsUnlockedPostfix"));
-            _harmony.Patch(runeConfigEnergyM, postfix: H("EnergyCostPostfix"));
-            _harmony.Patch(updatestatsM, prefix: H("UpdateStatsPrefix"));
+            _harmony.Patch(isUnlockableM, postfix: PatchMethod("IsUnlockablePostfix"));
+            _harmony.Patch(isUnlockedM, postfix: PatchMethod("IsUnlockedPostfix"));
+            _harmony.Patch(runeConfigEnergyM, postfix: PatchMethod("EnergyCostPostfix"));
+            _harmony.Patch(updatestatsM, prefix: PatchMethod("UpdateStatsPrefix"));
             // Both Awake and CopyOtherDB get the postfix so the effect is in the item database
             // however it is filled; Register skips a database that already has it.
-            _harmony.Patch(objDbAwake, postfix: H("ObjectDBPostfix"));
-            _harmony.Patch(objDbCopyOther, postfix: H("ObjectDBPostfix"));
+            _harmony.Patch(objDbAwake, postfix: PatchMethod("ObjectDBPostfix"));
+            _harmony.Patch(objDbCopyOther, postfix: PatchMethod("ObjectDBPostfix"));
             // The item database may already exist; register the effect in it right away too
             // (no-op when it is already there).
             if (ObjectDB.instance != null)

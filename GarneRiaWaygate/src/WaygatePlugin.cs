@@ -314,7 +314,7 @@ namespace GarneRiaWaygate
             return f;
         }
 
-        static HarmonyMethod H(string name)
+        static HarmonyMethod PatchMethod(string name)
         {
             MethodInfo m = AccessTools.Method(typeof(Patches), name);
             if (m == null) throw new InvalidOperationException("Patch method missing: " + name);
@@ -389,20 +389,20 @@ namespace GarneRiaWaygate
             XPortalBridge.Init();
 
             _harmony = new Harmony(PluginGuid);
-            _harmony.Patch(isUnlockable, postfix: H("IsUnlockablePostfix"));
-            _harmony.Patch(isUnlocked, postfix: H("IsUnlockedPostfix"));
-            _harmony.Patch(energyCost, postfix: H("EnergyCostPostfix"));
-            _harmony.Patch(boulderSetupCustom, postfix: H("BoulderSetupPostfix"));
-            _harmony.Patch(ghostUpdate, postfix: H("PlacementGhostPostfix"));
-            _harmony.Patch(ghostSetup, H("SetupPlacementGhostPrefix"),
-                postfix: H("SetupPlacementGhostPostfix"));
+            _harmony.Patch(isUnlockable, postfix: PatchMethod("IsUnlockablePostfix"));
+            _harmony.Patch(isUnlocked, postfix: PatchMethod("IsUnlockedPostfix"));
+            _harmony.Patch(energyCost, postfix: PatchMethod("EnergyCostPostfix"));
+            _harmony.Patch(boulderSetupCustom, postfix: PatchMethod("BoulderSetupPostfix"));
+            _harmony.Patch(ghostUpdate, postfix: PatchMethod("PlacementGhostPostfix"));
+            _harmony.Patch(ghostSetup, PatchMethod("SetupPlacementGhostPrefix"),
+                postfix: PatchMethod("SetupPlacementGhostPostfix"));
             // Nobody gets materials (or energy) back for the rune's conjured parts - the cost was
             // paid when the rune was raised.
-            _harmony.Patch(dropResources, H("DropResourcesPrefix"));
+            _harmony.Patch(dropResources, PatchMethod("DropResourcesPrefix"));
             // A Waygate workbench works without a roof.
-            _harmony.Patch(stationStart, postfix: H("StationStartPostfix"));
+            _harmony.Patch(stationStart, postfix: PatchMethod("StationStartPostfix"));
 
-            HarmonyMethod sceneAwakePrefix = H("ZNetSceneAwakePrefix");
+            HarmonyMethod sceneAwakePrefix = PatchMethod("ZNetSceneAwakePrefix");
             // Priority.First orders this prefix ahead of other Harmony prefixes on
             // ZNetScene.Awake.
             sceneAwakePrefix.priority = Priority.First; // our ConfigurePiece must run before PiecePatch.Awake

@@ -179,7 +179,7 @@ namespace GarneRiaWispRune
             return f;
         }
 
-        private static HarmonyMethod H(string name)
+        private static HarmonyMethod PatchMethod(string name)
         {
             MethodInfo m = AccessTools.Method(typeof(Patches), name);
             if (m == null) throw new InvalidOperationException("Patch method missing: " + name);
@@ -272,9 +272,9 @@ namespace GarneRiaWispRune
                 new Vector2(0.5f, 0.5f), 100f);
 
             _harmony = new Harmony(PluginGuid);
-            _harmony.Patch(mIsUnlockable, postfix: H("IsUnlockablePostfix"));
-            _harmony.Patch(mIsUnlocked, postfix: H("IsUnlockedPostfix"));
-            _harmony.Patch(mEnergy, postfix: H("EnergyCostPostfix"));
+            _harmony.Patch(mIsUnlockable, postfix: PatchMethod("IsUnlockablePostfix"));
+            _harmony.Patch(mIsUnlocked, postfix: PatchMethod("IsUnlockedPostfix"));
+            _harmony.Patch(mEnergy, postfix: PatchMethod("EnergyCostPostfix"));
 
             _container = new GameObject("GarneRiaWispRune_Prefabs");
             // The clone is instantiated under this inactive object, so its Awake and Start never

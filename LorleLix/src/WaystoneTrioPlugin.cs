@@ -290,7 +290,7 @@ namespace LorleLix
             return f;
         }
 
-        private static HarmonyMethod H(string name)
+        private static HarmonyMethod PatchMethod(string name)
         {
             MethodInfo m = AccessTools.Method(typeof(Patches), name);
             if (m == null)
@@ -369,15 +369,15 @@ namespace LorleLix
             // been resolved. A missing member therefore throws before anything is patched.
             _harmony = new Harmony(PluginGuid);
 
-            _harmony.Patch(isUnlockable, postfix: H("IsUnlockablePostfix"));
-            _harmony.Patch(isUnlocked, postfix: H("IsUnlockedPostfix"));
-            _harmony.Patch(energyCost, postfix: H("EnergyCostPostfix"));
-            _harmony.Patch(boulderSetup, postfix: H("BoulderSetupPostfix"));
-            _harmony.Patch(updateGhost, postfix: H("PlacementGhostPostfix"));
-            _harmony.Patch(setupGhost, postfix: H("SetupPlacementGhostPostfix"));
+            _harmony.Patch(isUnlockable, postfix: PatchMethod("IsUnlockablePostfix"));
+            _harmony.Patch(isUnlocked, postfix: PatchMethod("IsUnlockedPostfix"));
+            _harmony.Patch(energyCost, postfix: PatchMethod("EnergyCostPostfix"));
+            _harmony.Patch(boulderSetup, postfix: PatchMethod("BoulderSetupPostfix"));
+            _harmony.Patch(updateGhost, postfix: PatchMethod("PlacementGhostPostfix"));
+            _harmony.Patch(setupGhost, postfix: PatchMethod("SetupPlacementGhostPostfix"));
 
             // The prefab has to be in the scene before anyone can ask for it by name.
-            HarmonyMethod zneAwakePrefix = H("ZNetSceneAwakePrefix");
+            HarmonyMethod zneAwakePrefix = PatchMethod("ZNetSceneAwakePrefix");
             // 800 is Harmony's Priority.First, so this prefix runs ahead of other prefixes on
             // ZNetScene.Awake.
             zneAwakePrefix.priority = Priority.First;
