@@ -32,7 +32,7 @@ public class FortressDamageGuard : MonoBehaviour
         Check(false);
     }
 
-    // Called from the Harmony prefix on MineRock5.Damage, so a stale saved health is
+    // Called from the Harmony prefix on MineRock5.RPC_Damage, so a stale saved health is
     // repaired before the hit is applied.
     internal void RepairNow()
     {

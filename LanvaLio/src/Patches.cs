@@ -8,9 +8,9 @@ namespace LanvaLio;
 // The Harmony patch methods the mod relies on.
 public static class Patches
 {
-    // The original Player.IsUnlocked, used to ask the Capstone's own gate.
+    // The original UnlockManager.isUnlocked, used to ask the Capstone's own gate.
     internal static Func<Player, Piece, bool> IsUnlockedOriginal;
-    // Player.m_placing, read by the rune's Awake to tell a live placement from any other
+    // PlayerPatch.PlayerPlacing, read by the rune's Awake to tell a live placement from any other
     // creation of its prefab.
     internal static FieldInfo PlayerPlacingField;
     private static Piece _capstonePiece;
