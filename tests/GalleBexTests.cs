@@ -221,18 +221,8 @@ public class GalleBexTests : GameTest {
 
     [Fact]
     public void SwitchedOffOrUnloadedItLeavesTheGameAsItWas() {
-        Saved(Guid, "General", "Enabled", false);
-        Start("GalleBex");
-        Assert.True(Logged("Stone Ramp is OFF on this game instance."));
-        Assert.DoesNotContain(Table, p => p.name == Rune);
-        Assert.False(PatchedBy(Guid));
-
-        Stop();
-        LoadGarneRia("1.4.9");
-        Start("GalleBex");
-        Assert.True(Logged("Setup failed - the Stone Ramp rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.4.9 is untested"));
-        Assert.DoesNotContain(Table, p => p.name == Rune);
-        Assert.False(PatchedBy(Guid));
+        OffThenUntestedRegistersNothing(Guid, "GalleBex", Rune, "Stone Ramp is OFF on this game instance.", "1.4.9",
+            "Setup failed - the Stone Ramp rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.4.9 is untested");
 
         StartAllowingUntestedGarneRia(Guid, "1.4.9", () => Start("GalleBex"));
         GameObject rune = Table.Single(p => p.name == Rune);

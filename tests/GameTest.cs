@@ -81,6 +81,21 @@ public abstract class GameTest : IDisposable, ILogListener {
         GameHost.LoadPlugins("GarneRia");
         HarmonyLib.AccessTools.Property(typeof(BepInEx.BepInPlugin), "Version").SetValue(BepInEx.Bootstrap.Chainloader.PluginInfos["hyleanlegend.GarneRia"].Metadata, new Version(version));
     }
+    /// <summary>Switched off, then started on that untested GarneRia: each time the part logs why, and holds no rune piece and no patch.</summary>
+    protected void OffThenUntestedRegistersNothing(string guid, string plugin, string rune, string offLine, string version, string failLine) {
+        Saved(guid, "General", "Enabled", false);
+        Start(plugin);
+        Assert.True(Logged(offLine));
+        Assert.DoesNotContain(Table, p => p.name == rune);
+        Assert.False(PatchedBy(guid));
+
+        Stop();
+        LoadGarneRia(version);
+        Start(plugin);
+        Assert.True(Logged(failLine));
+        Assert.DoesNotContain(Table, p => p.name == rune);
+        Assert.False(PatchedBy(guid));
+    }
     /// <summary>Starts again on that untested GarneRia with the part's "Allow untested GarneRia version" on: the part says it goes on.</summary>
     protected void StartAllowingUntestedGarneRia(string guid, string version, Action start) {
         Stop();

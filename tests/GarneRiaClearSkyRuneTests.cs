@@ -117,18 +117,8 @@ public class GarneRiaClearSkyRuneTests : GameTest {
 
     [Fact]
     public void SwitchedOffWrongGarneRiaOrUnloadedItGivesTheWeatherBack() {
-        Saved(Guid, "General", "Enabled", false);
-        Start("GarneRiaClearSkyRune");
-        Assert.True(Logged("Clear Sky Rune is OFF on this game instance."));
-        Assert.DoesNotContain(Table, p => p.name == Rune);
-        Assert.False(PatchedBy(Guid));
-
-        Stop();
-        LoadGarneRia("1.6.0");
-        Start("GarneRiaClearSkyRune");
-        Assert.True(Logged("Setup failed - the Clear Sky Rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
-        Assert.DoesNotContain(Table, p => p.name == Rune);
-        Assert.False(PatchedBy(Guid));
+        OffThenUntestedRegistersNothing(Guid, "GarneRiaClearSkyRune", Rune, "Clear Sky Rune is OFF on this game instance.", "1.6.0",
+            "Setup failed - the Clear Sky Rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested");
 
         StartAllowingUntestedGarneRia(Guid, "1.6.0", () => StartInTheSwamp("GarneRiaClearSkyRune"));
         GameObject prefab = Table.Single(p => p.name == Rune);

@@ -106,18 +106,8 @@ public class GarneRiaSunRuneTests : GameTest {
 
     [Fact]
     public void SwitchedOffWrongGarneRiaOrUnloadedItLetsTheSkyGo() {
-        Saved(Guid, "General", "Enabled", false);
-        Start("GarneRiaSunRune");
-        Assert.True(Logged("Sun Rune is OFF on this game instance."));
-        Assert.DoesNotContain(Table, p => p.name == Sun);
-        Assert.False(PatchedBy(Guid));
-
-        Stop();
-        LoadGarneRia("1.6.0");
-        Start("GarneRiaSunRune");
-        Assert.True(Logged("Setup failed - the Sun Rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
-        Assert.DoesNotContain(Table, p => p.name == Sun);
-        Assert.False(PatchedBy(Guid));
+        OffThenUntestedRegistersNothing(Guid, "GarneRiaSunRune", Sun, "Sun Rune is OFF on this game instance.", "1.6.0",
+            "Setup failed - the Sun Rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested");
 
         StartAllowingUntestedGarneRia(Guid, "1.6.0", () => StartAtNight("GarneRiaSunRune"));
         GameObject sun = Table.Single(p => p.name == Sun);

@@ -227,18 +227,8 @@ public class LanvaLioTests : GameTest {
 
     [Fact]
     public void SwitchedOffOrUnloadedItLeavesTheGameAsItWas() {
-        Saved(Guid, "General", "Enabled", false);
-        Start("LanvaLio");
-        Assert.True(Logged("Stone Fortress is OFF on this game instance."));
-        Assert.DoesNotContain(Table, p => p.name == Rune);
-        Assert.False(PatchedBy(Guid));
-
-        Stop();
-        LoadGarneRia("1.6.0");
-        Start("LanvaLio");
-        Assert.True(Logged("Setup failed - the Stone Fortress rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
-        Assert.DoesNotContain(Table, p => p.name == Rune);
-        Assert.False(PatchedBy(Guid));
+        OffThenUntestedRegistersNothing(Guid, "LanvaLio", Rune, "Stone Fortress is OFF on this game instance.", "1.6.0",
+            "Setup failed - the Stone Fortress rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested");
 
         StartAllowingUntestedGarneRia(Guid, "1.6.0", () => Start("LanvaLio"));
         GameObject rune = Table.Single(p => p.name == Rune);

@@ -170,17 +170,8 @@ public class LorleLixTests : GameTest {
 
     [Fact]
     public void SwitchedOffOrOnAnUntestedGarneRiaNothingIsRegistered() {
-        Saved(Guid, "General", "Enabled", false);
-        Start("LorleLix");
-        Assert.True(Logged("Three Waystones is OFF."));
-        Assert.DoesNotContain(Table, p => p.name == Trio);
-        Assert.False(PatchedBy(Guid));
-
-        Stop();
-        LoadGarneRia("1.6.0");
-        Start("LorleLix");
-        Assert.True(Logged("Setup failed - the Three Waystones rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested"));
-        Assert.DoesNotContain(Table, p => p.name == Trio);
+        OffThenUntestedRegistersNothing(Guid, "LorleLix", Trio, "Three Waystones is OFF.", "1.6.0",
+            "Setup failed - the Three Waystones rune will not be available. Nothing else is affected. System.InvalidOperationException: GarneRia 1.6.0 is untested");
 
         StartAllowingUntestedGarneRia(Guid, "1.6.0", () => Start("LorleLix"));
         Assert.Contains(Table, p => p.name == Trio);
